@@ -1,0 +1,277 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Microsoft.UI;
+using Microsoft.UI.Windowing;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Markup;
+using Microsoft.UI.Xaml.Media;
+using Gartevan.Data;
+using Gartevan.Domain.Entities;
+using Gartevan.Narrative;
+using Gartevan.Presentation.Shell;
+using Windows.ApplicationModel.DataTransfer;
+using Windows.Graphics;
+using Windows.Storage;
+using Windows.System;
+using Windows.UI;
+using Windows.UI.Text;
+using WinRT.Interop;
+
+namespace Gartevan;
+
+public sealed partial class MainWindow : Window, IComponentConnector
+{
+        private sealed class NodeFilterChip
+        {
+            public bool area;
+            public string key;
+            public bp scope;
+            /// <summary>
+            /// The area flag decides whether the key sets the area filter or the node filter. The
+            /// list is then re-rendered with it.
+            /// </summary>
+            public void OnClick(object a, RoutedEventArgs b) { if (area) scope.ady.nodeAreaFilter = key; else scope.ady.nodeFilter = key; scope.ady.Navigate(ShellRoute.NodesList); }
+        }
+        private sealed class ProvinceChoice
+        {
+            public string code;
+            public string name;
+            public bp scope;
+            public void OnClick(object a, RoutedEventArgs b)
+            {
+                scope.ady.nodeHasSelection = true;
+                // Province choices are always pinned under country code CN.
+                scope.ady.nodeSelection = new PinnedScope("province", null, "CN", code);
+                scope.ady.nodeSelectionName = "中国大陆 · " + name;
+                scope.ady.nodeSelectionCaption = new BusinessNotice("{country} · {province}",
+                    new Dictionary<string, string> { ["province"] = name },
+                    new Dictionary<string, string> { ["country"] = "中国大陆" });
+                scope.ady.Navigate(ShellRoute.NodesList);
+            }
+        }
+        private sealed class CountryChoice
+        {
+            public JsonElement country;
+            public bool locked;
+            public string name;
+            public string code;
+            public bp scope;
+            public async Task SelectAsync()
+            {
+                // Locked countries only show the upgrade prompt and leave the current selection
+                // unchanged.
+                if (locked)
+                {
+                    await scope.ady.ShowNodeUpgradeAsync(name, code);
+                }
+                else if (!Flag(country, "has_areas"))
+                {
+                    // Countries without areas are pinned directly as the whole-country selection,
+                    // and any province caption is cleared.
+                    scope.ady.nodeSelection = new PinnedScope("country", null, code, null);
+                    scope.ady.nodeSelectionName = name;
+                    scope.ady.nodeSelectionCaption = null;
+                    scope.ady.nodeHasSelection = true;
+                    scope.ady.nodeCountry = code;
+                    scope.ady.nodeCountryName = name;
+                    scope.ady.Navigate(ShellRoute.NodesList);
+                }
+                else
+                {
+                    // Countries with areas switch to area mode instead of selecting. Old areas,
+                    // search text and the area filter are reset before reloading, so results from
+                    // the previous country never show.
+                    scope.ady.nodeCountry = code;
+                    scope.ady.nodeCountryName = name;
+                    scope.ady.nodeAreasMode = true;
+                    scope.ady.nodeAreas = null;
+                    scope.ady.nodeSearch = "";
+                    scope.ady.nodeAreaFilter = "all";
+                    await scope.ady.LoadNodesAsync();
+                }
+            }
+        }
+        private sealed class NodeChoice
+        {
+            public JsonElement node;
+            public string name;
+            public bp scope;
+            public Task SelectAsync()
+            {
+                // The node is pinned under the country currently browsed. A node without node_id
+                // gets an empty id.
+                scope.ady.nodeSelection = new PinnedScope("node", Field(node, "node_id", ""), scope.ady.nodeCountry, null);
+                scope.ady.nodeSelectionName = name;
+                scope.ady.nodeSelectionCaption = null;
+                scope.ady.nodeHasSelection = true;
+                scope.ady.Navigate(ShellRoute.NodesList);
+                return Task.CompletedTask;
+            }
+        }
+        private sealed class NodeAction
+        {
+            public Func<Task> click;
+            public bp scope;
+            public async void OnClick(object a, RoutedEventArgs b)
+            {
+                // Clicks are dropped while a node save is in progress. This handler is async void,
+                // so every exception must be caught here or it would escape to the dispatcher.
+                if (scope.ady.nodeSaving) return;
+                try
+                {
+                    await click();
+                }
+                catch (Exception ex)
+                {
+                    // A failure is shown as a load error. The list is redrawn only if the user is
+                    // still on it, so no other page gets navigated away from.
+                    scope.ady.nodeLoadError = AccountError(ex);
+                    if (scope.ady.state.Route == ShellRoute.NodesList)
+                    {
+                        scope.ady.Navigate(ShellRoute.NodesList);
+                    }
+                }
+            }
+        }
+    private sealed partial class SettingsView
+    {
+            public int generation;
+            public MainWindow window;
+            public TextBlock notice;
+            public Grid root;
+            public ScrollViewer body;
+            public StackPanel content;
+            public Dictionary<string, Button> sectionButtons;
+            public bool adBlockRestored;
+            public bool adBlockReady;
+            public Func<string, bool> matchesSection;
+            public bool IsCurrent()
+            {
+                // A view is current only while its generation still matches the window's and the
+                // route is still SettingsOperations. Late async work from a replaced view must
+                // check this before touching the UI.
+                if (generation == window.operationsViewGeneration)
+                {
+                    return window.state.Route == ShellRoute.SettingsOperations;
+                }
+                return false;
+            }
+            public void ShowNotice(string value)
+            {
+                SetLocalText(notice, value);
+                notice.Visibility = Visibility.Visible;
+            }
+            public void ApplyLayout()
+            {
+                // Below 780 px wide the page collapses to one star column, with the section list
+                // in an auto-height first row and the body in a second star row. Wider, it uses a
+                // fixed 200 px sidebar column next to a star body column in a single row.
+                bool flag = root.ActualWidth < 780.0;
+                // This runs on every size change, so the old definitions are cleared first.
+                // Without this, columns and rows would pile up on each resize.
+                root.ColumnDefinitions.Clear();
+                root.RowDefinitions.Clear();
+                root.ColumnDefinitions.Add(new ColumnDefinition
+                {
+                    Width = (flag ? new GridLength(1.0, GridUnitType.Star) : new GridLength(200.0))
+                });
+                root.RowDefinitions.Add(new RowDefinition
+                {
+                    Height = (flag ? GridLength.Auto : new GridLength(1.0, GridUnitType.Star))
+                });
+                if (flag)
+                {
+                    root.RowDefinitions.Add(new RowDefinition
+                    {
+                        Height = new GridLength(1.0, GridUnitType.Star)
+                    });
+                }
+                else
+                {
+                    root.ColumnDefinitions.Add(new ColumnDefinition
+                    {
+                        Width = new GridLength(1.0, GridUnitType.Star)
+                    });
+                }
+                // The body goes to column 1 in the wide layout and to row 1 in the narrow one. It
+                // must match the definitions just built.
+                Grid.SetColumn(body, (!flag) ? 1 : 0);
+                Grid.SetRow(body, flag ? 1 : 0);
+            }
+            public void OnSizeChanged(object a, SizeChangedEventArgs b)
+            {
+                ApplyLayout();
+            }
+            public void SelectSection(string section)
+            {
+                // Section switches are ignored while desktop or hotkey settings are saving, so a
+                // pending save never has its page torn down under it.
+                if (!window.desktopSaving && !window.hotkeysSaving)
+                {
+                    window.settingsSection = section;
+                    afs();
+                }
+            }
+            public void OpenChannel()
+            {
+                window.ShowChannelAsync();
+            }
+            public void OpenAccountFiles()
+            {
+                window.Navigate(ShellRoute.AccountFiles);
+            }
+            public void ShowAbout()
+            {
+                window.ShowAccountInfo("关于 PRIRALOR", "PRIRALOR 浏览器\n官网：www.product.example\nAndroid、Mac、Windows、iOS 账号通用。");
+            }
+            public void OpenUpdate()
+            {
+                window.ShowWindowsUpdateAsync();
+            }
+            public void OpenDesktopSettings()
+            {
+                window.Navigate(ShellRoute.SettingsDesktop);
+            }
+            public StackPanel AddCard(string title)
+            {
+                StackPanel stackPanel = new StackPanel
+                {
+                    Spacing = 4.0
+                };
+                stackPanel.Children.Add(LocalText(title, 16.0, "PriralorInk"));
+                content.Children.Add(Card(stackPanel, 20.0));
+                return stackPanel;
+            }
+            public ToggleSwitch CreateToggle(bool value, Func<bool, Task> save, bool enabled = true)
+            {
+                ca aa_ = new ca();
+                aa_.agh = this;
+                aa_.save = save;
+                ca a = aa_;
+                // The toggle stays disabled until desktop preferences are loaded and while a
+                // desktop save is running, even when the caller passes enabled.
+                ToggleSwitch toggleSwitch = (a.toggle = new ToggleSwitch
+                {
+                    IsOn = value,
+                    IsEnabled = (enabled && window.desktopPreferencesReady && !window.desktopSaving)
+                });
+                a.ignore = false;
+                WindowsClientText.Bind(a.toggle, "开", delegate(object o, string s)
+                {
+                    ((ToggleSwitch)o).OnContent = s;
+                }, "text", null, null);
+                // The handler is attached only after IsOn has been set. The initial value
+                // therefore never fires Toggled and never triggers a save.
+                a.toggle.Toggled += a.agi;
+                return a.toggle;
+            }
+        }
+    }

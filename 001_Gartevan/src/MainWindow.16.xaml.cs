@@ -1,0 +1,253 @@
+using System.Diagnostics;
+using System.Globalization;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Windows.Storage.Pickers;
+using WinRT.Interop;
+using Gartevan.Data.Network;
+using Gartevan.Data.Repositories;
+using Gartevan.Domain.Entities;
+using ApiException = Gartevan.Data.Network.ApiException;
+namespace Gartevan;
+public sealed partial class MainWindow : Window
+{
+    private async void Choose_Click(object sender, RoutedEventArgs e)
+    {
+        // While recording, the same button acts as stop; it invokes the callback that the recorder
+        // handed over.
+        if (recording) { stopRecording!.Invoke(); return; }
+        if (busy || !Interface()) return;
+        choose.IsEnabled = false; media = null; result.Text = "";
+        try
+        {
+            if (task == "vision")
+            {
+                var picker = new FileOpenPicker { SuggestedStartLocation = PickerLocationId.PicturesLibrary };
+                foreach (var type in new[] { ".png", ".jpg", ".jpeg", ".webp" }) picker.FileTypeFilter.Add(type);
+                InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
+                var file = await picker.PickSingleFileAsync();
+                // The window may have become inactive while the picker was open, so check again
+                // after each await before touching state.
+                if (file is null || !Interface()) return;
+                var properties = await file.GetBasicPropertiesAsync();
+                // 6291456 bytes is 6 × 1024 × 1024, so the limit is 6 MB. Empty files are also
+                // rejected.
+                if (properties.Size is > 6291456UL or 0) throw new ArgumentException("图片最多 6 MB。");
+                var buffer = await Windows.Storage.FileIO.ReadBufferAsync(file); var data = new byte[buffer.Length];
+                using (var reader = Windows.Storage.Streams.DataReader.FromBuffer(buffer)) reader.ReadBytes(data);
+                BrowserAssistPolicy.Validate(task, null, null, data);
+                if (!Interface()) return;
+                // Bytes are only held locally here; nothing is uploaded until the user confirms
+                // recognition.
+                media = data; BrowserLocalText.SetText(info, "已选择：{name}（{size} KB）。点击识别才上传。", new Dictionary<string, string> { ["name"] = file.Name, ["size"] = (data.Length / 1024).ToString(CultureInfo.InvariantCulture) }); return;
+            }
+            // Re-enable the button during recording so it can be clicked to stop.
+            recording = true; choose.IsEnabled = true; BrowserLocalText.Content(choose, "停止录音");
+            var data2 = await RecordBrowserVoiceAsync(lifetime.Token, value => BrowserLocalText.SetText(info, value), action => stopRecording = action);
+            if (!Interface()) return;
+            media = data2; BrowserLocalText.SetText(info, "录音已停止，点击识别才上传。");
+        }
+        catch (OperationCanceledException) { if (Interface()) BrowserLocalText.SetText(info, "录音已取消，没有上传。"); }
+        catch (Exception) { if (Interface()) BrowserLocalText.SetText(info, task == "vision" ? "无法读取图片，请检查格式或重新选择。" : "无法录音，请检查麦克风权限或重试。"); }
+        finally { recording = false; if (Interface()) { choose.IsEnabled = !busy; BrowserLocalText.Content(choose, task == "vision" ? "重新选择图片" : "重新录音"); } }
+    }
+}
+sealed partial class MainWindow
+{
+    /// <summary>
+    /// Closing the search dialog also cancels any resource download still running.
+    /// </summary>
+    void SearchDialogClosing(ContentDialog sender, ContentDialogClosingEventArgs e) => tab.CancelResourceDownload();
+
+    /// <summary>
+    /// Hide is queued on the dispatcher so it runs on the UI thread even when this is called from
+    /// another thread.
+    /// </summary>
+    void HideDialog() => DispatcherQueue.TryEnqueue(dialog.Hide);
+}
+sealed partial class MainWindow
+{
+    void CancelDownload_Click(object sender, RoutedEventArgs e)
+    {
+        tab.CancelResourceDownload();
+        progress.Hide();
+    }
+
+    void Progress_Opened(ContentDialog sender, ContentDialogOpenedEventArgs e) => opened.TrySetResult();
+
+    void HideProgress() => DispatcherQueue.TryEnqueue(progress.Hide);
+
+    void DownloadProgress(long received, long? total)
+    {
+        // Throttle label updates to at most one every 200 ms, so fast progress callbacks do not
+        // flood the UI.
+        if ((DateTimeOffset.UtcNow - last).TotalMilliseconds < 200) return;
+        last = DateTimeOffset.UtcNow;
+        var values = new Dictionary<string, string> { ["received"] = (received / 1024).ToString("N0", CultureInfo.CurrentCulture) };
+        // An unknown or zero total shows only the received count.
+        if (total is > 0) values["total"] = (total.Value / 1024).ToString("N0", CultureInfo.CurrentCulture);
+        BrowserLocalText.SetText(progressText, total is > 0 ? "已下载 {received} / {total} KB" : "已下载 {received} KB", values);
+    }
+}
+sealed partial class MainWindow
+{
+    void ResetSearch()
+    {
+        // Bumping the version before cancelling makes any in-flight search see itself as stale.
+        // Its catch and finally blocks then leave the notice, paging buttons and busy flag alone.
+        requestVersion++;
+        request?.Cancel();
+        suggest?.Cancel();
+        busy = false;
+        buttons.Item1.IsEnabled = true;
+        previous.IsEnabled = false;
+        next.IsEnabled = false;
+    }
+
+    void ClearResults()
+    {
+        ResetSearch();
+        rows.Children.Clear();
+        suggestions.Children.Clear();
+        page = 1;
+        more = false;
+        BrowserLocalText.SetText(pageLabel, "第 {page} 页", new Dictionary<string, string> { ["page"] = "1" });
+    }
+
+    async Task ConsentChanged()
+    {
+        ClearResults();
+        if (!Active()) return;
+        try { await repository.SetBrowserSearchConsentAsync(consent.IsChecked == true, ai.IsChecked == true, owner.Uid, generation, lifetime.Token); }
+        catch (OperationCanceledException) { }
+        catch (Exception) { if (Active()) { consent.IsChecked = ai.IsChecked = false; BrowserLocalText.SetText(notice, "账号或同意状态已变化，请关闭后重新打开。"); } }
+    }
+
+    async Task Search(int targetPage)
+    {
+        if (busy || !Active()) return;
+        if (consent.IsChecked != true) { BrowserLocalText.SetText(notice, "请先明确同意网页检索。"); return; }
+        try { BrowserSearchPolicy.Validate(query.Text, targetPage); }
+        catch (ArgumentException error) { BrowserLocalText.SetText(notice, error.Message); return; }
+        ResetSearch();
+        // Snapshot the version so every step after an await can tell whether a newer search, reset
+        // or consent change has replaced this one; stale responses are then dropped silently.
+        var version = requestVersion;
+        var submitted = query.Text;
+        var summary = ai.IsChecked == true;
+        using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+        request = cancellation;
+        busy = true;
+        buttons.Item1.IsEnabled = false;
+        previous.IsEnabled = false;
+        next.IsEnabled = false;
+        rows.Children.Clear();
+        suggestions.Children.Clear();
+        BrowserLocalText.SetText(notice, "正在检索，可取消或撤回同意。");
+        try
+        {
+            // Consent is written again before every search, so the server holds the latest choice
+            // (including the summary option) before any query is sent.
+            await repository.SetBrowserSearchConsentAsync(true, summary, owner.Uid, generation, cancellation.Token);
+            if (!IsCurrentRequest(version)) return;
+            var response = await repository.BrowserSearchAsync(submitted, targetPage, summary, owner.Uid, generation, cancellation.Token);
+            if (!IsCurrentRequest(version)) return;
+            page = targetPage;
+            more = response.HasMore;
+            BrowserLocalText.SetText(pageLabel, "第 {page} 页", new Dictionary<string, string> { ["page"] = page.ToString(CultureInfo.InvariantCulture) });
+            BrowserLocalText.SetText(notice, response.Items.Count == 0 ? "没有找到结果，可修改关键词重试。" : response.AIStatus switch
+            {
+                "disabled" => "真实结果已返回；来源摘要暂未开放。",
+                "unavailable" => "真实结果已返回；来源摘要暂不可用。",
+                "quota_exceeded" => "真实结果已返回；今日来源摘要额度已用完。",
+                _ => "网页及摘要为外部信息，请核对来源。",
+            });
+            if (response.Answer is { } answer)
+            {
+                var answerText = Text(answer.Text, 15, "BydInk"); answerText.Name = "SearchAnswer"; answerText.IsTextSelectionEnabled = true;
+                rows.Children.Add(answerText);
+                // Source indexes are 1-based, so index 1 maps to Items[0].
+                foreach (var sourceIndex in answer.SourceIndexes)
+                    AddSourceLink("", response.Items[sourceIndex - 1].Url, "摘要来源 [{index}] {title}", new Dictionary<string, string> { ["index"] = sourceIndex.ToString(CultureInfo.InvariantCulture), ["title"] = response.Items[sourceIndex - 1].Title });
+            }
+            for (var index = 0; index < response.Items.Count; index++)
+            {
+                var item = response.Items[index];
+                AddSourceLink($"[{index + 1}] {item.Title}", item.Url, null, null);
+                rows.Children.Add(Text(item.Url.AbsoluteUri, 12, "BydSecondary"));
+                var text = Text(item.Snippet, 14, "BydInk"); text.IsTextSelectionEnabled = true; rows.Children.Add(text);
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            if (IsCurrentRequest(version)) BrowserLocalText.SetText(notice, "检索已取消或超时，请重试。");
+        }
+        catch (Exception error)
+        {
+            if (IsCurrentRequest(version)) BrowserLocalText.SetText(notice, error is ApiException { Code: 2011 } ? "请求频繁或已有任务，请稍后重试。" : "搜索服务不可用、会话失效或响应无效，请稍后重试。");
+        }
+        finally
+        {
+            // Clear the shared field only if it still points at this source. A newer search may
+            // already have stored its own, and that one must stay cancellable.
+            if (ReferenceEquals(request, cancellation)) request = null;
+            // Only the current, still-active request restores controls. The next button is capped
+            // at page 10 even when the server reports more results.
+            if (Active() && version == requestVersion) { busy = false; buttons.Item1.IsEnabled = true; previous.IsEnabled = page > 1; next.IsEnabled = more && page < 10; }
+        }
+    }
+
+    bool Active() => !lifetime.IsCancellationRequested && account == repository && repository.Current?.Uid == owner.Uid && repository.SessionGeneration == generation;
+}
+sealed partial class MainWindow
+{
+    async void DeleteAccount(object? sender, RoutedEventArgs e)
+    {
+        // Repeats the button's enable rules, because the handler can still run after the countdown
+        // or checkbox state has changed.
+        if (busy || agree.IsChecked != true || Stopwatch.GetTimestamp() < readyAt) return;
+        busy = accountBusy = true; agree.IsEnabled = actions.Item2.IsEnabled = false; Refresh();
+        try
+        {
+            if (vpn.Busy) throw new InvalidOperationException("VPN is busy.");
+            // Disconnect when the VPN is connected or its state is unknown. Then check again,
+            // because deletion must not start unless disconnection is confirmed.
+            if (vpn.Connected || !vpn.StatusConfirmed) await vpn.DisconnectAsync();
+            if (vpn.Connected || !vpn.StatusConfirmed) throw new InvalidOperationException("VPN disconnect not confirmed.");
+            var result = await account.DeleteAccountAsync(generation);
+            SetLocalAccountNotice(result == AccountDeletionResult.Confirmed ? "账号已删除。会员时长已作废，试用记录保留。" : "正在确认删除结果，请稍后继续确认。");
+            completed = true;
+        }
+        catch (Exception error) { SetLocalText(notice, AccountError(error)); completed = account.HasPendingDeletion; }
+        finally
+        {
+            busy = accountBusy = false;
+            if (open) { agree.IsEnabled = actions.Item2.IsEnabled = true; Refresh(); }
+        }
+        // Hiding happens after finally has cleared busy; otherwise DeleteDialog_Closing would
+        // cancel the close.
+        if (completed) dialog.Hide();
+    }
+    void Refresh()
+    {
+        // Remaining countdown rounded up to whole seconds, never negative. For example, 2.1 s left
+        // shows as 3, and the button enables only at 0.
+        var seconds = Math.Max(0, (int)Math.Ceiling((readyAt - Stopwatch.GetTimestamp()) / (double)Stopwatch.Frequency));
+        if (busy) SetLocalContent(actions.Item1, "正在删除…");
+        else if (seconds > 0) SetLocalContent(actions.Item1, "删除账号（{seconds}）", new Dictionary<string, string> { ["seconds"] = seconds.ToString(CultureInfo.InvariantCulture) });
+        else SetLocalContent(actions.Item1, "删除账号");
+        actions.Item1.IsEnabled = !busy && seconds == 0 && agree.IsChecked == true;
+    }
+    void RefreshTimer_Tick(object? sender, object e) => Refresh();
+    void Agree_Checked(object sender, RoutedEventArgs e) => Refresh();
+    void Agree_Unchecked(object sender, RoutedEventArgs e) => Refresh();
+    void CancelDelete_Click(object sender, RoutedEventArgs e)
+    {
+        if (!busy) dialog.Hide();
+    }
+    void DeleteDialog_Closing(ContentDialog sender, ContentDialogClosingEventArgs e)
+    {
+        // Keep the dialog open while deletion runs, so the outcome is always shown.
+        if (busy) e.Cancel = true;
+    }
+}

@@ -1,0 +1,221 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Gartevan.Domain.Entities;
+using Gartevan.Presentation.Shell;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Windows.Media.Capture;
+using Windows.Media.MediaProperties;
+using Windows.Storage.Pickers;
+using Windows.Storage.Streams;
+
+namespace Gartevan;
+
+public sealed partial class MainWindow : Window
+{
+    private async Task ConfirmResourceDownloadAsync(BrowserTab tab, Uri url, string kind, string? resumePath, string? historyId)
+    {
+        // Only one operations dialog may be open at a time, and none while a trial dialog is
+        // showing; the request is dropped rather than queued.
+        if (operationsDialog is not null || trialDialogOpen) return;
+        var content = new StackPanel { MaxWidth = 380, Spacing = 14, Padding = new Thickness(28) };
+        content.Children.Add(Text("下载网页资源？", 22, "BydInk"));
+        var source = Text("", 14, "BydSecondary");
+        BrowserLocalText.SetText(source, "资源来源：{host}\n请确认拥有保存权限。下载不会转交登录凭据，也不会绕过网站限制。", new Dictionary<string, string> { ["host"] = url.Host });
+        content.Children.Add(source);
+        if (url.Scheme == "http") content.Children.Add(Text("此资源使用未加密的 HTTP 连接。", 14, "BydSecondary"));
+        if (resumePath is not null)
+        {
+            var target = Text("", 14, "BydSecondary");
+            BrowserLocalText.SetText(target, "保存至：{path}\n服务器支持时继续下载；文件发生变化或不支持续传时重新下载。成功后替换同名文件。", new Dictionary<string, string> { ["path"] = resumePath });
+            content.Children.Add(target);
+        }
+        var dialog = new ContentDialog
+        {
+            XamlRoot = Root.XamlRoot,
+            Content = content,
+            PrimaryButtonText = resumePath is null ? "选择保存位置" : "继续下载",
+            CloseButtonText = "取消"
+        };
+        FinishDesignDialog(dialog, content, false, false);
+        operationsDialog = dialog;
+        try
+        {
+            // If the tab's resource token is cancelled while the confirmation is open, the dialog
+            // hides itself and the result is not primary.
+            using var registration = tab.ResourceToken.Register(() => dialog.Hide());
+            var result = await ShowClientDialogAsync(dialog, false);
+            if (!IsDesignPrimary(dialog, result)) return;
+            tab.ResourceToken.ThrowIfCancellationRequested();
+            var path = resumePath;
+            if (path is null)
+            {
+                var picker = new FileSavePicker { SuggestedFileName = ResourceFileName(url, kind) };
+                picker.FileTypeChoices.Add("网页资源", new[] { "." + ResourceExtension(url, kind) });
+                WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
+                var file = await picker.PickSaveFileAsync();
+                // The picker can outlast the tab's resource work, so cancellation is rechecked
+                // before any file is written.
+                tab.ResourceToken.ThrowIfCancellationRequested();
+                if (file is null) return;
+                path = file.Path;
+            }
+            // Private tabs never use the background queue; their save runs in the foreground under
+            // the progress dialog.
+            if (!tab.IsPrivateResource && backgroundDownloads is not null)
+            {
+                await backgroundDownloads.EnqueueAsync(url, kind, path, historyId, tab.ResourceToken);
+                tab.BackgroundDownloadQueued();
+                return;
+            }
+            var progressText = Text("正在下载…", 14, "BydSecondary");
+            var progressContent = new StackPanel { MaxWidth = 380, Spacing = 14, Padding = new Thickness(28) };
+            progressContent.Children.Add(Text("保存网页资源", 22, "BydInk"));
+            progressContent.Children.Add(progressText);
+            var progress = new ContentDialog
+            {
+                XamlRoot = Root.XamlRoot,
+                Content = progressContent,
+                CloseButtonText = tab.IsPrivateResource ? "取消下载" : "暂停下载"
+            };
+            FinishDesignDialog(progress, progressContent, false, true).Item2.Click += (_, _) => progressText.Text = tab.IsPrivateResource ? "正在取消…" : "正在暂停…";
+            // Closing the progress dialog by any route cancels the resource, which pauses a
+            // resumable save or cancels a private one.
+            progress.Closing += (_, _) => tab.CancelResource();
+            operationsDialog = progress;
+            var opened = new TaskCompletionSource();
+            progress.Opened += (_, _) => opened.TrySetResult();
+            var shown = ShowClientDialogAsync(progress, false);
+            // Waits until the progress dialog is actually open before registering Hide, because
+            // hiding a dialog that has not opened yet would leave it showing later.
+            await opened.Task.WaitAsync(tab.ResourceToken);
+            using var progressRegistration = tab.ResourceToken.Register(() => progress.Hide());
+            var last = DateTimeOffset.MinValue;
+            try
+            {
+                await tab.SaveResourceAsync(url, kind, path, (received, total) =>
+                {
+                    var now = DateTimeOffset.UtcNow;
+                    // Updates are throttled to one per 250 ms, but the final callback where
+                    // received equals total always passes so the dialog can reach 100%.
+                    if (now - last < TimeSpan.FromMilliseconds(250) && received != total) return;
+                    last = now;
+                    // The callback may run off the UI thread, so the label update is marshalled
+                    // through the dispatcher. With an unknown or zero total it shows kilobytes
+                    // instead of a percentage, e.g. 5000 of 20000 bytes shows 25%.
+                    DispatcherQueue.TryEnqueue(() => progressText.Text = total is > 0
+                        ? $"正在下载… {received * 100 / total.Value}%"
+                        : $"正在下载… {received / 1024} KB");
+                });
+            }
+            finally
+            {
+                progress.Hide();
+                // Awaiting the show task after Hide ensures the dialog has fully closed before
+                // operationsDialog is cleared and another dialog can open.
+                await shown;
+            }
+        }
+        finally
+        {
+            operationsDialog = null;
+        }
+    }
+
+    private async Task OpenExternalUriSafelyAsync(string link, TextBlock notice, OperationsScope scope)
+    {
+        if (!OperationsCurrent(scope) || !Uri.TryCreate(link, UriKind.Absolute, out var uri)) return;
+        if (uri.Scheme == "bydvpn")
+        {
+            // Internal links map by host to a shell route; unknown hosts fall back to Home.
+            Navigate(uri.Host switch { "membership" => ShellRoute.Membership, "messages" => ShellRoute.Messages, "support" => ShellRoute.Support, "me" => ShellRoute.Me, "nodes" => ShellRoute.Nodes, _ => ShellRoute.Home });
+            return;
+        }
+        // Only https links without embedded user info are handed to the system launcher; every
+        // other scheme is refused with a notice.
+        if (uri.Scheme != "https" || !string.IsNullOrEmpty(uri.UserInfo)) { SetLocalText(notice, "此链接暂不支持打开。"); return; }
+        // The notice is only updated while the scope is still current, since the page may have
+        // changed during the launch.
+        try { if (!await Windows.System.Launcher.LaunchUriAsync(uri) && OperationsCurrent(scope)) SetLocalText(notice, "未能打开链接，请稍后重试。"); }
+        catch (Exception) { if (OperationsCurrent(scope)) SetLocalText(notice, "未能打开链接，请稍后重试。"); }
+    }
+
+    private async Task<byte[]> RecordBrowserAudioAsync(Action<Action> stop, Action<string> status, CancellationToken lifetime)
+    {
+        using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime);
+        browserRecordingCancellation = cancellation;
+        using var capture = new MediaCapture();
+        using var stream = new InMemoryRandomAccessStream();
+        var finished = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        stop(() => finished.TrySetResult());
+        var recording = false;
+        try
+        {
+            await capture.InitializeAsync(new MediaCaptureInitializationSettings { StreamingCaptureMode = StreamingCaptureMode.Audio }).AsTask(cancellation.Token);
+            var profile = MediaEncodingProfile.CreateWav(AudioEncodingQuality.Low);
+            profile.Audio.SampleRate = 16000;
+            profile.Audio.ChannelCount = 1;
+            profile.Audio.BitsPerSample = 16;
+            profile.Audio.Bitrate = 256000;
+            cancellation.Token.ThrowIfCancellationRequested();
+            await capture.StartRecordToStreamAsync(profile, stream).AsTask(cancellation.Token);
+            recording = true;
+            status("正在录音，再次点击停止；最长 29 秒。录音不会自动上传。");
+            // Recording ends on the stop callback, on cancellation, or after 29 seconds; the
+            // timeout is swallowed so the clip recorded so far is kept.
+            try { await finished.Task.WaitAsync(TimeSpan.FromSeconds(29), cancellation.Token); }
+            catch (TimeoutException) { }
+            await capture.StopRecordAsync();
+            recording = false;
+            cancellation.Token.ThrowIfCancellationRequested();
+            // An empty clip or one above 2 MiB is rejected. At 16 kHz mono 16-bit, 29 seconds is
+            // about 928 KB, well under the limit.
+            if (stream.Size > 2 * 1024 * 1024 || stream.Size == 0) throw new InvalidOperationException("录音过大，请缩短后重试。");
+            stream.Seek(0);
+            using var reader = new DataReader(stream.GetInputStreamAt(0));
+            var loaded = await reader.LoadAsync((uint)stream.Size).AsTask(cancellation.Token);
+            if (loaded != stream.Size) throw new IOException("录音读取不完整。");
+            var data = new byte[(int)loaded];
+            reader.ReadBytes(data);
+            BrowserAssistPolicy.Validate("transcribe", null, null, data);
+            return data;
+        }
+        finally
+        {
+            // If recording started but normal stop never ran, stopping is retried with a five
+            // second cap and any error ignored so cleanup always finishes.
+            if (recording)
+            {
+                try { await capture.StopRecordAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(5)); }
+                catch (Exception) { }
+            }
+            // The field is cleared only if it still holds this call's source, so a newer
+            // recording's source is not overwritten.
+            if (ReferenceEquals(browserRecordingCancellation, cancellation)) browserRecordingCancellation = null;
+            // Replaces the stop action with a no-op so a late click cannot complete a finished
+            // recording.
+            stop(() => { });
+        }
+    }
+
+    private async Task RefreshBrowserSearchTemplateAsync()
+    {
+        // The flag prevents overlapping refreshes; a call made while one is running simply
+        // returns.
+        if (account is null || refreshingSearch) return;
+        refreshingSearch = true;
+        try
+        {
+            browserSearchTemplate = await account.BrowserSearchTemplateAsync(default);
+            browser?.SetSearchTemplate(browserSearchTemplate);
+        }
+        catch (Exception) { }
+        finally
+        {
+            refreshingSearch = false;
+        }
+    }
+}

@@ -1,0 +1,168 @@
+using System;
+using System.Threading;
+using Gartevan.Domain.Entities;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+
+namespace Gartevan;
+public sealed partial class MainWindow
+{
+    sealed partial class BrowserAssistDialog
+    {
+        public CancellationTokenSource lifetime = null!;
+        public MainWindow window = null!;
+        public UserProfile owner = null!;
+        public int generation;
+        public bool recording;
+        public Action? stopRecording;
+        public bool busy;
+        public Button? choose;
+        public byte[]? media;
+        public TextBlock result = null!;
+        public string task = "";
+        public TextBlock info = null!;
+        public ContentDialog dialog = null!;
+        public TextBox input = null!;
+        public ComboBox language = null!;
+        public CheckBox consent = null!;
+        public (Button, Button) buttons;
+        public ProgressRing progress = null!;
+        public BrowserTab tab = null!;
+
+        bool TakesText => task == "translate" || task == "support";
+
+        /// <summary>
+        /// The dialog's work is valid only while not cancelled, the same user is signed in, and the
+        /// session generation is unchanged; each await below is rechecked against this.
+        /// </summary>
+        internal bool IsCurrent()
+        {
+            if (!lifetime.IsCancellationRequested && window.account.Current?.Uid == owner.Uid)
+                return window.account.SessionGeneration == generation;
+            return false;
+        }
+
+        internal void ShowInfo(string value)
+        {
+            BrowserLocalText.SetText(info, value, null);
+        }
+
+        internal void SetStopRecording(Action action)
+        {
+            stopRecording = action;
+        }
+
+        /// <summary>
+        /// Cancelling the lifetime aborts any in-flight consent or assist request before hiding;
+        /// close never waits on busy.
+        /// </summary>
+        internal void OnCancel(object sender, RoutedEventArgs e)
+        {
+            lifetime.Cancel();
+            dialog.Hide();
+        }
+
+        internal void OnClosing(ContentDialog sender, ContentDialogClosingEventArgs e)
+        {
+            lifetime.Cancel();
+        }
+
+        internal async void OnRun(object sender, RoutedEventArgs e)
+        {
+            if (busy || recording || !IsCurrent()) return;
+            result.Text = "";
+            try
+            {
+                // Text is sent only for tasks that take it, and a language only for translation.
+                BrowserAssistPolicy.Validate(task, TakesText ? input.Text : null, task == "translate" ? language.SelectedValue as string : null, media);
+            }
+            catch (ArgumentException error)
+            {
+                BrowserLocalText.SetText(info, error.Message, null);
+                return;
+            }
+            // The consent box must be ticked for every run; the stored consent is then persisted
+            // below if it is not already saved.
+            if (consent.IsChecked != true)
+            {
+                BrowserLocalText.SetText(info, "请阅读并同意本项内容处理说明后继续。", null);
+                return;
+            }
+            busy = true;
+            buttons.Item1.IsEnabled = false;
+            input.IsEnabled = false;
+            consent.IsEnabled = false;
+            if (choose != null) choose.IsEnabled = false;
+            progress.IsActive = true;
+            progress.Visibility = Visibility.Visible;
+            BrowserLocalText.SetText(info, "正在处理，可随时取消。", null);
+            try
+            {
+                if (!await window.account.BrowserAssistConsentAsync(task, lifetime.Token))
+                    await window.account.SetBrowserAssistConsentAsync(task, true, generation, lifetime.Token);
+                // Stops silently if the account changed while consent was being saved, so no
+                // request runs for a different user.
+                if (!IsCurrent()) return;
+                string text = await window.account.BrowserAssistAsync(task, TakesText ? input.Text : null, task == "translate" ? language.SelectedValue as string : null, media, generation, lifetime.Token);
+                if (IsCurrent())
+                {
+                    SetUserText(result, text);
+                    BrowserLocalText.SetText(info, "处理完成；可选中并复制结果。", null);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                if (IsCurrent()) BrowserLocalText.SetText(info, "处理已取消或超时，请重试。", null);
+            }
+            catch (Exception error)
+            {
+                if (IsCurrent())
+                {
+                    // Local exceptions carry a localisation key; InvalidOperationException
+                    // messages are shown as user text; anything else gets a generic network
+                    // message.
+                    if (error is BrowserAssistLocalException local) BrowserLocalText.SetText(info, local.LocalTextKey, null);
+                    else if (error is InvalidOperationException) SetUserText(info, error.Message);
+                    else BrowserLocalText.SetText(info, "处理失败，请检查网络或稍后重试。", null);
+                }
+            }
+            finally
+            {
+                busy = false;
+                // When the dialog is no longer current its controls are left untouched, since they
+                // belong to a closed or stale dialog.
+                if (IsCurrent())
+                {
+                    buttons.Item1.IsEnabled = true;
+                    input.IsEnabled = true;
+                    consent.IsEnabled = true;
+                    if (choose != null) choose.IsEnabled = true;
+                    progress.IsActive = false;
+                    progress.Visibility = Visibility.Collapsed;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Prefills the consent box from the stored choice and, for translation, the page text; on
+        /// failure the user can type the text instead.
+        /// </summary>
+        internal async void OnOpened(ContentDialog sender, ContentDialogOpenedEventArgs e)
+        {
+            try
+            {
+                consent.IsChecked = await window.account.BrowserAssistConsentAsync(task, lifetime.Token);
+                if (task == "translate")
+                {
+                    string text = await tab.TranslationTextAsync();
+                    if (IsCurrent()) input.Text = text;
+                }
+            }
+            catch (Exception)
+            {
+                if (IsCurrent() && task == "translate")
+                    BrowserLocalText.SetText(info, "没有读取到网页文字，可手动输入待翻译内容。", null);
+            }
+        }
+    }
+}

@@ -1,0 +1,53 @@
+using System;
+using System.Threading.Tasks;
+using Gartevan.Domain.Entities;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+
+namespace Gartevan;
+public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
+{
+    /// <summary>
+    /// Shows one help article in a scrollable dialog. Refused while busy, when the operations scope
+    /// is no longer current, or while any other account or promotion dialog is open, so only one
+    /// dialog is up at a time.
+    /// </summary>
+    async Task CustomerServiceAsync(OperationsContent faq)
+    {
+        if (busy || !OperationsCurrent(scope) || operationsDialog != null || promotionDialogOpen || trialDialogOpen || checkoutDialogOpen) return;
+        var panel = new StackPanel { Spacing = 16 };
+        var body = Text(faq.Body, 14, "BydInk");
+        body.IsTextSelectionEnabled = true;
+        panel.Children.Add(body);
+        ContentDialog msgBox = new()
+        {
+            XamlRoot = Root.XamlRoot, Title = faq.Title,
+            Content = new ScrollViewer { Content = panel, MaxHeight = 400,
+                                                        HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled },
+            CloseButtonText = "关闭", CornerRadius = new CornerRadius(28)
+        };
+        // Recording the dialog before awaiting blocks re-entry; the finally clears it only if it
+        // is still this dialog, so a newer one is never cleared.
+        SetLocalDialogClose(msgBox, "关闭"); operationsDialog = msgBox;
+        try { await ShowAccountDialogAsync(msgBox); } finally { if (operationsDialog == msgBox) operationsDialog = null; }
+    }
+
+    /// <summary>
+    /// An empty query matches every article; otherwise a case-insensitive substring in the title or
+    /// body counts.
+    /// </summary>
+    static bool FaqMatches(OperationsContent x, string query)
+    {
+        return query.Length == 0 || x.Title.Contains(query, StringComparison.OrdinalIgnoreCase) || x.Body.Contains(query, StringComparison.OrdinalIgnoreCase);
+    }
+
+    void SelectTicket(SupportTicket ticket)
+    {
+        if (busy) return;
+        selected = ticket.Id;
+        message.Text = "";
+        // A fresh write key per selected ticket, generated before redrawing.
+        writeKey = Guid.NewGuid().ToString("D");
+        RedrawSupport();
+    }
+}
