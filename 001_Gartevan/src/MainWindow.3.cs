@@ -23,7 +23,6 @@ using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
-using Microsoft.UI.Xaml.Controls.Maps;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using System.Collections.Generic;
@@ -37,11 +36,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 
 using Windows.ApplicationModel;
-using WinCopyData = global::Windows.ApplicationModel.DataTransfer.DataPackage;
-using ResourceEnglish = Gartevan.App.Localization.English.English;
-using ResourceChinese = Gartevan.App.Localization.ChineseSimplified.ChineseSimplified;
-using ResourceChineseTraditional = Gartevan.App.Localization.ChineseTraditional.ChineseTraditional;
-using ResourceRussian = Gartevan.App.Localization.Russian.Russian;
 using Windows.Foundation;
 using Encoding = System.Text.Encoding;
 

@@ -32,12 +32,6 @@ using Windows.Graphics;
 using Windows.Media.Core;
 using Windows.System;
 using Windows.UI.ViewManagement;
-using Windows.Win32;
-using Windows.Win32.Foundation;
-using Windows.Win32.Graphics.Gdi;
-using Windows.Win32.UI.Accessibility;
-using Windows.Win32.UI.Input.KeyboardAndMouse;
-using Windows.Win32.UI.WindowsAndMessaging;
 using WinRT.Interop;
 
 namespace Gartevan

@@ -20,7 +20,6 @@ using Windows.Foundation;
 using Windows.Graphics;
 using WinRT;
 using WinRT.Interop;
-using DesktopRouter = Gartevan.Presentation.Shell.ShellRouter;
 
 namespace Gartevan;
 
