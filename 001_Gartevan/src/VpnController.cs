@@ -326,9 +326,9 @@ internal sealed class VpnController
                 nextHealth = DateTimeOffset.UtcNow.AddSeconds(healthInterval);
                 var response = await pipe.SendAsync("probe", new { url = healthUrl, timeout_ms = healthTimeout });
                 // health accumulates consecutive results; the thresholds set in ConfigureHealth
-                // decide when a verdict other than Healthy is returned.
+                // decide when a verdict other than KeepConnected is returned.
                 var verdict = health.Observe(response.GetProperty("class").GetString(), response.TryGetProperty("node_state", out var shared) ? shared.GetString() : null);
-                if (verdict != TunnelHealthVerdict.Healthy)
+                if (verdict != TunnelHealthVerdict.KeepConnected)
                 {
                     await pipe.SendAsync("disconnect");
                     Connected = false;
@@ -338,7 +338,7 @@ internal sealed class VpnController
                     RoutingMode = "rule";
                     Notice = verdict switch
                     {
-                        TunnelHealthVerdict.Rejected => "连接已失效，请重新连接。",
+                        TunnelHealthVerdict.CredentialInvalid => "连接已失效，请重新连接。",
                         TunnelHealthVerdict.NodeRetired => "节点已退役，请重新连接以匹配其他节点。",
                         _ => "节点暂时无法连接，请重试。"
                     };

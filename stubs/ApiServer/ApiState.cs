@@ -86,6 +86,7 @@ public sealed partial class ApiState
                 remaining_seconds = trialActive ? (long)(account.TrialExpiresAt!.Value - Now).TotalSeconds : 0,
                 end_reason = trialStatus == "ended" ? account.TrialEndReason ?? "expired" : null,
             },
+            pinned = account.Pin,
             id_conflict = account.IdConflict, offering_code = account.OfferingCode,
             vpn_used = account.VpnUsed, vpn_limit = account.VpnLimit,
         };
