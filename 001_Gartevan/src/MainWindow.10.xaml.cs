@@ -265,7 +265,7 @@ owner.UpdateVpnPresentation();
 
 internal void OnOpenSession(object sender, RoutedEventArgs e)
 {
-owner.Navigate(ShellRoute.Session);
+owner.Navigate(ShellRoute.Account);
 }
 
 internal async void OnRefresh(object sender, RoutedEventArgs e)
@@ -320,7 +320,7 @@ await panel.owner.ShowAccountInfo("IP 与流量保护", "连接成功后，浏�
 }
 else if (index == 1)
 {
-panel.owner.Navigate(ShellRoute.Tabs);
+panel.owner.Navigate(ShellRoute.Browser);
 panel.owner.browser.OpenPrivateTab();
 }
 else if (index == 3)

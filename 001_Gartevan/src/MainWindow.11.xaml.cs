@@ -31,14 +31,14 @@ public sealed partial class MainWindow : Window
         }
         var signedIn=account?.Current is not null;
         row("ph-user","账号概览","查看账号信息",()=>ShowAccountOverviewDialog(false));
-        row("ph-crown","升级会员","白金会员权益",()=>{membershipTier="platinum";Navigate(ShellRoute.Recharge);return Task.CompletedTask;});
+        row("ph-crown","升级会员","白金会员权益",()=>{membershipTier="platinum";Navigate(ShellRoute.Membership);return Task.CompletedTask;});
         row("ph-devices","设备管理","查看和更换设备",()=>{Navigate(ShellRoute.Devices);return Task.CompletedTask;});
         // An account with a bound e-mail opens the security dialog, and one without opens the
         // binding dialog.
         row("ph-key","密码保护","绑定邮箱找回账号",async()=>{if(account?.Current?.EmailBound??false)await ShowAccountSecurityDialog();else await ShowBindEmailDialog();});
         row("ph-clipboard-text","用户协议","服务条款",()=>{Navigate(ShellRoute.Terms);return Task.CompletedTask;});
         row("ph-headset","联系客服","售后支持",()=>{Navigate(ShellRoute.Support);return Task.CompletedTask;});
-        row("ph-question","帮助中心","常见问题",()=>{Navigate(ShellRoute.Help);return Task.CompletedTask;});
+        row("ph-question","帮助中心","常见问题",()=>{Navigate(ShellRoute.Support);return Task.CompletedTask;});
         row("ph-info","关于我们","版本与官网",()=>ShowAccountInfo("关于 PRIRALOR","PRIRALOR 浏览器\n官网：browser-home.example\n账号权益在 Android、Mac、Windows、iOS 通用。"));
         // The sign-out tile is disabled when no one is signed in.
         row("ph-sign-out","退出登录","退出当前账号",()=>RequestAccountLogoutAsync(),signedIn);

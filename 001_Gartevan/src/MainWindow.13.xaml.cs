@@ -38,7 +38,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
             /// The area flag decides whether the key sets the area filter or the node filter. The
             /// list is then re-rendered with it.
             /// </summary>
-            public void OnClick(object a, RoutedEventArgs b) { if (area) scope.ady.nodeAreaFilter = key; else scope.ady.nodeFilter = key; scope.ady.Navigate(ShellRoute.NodesList); }
+            public void OnClick(object a, RoutedEventArgs b) { if (area) scope.ady.nodeAreaFilter = key; else scope.ady.nodeFilter = key; scope.ady.Navigate(ShellRoute.Nodes); }
         }
         private sealed class ProvinceChoice
         {
@@ -54,7 +54,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
                 scope.ady.nodeSelectionCaption = new BusinessNotice("{country} · {province}",
                     new Dictionary<string, string> { ["province"] = name },
                     new Dictionary<string, string> { ["country"] = "中国大陆" });
-                scope.ady.Navigate(ShellRoute.NodesList);
+                scope.ady.Navigate(ShellRoute.Nodes);
             }
         }
         private sealed class CountryChoice
@@ -82,7 +82,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
                     scope.ady.nodeHasSelection = true;
                     scope.ady.nodeCountry = code;
                     scope.ady.nodeCountryName = name;
-                    scope.ady.Navigate(ShellRoute.NodesList);
+                    scope.ady.Navigate(ShellRoute.Nodes);
                 }
                 else
                 {
@@ -112,7 +112,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
                 scope.ady.nodeSelectionName = name;
                 scope.ady.nodeSelectionCaption = null;
                 scope.ady.nodeHasSelection = true;
-                scope.ady.Navigate(ShellRoute.NodesList);
+                scope.ady.Navigate(ShellRoute.Nodes);
                 return Task.CompletedTask;
             }
         }
@@ -134,9 +134,9 @@ public sealed partial class MainWindow : Window, IComponentConnector
                     // A failure is shown as a load error. The list is redrawn only if the user is
                     // still on it, so no other page gets navigated away from.
                     scope.ady.nodeLoadError = AccountError(ex);
-                    if (scope.ady.state.Route == ShellRoute.NodesList)
+                    if (scope.ady.state.Route == ShellRoute.Nodes)
                     {
-                        scope.ady.Navigate(ShellRoute.NodesList);
+                        scope.ady.Navigate(ShellRoute.Nodes);
                     }
                 }
             }
@@ -160,7 +160,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
                 // check this before touching the UI.
                 if (generation == window.operationsViewGeneration)
                 {
-                    return window.state.Route == ShellRoute.SettingsOperations;
+                    return window.state.Route == ShellRoute.Settings;
                 }
                 return false;
             }
@@ -226,7 +226,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
             }
             public void OpenAccountFiles()
             {
-                window.Navigate(ShellRoute.AccountFiles);
+                window.Navigate(ShellRoute.Devices);
             }
             public void ShowAbout()
             {
@@ -238,7 +238,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
             }
             public void OpenDesktopSettings()
             {
-                window.Navigate(ShellRoute.SettingsDesktop);
+                window.Navigate(ShellRoute.Settings);
             }
             public StackPanel AddCard(string title)
             {

@@ -16,7 +16,7 @@ public sealed partial class MainWindow
     {
         // Every await below is followed by an OperationsCurrent check, so results arriving after
         // the user has left this page are dropped.
-        var scope = OperationsContext();
+        var scope = CurrentOperationsScope();
         if (operationsBusy || !OperationsCurrent(scope)) return;
         OperationsResetCore();
         SetLocalText(PageHeading, "操作与支持"); SetLocalText(PageEyebrow, ""); SetLocalText(SupportEyebrow, "");

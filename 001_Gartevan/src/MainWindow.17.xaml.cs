@@ -131,7 +131,7 @@ public sealed partial class MainWindow : Window
         if (uri.Scheme == "bydvpn")
         {
             // Internal links map by host to a shell route; unknown hosts fall back to Home.
-            Navigate(uri.Host switch { "membership" => ShellRoute.Membership, "messages" => ShellRoute.Messages, "support" => ShellRoute.Support, "me" => ShellRoute.Me, "nodes" => ShellRoute.Nodes, _ => ShellRoute.Home });
+            Navigate(uri.Host switch { "membership" => ShellRoute.Membership, "messages" => ShellRoute.Messages, "support" => ShellRoute.Support, "me" => ShellRoute.Account, "nodes" => ShellRoute.Nodes, _ => ShellRoute.Vpn });
             return;
         }
         // Only https links without embedded user info are handed to the system launcher; every

@@ -235,6 +235,7 @@ public sealed partial class MainWindow : Window
     {
         // Every call increments hotkeyGeneration and counts one more open modal. The finally block
         // below decrements the count even when showing throws.
+        ApplyDesignDialogTheme(dialog);
         hotkeyGeneration++; clientModalCount++; try
         {
             browser?.ExitVideoPictureInPicture(true);

@@ -56,7 +56,7 @@ public sealed partial class MainWindow
         if (account?.Current is not { } owner)
         {
             SetLocalAccountNotice("请先登录或使用本机账号，再打开智能工具。");
-            Navigate(ShellRoute.Me);
+            Navigate(ShellRoute.Account);
             return;
         }
         // The session generation is captured up front so every send can detect a sign-out or

@@ -222,19 +222,16 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
-    /// accountPlacement is passed through but ShowClientDialogAsync does not use it. Both paths
-    /// only apply the theme and show.
+    /// Client dialogs take the same path as account dialogs (MainWindow.18), so the theme, the
+    /// modal count and the hotkey guard cover every dialog.
     /// </summary>
-    private Task<ContentDialogResult> ShowAccountDialogAsync(ContentDialog dialog)
-        => ShowClientDialogAsync(dialog, accountPlacement: true);
-
-    private async Task<ContentDialogResult> ShowClientDialogAsync(
+    private Task<ContentDialogResult> ShowClientDialogAsync(
         ContentDialog dialog,
         bool accountPlacement = false)
-    {
-        ApplyDesignDialogTheme(dialog);
-        return await dialog.ShowAsync();
-    }
+        => ShowAccountDialogAsync(dialog, accountPlacement);
+
+    /// <summary>The dialog follows the window's light or dark theme.</summary>
+    private void ApplyDesignDialogTheme(ContentDialog dialog) => dialog.RequestedTheme = Root.RequestedTheme;
 
     private BrowserView CreateBrowserView()
     {

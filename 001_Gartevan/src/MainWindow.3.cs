@@ -58,25 +58,25 @@ public sealed partial class MainWindow
             if(!await ShowMembershipEndedIfNeeded(previous,account.Current).ConfigureAwait(true))await ShowTrialEndedIfNeeded().ConfigureAwait(true);
             // The node picker depends on the user and on whether pinning is allowed, so it is
             // rebuilt when either changes.
-            if(state.Route==ShellRoute.NodePicker&&(previous?.Uid!=account.Current?.Uid||previous?.Subscription.CanPinNode!=account.Current?.Subscription.CanPinNode))
+            if(state.Route==ShellRoute.Nodes&&(previous?.Uid!=account.Current?.Uid||previous?.Subscription.CanPinNode!=account.Current?.Subscription.CanPinNode))
                 await ShowNodeDialog().ConfigureAwait(true);
-            if(state.Route==ShellRoute.AccountEntry&&(accountEntryCard?.IsLoaded!=true||previous?.Uid!=account.Current?.Uid||previous?.EmailBound!=account.Current?.EmailBound))
-                Navigate(ShellRoute.AccountEntry);
+            if(state.Route==ShellRoute.Account&&(accountEntryCard?.IsLoaded!=true||previous?.Uid!=account.Current?.Uid||previous?.EmailBound!=account.Current?.EmailBound))
+                Navigate(ShellRoute.Account);
         }catch(ApiException error){SetLocalAccountNotice(error.UserMessage);
             // With no signed-in account left, the tunnel must not stay up; a failed disconnect is
             // ignored so the notice path still finishes.
             if(account.Current is null&&vpn.Connected){try{await vpn.DisconnectAsync().ConfigureAwait(true);}catch(Exception){}}
-            if(state.Route==ShellRoute.NodePicker&&account.Current is null)Navigate(ShellRoute.AccountEntry);
-            if(state.Route==ShellRoute.AccountEntry){
+            if(state.Route==ShellRoute.Nodes&&account.Current is null)Navigate(ShellRoute.Account);
+            if(state.Route==ShellRoute.Account){
                 // A loaded account entry card is refreshed in place with the notice, so typed
                 // input is not lost to a full navigation.
                 if(accountEntryCard?.IsLoaded??false){refreshAccountEntry?.Invoke(accountNotice);return;}
-                Navigate(ShellRoute.AccountEntry);}
+                Navigate(ShellRoute.Account);}
         }catch(Exception){}
         finally{refreshingAccount=false;UpdateSidebarAccountActions();
             // Runs even after errors: operations and account pages need a signed-in user, so a
             // lost session always falls back to account entry.
-            if((IsOperationsRoute(state.Route)||state.Route==ShellRoute.Account)&&account?.Current is null)Navigate(ShellRoute.AccountEntry);}
+            if((IsOperationsRoute(state.Route)||state.Route==ShellRoute.Account)&&account?.Current is null)Navigate(ShellRoute.Account);}
     }
     private void StyleExpiryDialog(ContentDialog dialog,string description){var gradient=new LinearGradientBrush{StartPoint=new Point(0,0),EndPoint=new Point(1,1)};gradient.GradientStops.Add(new(){Color=Color.FromArgb(255,122,220,255),Offset=0});gradient.GradientStops.Add(new(){Color=Color.FromArgb(255,62,143,255),Offset=.55});gradient.GradientStops.Add(new(){Color=Color.FromArgb(255,106,123,255),Offset=1});var header=new StackPanel{Spacing=10,Padding=new Thickness(24,28,24,22)};
         header.Children.Add(new Border{Width=64,Height=64,CornerRadius=new CornerRadius(32),BorderThickness=new Thickness(1.5),BorderBrush=new SolidColorBrush(Color.FromArgb(102,255,255,255)),Background=new SolidColorBrush(Color.FromArgb(51,255,255,255)),Child=new Image{Source=new Microsoft.UI.Xaml.Media.Imaging.SvgImageSource(new Uri("ms-appx:///Resources/Icons/IHourglass.svg")),Width=28,Height=28}});
@@ -137,7 +137,7 @@ public sealed partial class MainWindow
         try{var result=await ShowAccountDialogAsync(dialog).ConfigureAwait(true);memberExpiryNoticeKey=key;
             // The tier of the expired plan preselects the plans page, so a platinum member lands
             // on platinum rather than vip.
-            if(IsDesignPrimary(dialog,result)){membershipTier=previous.Subscription.IsPlatinum?"platinum":"vip";Navigate(ShellRoute.Plans);}
+            if(IsDesignPrimary(dialog,result)){membershipTier=previous.Subscription.IsPlatinum?"platinum":"vip";Navigate(ShellRoute.Membership);}
         }finally{trialDialogOpen=false;}
         return true;
     }
@@ -156,17 +156,17 @@ public sealed partial class MainWindow
             PrimaryButtonText="立即开通会员",CloseButtonText="暂不开通，仅使用搜索浏览",
             DefaultButton=ContentDialogButton.Primary};StyleExpiryDialog(dialog,(dialog.Content as string)??"");if(whenOpened!=null)dialog.Opened+=(_,_)=>whenOpened(dialog);
         try{var result=await ShowAccountDialogAsync(dialog).ConfigureAwait(true);
-            trialNoticeUid=user.Uid;if(IsDesignPrimary(dialog,result))Navigate(ShellRoute.Plans);
+            trialNoticeUid=user.Uid;if(IsDesignPrimary(dialog,result))Navigate(ShellRoute.Membership);
         }finally{trialDialogOpen=false;}
     }
     private Task ShowNodeDialog()
     {
-        if(account is null||account.Current is null){Navigate(ShellRoute.AccountEntry);return Task.CompletedTask;}
+        if(account is null||account.Current is null){Navigate(ShellRoute.Account);return Task.CompletedTask;}
         // Bumping nodeRequestRevision lets any node load still in flight recognise its result as
         // stale after the picker state is reset.
         nodeRequestRevision++;nodeLoading=false;nodeHasSelection=false;nodeSelection=null;nodeSelectionName="自动极速";nodeSelectionCaption=new BusinessNotice("自动极速");
         nodeAreasMode=false;nodeCatalog=null;nodeAreas=null;nodeCountry=null;nodeCountryName=null;nodeFilter="all";nodeSearch="";nodeLoadError=null;
-        Navigate(ShellRoute.NodePicker);return Task.CompletedTask;
+        Navigate(ShellRoute.Nodes);return Task.CompletedTask;
     }
     private async Task ShowRedeemDialog()
     {var number=new TextBox{Header="卡号",PlaceholderText="输入 2 位字母及 10 位数字",MaxLength=12};
@@ -203,7 +203,7 @@ public sealed partial class MainWindow
         dialog.Closing+=(_,e)=>{if(sending)e.Cancel=true;};
         // The secret is cleared however the dialog closes, so it does not stay in the control.
         await ShowAccountDialogAsync(dialog).ConfigureAwait(true);secret.Password="";
-        if(state.Route==ShellRoute.AccountEntry)Navigate(ShellRoute.AccountEntry);
+        if(state.Route==ShellRoute.Account)Navigate(ShellRoute.Account);
     }
     private async Task ShowOrdersDialog()
     {

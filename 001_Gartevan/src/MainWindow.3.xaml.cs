@@ -125,7 +125,7 @@ public sealed partial class MainWindow : Window
             switch (action)
             {
                 case DesktopHotkeyAction.Vpn:
-                    if (!IsOperationsRoute(state.Route) && state.Route != ShellRoute.Processing && !vpn.Busy) ToggleVpnFromCommand();
+                    if (!IsOperationsRoute(state.Route) && !vpn.Busy) ToggleVpnFromCommand();
                     break;
                 case DesktopHotkeyAction.Window:
                     // When the window is visible but inactive or minimized, the key brings it
@@ -139,11 +139,11 @@ public sealed partial class MainWindow : Window
                 case DesktopHotkeyAction.Mode:
                     // With a recommended line available and the VPN idle, the key restarts the VPN
                     // in place. Otherwise it falls back to opening the VPN control page.
-                    if (!IsOperationsRoute(state.Route) && state.Route != ShellRoute.Processing && !vpn.Busy && vpn.RecommendLine().HasValue) { vpn.RestartVpn(false, VpnLaunchSource.TrayCommand); break; }
+                    if (!IsOperationsRoute(state.Route) && !vpn.Busy && vpn.RecommendLine().HasValue) { vpn.RestartVpn(false, VpnLaunchSource.TrayCommand); break; }
                     minimizePending = false;
                     foreach (var window in WindowHelper.GetAllWindows()) window.RestoreFromTray();
                     if (hiddenToTray) Hide();
-                    state.NavigateReset(ShellRoute.VpnControl); ControlToolbarPanel.Visibility = Visibility.Visible; Apply();
+                    Navigate(ShellRoute.Vpn); ControlToolbarPanel.Visibility = Visibility.Visible;
                     break;
                 case DesktopHotkeyAction.Search:
                     if (state.Route == ShellRoute.Browser) browser?.FocusUrlBar();
@@ -152,7 +152,7 @@ public sealed partial class MainWindow : Window
                     minimizePending = false;
                     foreach (var window in WindowHelper.GetAllWindows()) window.RestoreFromTray();
                     if (hiddenToTray) Hide();
-                    state.NavigateReset(ShellRoute.Browser); Apply(); browser?.NewIncognitoTab();
+                    Navigate(ShellRoute.Browser); browser?.NewIncognitoTab();
                     break;
                 case DesktopHotkeyAction.Speed:
                     minimizePending = false;
@@ -160,7 +160,7 @@ public sealed partial class MainWindow : Window
                     if (hiddenToTray) Hide();
                     // Awaited inside the dispatcher lambda, so an exception from the speed test
                     // surfaces on the UI thread instead of being observed here.
-                    state.NavigateReset(ShellRoute.Speedtest); Apply(); await speedtestCtrl.StartSpeedTestAsync();
+                    Navigate(ShellRoute.Speedtest); await speedtestCtrl.StartSpeedTestAsync();
                     break;
             }
         });
@@ -460,7 +460,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private bool CanPresentPromotion => operationsDialog is null && state.Route is not (ShellRoute.WindowsUpdateMajorRequired or ShellRoute.UpdateMaintenance) && !IsOperationsRoute(state.Route) && !trialDialogOpen && !checkoutDialogOpen && !checkoutStarting && browser?.VideoPictureInPicture != true && !accountBusy && !sidebarAccountDialogOpen && !vpn.Busy && backgroundSince is null && Root.XamlRoot is { } root && Microsoft.UI.Xaml.Input.FocusManager.GetFocusedElement(root) is not TextBox and not PasswordBox;
+    private bool CanPresentPromotion => operationsDialog is null && !IsOperationsRoute(state.Route) && !trialDialogOpen && !checkoutDialogOpen && !checkoutStarting && browser?.VideoPictureInPicture != true && !accountBusy && !sidebarAccountDialogOpen && !vpn.Busy && backgroundSince is null && Root.XamlRoot is { } root && Microsoft.UI.Xaml.Input.FocusManager.GetFocusedElement(root) is not TextBox and not PasswordBox;
 
     private async Task ShowLaunchPromotion(JsonElement data, int generation, string slot = "popup", string trigger = "launch")
     {

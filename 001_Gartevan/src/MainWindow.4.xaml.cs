@@ -365,6 +365,7 @@ public sealed partial class MainWindow : Window
             ShellRoute.Support => SupportPage(),
             ShellRoute.Speedtest => SpeedtestPage(),
             ShellRoute.Settings => SettingsPage(),
+            ShellRoute.Terms => EmptyPage("用户协议", "服务条款"),
             _ => throw new InvalidOperationException(),
         };
         // By this point browser is non-null on the Browser route, because the switch above has
@@ -398,5 +399,45 @@ public sealed partial class MainWindow : Window
     {
         var panel = new StackPanel { Spacing = 16, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         panel.Children.Add(Text(heading, 24)); panel.Children.Add(Text(detail, 14, "PriralorMuted")); return Card(panel);
+    }
+
+    /// <summary>
+    /// The account sub-pages that are built on an OperationsScope and need a signed-in account.
+    /// Speedtest also uses a scope but belongs under the VPN item and handles its own staleness.
+    /// </summary>
+    static bool IsOperationsRoute(ShellRoute route) => route is ShellRoute.Devices or ShellRoute.Messages or ShellRoute.Support;
+
+    /// <summary>
+    /// Captures who the current page was built for: the signed-in uid ("" when signed out), the
+    /// session generation and the page view.
+    /// </summary>
+    OperationsScope CurrentOperationsScope() => new(account?.Current?.Uid ?? "", account?.SessionGeneration ?? 0, operationsViewGeneration);
+
+    /// <summary>
+    /// True while the page and account a scope was captured for are still the ones shown. A
+    /// signed-out scope is never current.
+    /// </summary>
+    bool OperationsCurrent(OperationsScope scope) =>
+        scope.Uid.Length > 0 && operationsViewGeneration == scope.View && account?.Current?.Uid == scope.Uid && account.SessionGeneration == scope.Session;
+
+    /// <summary>
+    /// Called when a page's work ends: an operations page that is still on screen but whose account
+    /// or session has changed goes back to the account page.
+    /// </summary>
+    void CheckOperationsPageEnd(OperationsScope scope)
+    {
+        if (IsOperationsRoute(state.Route) && operationsViewGeneration == scope.View && !OperationsCurrent(scope)) Navigate(ShellRoute.Account);
+    }
+
+    /// <summary>
+    /// Makes every scope and operations dialog of the page being left stale, and closes the
+    /// dialog that registered for it.
+    /// </summary>
+    void InvalidateOperationsPage()
+    {
+        operationsViewGeneration++;
+        if (operationsInvalidation is not { } pending) return;
+        operationsInvalidation = null;
+        pending.Item2();
     }
 }

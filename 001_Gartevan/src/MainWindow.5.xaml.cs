@@ -173,7 +173,7 @@ public sealed partial class MainWindow : Window
 	    upgrade.Children.Add(upgradeTitle);
 	    var upgradeAction = new Button { Content = "立即升级", Background = new SolidColorBrush(Color.FromArgb(255, 231, 204, 148)), CornerRadius = new(14), Height = 42 };
 	    SetLocalContent(upgradeAction, "立即升级");
-	    upgradeAction.Click += async (_, _) => { Navigate(ShellRoute.Plan); await ShowTrialEndedIfNeeded(); };
+	    upgradeAction.Click += async (_, _) => { Navigate(ShellRoute.Membership); await ShowTrialEndedIfNeeded(); };
 	    upgrade.Children.Add(upgradeAction);
 	    page.Children.Add(new Border { Child = upgrade, Background = Brush("PriralorPromoInk"), Padding = new(20), CornerRadius = new(20) });
 	    if (accountNotice is not null) page.Children.Add(AccountNoticeText(14, "PriralorSecondary"));
@@ -186,7 +186,7 @@ public sealed partial class MainWindow : Window
 				    // The server session is revoked before local sign-out. If revocation throws,
 				    // SignOut is skipped, the user stays signed in, and AccountAction reports the
 				    // error.
-				    await AccountAction(async () => { await client.RevokeCurrentSessionAsync(); account!.SignOut(); accountEntryRequested = false; accountNotice = "已退出"; Navigate(ShellRoute.AutoVpn); });
+				    await AccountAction(async () => { await client.RevokeCurrentSessionAsync(); account!.SignOut(); accountEntryRequested = false; accountNotice = "已退出"; Navigate(ShellRoute.Vpn); });
 			    };
 				page.Children.Add(logout);
 				return new ScrollViewer { Content = page, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };

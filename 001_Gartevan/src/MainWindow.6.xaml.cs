@@ -26,7 +26,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private UIElement SpeedtestPage()
     {
-        var scope = OperationsAccount();
+        var scope = CurrentOperationsScope();
         var controller = this.vpn;
         var history = this.speedtestHistory;
         // Fixed when the page is built. Validate rejects a run if the live connection state no

@@ -40,8 +40,8 @@ namespace Gartevan
 
         private sealed record BusinessNotice(
             string Key,
-            IReadOnlyDictionary<string, string> Arguments,
-            IReadOnlyDictionary<string, string> LocalizedArguments);
+            IReadOnlyDictionary<string, string>? Arguments = null,
+            IReadOnlyDictionary<string, string>? LocalizedArguments = null);
 
         private sealed record PromotionStamp(string Day, int Count, DateTimeOffset Last);
         private async void ShowMemberPayment(PayableOrder initial)

@@ -89,7 +89,7 @@ public sealed partial class MainWindow : Window
                             return;
                         if (owner.account?.Current is null)
                         {
-                            owner.Navigate(ShellRoute.Login);
+                            owner.Navigate(ShellRoute.Account);
                             return;
                         }
                         // A null selection with nodeHasSelection set is the automatic choice,
@@ -322,7 +322,7 @@ public sealed partial class MainWindow : Window
             if (closed)
                 return;
             // Computed before closed is set, because Ready returns false once closed is true.
-            var shouldRefresh = profileChanged && Ready() && owner.state.Route == ShellRoute.Login;
+            var shouldRefresh = profileChanged && Ready() && owner.state.Route == ShellRoute.Account;
             closed = true;
             lifetime.Cancel();
             ownerTimer.Stop();
@@ -338,7 +338,7 @@ public sealed partial class MainWindow : Window
             if (owner.operationsInvalidation is { } invalidation && ReferenceEquals(invalidation.Item1, dialog))
                 owner.operationsInvalidation = null;
             if (ReferenceEquals(owner.operationsDialog, dialog)) owner.operationsDialog = null;
-            if (shouldRefresh) owner.Navigate(ShellRoute.Login);
+            if (shouldRefresh) owner.Navigate(ShellRoute.Account);
         }
 
         internal void CloseAndHide()

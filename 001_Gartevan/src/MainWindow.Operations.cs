@@ -96,8 +96,8 @@ public sealed partial class MainWindow
             }
             foreach (AccountDevice device in data.Devices)
             {
-                Border card = new() { Background = owner.Paint("Surface"), CornerRadius = new(22),
-                    BorderThickness = new(2), BorderBrush = owner.Paint("Line"), Padding = new(16) };
+                Border card = new() { Background = Brush("PriralorSurface"), CornerRadius = new(22),
+                    BorderThickness = new(2), BorderBrush = Brush("PriralorLine"), Padding = new(16) };
                 StackPanel row = new() { Spacing = 6 };
                 StackPanel badges = new() { Orientation = Orientation.Horizontal, Spacing = 6 };
                 if (device.Current) badges.Children.Add(owner.LocalBadge(AppCopy.Text("device_current", "当前设备")));

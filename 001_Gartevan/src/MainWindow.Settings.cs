@@ -60,7 +60,7 @@ public sealed partial class MainWindow
                 privacy.Children.Add(Row("局域网访问",
                     "本地私有网段按后台直连规则访问；没有新增独立开关。", LocalText("遵循线路规则", 14)));
                 privacy.Children.Add(Row("设备与账号", "下线其他设备需确认；本机退出在个人中心处理。",
-                    LocalButton("设备管理", () => Navigate(ShellRoute.Profile))));
+                    LocalButton("设备管理", () => Navigate(ShellRoute.Devices))));
                 var consent = Page("内容处理同意");
                 consent.Children.Add(LocalText(
                     "翻译、识图、语音与智能客服分别征得同意。撤回先在本机生效；上报失败会保留待同步记录。", 14));
@@ -215,7 +215,7 @@ public sealed partial class MainWindow
                 };
                 SetLocalDialogTitle(dialog, "广告规则与开源许可");
                 SetLocalDialogClose(dialog, "知道了");
-                _ = await ShowClientDialogAsync(dialog, preserveCredentials: true);
+                _ = await ShowClientDialogAsync(dialog);
             };
             ad.Children.Add(license);
             var clear = Page("清除浏览数据");

@@ -43,6 +43,6 @@ public sealed partial class MainWindow
         SetLocalToolTip(vpnPower, working ? action : vpn.Connected ? "断开 VPN" : "连接 VPN");
         // The accessibility name reuses the button label, so screen readers hear the in-progress
         // wording while working.
-        SetLocalAutomationName(vpnPower, "{action} VPN", new() { ["action"] = action });
+        SetLocalAutomationName(vpnPower, "{action} VPN", new Dictionary<string, string> { ["action"] = action });
     }
 }

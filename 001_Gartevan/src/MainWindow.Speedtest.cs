@@ -88,7 +88,7 @@ public sealed partial class MainWindow
             if (busy) { owner.CancelSpeedtest(); return; }
             if (!StillValid())
             {
-                if (scope.Uid.Length == 0) owner.Navigate(ShellRoute.Subscription);
+                if (scope.Uid.Length == 0) owner.Navigate(ShellRoute.Account);
                 else owner.Navigate(ShellRoute.Speedtest);
                 return;
             }
@@ -261,7 +261,7 @@ public sealed partial class MainWindow
                 owner.CheckOperationsPageEnd(scope);
                 if (owner.state.Route == ShellRoute.Speedtest && owner.operationsViewGeneration == scope.View &&
                     !owner.OperationsCurrent(scope))
-                    owner.Navigate(ShellRoute.Subscription);
+                    owner.Navigate(ShellRoute.Account);
             }
         }
     }

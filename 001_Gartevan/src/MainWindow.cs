@@ -163,7 +163,7 @@ public sealed partial class MainWindow : Window
         // The search controls are rebound only when the browser route and a tab are current, so a
         // stale refresh never touches another page.
         if (ReferenceEquals(browserSearchLifetime, lifetime) && !token.IsCancellationRequested
-            && currentRoute == ShellRoute.Browser && AppState.CurrentTab is not null)
+            && state.Route == ShellRoute.Browser && AppState.CurrentTab is not null)
         {
             UpdateSearchBinding(browser.BrowserSearchControls(SearchTemplateResolver.Display(template)));
         }

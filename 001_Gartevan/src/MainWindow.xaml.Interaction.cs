@@ -164,7 +164,7 @@ namespace Gartevan
             content.Children.Add(comparison);
             var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "升级铂金会员", Content = content, PrimaryButtonText = "查看铂金套餐", CloseButtonText = "继续使用自动极速" };
             SetLocalDialogTitle(dialog, "升级铂金会员");
-            var (primary, close) = FinishDesignDialog(dialog, content, primaryCommand: true);
+            var (primary, close) = FinishDesignDialog(dialog, content, gold: true);
             SetLocalContent(primary, "查看铂金套餐"); SetLocalContent(close, "继续使用自动极速");
             // This reuses the trial dialog flag, so the trial and promotion paths also treat this
             // dialog as open. The finally clears it even if showing the dialog throws.
@@ -176,7 +176,7 @@ namespace Gartevan
                 {
                     // The primary button only records the platinum tier and opens the profile
                     // page. No purchase happens here.
-                    membershipTier = "platinum"; Navigate(ShellRoute.HomeProfile);
+                    membershipTier = "platinum"; Navigate(ShellRoute.Membership);
                 }
             }
             finally { trialDialogOpen = false; }
@@ -258,7 +258,7 @@ namespace Gartevan
                 {
                     case 1: RestoreFromTray(); break;
                     case 2: await ToggleDesktopConnectionAsync(); break;
-                    case 3: RestoreFromTray(); Navigate(ShellRoute.HomeProfile); break;
+                    case 3: RestoreFromTray(); Navigate(ShellRoute.Account); break;
                     case 4: RestoreFromTray(); Navigate(ShellRoute.Settings); break;
                     case 5: await QuitDesktop(); break;
                 }
@@ -320,7 +320,7 @@ namespace Gartevan
                 catch (Exception) { }
                 SetLocalAccountNotice("后台下载或 VPN 尚未停止，请稍后再退出。");
                 RestoreFromTray();
-                Navigate(ShellRoute.Operations);
+                Navigate(ShellRoute.Account);
             }
             finally { backgroundDownloadClosePending = false; }
         }
@@ -383,7 +383,7 @@ namespace Gartevan
             sidebar.Children.Add(LocalButton("账号与设备", ShowAccountDevices, true));
             sidebar.Children.Add(LocalButton("关于 BYD VPN", ShowAboutBrand, true));
             sidebar.Children.Add(LocalButton("检查浏览器更新", ProbeSbe095Async, true));
-            sidebar.Children.Add(LocalButton("返回个人中心", () => Navigate(ShellRoute.HomeProfile), true));
+            sidebar.Children.Add(LocalButton("返回个人中心", () => Navigate(ShellRoute.Account), true));
             // The generation is captured so that unloading a page that has since been replaced
             // does not change the browser ad-block state.
             var settingsGeneration = operationsViewGeneration;
@@ -408,7 +408,7 @@ namespace Gartevan
             var size = (progress.Bytes / 1_000_000d).ToString("0.##");
             // Server progress is shown only when a name is present. A server stage without a name
             // falls through to the generic phase text.
-            if (progress.Stage == SpeedtestStage.Server && progress.ServerName is { } server)
+            if (progress.Stage == SpeedtestStage.SelectedServer && progress.ServerName is { } server)
             {
                 SetUserText(serverName, server);
                 SetLocalTemplate(status, "服务器：{server} · 已传输 {size} MB",
@@ -417,10 +417,10 @@ namespace Gartevan
             }
             string phase = progress.Stage switch
             {
-                SpeedtestStage.Selecting => "选择服务器",
+                SpeedtestStage.SelectingServer => "选择服务器",
                 SpeedtestStage.Download => "下载测速",
                 SpeedtestStage.Upload => "上传测速",
-                SpeedtestStage.Latency => "检测丢包",
+                SpeedtestStage.Loss => "检测丢包",
                 _ => null,
             };
             // Known stages use localized phase names. Any other stage shows the raw progress.Phase

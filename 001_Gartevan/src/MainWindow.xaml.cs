@@ -36,7 +36,7 @@ public sealed partial class MainWindow : Window
         if (owner is null)
         {
             SetLocalAccountNotice("请先登录后使用 BYD 搜索。");
-            Navigate(ShellRoute.LoginDevice);
+            Navigate(ShellRoute.Account);
             return;
         }
         var repository = account!;
@@ -207,12 +207,12 @@ public sealed partial class MainWindow : Window
                         // order.
                         open.FlowDirection = Microsoft.UI.Xaml.FlowDirection.LeftToRight;
                         var item = new StackPanel { Spacing = 4 };
-                        var link = new TextBlock { Text = title, Foreground = GetBrush("BydInk"),
+                        var link = new TextBlock { Text = title, Foreground = Brush("BydInk"),
                             TextWrapping = TextWrapping.Wrap, FontWeight = FontWeights.SemiBold };
                         var domain = new TextBlock { Text = UrlDisplay(url),
-                            Foreground = GetBrush("BydSecondary"), TextWrapping = TextWrapping.Wrap };
+                            Foreground = Brush("BydSecondary"), TextWrapping = TextWrapping.Wrap };
                         var text = new TextBlock { Text = snippet, MaxLines = 3,
-                            Foreground = GetBrush("BydSecondary"), TextWrapping = TextWrapping.Wrap };
+                            Foreground = Brush("BydSecondary"), TextWrapping = TextWrapping.Wrap };
                         item.Children.Add(link); item.Children.Add(domain); item.Children.Add(text);
                         open.Content = item;
                         open.Click += async (_, _) =>
@@ -528,7 +528,7 @@ public sealed partial class MainWindow : Window
         return button;
     }
 
-    static Button LocalDesignAction(string key, bool primary, bool gold = false)
+    static Button LocalDesignAction(string key, bool primary = false, bool gold = false)
     {
         var button = DesignAction(key, primary, gold);
         SetLocalContent(button, key);
@@ -806,7 +806,7 @@ public sealed partial class MainWindow : Window
     {
         if (account?.Current is null)
         {
-            Navigate(ShellRoute.LoginDevice);
+            Navigate(ShellRoute.Account);
             return;
         }
         if (selectedPlanId is null || checkoutStarting || checkoutDialogOpen || promotionDialogOpen ||

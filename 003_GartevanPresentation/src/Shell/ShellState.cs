@@ -1,6 +1,6 @@
 namespace Gartevan.Presentation.Shell;
 
-public enum ShellRoute { Browser, Favorites, Vpn, Account, Membership, Nodes, Devices, Messages, Support, Speedtest, Settings }
+public enum ShellRoute { Browser, Favorites, Vpn, Account, Membership, Nodes, Devices, Messages, Support, Speedtest, Settings, Terms }
 
 public sealed class ShellState
 {
@@ -9,7 +9,7 @@ public sealed class ShellState
     /// <summary>
     /// Devices has no promotion key, so it is reached only through Navigate.
     /// </summary>
-    public string Title => Route switch { ShellRoute.Browser => "BYD", ShellRoute.Favorites => "收藏", ShellRoute.Vpn => "主页", ShellRoute.Account => "个人中心", ShellRoute.Membership => "会员中心", ShellRoute.Nodes => "选择节点", ShellRoute.Devices => "个人中心 / 设备管理", ShellRoute.Messages => "消息", ShellRoute.Support => "客服中心", ShellRoute.Speedtest => "网络测速", ShellRoute.Settings => "设置", _ => throw new InvalidOperationException("未知页面") };
+    public string Title => Route switch { ShellRoute.Browser => "BYD", ShellRoute.Favorites => "收藏", ShellRoute.Vpn => "主页", ShellRoute.Account => "个人中心", ShellRoute.Membership => "会员中心", ShellRoute.Nodes => "选择节点", ShellRoute.Devices => "个人中心 / 设备管理", ShellRoute.Messages => "消息", ShellRoute.Support => "客服中心", ShellRoute.Speedtest => "网络测速", ShellRoute.Settings => "设置", ShellRoute.Terms => "用户协议", _ => throw new InvalidOperationException("未知页面") };
     public void Navigate(ShellRoute route)
     {
         // Rejects casts such as (ShellRoute)99, so Title never reaches its throwing arm through
