@@ -15,6 +15,9 @@ public sealed partial class ApiState
     /// <summary>The last code sent to each address (lower case), in place of an e-mail.</summary>
     public Dictionary<string, Mail> Outbox { get; } = [];
 
+    /// <summary>Consent to content processing, by account and purpose: "granted" (absent = "none").</summary>
+    public Dictionary<(string Uid, string Purpose), string> Consents { get; } = [];
+
     public sealed record Mail(string Code, string Purpose, DateTimeOffset SentAt);
 
     /// <summary>Sends a code unless one went to the address within the resend interval; mails only when deliver.</summary>
@@ -194,6 +197,10 @@ public static class AccountEndpoints
                 foreach (var session in sessions) session.Revoked = true;
                 return Results.NoContent();
             }));
+        app.MapGet("/api/account/consents/{purpose}", (string purpose, HttpRequest request, ApiState state) =>
+            state.WithSession(request, (account, _) => Results.Json(new { state = state.Consents.GetValueOrDefault((account.Uid, purpose), "none") })));
+        app.MapDelete("/api/account/consents/{purpose}", (string purpose, HttpRequest request, ApiState state) =>
+            state.WithSession(request, (account, _) => { state.Consents.Remove((account.Uid, purpose)); return Results.NoContent(); }));
         app.MapGet("/api/account/overview", (bool devices, HttpRequest request, ApiState state) =>
             state.WithSession(request, (account, _) => devices
                 ? Results.Json(new { device_limit = account.DeviceLimit, devices = state.Live(account.Uid).Select(s => new { s.DeviceId, model = s.Model }).DistinctBy(d => d.DeviceId).Select(d => new { d.model }) })

@@ -19,7 +19,7 @@ public static class ApiReplies
     {
         lock (state.Sync)
         {
-            if (state.SessionOf(request) is not { } session || !state.Accounts.TryGetValue(session.Uid, out var account) || account.Deleted)
+            if (state.SessionOf(request) is not { Revoked: false } session || !state.Accounts.TryGetValue(session.Uid, out var account) || account.Deleted)
                 return NoSession();
             if (account.DeletionDueAt is not null && !allowPendingDeletion) return Error(409, 3002, "账号删除确认中，暂时不能进行此操作");
             session.LastActiveAt = state.Now;

@@ -48,8 +48,11 @@ public sealed partial class ApiClient : IDisposable
     /// <summary>The service's clock: local UTC time plus the offset seen in the last reply's Date header.</summary>
     public DateTimeOffset Now => DateTimeOffset.UtcNow + TimeSpan.FromTicks(Interlocked.Read(ref clockOffsetTicks));
 
-    /// <summary>The session token sent as a bearer token; the repository sets and clears it.</summary>
-    internal string? SessionToken { get; set; }
+    /// <summary>The session token sent as a bearer token and its generation; the repository sets and clears them.</summary>
+    internal string? SessionToken { get; private set; }
+    internal int SessionGeneration { get; private set; }
+
+    internal void SetSession(string? token, int generation) => (SessionToken, SessionGeneration) = (token, generation);
 
     public Task<JsonElement> GetAsync(string path, CancellationToken cancellationToken = default) =>
         SendAsync(HttpMethod.Get, path, null, null, cancellationToken);
