@@ -214,8 +214,8 @@ sealed partial class MainWindow
             // because deletion must not start unless disconnection is confirmed.
             if (vpn.Connected || !vpn.StatusConfirmed) await vpn.DisconnectAsync();
             if (vpn.Connected || !vpn.StatusConfirmed) throw new InvalidOperationException("VPN disconnect not confirmed.");
-            var result = await account.DeleteAccountAsync(generation);
-            SetLocalAccountNotice(result == AccountDeletionResult.Confirmed ? "账号已删除。会员时长已作废，试用记录保留。" : "正在确认删除结果，请稍后继续确认。");
+            var result = await account.RequestDeletionAsync(generation);
+            SetLocalAccountNotice(result == AccountDeletionResult.Deleted ? "账号已删除。会员时长已作废，试用记录保留。" : "正在确认删除结果，请稍后继续确认。");
             completed = true;
         }
         catch (Exception error) { SetLocalText(notice, AccountError(error)); completed = account.HasPendingDeletion; }

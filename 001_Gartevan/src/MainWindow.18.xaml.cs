@@ -190,7 +190,8 @@ public sealed partial class MainWindow : Window
             dialog.IsPrimaryButtonEnabled = dialog.IsSecondaryButtonEnabled = false;
             try
             {
-                await account.ChangePasswordAsync(password.Password, confirm.Password, oldPassword.Password);
+                if (password.Password != confirm.Password) throw new ArgumentException("两次输入的新密码不一致。");
+                await account.ChangePasswordAsync(oldPassword.Password, password.Password, (int)generation, default);
                 // After a successful change, the result is ignored if the email was unbound, the
                 // dialog lost its slot, or the session changed.
                 if (account.Current?.EmailBound != true || !OperationAvailable() || account.SessionGeneration != generation) return;

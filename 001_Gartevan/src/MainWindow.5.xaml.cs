@@ -271,7 +271,7 @@ public sealed partial class MainWindow : Window
 			    // while the dialog was open.
 			    if (user.EmailBound || busy || client is null || account != bindingAccount || bindingAccount.SessionGeneration != generation || bindingLifetime.IsCancellationRequested) return;
 			    SetDialogState(true);
-			    try { await bindingAccount.BindEmailAsync(email.Text, code.Text, password.Password, generation, bindingLifetime.Token); }
+			    try { await bindingAccount.BindEmailAsync(email.Text, password.Password, code.Text, generation, bindingLifetime.Token); }
 			    catch (Exception ex)
 			    {
 				    // An error message is only shown if the same session is still active and the
@@ -301,7 +301,7 @@ public sealed partial class MainWindow : Window
 		    send.Click += async (_, _) =>
 			    {
 			    SetDialogState(true);
-				try { await bindingAccount.RequestCodeAsync("EmailBind", email.Text, generation, bindingLifetime.Token); notice.Text = "验证码已发送，请查收邮箱"; }
+				try { await bindingAccount.SendBindEmailCodeAsync(email.Text, generation, bindingLifetime.Token); notice.Text = "验证码已发送，请查收邮箱"; }
 			    catch (Exception ex) { ShowError(ex); }
 				    finally { SetDialogState(false); }
 			    };

@@ -46,7 +46,7 @@ namespace Gartevan
         private sealed record PromotionStamp(string Day, int Count, DateTimeOffset Last);
         private async void ShowMemberPayment(PayableOrder initial)
         {
-            if (accountClient is not { } repository) return;
+            if (account is not { } repository) return;
             string cancelKey = "payment-cancel-" + Guid.NewGuid().ToString("N");
             PayableOrder current = initial;
             TextBlock status = new() { Foreground = Brush("BydInk"), TextWrapping = TextWrapping.Wrap };

@@ -40,7 +40,7 @@ public sealed partial class MainWindow
         /// </summary>
         internal async Task LoadDevicesAsync()
         {
-            try { data = await owner.account.DevicesAsync(scope.Uid, scope.Session); }
+            try { data = await owner.account.DevicesAsync(scope.Session); }
             catch (ApiException error)
             {
                 // The account or view may have changed during the request. Stale results and
@@ -160,7 +160,7 @@ public sealed partial class MainWindow
             {
                 try
                 {
-                    await owner.account.RemoveDeviceAsync(confirmScope.Uid, device.Uid, confirmScope.Session);
+                    await owner.account.KickDeviceAsync(device.Uid, confirmScope.Session);
                 }
                 catch (ApiException error)
                 {
