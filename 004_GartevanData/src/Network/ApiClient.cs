@@ -78,7 +78,11 @@ public sealed partial class ApiClient : IDisposable
         if (response.Headers.Date is { } date) Interlocked.Exchange(ref clockOffsetTicks, (date - DateTimeOffset.UtcNow).Ticks);
         var text = await response.Content.ReadAsStringAsync(cancellationToken);
         JsonElement reply;
-        try { reply = JsonDocument.Parse(string.IsNullOrWhiteSpace(text) ? "null" : text).RootElement.Clone(); }
+        try
+        {
+            using var document = JsonDocument.Parse(string.IsNullOrWhiteSpace(text) ? "null" : text);
+            reply = document.RootElement.Clone();
+        }
         catch (JsonException) when (!response.IsSuccessStatusCode) { reply = default; }
         if (response.IsSuccessStatusCode) return reply;
         throw ApiException.FromReply((int)response.StatusCode, reply);
