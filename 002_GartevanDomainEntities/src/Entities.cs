@@ -25,7 +25,7 @@ namespace Gartevan.Domain.Entities
             ((Modifiers & 2) != 0 ? "Ctrl + " : "") + ((Modifiers & 1) != 0 ? "Alt + " : "")
             + ((Modifiers & 4) != 0 ? "Shift + " : "") + (Key >= 112 ? "F" + (Key - 111) : ((char)Key).ToString());
     }
-    public sealed class DesktopHotkeyPreferences
+    public sealed partial class DesktopHotkeyPreferences
     {
         public DesktopHotkeyPreferences(bool enabled = false, IEnumerable<KeyValuePair<DesktopHotkeyAction, DesktopHotkeyChord>>? bindings = null)
         {
