@@ -15,7 +15,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
 using Microsoft.UI.Xaml.Input;
-using Gartevan.Presentation.WindowsHost;
 using Windows.Foundation;
 using Windows.Storage;
 using Windows.Storage.Streams;

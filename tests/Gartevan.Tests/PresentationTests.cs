@@ -15,6 +15,15 @@ public class ShellStateTests
         Assert.Throws<ArgumentOutOfRangeException>(() => state.Navigate((ShellRoute)99));
         Assert.Equal(ShellRoute.Speedtest, state.Route);
     }
+
+    [Fact]
+    public void EveryDeclaredRouteHasATitleIncludingTerms()
+    {
+        var state = new ShellState();
+        foreach (var route in Enum.GetValues<ShellRoute>()) { state.Navigate(route); Assert.NotEmpty(state.Title); }
+        state.Navigate(ShellRoute.Terms);
+        Assert.Equal("用户协议", state.Title);
+    }
 }
 
 public class PromotionDestinationTests
