@@ -108,7 +108,7 @@ public sealed partial class MainWindow : Window
                 await InitializeDesktop();
                 var store = new WindowsSecureStore(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BYDvpn", "Windows", "Secure"));
                 var identity = new DeviceIdentity(store);
-                var api = new ApiClient(new Uri("https://api.client.example/"), identity, ClientBuild.Version, ClientBuild.Build) { LanguageTag = WindowsClientText.Language };
+                var api = new ApiClient(new Uri(Environment.GetEnvironmentVariable("GARTEVAN_API_BASE") ?? "https://api.client.example/"), identity, ClientBuild.Version, ClientBuild.Build) { LanguageTag = WindowsClientText.Language };
                 await InitializeAccountAsync(api, identity, store, MachineFingerprint.ReadWindows);
                 if (account?.HasPendingDeletion == true) await ConfirmAccountDeletionAsync();
                 await RunStartupAutoConnect();
