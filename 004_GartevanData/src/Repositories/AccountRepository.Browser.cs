@@ -21,7 +21,8 @@ namespace Gartevan.Data.Repositories;
 /// answers {"items": [{"title", "url", "snippet"}], "suggestions", "has_more", "ai_status", "answer":
 /// {"text", "source_indexes"}|null} (source indexes are 1-based within items); POST /app/v1/browser/assist
 /// {"task", "text", "target", "media" (base64)} answers {"text"}, or 2011 while another of the account's requests
-/// is running; GET /api/desktop/search-config answers {"search_template"}.
+/// is running; GET /api/desktop/search-config answers {"search_template"}. The service answers a request without
+/// its consent with 1002, reason "consent".
 /// </summary>
 public sealed partial class AccountRepository
 {
