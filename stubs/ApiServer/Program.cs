@@ -47,6 +47,7 @@ public static class ApiServerHost
     {
         AccountEndpoints.Map(app);
         VpnEndpoints.Map(app);
+        BrowserEndpoints.Map(app);
         TestEndpoints.Map(app);
     }
 }
