@@ -124,10 +124,10 @@ public sealed partial class MainWindow : Window
             if (hotkeysClosed || Content is not FrameworkElement root || root.XamlRoot is null || generation != hotkeyGeneration || HotkeyModalOpen || sourceBrowser?.OwnedModalGeneration != browserGeneration) return;
             switch (action)
             {
-                case DesktopHotkeyAction.Vpn:
+                case DesktopHotkeyAction.ToggleConnection:
                     if (!IsOperationsRoute(state.Route) && state.Route != ShellRoute.Processing && !vpn.Busy) ToggleVpnFromCommand();
                     break;
-                case DesktopHotkeyAction.Window:
+                case DesktopHotkeyAction.ToggleWindow:
                     // When the window is visible but inactive or minimized, the key brings it
                     // forward. Only a window that is already active in front falls through to the
                     // restore-all path.
@@ -136,7 +136,7 @@ public sealed partial class MainWindow : Window
                     foreach (var window in WindowHelper.GetAllWindows()) window.RestoreFromTray();
                     if (hiddenToTray) Hide();
                     break;
-                case DesktopHotkeyAction.Mode:
+                case DesktopHotkeyAction.AutoFastest:
                     // With a recommended line available and the VPN idle, the key restarts the VPN
                     // in place. Otherwise it falls back to opening the VPN control page.
                     if (!IsOperationsRoute(state.Route) && state.Route != ShellRoute.Processing && !vpn.Busy && vpn.RecommendLine().HasValue) { vpn.RestartVpn(false, VpnLaunchSource.TrayCommand); break; }
@@ -145,16 +145,16 @@ public sealed partial class MainWindow : Window
                     if (hiddenToTray) Hide();
                     state.NavigateReset(ShellRoute.VpnControl); ControlToolbarPanel.Visibility = Visibility.Visible; Apply();
                     break;
-                case DesktopHotkeyAction.Search:
+                case DesktopHotkeyAction.OpenSearch:
                     if (state.Route == ShellRoute.Browser) browser?.FocusUrlBar();
                     break;
-                case DesktopHotkeyAction.Private:
+                case DesktopHotkeyAction.NewPrivateTab:
                     minimizePending = false;
                     foreach (var window in WindowHelper.GetAllWindows()) window.RestoreFromTray();
                     if (hiddenToTray) Hide();
                     state.NavigateReset(ShellRoute.Browser); Apply(); browser?.NewIncognitoTab();
                     break;
-                case DesktopHotkeyAction.Speed:
+                case DesktopHotkeyAction.Speedtest:
                     minimizePending = false;
                     foreach (var window in WindowHelper.GetAllWindows()) window.RestoreFromTray();
                     if (hiddenToTray) Hide();
@@ -168,12 +168,12 @@ public sealed partial class MainWindow : Window
 
     private static string HotkeyTitle(DesktopHotkeyAction action) => action switch
     {
-        DesktopHotkeyAction.Vpn => "连接 / 断开 VPN",
-        DesktopHotkeyAction.Window => "显示 / 隐藏主窗口",
-        DesktopHotkeyAction.Mode => "切换至自动极速",
-        DesktopHotkeyAction.Search => "打开 PRIRALOR 搜索",
-        DesktopHotkeyAction.Private => "新建无痕标签",
-        DesktopHotkeyAction.Speed => "网络测速",
+        DesktopHotkeyAction.ToggleConnection => "连接 / 断开 VPN",
+        DesktopHotkeyAction.ToggleWindow => "显示 / 隐藏主窗口",
+        DesktopHotkeyAction.AutoFastest => "切换至自动极速",
+        DesktopHotkeyAction.OpenSearch => "打开 PRIRALOR 搜索",
+        DesktopHotkeyAction.NewPrivateTab => "新建无痕标签",
+        DesktopHotkeyAction.Speedtest => "网络测速",
         _ => throw new ArgumentOutOfRangeException(nameof(action))
     };
 
@@ -192,13 +192,13 @@ public sealed partial class MainWindow : Window
             // page or cancelling the dialog snaps the switch back to the stored value.
             if (!pageCurrent() || !enabled.IsOn && !await L("启用全局快捷键", "关闭后所有快捷键会停止工作，VPN 连接不会中断。", "取消", "关闭"))
             {
-                if (pageCurrent()) { enabled.IsOn = hotkeyPreferences.Enabled; notice(EffectiveClientLanguage() == ClientOption.English ? "Settings were not saved." : "未保存设置"); }
+                if (pageCurrent()) { enabled.IsOn = hotkeyPreferences.Enabled; notice("未保存设置"); }
                 return;
             }
             // WithEnabled keeps the existing bindings and changes only the flag.
-            try { await SaveDesktopHotkeys(hotkeyPreferences.WithEnabled(enabled.IsOn)); notice(EffectiveClientLanguage() == ClientOption.English ? "Settings saved" : "设置已保存"); }
-            catch (DesktopHotkeyConflictException) { notice(EffectiveClientLanguage() == ClientOption.English ? "Hotkey unavailable" : "快捷键已被占用"); }
-            catch (Exception) { notice(EffectiveClientLanguage() == ClientOption.English ? "Settings were not saved." : "未保存设置"); }
+            try { await SaveDesktopHotkeys(hotkeyPreferences.WithEnabled(enabled.IsOn)); notice("设置已保存"); }
+            catch (DesktopHotkeyConflictException) { notice("快捷键已被占用"); }
+            catch (Exception) { notice("未保存设置"); }
             // Re-rendering rebuilds the page from hotkeyPreferences, so the switch and rows always
             // match whatever was actually saved, whether the save succeeded or failed.
             render();
@@ -222,8 +222,8 @@ public sealed partial class MainWindow : Window
             {
                 if (!pageCurrent() || !await L("清除全局快捷键", "清除后保留其他已设置的快捷键组合。", "取消", "清除")) return;
                 // A null binding removes only this action and leaves the other chords in place.
-                try { await SaveDesktopHotkeys(hotkeyPreferences.WithBinding(action, null)); notice(EffectiveClientLanguage() == ClientOption.English ? "Settings saved" : "设置已保存"); }
-                catch (Exception) { notice(EffectiveClientLanguage() == ClientOption.English ? "Settings were not saved." : "未保存设置"); }
+                try { await SaveDesktopHotkeys(hotkeyPreferences.WithBinding(action, null)); notice("设置已保存"); }
+                catch (Exception) { notice("未保存设置"); }
                 render();
             };
             actions.Children.Add(recordButton);
@@ -238,8 +238,8 @@ public sealed partial class MainWindow : Window
             if (!pageCurrent() || !await L("恢复默认快捷键", "恢复默认会关闭全局快捷键，并还原窗口和 VPN 的预设组合。", "取消", "恢复")) return;
             // Per the confirmation text, the defaults turn global hotkeys off and restore the
             // preset window and VPN chords.
-            try { await SaveDesktopHotkeys(DesktopHotkeyPreferences.Default); notice(EffectiveClientLanguage() == ClientOption.English ? "Defaults restored" : "已恢复默认"); }
-            catch (Exception) { notice(EffectiveClientLanguage() == ClientOption.English ? "Settings were not saved." : "未保存设置"); }
+            try { await SaveDesktopHotkeys(DesktopHotkeyPreferences.Default); notice("已恢复默认"); }
+            catch (Exception) { notice("未保存设置"); }
             render();
         };
         group.Children.Add(reset);
@@ -284,7 +284,7 @@ public sealed partial class MainWindow : Window
             if (key is DesktopChar.Control or DesktopChar.Menu or DesktopChar.LeftControl or DesktopChar.RightControl or DesktopChar.LeftMenu or DesktopChar.RightMenu)
             {
                 input.Text = string.Empty; recorded = null; dialog.IsPrimaryButtonEnabled = false;
-                hint.Text = modifiers == (DesktopHotkeyModifiers.Control | DesktopHotkeyModifiers.Alt) ? EffectiveClientLanguage() == ClientOption.English ? "Ctrl + Alt + ?" : "Ctrl + Alt + ？" : modifiers.HasFlag(DesktopHotkeyModifiers.Alt) ? "Alt + ?" : modifiers.HasFlag(DesktopHotkeyModifiers.Control) ? "Ctrl + ?" : "";
+                hint.Text = modifiers == (DesktopHotkeyModifiers.Control | DesktopHotkeyModifiers.Alt) ? L("Ctrl + Alt + ？") : modifiers.HasFlag(DesktopHotkeyModifiers.Alt) ? "Alt + ?" : modifiers.HasFlag(DesktopHotkeyModifiers.Control) ? "Ctrl + ?" : "";
                 return;
             }
             // Bare F12 and the Windows keys are ignored, as are combinations whose flags do not
@@ -295,7 +295,7 @@ public sealed partial class MainWindow : Window
             // The chord runs through the same parser used for stored settings. A chord the parser
             // would drop from the bindings cannot be saved, so save and load accept the same set.
             dialog.IsPrimaryButtonEnabled = DesktopHotkeyPreferences.Parse($$$"""{"version":1,"enabled":true,"bindings":{"{{{action}}}":"{{{recorded}}}"}}""").Bindings.ContainsKey(action);
-            hint.Text = dialog.IsPrimaryButtonEnabled ? "" : EffectiveClientLanguage() == ClientOption.English ? "Include Ctrl or Alt." : "需要包含 Ctrl 或 Alt";
+            hint.Text = dialog.IsPrimaryButtonEnabled ? "" : L("需要包含 Ctrl 或 Alt");
         };
         // The registrar is suppressed during recording and hands raw chords to this callback
         // instead. Intercepted system combinations can still be captured this way.
@@ -307,7 +307,7 @@ public sealed partial class MainWindow : Window
             recorded = chord;
             input.Text = chord.ToString();
             dialog.IsPrimaryButtonEnabled = DesktopHotkeyPreferences.Parse($$$"""{"version":1,"enabled":true,"bindings":{"{{{action}}}":"{{{chord}}}"}}""").Bindings.ContainsKey(action);
-            hint.Text = dialog.IsPrimaryButtonEnabled ? "" : EffectiveClientLanguage() == ClientOption.English ? "Include Ctrl or Alt." : "需要包含 Ctrl 或 Alt";
+            hint.Text = dialog.IsPrimaryButtonEnabled ? "" : L("需要包含 Ctrl 或 Alt");
         });
         var saved = false;
         // Both bumps invalidate hotkey commands queued before or during recording, so a chord

@@ -1,4 +1,5 @@
 using System.Globalization;
+using Gartevan.Data.Native;
 using Gartevan.Data.Network;
 using Gartevan.Data.Payment;
 using Gartevan.Data.Repositories;
@@ -55,7 +56,7 @@ public sealed partial class MainWindow : Window
                 return;
             try
             {
-                if (action == DesktopHotkeyAction.Window)
+                if (action == DesktopHotkeyAction.ToggleWindow)
                 {
                     // Hide only when the window is shown, not minimized and a tray icon exists;
                     // without the tray the window could not be brought back, so it restores
@@ -79,10 +80,10 @@ public sealed partial class MainWindow : Window
                 owner.RestoreFromTray();
                 switch (action)
                 {
-                    case DesktopHotkeyAction.Velocity:
+                    case DesktopHotkeyAction.ToggleConnection:
                         await owner.ToggleDesktopConnectionAsync();
                         break;
-                    case DesktopHotkeyAction.TemporaryTabs:
+                    case DesktopHotkeyAction.AutoFastest:
                         // Skipped while a connection, node save or account operation is running,
                         // so two node selections never overlap.
                         if (owner.vpn.Busy || owner.nodeSaving || owner.accountBusy)
@@ -100,15 +101,15 @@ public sealed partial class MainWindow : Window
                         owner.nodeSelectionCaption = new(owner.nodeSelectionName, null, null);
                         await owner.SaveNodeSelectionAsync();
                         break;
-                    case DesktopHotkeyAction.Search:
+                    case DesktopHotkeyAction.OpenSearch:
                         owner.Navigate(ShellRoute.Browser);
                         if (owner.browser is not null) await owner.browser.OpenSearchAsync();
                         break;
-                    case DesktopHotkeyAction.Private:
+                    case DesktopHotkeyAction.NewPrivateTab:
                         owner.Navigate(ShellRoute.Browser);
                         owner.browser?.OpenPrivateTab();
                         break;
-                    case DesktopHotkeyAction.Settings:
+                    case DesktopHotkeyAction.Speedtest:
                         owner.Navigate(ShellRoute.Settings);
                         break;
                 }

@@ -48,11 +48,10 @@ public sealed partial class MainWindow
                 if (!owner.OperationsCurrent(scope)) return;
                 controls.Children.Clear();
                 list.Children.Clear();
-                controls.Children.Add(owner.LocalText(AppCopy.Text("device_load_failed", "设备状态暂时不可用"), "Headline"));
+                controls.Children.Add(owner.LocalText(WindowsClientText.Get("设备状态暂时不可用"), "Headline"));
                 controls.Children.Add(owner.LocalActionRow(new Dictionary<string, RoutedEventHandler>
                 {
-                    [owner.clientLabels.TryGetValue("list_refresh.label", out string? refreshLabel)
-                        ? refreshLabel : "重新读取"] = (_, _) => owner.LoadDevices().Detach()
+                    [WindowsClientText.Get("重新读取")] = (_, _) => owner.LoadDevices().Detach()
                 }));
                 list.Children.Add(notice);
                 notice.Text = error.UserMessage;
@@ -62,7 +61,7 @@ public sealed partial class MainWindow
             if (!owner.OperationsCurrent(scope)) return;
             controls.Children.Clear();
             list.Children.Clear();
-            Grid remove = owner.DesignButton(AppCopy.Text("device_clear", "全部移除"), true);
+            Grid remove = owner.DesignButton(WindowsClientText.Get("全部移除"), true);
             remove.HorizontalAlignment = HorizontalAlignment.Left;
             // A server clear decision, when present, overrides the local rule. Otherwise clearing
             // is allowed when any device other than the current one exists.
@@ -84,13 +83,13 @@ public sealed partial class MainWindow
                 }
                 // The local fallback never includes the current device in a bulk remove.
                 owner.RemoveTargets(data.Devices.Where(device => !device.Current).ToArray(),
-                    AppCopy.Text("device_clear", "全部移除"), null);
+                    WindowsClientText.Get("全部移除"), null);
             };
             controls.Children.Add(remove);
             list.Children.Add(notice);
             if (data.Devices.Count == 0)
             {
-                SetUserText(notice, AppCopy.Text("device_empty", "没有绑定设备"));
+                SetUserText(notice, WindowsClientText.Get("没有绑定设备"));
                 owner.ApplyClientContent();
                 return;
             }
@@ -100,7 +99,7 @@ public sealed partial class MainWindow
                     BorderThickness = new(2), BorderBrush = owner.Paint("Line"), Padding = new(16) };
                 StackPanel row = new() { Spacing = 6 };
                 StackPanel badges = new() { Orientation = Orientation.Horizontal, Spacing = 6 };
-                if (device.Current) badges.Children.Add(owner.LocalBadge(AppCopy.Text("device_current", "当前设备")));
+                if (device.Current) badges.Children.Add(owner.LocalBadge(WindowsClientText.Get("当前设备")));
                 badges.Children.Add(owner.LocalBadge(device.Type));
                 row.Children.Add(badges);
                 row.Children.Add(owner.LocalText(device.Name, "Headline"));
@@ -109,9 +108,7 @@ public sealed partial class MainWindow
                     { ["uid"] = device.Uid.Length <= 8 ? device.Uid : device.Uid[..8] };
                 owner.LocalTemplate(row, "UID {uid}", shortUid, device.Uid, "BydSecondary");
                 owner.LocalText(row, device.LastSeen == null ? device.CreatedAt :
-                    AppCopy.Options.TryGetValue("device_last_used", out string? usedTemplate)
-                        ? usedTemplate.Replace("{time}", device.LastSeen)
-                        : "上次使用 " + device.LastSeen, "BydSecondary");
+                    WindowsClientText.Get("上次使用 {time}").Replace("{time}", device.LastSeen), "BydSecondary");
                 Dictionary<string, string> subscriptionAge = new()
                     { ["age"] = owner.ShortAge(device.SubscriptionAgeSeconds) };
                 owner.LocalTemplate(row, "订阅 {age}", subscriptionAge, null, "BydSecondary");
@@ -121,8 +118,8 @@ public sealed partial class MainWindow
                 // Rename action is prefilled with the current name.
                 if (device.Action != null)
                 {
-                    row.Children.Add(owner.LocalText(AppCopy.Localize(device.Action.Value.Summary) ?? device.Action.Value.Summary, "Caption"));
-                    row.Children.Add(owner.LocalActionRow(AppCopy.Localize(device.Action.Value.Label) ?? device.Action.Value.Label,
+                    row.Children.Add(owner.LocalText(WindowsClientText.Get(device.Action.Value.Summary), "Caption"));
+                    row.Children.Add(owner.LocalActionRow(WindowsClientText.Get(device.Action.Value.Label),
                         (_, _) => owner.ExecuteAccountAction(device.Action.Value.Id, "Rename".Equals(device.Action.Value.Kind, StringComparison.Ordinal)
                             ? new() { ["device_name"] = device.Name } : new())));
                 }
@@ -130,12 +127,12 @@ public sealed partial class MainWindow
                 {
                     row.Children.Add(owner.LocalActionRow(new Dictionary<string, RoutedEventHandler>
                     {
-                        [AppCopy.Text("device_rename", "重命名")] = (_, _) => owner.RenameDevice(device),
-                        [AppCopy.Text("device_remove", "移除")] = (_, _) => owner.RemoveTargets([device], AppCopy.Text("device_remove", "移除") + "“" + device.Name + "”？否则会使用会员设备额度。", null)
+                        [WindowsClientText.Get("重命名")] = (_, _) => owner.RenameDevice(device),
+                        [WindowsClientText.Get("移除")] = (_, _) => owner.RemoveTargets([device], WindowsClientText.Get("移除") + "“" + device.Name + "”？否则会使用会员设备额度。", null)
                     }));
                 }
-                else if (device.Current) row.Children.Add(owner.LocalText(AppCopy.Text("device_current_hint", "如需更换当前设备，请在其他设备移除。"), "Caption"));
-                else row.Children.Add(owner.LocalText(AppCopy.Text("device_remove_locked_hint", "移除管理保持关闭时，仅支持重命名。"), "Caption"));
+                else if (device.Current) row.Children.Add(owner.LocalText(WindowsClientText.Get("如需更换当前设备，请在其他设备移除。"), "Caption"));
+                else row.Children.Add(owner.LocalText(WindowsClientText.Get("移除管理保持关闭时，仅支持重命名。"), "Caption"));
             }
             SnapshotQuota(data);
             owner.ApplyClientContent();
@@ -153,8 +150,8 @@ public sealed partial class MainWindow
             // the view in which the user confirmed.
             OperationsScope confirmScope = owner.CurrentOperationsScope();
             if (targets.Any(device => device.Current) &&
-                await ConfirmJitterAsync(AppCopy.Text("device_current_confirm_title", "移除当前设备？"),
-                        AppCopy.Text("device_current_confirm_body", "确认后客户端会立即退出")) is not true)
+                await ConfirmJitterAsync(WindowsClientText.Get("移除当前设备？"),
+                        WindowsClientText.Get("确认后客户端会立即退出")) is not true)
             { busy = false; return; }
             foreach (AccountDevice device in targets)
             {
@@ -165,7 +162,7 @@ public sealed partial class MainWindow
                 catch (ApiException error)
                 {
                     if (!owner.OperationsCurrent(confirmScope)) { busy = false; return; }
-                    SetLocalText(notice, AppCopy.Text("device_remove_failed", "移除失败") + "：" + error.UserMessage);
+                    SetLocalText(notice, WindowsClientText.Get("移除失败") + "：" + error.UserMessage);
                     busy = false;
                     return;
                 }

@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using Gartevan.Data.Local;
+using Gartevan.Data.Native;
 using Gartevan.Data.Network;
 using Gartevan.Data.Platform;
 using Gartevan.Data.Platform.Windows;

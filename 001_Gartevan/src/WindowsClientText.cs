@@ -24,6 +24,12 @@ internal static class WindowsClientText
     /// <summary>Returns one catalog value for the active language.</summary>
     internal static string Get(string key) => catalog.Text(Language, key);
 
+    /// <summary>Returns one catalog value for the active language, for text set once.</summary>
+    internal static string Copy(string key) => Get(key);
+
+    /// <summary>Binds a text block's text to a key, so it follows language changes.</summary>
+    internal static void SetText(TextBlock target, string key) => Bind(target, key, (element, value) => ((TextBlock)element).Text = value);
+
     /// <summary>Keeps a loaded visual tree refreshable after language changes.</summary>
     internal static void RegisterRoot(FrameworkElement root)
     {
