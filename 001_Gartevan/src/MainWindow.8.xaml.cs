@@ -40,13 +40,13 @@ namespace Gartevan
 
         private sealed record BusinessNotice(
             string Key,
-            IReadOnlyDictionary<string, string> Arguments,
-            IReadOnlyDictionary<string, string> LocalizedArguments);
+            IReadOnlyDictionary<string, string>? Arguments = null,
+            IReadOnlyDictionary<string, string>? LocalizedArguments = null);
 
         private sealed record PromotionStamp(string Day, int Count, DateTimeOffset Last);
         private async void ShowMemberPayment(PayableOrder initial)
         {
-            if (accountClient is not { } repository) return;
+            if (account is not { } repository) return;
             string cancelKey = "payment-cancel-" + Guid.NewGuid().ToString("N");
             PayableOrder current = initial;
             TextBlock status = new() { Foreground = Brush("BydInk"), TextWrapping = TextWrapping.Wrap };
