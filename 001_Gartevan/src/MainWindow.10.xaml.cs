@@ -38,25 +38,25 @@ internal async Task SubmitAsync()
 if (submittedMode)
 {
 // When switching away from an unbound account, the user must confirm before anything else happens.
-// The zy() checks after each await stop the flow if the form is no longer current.
-if (aap.unbound && !await aap.zp.ConfirmAccountSwitchAsync(aap.original)) return;
-if (!aap.zy()) return;
-await aap.zp.PrepareAccountSwitchAsync();
-if (!aap.zy()) return;
-await aap.repository.LoginAsync(address, enteredPassword, aap.lifetime.Token);
+// The IsCurrentSession() checks after each await stop the flow if the form is no longer current.
+if (panel.unbound && !await panel.owner.ConfirmAccountSwitchAsync(panel.original)) return;
+if (!panel.IsCurrentSession()) return;
+await panel.owner.PrepareAccountSwitchAsync();
+if (!panel.IsCurrentSession()) return;
+await panel.repository.LoginAsync(address, enteredPassword, panel.lifetime.Token);
 }
 else
 {
 // The code field is sent only when a code is required; otherwise null is passed.
-await aap.repository.BindEmailAsync(address, enteredPassword, aap.codeRequired ? aap.code.Text.Trim() : null, aap.session, aap.lifetime.Token);
+await panel.repository.BindEmailAsync(address, enteredPassword, panel.codeRequired ? panel.code.Text.Trim() : null, panel.session, panel.lifetime.Token);
 }
-// Busy flags are cleared and navigation happens only when zx() passes after the request.
-if (!aap.zx()) return;
-aap.zp.accountNotice = null;
-aap.zp.accountEntryRequested = false;
-aap.busy = false;
-aap.zp.accountBusy = false;
-aap.zp.Navigate(ShellRoute.Account);
+// Busy flags are cleared and navigation happens only when IsCurrentView() passes after the request.
+if (!panel.IsCurrentView()) return;
+panel.owner.accountNotice = null;
+panel.owner.accountEntryRequested = false;
+panel.busy = false;
+panel.owner.accountBusy = false;
+panel.owner.Navigate(ShellRoute.Account);
 }
 }
 
@@ -64,11 +64,11 @@ private sealed class AccountSwitchApproval
 {
 public bool approved;
 
-public aq scope;
+public AccountBindingSession scope;
 
 internal async Task ConfirmAsync()
 {
-approved = await scope.zp.ConfirmAccountSwitchAsync(scope.original);
+approved = await scope.owner.ConfirmAccountSwitchAsync(scope.original);
 }
 }
 

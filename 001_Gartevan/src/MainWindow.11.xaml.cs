@@ -16,68 +16,51 @@ public sealed partial class MainWindow : Window
 {
     private void RebuildAccountTiles(Grid tiles, int columns)
     {
-        tiles.Children.Clear(); tiles.RowDefinitions.Clear();
-        void row(string icon,string title,string subtitle,Func<Task> action,bool enabled=true) {
-            var index=tiles.Children.Count;
-            // A new auto-height row is added each time a row fills up, so with 2 columns tiles 0
-            // and 1 share row 0 and tile 2 starts row 1.
-            if(index%columns==0)tiles.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
-            var grid=new Grid{ColumnSpacing=12}; grid.ColumnDefinitions.Add(new(){Width=GridLength.Auto});grid.ColumnDefinitions.Add(new(){Width=new GridLength(1,GridUnitType.Star)});grid.ColumnDefinitions.Add(new(){Width=GridLength.Auto});
-            grid.Children.Add(new Border{Background=Brush("PriralorTint"),Width=42,Height=42,CornerRadius=new(13),Child=new Image{Source=new SvgImageSource(new Uri($"ms-appx:///Resources/Icons/{icon}.svg")),Width=20,Height=20}});
-            var text=new StackPanel{Spacing=2,VerticalAlignment=VerticalAlignment.Center}; text.Children.Add(LocalText(title,14,"PriralorInk"));text.Children.Add(LocalText(subtitle,12,"PriralorSecondary"));Grid.SetColumn(text,1);grid.Children.Add(text);var chevron=LocalText("›",16,"PriralorSecondary");chevron.VerticalAlignment=VerticalAlignment.Center;Grid.SetColumn(chevron,2);grid.Children.Add(chevron);
+        // The grid is emptied first, so it can be rebuilt with another column count.
+        tiles.Children.Clear(); tiles.RowDefinitions.Clear(); tiles.ColumnDefinitions.Clear();
+	    for (var i = 0; i < columns; i++) tiles.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
+	    void Tile(string icon, string title, string detail, Func<Task> open, bool enabled = true)
+	    {
+		    var index = tiles.Children.Count;
+		    // A new auto-height row is added each time a tile starts a row. With 10 tiles and 3
+		    // columns this makes 4 rows, and the tenth tile lands in row 3, column 0. Tiles must
+		    // be added through Tile, in order, for the indices to hold.
+		    if (index % columns == 0) tiles.RowDefinitions.Add(new() { Height = GridLength.Auto });
+		    var content = new StackPanel { Spacing = 6 };
+		    content.Children.Add(new Image { Source = new SvgImageSource(new($"ms-appx:///Resources/Icons/{icon}.svg")), Width = 24, Height = 24, HorizontalAlignment = HorizontalAlignment.Left });
+		    content.Children.Add(LocalText(title, 15, "PriralorInk"));
+		    content.Children.Add(LocalText(detail, 12, "PriralorSecondary"));
+		    var tile = new Button
+		    {
+			    Name = "AccountTile" + index, Content = content, IsEnabled = enabled && !accountBusy,
+			    HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left,
+			    Padding = new(16), CornerRadius = new(16), Background = Brush("PriralorSurface"),
+		    };
             // Exceptions from any tile action are caught here and shown in a dialog, so a failing
             // action never escapes the async click handler.
-            var b=new Button{Name="AccountTile"+index,Content=grid,Padding=new(16),CornerRadius=new(18),Background=Brush("PriralorSurface"),BorderThickness=new(0),HorizontalAlignment=HorizontalAlignment.Stretch,HorizontalContentAlignment=HorizontalAlignment.Stretch,IsEnabled=enabled};b.Click+=async(_,_)=>{try{await action();}catch(Exception exception){await ShowAccountInfo("暂时无法完成操作",AccountError(exception));}};Grid.SetColumn(b,index%columns);Grid.SetRow(b,index/columns);tiles.Children.Add(b);
-        }
-        var signedIn=account?.Current is not null;
-        row("ph-user","账号概览","查看账号信息",()=>ShowAccountOverviewDialog(false));
-        row("ph-crown","升级会员","白金会员权益",()=>{membershipTier="platinum";Navigate(ShellRoute.Recharge);return Task.CompletedTask;});
-        row("ph-devices","设备管理","查看和更换设备",()=>{Navigate(ShellRoute.Devices);return Task.CompletedTask;});
+		    tile.Click += async (_, _) => { try { await open(); } catch (Exception exception) { await ShowAccountInfo("暂时无法完成操作", AccountError(exception)); } };
+		    Grid.SetRow(tile, index / columns); Grid.SetColumn(tile, index % columns);
+		    tiles.Children.Add(tile);
+	    }
+	    Tile("AccountOrders", "我的订单", "查看购买与兑换记录", () => ShowOrdersDialog());
+	    Tile("AccountDevices", "设备管理", "查看已登录设备", () => ShowDevices());
         // An account with a bound e-mail opens the security dialog, and one without opens the
         // binding dialog.
-        row("ph-key","密码保护","绑定邮箱找回账号",async()=>{if(account?.Current?.EmailBound??false)await ShowAccountSecurityDialog();else await ShowBindEmailDialog();});
-        row("ph-clipboard-text","用户协议","服务条款",()=>{Navigate(ShellRoute.Terms);return Task.CompletedTask;});
-        row("ph-headset","联系客服","售后支持",()=>{Navigate(ShellRoute.Support);return Task.CompletedTask;});
-        row("ph-question","帮助中心","常见问题",()=>{Navigate(ShellRoute.Help);return Task.CompletedTask;});
-        row("ph-info","关于我们","版本与官网",()=>ShowAccountInfo("关于 PRIRALOR","PRIRALOR 浏览器\n官网：browser-home.example\n账号权益在 Android、Mac、Windows、iOS 通用。"));
-        // The sign-out tile is disabled when no one is signed in.
-        row("ph-sign-out","退出登录","退出当前账号",()=>RequestAccountLogoutAsync(),signedIn);
-    }
-    private async Task ShowBindEmailDialog()
-    {
-        if (account is not { Current: { } user }) return;
-        var bindingAccount=account; var generation=bindingAccount.SessionGeneration;
-        var busy=false;
-        var email=AppTextBox(); var code=AppTextBox("邮箱验证码"); var password=new PasswordBox{Header="新密码",PlaceholderText="8–64 位字母和数字",Height=46,CornerRadius=new(10),Background=Brush("PriralorSurface")};
-        var notice=LocalText("正在读取邮箱验证要求…",13,"PriralorSecondary");var send=Button("发送验证码",false);var retrySettings=Button("重新读取");var bindingLifetime=new CancellationTokenSource();var closed=false;var codeRequired=false;var settingsLoaded=false;var actions=ActionButtons("绑定","返回");actions.Item1.IsEnabled=false;send.IsEnabled=false;retrySettings.Visibility=Visibility.Collapsed;code.Visibility=send.Visibility=Visibility.Collapsed;
-        // Send and bind stay disabled until the verification settings have loaded, since without
-        // them it is unknown whether a code must be sent.
-        void Busy(bool value){busy=value;send.IsEnabled=!value&&settingsLoaded;actions.Item1.IsEnabled=!value&&settingsLoaded;actions.Item2.IsEnabled=!value;}
-        // Results are dropped unless the dialog is still open and the same repository, user and
-        // session generation are current, so a settings reply that arrives after sign-out or an
-        // account switch never reveals or hides the code field.
-        async Task LoadSettingsAsync(){retrySettings.IsEnabled=false;SetLocalText(notice,"正在读取邮箱验证要求…");try{var required=await bindingAccount.EmailBindCodeRequiredAsync(generation,bindingLifetime.Token);if(closed||account!=bindingAccount||bindingAccount.Current?.Uid!=user.Uid||bindingAccount.SessionGeneration!=generation)return;codeRequired=required;settingsLoaded=true;code.Visibility=send.Visibility=required?Visibility.Visible:Visibility.Collapsed;retrySettings.Visibility=Visibility.Collapsed;SetLocalText(notice,required?"请输入邮箱验证码并设置密码，绑定后可换设备找回账号。":"绑定当前账号后，可在其他设备用邮箱找回会员。密码须为 8–64 位，包含字母和数字。");}catch(Exception){if(!closed){SetLocalText(notice,"验证规则加载失败，请重试。");retrySettings.Visibility=Visibility.Visible;}}finally{retrySettings.IsEnabled=true;if(!closed)Busy(false);}}
-        retrySettings.Click+=async(_,_)=>await LoadSettingsAsync();
-        send.Click+=async(_,_) => { if(busy||!settingsLoaded||!codeRequired)return; Busy(true); try { await bindingAccount.SendBindEmailCodeAsync(email.Text.Trim(),generation); SetLocalText(notice,"验证码已发送，请查看邮箱。");} catch(Exception exception) { SetLocalText(notice,AccountError(exception));} finally { Busy(false); }};
-        var panel=Panel(Title("绑定邮箱"),Eyebrow("账号安全"),Field("邮箱",email),code,send,password,retrySettings,notice,Row(actions.Item1,actions.Item2));var dialog=CommandDialog(null,"",panel,new Size(360,452),null);
-        // The password box is cleared on both success and failure, so a typed password does not
-        // stay in the control. Busy is released before Hide because Closing refuses to close while
-        // busy.
-        actions.Item1.Click+=async(_,_) => {if(busy||!settingsLoaded)return;Busy(true);try {await bindingAccount.BindEmailAsync(email.Text.Trim(),password.Password,codeRequired?code.Text.Trim():null,generation);password.Password="";Busy(false);dialog.Hide();if(state.Route==ShellRoute.Account)Navigate(ShellRoute.Account);}catch(Exception exception){password.Password="";SetLocalText(notice,AccountError(exception));}finally{if(!closed)Busy(false);}};
-        actions.Item2.Click += (_,_) => { if(!busy)dialog.Hide(); };
-        // While a send or bind call is in flight, closing is cancelled so the awaited call never
-        // updates a dismissed dialog; otherwise closing marks the dialog closed and cancels the
-        // pending settings load.
-        dialog.Closing += (_, eventArgs) => { if (busy) { eventArgs.Cancel = true; return; } closed=true; bindingLifetime.Cancel(); };
-        dialog.Opened+=async(_,_)=>await LoadSettingsAsync();
-        await dialog.ShowAsync();
+	    Tile("AccountSecurity", "账号与安全", "邮箱、密码与已登录设备", async () => { if (account?.Current?.EmailBound ?? false) await ShowAccountSecurityDialog(); else await ShowBindEmailDialog(); });
+	    Tile("AccountPlatinum", "铂金会员特权", "回国专线 · 同时登录 2 台设备", () => Upgrade());
+    	    Tile("AccountInvite", "邀请好友", "查看我的邀请码", () => Invite());
+	    Tile("AccountOrders", "消息中心", "查看通知与未读消息", () => Messages());
+	    Tile("AccountSecurity", "在线客服", "常见问题与客服工单", () => Support());
+	    Tile("AccountSecurity","设置", "连接、隐私与窗口设置", () => SettingsFromAccount());
+	    Tile("AccountAbout", "关于我们", "PRIRALOR · service-portal.example", () => LegalHome());
+	    Tile("AccountOrders", "兑换卡密", "已有卡密，立即兑换", () => ShowRedeemDialog());
     }
     private async Task ShowAccountOverviewDialog(bool exists=true)
     {
         if (account is not { Current: { } user }) return;
         var repository=account;var uid=user.Uid;var generation=repository.SessionGeneration;var view=operationsViewGeneration;
         var lifetime=new CancellationTokenSource();var closed=false;
-        var panel=Panel(Title("账号概览"));
+        var panel=new StackPanel{Spacing=12,Padding=new(28)};panel.Children.Add(LocalText("账号概览",22,"PriralorInk"));
         var ownerTimer=new DispatcherTimer{Interval=TimeSpan.FromSeconds(1)};
         ContentDialog dialog=null!;
         // The overview counts as current only while the window root is loaded, this dialog is
@@ -92,11 +75,11 @@ public sealed partial class MainWindow : Window
         {
             // Copying is ignored once the dialog is stale, so an old UID cannot reach the
             // clipboard after the account has changed.
-            var copy=Button("复制");copy.Click+=(_,_)=>{if(!IsCurrent())return;var package=new DataPackage();package.SetText(code);Clipboard.SetContent(package);SetLocalContent(copy,"已复制",null,null);};
+            var copy=LocalDesignAction("复制",false);copy.Click+=(_,_)=>{if(!IsCurrent())return;var package=new DataPackage();package.SetText(code);Clipboard.SetContent(package);SetLocalContent(copy,"已复制",null,null);};
             panel.Children.Add(new StackPanel{Spacing=6,Children={LocalText(label,12,"PriralorSecondary"),Text(code,16,"PriralorInk"),copy}});
         }
         item("账号 UID",uid);
-        dialog=CommandDialog(null,"",panel,new Size(360,300),null);
+        dialog=new ContentDialog{XamlRoot=Root.XamlRoot,Content=new StackPanel{Width=360,Children={panel}},CloseButtonText="关闭"};SetLocalDialogClose(dialog,"关闭");FinishDesignDialog(dialog,(StackPanel)dialog.Content);
         dialog.Closing+=(_,_)=>Close();
         // Polling once a second dismisses the overview as soon as the session or view it was
         // opened for is no longer current, so a stale UID is never left on screen.

@@ -201,53 +201,161 @@ sealed partial class MainWindow
 }
 sealed partial class MainWindow
 {
-    async void DeleteAccount(object? sender, RoutedEventArgs e)
+    /// <summary>
+    /// State of the final delete-account step built by ShowDeleteAccountDialogAsync: the delete
+    /// button unlocks three seconds after the dialog is built, and only with the box ticked.
+    /// </summary>
+    private sealed class DeleteAccountDialog
     {
-        // Repeats the button's enable rules, because the handler can still run after the countdown
-        // or checkbox state has changed.
-        if (busy || agree.IsChecked != true || Stopwatch.GetTimestamp() < readyAt) return;
-        busy = accountBusy = true; agree.IsEnabled = actions.Item2.IsEnabled = false; Refresh();
-        try
+        public MainWindow window = null!;
+        public ContentDialog dialog = null!;
+        public CheckBox agree = null!;
+        public TextBlock notice = null!;
+        public (Button, Button) actions;
+        public int generation;
+        public long readyAt;
+        public bool busy;
+        public bool open;
+        public bool completed;
+
+        internal async void DeleteAccount(object? sender, RoutedEventArgs e)
         {
-            if (vpn.Busy) throw new InvalidOperationException("VPN is busy.");
-            // Disconnect when the VPN is connected or its state is unknown. Then check again,
-            // because deletion must not start unless disconnection is confirmed.
-            if (vpn.Connected || !vpn.StatusConfirmed) await vpn.DisconnectAsync();
-            if (vpn.Connected || !vpn.StatusConfirmed) throw new InvalidOperationException("VPN disconnect not confirmed.");
-            var result = await account.DeleteAccountAsync(generation);
-            SetLocalAccountNotice(result == AccountDeletionResult.Confirmed ? "账号已删除。会员时长已作废，试用记录保留。" : "正在确认删除结果，请稍后继续确认。");
-            completed = true;
+            // Repeats the button's enable rules, because the handler can still run after the countdown
+            // or checkbox state has changed.
+            var account = window.account!;
+            var vpn = window.vpn;
+            if (busy || account.SessionGeneration != generation ||
+                Stopwatch.GetTimestamp() < readyAt || agree.IsChecked != true)
+            {
+                return;
+            }
+            busy = true;
+            Refresh();
+            SetLocalText(notice, "正在断开 VPN…");
+            var deleting = false;
+            try
+            {
+                if (vpn.Busy)
+                {
+                    throw new AccountSwitchUnavailableException("VPN 正在操作，请稍后再删除账号。");
+                }
+                // An unconfirmed VPN status is treated like a live connection and disconnected
+                // too, so deletion only proceeds once the tunnel is known to be down.
+                if (vpn.Connected || !vpn.StatusConfirmed)
+                {
+                    await vpn.DisconnectAsync();
+                }
+                // The status is checked again after the disconnect because DisconnectAsync
+                // returning is not taken as proof; any remaining busy, connected or unconfirmed
+                // state aborts the deletion.
+                if (vpn.Busy || vpn.Connected || !vpn.StatusConfirmed)
+                {
+                    throw new AccountSwitchUnavailableException("VPN 断开尚未确认，请重试后再删除账号。");
+                }
+                // The session can change while the disconnect is awaited; in that case nothing is
+                // deleted and the dialog is left for the watchdog tick to close.
+                if (account.SessionGeneration != generation)
+                {
+                    completed = true;
+                    window.operationsInvalidation = null;
+                    return;
+                }
+                // accountBusy blocks other account actions while the request runs; it is cleared
+                // in finally once the request has ended.
+                window.accountBusy = deleting = true;
+                SetLocalText(notice, "正在删除账号…");
+                Refresh();
+                var result = await account.RequestDeletionAsync(generation);
+                // The dialog closes only on a confirmed Deleted result; Retained and unknown
+                // results keep it open with the cancel button relabelled to close.
+                if (result == AccountDeletionResult.Deleted && !completed)
+                {
+                    window.SetLocalAccountNotice("账号已删除。会员时长已作废，试用记录保留。");
+                    completed = true;
+                    open = false;
+                    window.operationsInvalidation = null;
+                }
+                else
+                {
+                    if (result != AccountDeletionResult.Retained) window.SetLocalAccountNotice("正在确认删除结果，请稍后继续确认。");
+                    SetLocalText(notice, result == AccountDeletionResult.Retained
+                        ? "确认后账号仍然存在，未删除。"
+                        : "删除结果尚未确认，请检查通知或稍后再试。");
+                    SetLocalContent(actions.Item2, "关闭");
+                }
+            }
+            catch (AccountSwitchUnavailableException exception)
+            {
+                SetLocalText(notice, exception.Message);
+                SetLocalContent(actions.Item2, "关闭");
+            }
+            catch (Exception exception)
+            {
+                SetLocalText(notice, AccountError(exception));
+                SetLocalContent(actions.Item2, "关闭");
+                // A deletion left pending closes the dialog; the account page then shows the
+                // pending-deletion page.
+                completed = account.HasPendingDeletion;
+            }
+            finally
+            {
+                busy = false;
+                if (deleting) window.accountBusy = false;
+                if (open) Refresh();
+            }
+            // Hiding happens after finally has cleared busy; otherwise DeleteDialog_Closing would
+            // cancel the close.
+            if (completed) dialog.Hide();
         }
-        catch (Exception error) { SetLocalText(notice, AccountError(error)); completed = account.HasPendingDeletion; }
-        finally
+
+        internal void Refresh()
         {
-            busy = accountBusy = false;
-            if (open) { agree.IsEnabled = actions.Item2.IsEnabled = true; Refresh(); }
+            var ready = Stopwatch.GetTimestamp() >= readyAt;
+            // Rounds the remaining time up so the label counts 3, 2, 1 and never shows 0 while the
+            // button is still locked; for example, 1.2 seconds left shows 2s.
+            var seconds = (int)Math.Ceiling(Math.Max(0, readyAt - Stopwatch.GetTimestamp())
+                / (double)Stopwatch.Frequency);
+            if (busy) SetLocalContent(actions.Item1, "正在删除…");
+            else if (!ready) SetLocalContent(actions.Item1, "稍后可删除（{seconds}s）", new Dictionary<string, string> { ["seconds"] = seconds.ToString(CultureInfo.InvariantCulture) });
+            else SetLocalContent(actions.Item1, "删除账号");
+            actions.Item1.IsEnabled = !busy && ready && agree.IsChecked == true;
+            agree.IsEnabled = actions.Item2.IsEnabled = !busy;
         }
-        // Hiding happens after finally has cleared busy; otherwise DeleteDialog_Closing would
-        // cancel the close.
-        if (completed) dialog.Hide();
-    }
-    void Refresh()
-    {
-        // Remaining countdown rounded up to whole seconds, never negative. For example, 2.1 s left
-        // shows as 3, and the button enables only at 0.
-        var seconds = Math.Max(0, (int)Math.Ceiling((readyAt - Stopwatch.GetTimestamp()) / (double)Stopwatch.Frequency));
-        if (busy) SetLocalContent(actions.Item1, "正在删除…");
-        else if (seconds > 0) SetLocalContent(actions.Item1, "删除账号（{seconds}）", new Dictionary<string, string> { ["seconds"] = seconds.ToString(CultureInfo.InvariantCulture) });
-        else SetLocalContent(actions.Item1, "删除账号");
-        actions.Item1.IsEnabled = !busy && seconds == 0 && agree.IsChecked == true;
-    }
-    void RefreshTimer_Tick(object? sender, object e) => Refresh();
-    void Agree_Checked(object sender, RoutedEventArgs e) => Refresh();
-    void Agree_Unchecked(object sender, RoutedEventArgs e) => Refresh();
-    void CancelDelete_Click(object sender, RoutedEventArgs e)
-    {
-        if (!busy) dialog.Hide();
-    }
-    void DeleteDialog_Closing(ContentDialog sender, ContentDialogClosingEventArgs e)
-    {
-        // Keep the dialog open while deletion runs, so the outcome is always shown.
-        if (busy) e.Cancel = true;
+
+        internal void RefreshTimer_Tick(object? sender, object e)
+        {
+            // The 200 ms tick also acts as a watchdog: once the dialog has closed, the window has
+            // lost its XamlRoot or the session generation has changed, the dialog is hidden and
+            // marked completed instead of being refreshed.
+            if (!open || window.Root.XamlRoot is null || window.account!.SessionGeneration != generation)
+            {
+                completed = true;
+                dialog.Hide();
+                if (window.operationsInvalidation?.Dialog == dialog) window.operationsInvalidation = null;
+                return;
+            }
+            Refresh();
+        }
+
+        internal void Agree_Checked(object sender, RoutedEventArgs e) => Refresh();
+
+        internal void Agree_Unchecked(object sender, RoutedEventArgs e) => Refresh();
+
+        internal void CancelDelete_Click(object sender, RoutedEventArgs e)
+        {
+            if (!busy) dialog.Hide();
+        }
+
+        internal void DeleteDialog_Closing(ContentDialog sender, ContentDialogClosingEventArgs e)
+        {
+            // Closing is cancelled while a disconnect or delete request is in flight, so the dialog
+            // cannot be dismissed with its outcome still unreported.
+            if (busy)
+            {
+                e.Cancel = true;
+                return;
+            }
+            completed = !open;
+        }
     }
 }

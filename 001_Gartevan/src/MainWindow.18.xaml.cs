@@ -66,7 +66,7 @@ public sealed partial class MainWindow : Window
         StackPanel panel = new() { Spacing = 12 };
         TextBlock status = LocalText("正在读取", 14, "PriralorInk");
         panel.Children.Add(status);
-        ContentDialog dialog = new() { Content = new ScrollViewer { Content = panel, MaxHeight = 400 } };
+        ContentDialog dialog = new() { XamlRoot = Root.XamlRoot, Content = new ScrollViewer { Content = panel, MaxHeight = 400 } };
         SetLocalDialogTitle(dialog, devices ? "设备管理" : "邀请好友", null);
         SetLocalDialogClose(dialog, "关闭");
         operationsDialog = dialog;
@@ -165,7 +165,7 @@ public sealed partial class MainWindow : Window
     {
         // Runs only for accounts with a bound email and while no account action is running.
         if (account?.Current?.EmailBound != true || accountBusy) return;
-        long generation = account.SessionGeneration;
+        int generation = account.SessionGeneration;
         StackPanel panel = new() { Spacing = 14, MaxWidth = 440, Padding = new Thickness(28) };
         panel.Children.Add(LocalText("修改密码", 22, "PriralorInk"));
         TextBlock notice = LocalText("新密码为 8–64 个字符，须含英文字母和数字。修改后本机与其他设备保持登录。", 14, "PriralorSecondary");
@@ -178,46 +178,12 @@ public sealed partial class MainWindow : Window
         (Button primary, Button close) actions = FinishDesignDialog(dialog, panel, false, true);
         SetLocalContent(actions.primary, "确认修改", null, null);
         SetLocalContent(actions.close, "取消", null, null);
-        bool busy = false;
-        actions.close.Click += (_, _) => dialog.Hide();
-        // Clears the password fields if the dialog closes while a change is still in progress.
-        dialog.Closing += (_, _) => { if (busy) { password.Password = confirm.Password = oldPassword.Password = ""; } };
-        actions.primary.Click += async (_, _) =>
-        {
-            // The busy flag stops a second click from sending another change request.
-            if (busy || account == null) return;
-            busy = true;
-            dialog.IsPrimaryButtonEnabled = dialog.IsSecondaryButtonEnabled = false;
-            try
-            {
-                await account.ChangePasswordAsync(password.Password, confirm.Password, oldPassword.Password);
-                // After a successful change, the result is ignored if the email was unbound, the
-                // dialog lost its slot, or the session changed.
-                if (account.Current?.EmailBound != true || !OperationAvailable() || account.SessionGeneration != generation) return;
-                foreach (UIElement element in panel.Children) element.IsHitTestVisible = false;
-                ProgressRing progress = new() { IsActive = true, Width = 24, Height = 24, Foreground = Brush("PriralorClark"), HorizontalAlignment = HorizontalAlignment.Center };
-                panel.Children.Add(progress);
-                IdentityString success = new("密码已修改");
-                TextBlock result = LocalText("密码已修改", 16, "PriralorInk");
-                // When the language of the result text changes, it adds a plain copy of the
-                // success text and collapses the localized one.
-                _ = result.RegisterPropertyChangedCallback(TextBlock.LanguageProperty, (element, _) =>
-                {
-                    if (OperationAvailable() && ReferenceEquals(operationsDialog, dialog)) panel.Children.Add(Text(success.Value, 16, "PriralorInk"));
-                    ((TextBlock)element).Visibility = Visibility.Collapsed;
-                });
-                panel.Children.Add(result);
-                // Keeps the success text and spinner on screen for 800 ms.
-                await Task.Delay(800);
-            }
-            catch (Exception exception)
-            {
-                if (!OperationAvailable() || account.SessionGeneration != generation) return;
-                SetLocalText(notice, AccountError(exception));
-                foreach (UIElement element in panel.Children) element.IsHitTestVisible = true;
-            }
-            finally { if (OperationAvailable() && account.SessionGeneration == generation && !debugAccountDialogOpen) { busy = false; dialog.IsPrimaryButtonEnabled = dialog.IsSecondaryButtonEnabled = true; } }
-        };
+        // The dialog state carries the handlers: a local mismatch check, the generation-guarded
+        // change, the success notice, and refusing to close while the request runs.
+        PasswordChangeDialog change = new() { window = this, dialog = dialog, panel = panel, old = oldPassword, password = password, confirm = confirm, notice = notice, actions = actions, generation = generation };
+        actions.close.Click += change.OnCancel;
+        dialog.Closing += change.OnClosing;
+        actions.primary.Click += change.OnSave;
         operationsDialog = dialog;
         try { await ShowAccountDialogAsync(dialog); }
         finally

@@ -9,13 +9,13 @@ namespace Gartevan;
 
 public sealed partial class MainWindow
 {
-    private sealed partial class cj
+    private sealed partial class DevicesPageState
     {
         internal async Task LoadAndShowAccountDevices()
         {
             // Skips when a load or revoke is already running, or when this page's operations scope
             // is no longer current, so requests never overlap.
-            if (this.busy || !this.aho.OperationsCurrent(this.scope))
+            if (this.busy || !this.owner.OperationsCurrent(this.scope))
             {
                 return;
             }
@@ -25,10 +25,10 @@ public sealed partial class MainWindow
             SetLocalText(this.notice, "正在读取已登录设备…");
             try
             {
-                AccountDevices value = await this.aho.account.DevicesAsync(this.scope.Session);
+                AccountDevices value = await this.owner.account.DevicesAsync(this.scope.Session);
                 // The page may have been left during the await; results are applied only while the
                 // scope is still current.
-                if (this.aho.OperationsCurrent(this.scope))
+                if (this.owner.OperationsCurrent(this.scope))
                 {
                     this.data = value;
                     SetUserText(this.notice, "");
@@ -37,7 +37,7 @@ public sealed partial class MainWindow
             }
             catch (Exception ex)
             {
-                if (this.aho.OperationsCurrent(this.scope))
+                if (this.owner.OperationsCurrent(this.scope))
                 {
                     SetLocalText(this.notice, AccountError(ex));
                 }
@@ -46,7 +46,7 @@ public sealed partial class MainWindow
             {
                 // Runs on success, failure and a stale scope alike, so the controls are never left
                 // disabled.
-                this.aho.CheckOperationsPageEnd(this.scope);
+                this.owner.CheckOperationsPageEnd(this.scope);
                 this.busy = false;
                 this.controls.IsEnabled = true;
                 this.list.IsEnabled = true;
@@ -90,10 +90,10 @@ public sealed partial class MainWindow
                 Foreground = Brush("BydPrimary")
             });
             this.quota.Children.Add(LocalText("新设备登录超出上限时，会下线最久没使用的设备。VPN 连接也计入使用时间。", 14, "BydSecondary"));
-            Button membership = this.aho.LocalBusinessButton("查看铂金权益 · 同时登录 2 台", () =>
+            Button membership = this.owner.LocalBusinessButton("查看铂金权益 · 同时登录 2 台", () =>
             {
-                this.aho.membershipTier = "platinum";
-                this.aho.Navigate(ShellRoute.Membership);
+                this.owner.membershipTier = "platinum";
+                this.owner.Navigate(ShellRoute.Membership);
             }, false);
             this.quota.Children.Add(membership);
             foreach (AccountDevice device in this.data.Devices)
@@ -127,7 +127,7 @@ public sealed partial class MainWindow
                 row.Children.Add(rowDetail);
                 // Each iteration captures its own device, so every button revokes only its own
                 // row.
-                Button action = this.aho.LocalBusinessButton(device.IsCurrent ? "当前设备" : "下线", () => this.ConfirmRevokeAsync([device]), false);
+                Button action = this.owner.LocalBusinessButton(device.IsCurrent ? "当前设备" : "下线", () => this.ConfirmRevokeAsync([device]), false);
                 // The current device cannot be signed out from its own row.
                 action.IsEnabled = !device.IsCurrent;
                 action.VerticalAlignment = VerticalAlignment.Center;
@@ -142,7 +142,7 @@ public sealed partial class MainWindow
             // This snapshot is taken at render time. The button uses it until the page renders
             // again.
             AccountDevice[] others = [.. this.data.Devices.Where(x => !x.IsCurrent)];
-            Button all = this.aho.LocalBusinessButton("下线全部其他设备", () => this.ConfirmRevokeAsync(others), false);
+            Button all = this.owner.LocalBusinessButton("下线全部其他设备", () => this.ConfirmRevokeAsync(others), false);
             all.IsEnabled = others.Length > 0;
             this.controls.Children.Add(all);
         }
@@ -152,7 +152,7 @@ public sealed partial class MainWindow
             // Refuses while any other dialog is open, because WinUI allows only one ContentDialog
             // at a time. It also refuses an empty target list, so the count in the title is never
             // zero.
-            if (this.busy || !this.aho.OperationsCurrent(this.scope) || targets.Count == 0 || this.aho.operationsDialog != null || this.aho.promotionDialogOpen || this.aho.trialDialogOpen || this.aho.checkoutDialogOpen)
+            if (this.busy || !this.owner.OperationsCurrent(this.scope) || targets.Count == 0 || this.owner.operationsDialog != null || this.owner.promotionDialogOpen || this.owner.trialDialogOpen || this.owner.checkoutDialogOpen)
             {
                 return;
             }
@@ -169,36 +169,36 @@ public sealed partial class MainWindow
             content.Children.Add(detail);
             ContentDialog dialog = new()
             {
-                XamlRoot = this.aho.Root.XamlRoot,
+                XamlRoot = this.owner.Root.XamlRoot,
                 Title = title,
                 Content = content,
                 PrimaryButtonText = "确认下线",
                 CloseButtonText = "取消"
             };
             SetLocalDialogTitle(dialog, title, values);
-            (Button primaryButton, Button closeButton) = this.aho.FinishDesignDialog(dialog, content, false, false);
+            (Button primaryButton, Button closeButton) = this.owner.FinishDesignDialog(dialog, content, false, false);
             SetLocalContent(primaryButton, "确认下线");
             SetLocalContent(closeButton, "取消");
             dialog.Resources["ContentDialogCornerRadius"] = new CornerRadius(28);
             // Registers the dialog so that other flows treat a dialog as open.
-            this.aho.operationsDialog = dialog;
+            this.owner.operationsDialog = dialog;
             ContentDialogResult result;
             try
             {
-                result = await this.aho.ShowAccountDialogAsync(dialog);
+                result = await this.owner.ShowAccountDialogAsync(dialog);
             }
             finally
             {
                 // Clears the slot only if it still holds this dialog, so a dialog registered by
                 // another flow is not released.
-                if (this.aho.operationsDialog == dialog)
+                if (this.owner.operationsDialog == dialog)
                 {
-                    this.aho.operationsDialog = null;
+                    this.owner.operationsDialog = null;
                 }
             }
             // A cancel, or leaving the page while the dialog was open, ends here before anything
             // is revoked.
-            if (!IsDesignPrimary(dialog, result) || !this.aho.OperationsCurrent(this.scope))
+            if (!IsDesignPrimary(dialog, result) || !this.owner.OperationsCurrent(this.scope))
             {
                 return;
             }
@@ -213,7 +213,7 @@ public sealed partial class MainWindow
                 // remaining devices.
                 foreach (AccountDevice device in targets)
                 {
-                    if (!this.aho.OperationsCurrent(this.scope))
+                    if (!this.owner.OperationsCurrent(this.scope))
                     {
                         // Returning here still runs the finally block, which re-enables the
                         // controls.
@@ -221,35 +221,35 @@ public sealed partial class MainWindow
                     }
                     try
                     {
-                        await this.aho.account.KickDeviceAsync(device.Id, this.scope.Session);
+                        await this.owner.account.KickDeviceAsync(device.Id, this.scope.Session);
                         kicked++;
                     }
                     catch (Exception)
                     {
-                        if (!this.aho.OperationsCurrent(this.scope))
+                        if (!this.owner.OperationsCurrent(this.scope))
                         {
                             return;
                         }
                         failed++;
                     }
                 }
-                if (!this.aho.OperationsCurrent(this.scope))
+                if (!this.owner.OperationsCurrent(this.scope))
                 {
                     return;
                 }
                 // Reloads after revoking so the list and the quota show the server state.
                 try
                 {
-                    AccountDevices updated = await this.aho.account.DevicesAsync(this.scope.Session);
+                    AccountDevices updated = await this.owner.account.DevicesAsync(this.scope.Session);
                     this.data = updated;
-                    if (this.aho.OperationsCurrent(this.scope))
+                    if (this.owner.OperationsCurrent(this.scope))
                     {
                         this.RenderAccountDevices();
                     }
                 }
                 catch (Exception)
                 {
-                    if (this.aho.OperationsCurrent(this.scope))
+                    if (this.owner.OperationsCurrent(this.scope))
                     {
                         // Clears the list and quota so rows for devices that may already be signed
                         // out are not shown.
@@ -258,7 +258,7 @@ public sealed partial class MainWindow
                         this.quota.Children.Clear();
                     }
                 }
-                if (this.aho.OperationsCurrent(this.scope))
+                if (this.owner.OperationsCurrent(this.scope))
                 {
                     // For example, 2 revoked and 1 failed gives "已下线 2 台，1 台未完成，请刷新后重试。".
                     SetLocalTemplate(this.notice, failed == 0 ? "已下线 {count} 台设备。" : "已下线 {count} 台，{failed} 台未完成，请刷新后重试。", new Dictionary<string, string>
@@ -270,7 +270,7 @@ public sealed partial class MainWindow
             }
             finally
             {
-                this.aho.CheckOperationsPageEnd(this.scope);
+                this.owner.CheckOperationsPageEnd(this.scope);
                 this.busy = false;
                 this.controls.IsEnabled = true;
                 this.list.IsEnabled = true;

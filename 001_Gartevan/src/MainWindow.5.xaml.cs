@@ -133,39 +133,7 @@ public sealed partial class MainWindow : Window
 	    var tiles = new Grid { Name = "AccountTiles", ColumnSpacing = 12, RowSpacing = 12 };
 	    // This is the width available beside the sidebar. Below 850 pixels the tiles use 2
 	    // columns, otherwise 3.
-	    var columns = Root.ActualWidth - SidebarColumn.Width.Value < 850 ? 2 : 3;
-	    for (var i = 0; i < columns; i++) tiles.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
-	    void Tile(string icon, string title, string detail, Func<Task> open, bool enabled = true)
-	    {
-		    var index = tiles.Children.Count;
-		    // A new auto-height row is added each time a tile starts a row. With 10 tiles and 3
-		    // columns this makes 4 rows, and the tenth tile lands in row 3, column 0. Tiles must
-		    // be added through Tile, in order, for the indices to hold.
-		    if (index % columns == 0) tiles.RowDefinitions.Add(new() { Height = GridLength.Auto });
-		    var content = new StackPanel { Spacing = 6 };
-		    content.Children.Add(new Image { Source = new SvgImageSource(new($"ms-appx:///Resources/Icons/{icon}.svg")), Width = 24, Height = 24, HorizontalAlignment = HorizontalAlignment.Left });
-		    content.Children.Add(LocalText(title, 15, "PriralorInk"));
-		    content.Children.Add(LocalText(detail, 12, "PriralorSecondary"));
-		    var tile = new Button
-		    {
-			    Content = content, IsEnabled = enabled && !accountBusy,
-			    HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left,
-			    Padding = new(16), CornerRadius = new(16), Background = Brush("PriralorSurface"),
-		    };
-		    tile.Click += async (_, _) => await open();
-		    Grid.SetRow(tile, index / columns); Grid.SetColumn(tile, index % columns);
-		    tiles.Children.Add(tile);
-	    }
-	    Tile("AccountOrders", "我的订单", "查看购买与兑换记录", () => ShowOrdersDialog());
-	    Tile("AccountDevices", "设备管理", "查看已登录设备", () => ShowDevices());
-	    Tile("AccountSecurity", "账号与安全", "邮箱、密码与已登录设备", () => ShowAccountSecurityDialog());
-	    Tile("AccountPlatinum", "铂金会员特权", "回国专线 · 同时登录 2 台设备", () => Upgrade());
-    	    Tile("AccountInvite", "邀请好友", "查看我的邀请码", () => Invite());
-	    Tile("AccountOrders", "消息中心", "查看通知与未读消息", () => Messages());
-	    Tile("AccountSecurity", "在线客服", "常见问题与客服工单", () => Support());
-	    Tile("AccountSecurity","设置", "连接、隐私与窗口设置", () => SettingsFromAccount());
-	    Tile("AccountAbout", "关于我们", "PRIRALOR · service-portal.example", () => LegalHome());
-	    Tile("AccountOrders", "兑换卡密", "已有卡密，立即兑换", () => ShowRedeemDialog());
+	    RebuildAccountTiles(tiles, Root.ActualWidth - SidebarColumn.Width.Value < 850 ? 2 : 3);
 	    page.Children.Add(tiles);
 	    var upgrade = new StackPanel { Spacing = 8 };
 	    var upgradeTitle = LocalText("升级铂金会员，解锁回国专线与固定服务器", 16, "PriralorInk");
@@ -173,21 +141,15 @@ public sealed partial class MainWindow : Window
 	    upgrade.Children.Add(upgradeTitle);
 	    var upgradeAction = new Button { Content = "立即升级", Background = new SolidColorBrush(Color.FromArgb(255, 231, 204, 148)), CornerRadius = new(14), Height = 42 };
 	    SetLocalContent(upgradeAction, "立即升级");
-	    upgradeAction.Click += async (_, _) => { Navigate(ShellRoute.Plan); await ShowTrialEndedIfNeeded(); };
+	    upgradeAction.Click += async (_, _) => { Navigate(ShellRoute.Membership); await ShowTrialEndedIfNeeded(); };
 	    upgrade.Children.Add(upgradeAction);
 	    page.Children.Add(new Border { Child = upgrade, Background = Brush("PriralorPromoInk"), Padding = new(20), CornerRadius = new(20) });
 	    if (accountNotice is not null) page.Children.Add(AccountNoticeText(14, "PriralorSecondary"));
-		    var login = LocalBusinessButton("登录其他账号", () => Navigate(ShellRoute.Account), false); login.HorizontalAlignment = HorizontalAlignment.Center; login.IsEnabled = !accountBusy;
+		    var login = LocalBusinessButton("登录其他账号", () => { accountEntryRequested = true; Navigate(ShellRoute.Account); }, false); login.HorizontalAlignment = HorizontalAlignment.Center; login.IsEnabled = !accountBusy;
             page.Children.Add(login);
 			    var logout = new Button { Content = "退出登录", HorizontalAlignment = HorizontalAlignment.Center, Foreground = new SolidColorBrush(Color.FromArgb(255, 255, 90, 95)), IsEnabled = !accountBusy, Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent), BorderThickness = new(0) };
 			    SetLocalContent(logout, "退出登录");
-			    logout.Click += async (_, _) =>
-			    {
-				    // The server session is revoked before local sign-out. If revocation throws,
-				    // SignOut is skipped, the user stays signed in, and AccountAction reports the
-				    // error.
-				    await AccountAction(async () => { await client.RevokeCurrentSessionAsync(); account!.SignOut(); accountEntryRequested = false; accountNotice = "已退出"; Navigate(ShellRoute.AutoVpn); });
-			    };
+			    logout.Click += async (_, _) => await RequestAccountLogoutAsync();
 				page.Children.Add(logout);
 				return new ScrollViewer { Content = page, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
     }
@@ -220,7 +182,7 @@ public sealed partial class MainWindow : Window
 		    foreach (var itemText in new UIElement[] { notice, email, send, code, password }) body.Children.Add(itemText);
 		    var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "绑定邮箱", Content = body, PrimaryButtonText = "绑定邮箱", CloseButtonText = "取消" };
 		    SetLocalDialogTitle(dialog, "绑定邮箱");
-		    var actions = FinishDesignDialog(dialog, body, false, true);
+		    (Button Confirm, Button Cancel) actions = FinishDesignDialog(dialog, body, false, true);
 		    SetLocalContent(actions.Confirm, "绑定邮箱"); SetLocalContent(actions.Cancel, "取消");
 		    var busy = false; var settingsLoaded = false;
 		    // codeRequired starts as true, so the code field and send button begin visible. The
@@ -243,8 +205,8 @@ public sealed partial class MainWindow : Window
 		    async Task RefreshSettings()
 		    {
 			    settingsLoaded = false; SetDialogState(false); notice.Text = "正在读取验证规则与安全验证...";
-			    SecuritySettings settings;
-			    try { settings = await client.SecuritySettingsAsync(generation, bindingLifetime.Token); }
+			    bool requiresEmailCode;
+			    try { requiresEmailCode = await bindingAccount.EmailBindCodeRequiredAsync(generation, bindingLifetime.Token); }
 			    catch (Exception ex)
 			    {
 				    // A late failure from a stale session or a closed dialog is discarded, so the
@@ -252,9 +214,9 @@ public sealed partial class MainWindow : Window
 				    if (!ReferenceEquals(bindingAccount.Client, client) || !ReferenceEquals(bindingAccount, account) || bindingAccount.SessionGeneration != generation || bindingLifetime.IsCancellationRequested) return;
 				    notice.Text = AccountError(ex); SetDialogState(false); return;
 			    }
-			    if (!ReferenceEquals(bindingAccount.Client, client) || !ReferenceEquals(bindingAccount, account) || bindingAccount.SessionGeneration != generation || bindingLifetime.IsCancellationRequested) return;
-			    settingsLoaded = true; codeRequired = settings.RequiresEmailCode;
-			    notice.Text = settings.RequiresEmailCode ? "绑定当前账号后，可在其他设备用邮箱找回会员。密码至少 8 位且必须包含字母和数字。" : "当前邮箱无需邮箱验证码，填写邮箱和密码即可绑定。";
+			    if (!ReferenceEquals(bindingAccount.Client, client) || !ReferenceEquals(bindingAccount, account) || bindingAccount.Current?.Uid != user.Uid || bindingAccount.SessionGeneration != generation || bindingLifetime.IsCancellationRequested) return;
+			    settingsLoaded = true; codeRequired = requiresEmailCode;
+			    notice.Text = requiresEmailCode ? "绑定当前账号后，可在其他设备用邮箱找回会员。密码至少 8 位且必须包含字母和数字。" : "当前邮箱无需邮箱验证码，填写邮箱和密码即可绑定。";
 			    SetDialogState(false);
 		    }
 		    // Pressing the primary button must not close the dialog by itself. SubmitAsync hides
@@ -262,7 +224,8 @@ public sealed partial class MainWindow : Window
 		    // visible.
 		    void Closed(ContentDialog sender, ContentDialogClosingEventArgs args)
 		    {
-			    if (args.Result == ContentDialogResult.Primary)
+			    // While a send or bind call is in flight, closing is refused as well.
+			    if (args.Result == ContentDialogResult.Primary || busy)
 				    args.Cancel = true;
 		    }
 		    async Task SubmitAsync()
@@ -271,7 +234,7 @@ public sealed partial class MainWindow : Window
 			    // while the dialog was open.
 			    if (user.EmailBound || busy || client is null || account != bindingAccount || bindingAccount.SessionGeneration != generation || bindingLifetime.IsCancellationRequested) return;
 			    SetDialogState(true);
-			    try { await bindingAccount.BindEmailAsync(email.Text, code.Text, password.Password, generation, bindingLifetime.Token); }
+			    try { await bindingAccount.BindEmailAsync(email.Text.Trim(), password.Password, codeRequired ? code.Text.Trim() : null, generation, bindingLifetime.Token); }
 			    catch (Exception ex)
 			    {
 				    // An error message is only shown if the same session is still active and the
@@ -296,15 +259,21 @@ public sealed partial class MainWindow : Window
 		    dialog.Opened += async (_, _) => await RefreshSettings();
 		    // Cancel closes immediately. It cancels the token so that pending requests ignore
 		    // their results, and it removes the guard so the close can proceed.
-		    actions.Cancel.Click += (_, _) => { closed = true; dialog.Closing -= Closed; bindingLifetime.Cancel(); };
+		    actions.Cancel.Click += (_, _) => { closed = true; dialog.Closing -= Closed; bindingLifetime.Cancel(); dialog.Hide(); };
 		    dialog.Closing += Closed;
 		    send.Click += async (_, _) =>
 			    {
+			    if (busy || !settingsLoaded || !codeRequired) return;
 			    SetDialogState(true);
-				try { await bindingAccount.RequestCodeAsync("EmailBind", email.Text, generation, bindingLifetime.Token); notice.Text = "验证码已发送，请查收邮箱"; }
+			    try { await bindingAccount.SendBindEmailCodeAsync(email.Text.Trim(), generation, bindingLifetime.Token); notice.Text = "验证码已发送，请查收邮箱"; }
 			    catch (Exception ex) { ShowError(ex); }
 				    finally { SetDialogState(false); }
 			    };
+		    // A late failure is dropped once the dialog no longer applies, as in RefreshSettings.
+		    void ShowError(Exception ex)
+		    {
+		    if (ReferenceEquals(account, bindingAccount) && bindingAccount.SessionGeneration == generation && !bindingLifetime.IsCancellationRequested) notice.Text = AccountError(ex);
+		    }
 		    // Failures are already shown in the notice by RefreshSettings. This catch keeps a
 		    // stray exception from escaping the async void click handler.
 		    retrySettings.Click += async (_, _) => { try { await RefreshSettings(); } catch { } };
@@ -326,7 +295,7 @@ public sealed partial class MainWindow : Window
 		    PresentAccountNotice(body);
 	    else
 		    SetLocalText(body, content);
-	    var dialog = new ContentDialog { Title = title, Content = body, CloseButtonText = "关闭" };
+	    var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = title, Content = body, CloseButtonText = "关闭" };
 	    SetLocalDialogTitle(dialog, title); SetLocalDialogClose(dialog, "关闭");
 	    await ShowAccountDialogAsync(dialog);
     }

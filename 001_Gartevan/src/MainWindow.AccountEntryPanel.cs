@@ -10,11 +10,11 @@ namespace Gartevan;
 
 public sealed partial class MainWindow
 {
-    private sealed partial class aq
+    private sealed partial class AccountBindingSession
     {
         internal async void DeviceContinue_Click(object sender, RoutedEventArgs e)
         {
-            await zp.AccountAction(ContinueOnDeviceAsync, clearPassword: true);
+            await owner.AccountAction(ContinueOnDeviceAsync, localLogin: true);
         }
 
         internal async Task ContinueOnDeviceAsync()
@@ -25,7 +25,7 @@ public sealed partial class MainWindow
                 // passed on is the session the user was asked about, not whatever is current once
                 // they answer.
                 var generation = repository.SessionGeneration;
-                if (!await zp.ConfirmNewAccountRecovery()) return;
+                if (!await owner.ConfirmNewAccountRecovery()) return;
                 await repository.ContinueWithNewAccountAsync(MachineFingerprint.ReadWindows(), generation, CancellationToken.None);
                 return;
             }
@@ -35,9 +35,9 @@ public sealed partial class MainWindow
         internal bool IsCurrentView()
         {
             return !closed
-                && zp.accountEntryVersion == view
-                && zp.state.Route == ShellRoute.Account
-                && ReferenceEquals(zp.account, repository);
+                && owner.accountEntryVersion == view
+                && owner.state.Route == ShellRoute.Account
+                && ReferenceEquals(owner.account, repository);
         }
 
         internal bool IsCurrentSession()
@@ -54,7 +54,7 @@ public sealed partial class MainWindow
 
         internal void Refresh()
         {
-            zp.UpdateSidebarAccountActions();
+            owner.UpdateSidebarAccountActions();
             SetLocalText(explanation, loginMode
                 ? unbound
                     ? "使用已绑定的邮箱和密码登录已有账号。登录会切换账号，当前 ID 的会员和订单不会自动转移。"
@@ -65,29 +65,29 @@ public sealed partial class MainWindow
             SetLocalContent(submit, busy ? "正在处理…" : loginMode ? "登录" : "绑定邮箱并保存账号", null, null);
             // Login needs no loaded rules. Binding stays disabled until the rules arrive or are
             // forced by a 1002 response.
-            submit.IsEnabled = repository != null && !busy && !zp.accountBusy && (loginMode || loadedRules);
+            submit.IsEnabled = repository != null && !busy && !owner.accountBusy && (loginMode || loadedRules);
             // The send button and code field appear only in bind mode, and only once a code is
             // known to be required.
             send.Visibility = code.Visibility = !loginMode && loadedRules && codeRequired ? Visibility.Visible : Visibility.Collapsed;
-            send.IsEnabled = !busy && !zp.accountBusy && loadedRules;
+            send.IsEnabled = !busy && !owner.accountBusy && loadedRules;
             forgot.Visibility = loginMode ? Visibility.Visible : Visibility.Collapsed;
-            forgot.IsEnabled = repository != null && !busy && !zp.accountBusy;
-            bindMode.IsEnabled = existingMode.IsEnabled = !busy && !zp.accountBusy;
+            forgot.IsEnabled = repository != null && !busy && !owner.accountBusy;
+            bindMode.IsEnabled = existingMode.IsEnabled = !busy && !owner.accountBusy;
             bindMode.Background = Brush(!loginMode ? "PriralorTint" : "PriralorSurface");
             existingMode.Background = Brush(loginMode ? "PriralorTint" : "PriralorSurface");
-            email.IsEnabled = password.IsEnabled = code.IsEnabled = !busy && !zp.accountBusy;
-            rulesRetry.IsEnabled = !busy && !zp.accountBusy && !rulesLoading;
+            email.IsEnabled = password.IsEnabled = code.IsEnabled = !busy && !owner.accountBusy;
+            rulesRetry.IsEnabled = !busy && !owner.accountBusy && !rulesLoading;
             // Retry is shown only after a failed load in bind mode, never while a load is still
             // pending.
             rulesRetry.Visibility = !loginMode && !loadedRules && rulesFailed ? Visibility.Visible : Visibility.Collapsed;
             if (restoreLocal != null)
             {
                 restoreLocal.Visibility = localRestoreAvailable ? Visibility.Visible : Visibility.Collapsed;
-                restoreLocal.IsEnabled = !busy && !zp.accountBusy && !checkingLocalAccount && localRestoreAvailable;
+                restoreLocal.IsEnabled = !busy && !owner.accountBusy && !checkingLocalAccount && localRestoreAvailable;
             }
             if (deviceLocal != null)
             {
-                deviceLocal.IsEnabled = repository != null && !busy && !zp.accountBusy && !checkingLocalAccount;
+                deviceLocal.IsEnabled = repository != null && !busy && !owner.accountBusy && !checkingLocalAccount;
             }
         }
 
@@ -95,7 +95,7 @@ public sealed partial class MainWindow
         {
             // Mode switches are ignored mid-operation. Password and code are cleared so a value
             // entered for one mode is never submitted in the other.
-            if (busy || zp.accountBusy) return;
+            if (busy || owner.accountBusy) return;
             loginMode = login;
             password.Password = "";
             code.Text = "";
@@ -146,7 +146,7 @@ public sealed partial class MainWindow
                 }
                 else if (IsCurrentView())
                 {
-                    zp.SetLocalAccountNotice(AccountError(error), null, null);
+                    owner.SetLocalAccountNotice(AccountError(error), null, null);
                 }
             }
             finally
@@ -158,8 +158,8 @@ public sealed partial class MainWindow
                     // belongs to the current account. Leave it and return to the account route.
                     if (!IsCurrentSession())
                     {
-                        zp.accountEntryRequested = false;
-                        zp.Navigate(ShellRoute.Account);
+                        owner.accountEntryRequested = false;
+                        owner.Navigate(ShellRoute.Account);
                     }
                     else
                     {
@@ -211,10 +211,10 @@ public sealed partial class MainWindow
         internal async Task RunAsync(Func<Task> action, bool clearPassword = true)
         {
             // Only one account action may run at a time across the shell, because busy and
-            // zp.accountBusy are set together and cleared together.
-            if (busy || zp.accountBusy || !IsCurrentSession()) return;
+            // owner.accountBusy are set together and cleared together.
+            if (busy || owner.accountBusy || !IsCurrentSession()) return;
             busy = true;
-            zp.accountBusy = true;
+            owner.accountBusy = true;
             SetUserText(notice, "");
             Refresh();
             try
@@ -252,16 +252,16 @@ public sealed partial class MainWindow
                     password.Password = "";
                 }
                 busy = false;
-                zp.accountBusy = false;
+                owner.accountBusy = false;
                 if (IsCurrentView())
                 {
                     // The action may have switched or ended the session. The notice is handed to
                     // the shell first so the message survives navigating away from this panel.
                     if (!IsCurrentSession())
                     {
-                        zp.SetAccountNoticeFrom(notice);
-                        zp.accountEntryRequested = false;
-                        zp.Navigate(ShellRoute.Account);
+                        owner.SetAccountNoticeFrom(notice);
+                        owner.accountEntryRequested = false;
+                        owner.Navigate(ShellRoute.Account);
                     }
                     else
                     {
@@ -270,7 +270,7 @@ public sealed partial class MainWindow
                 }
                 // Invoked even when this panel is no longer current, so the shell can rebuild its
                 // account entry afterwards.
-                zp.refreshAccountEntry?.Invoke(null);
+                owner.refreshAccountEntry?.Invoke(null);
             }
         }
 
@@ -311,32 +311,32 @@ public sealed partial class MainWindow
 
         internal async void Forgot_Click(object sender, RoutedEventArgs e)
         {
-            if (!IsCurrentSession() || busy || zp.accountBusy) return;
+            if (!IsCurrentSession() || busy || owner.accountBusy) return;
             var address = email.Text.Trim();
             if (unbound)
             {
-                var consent = new at { aar = this, approved = false };
-                await RunAsync(consent.aas);
+                var consent = new AccountSwitchApproval { scope = this, approved = false };
+                await RunAsync(consent.ConfirmAsync);
                 // The reset dialog opens only if the consent step approved it and the session is
                 // still the one this panel was opened for.
                 if (!consent.approved || !IsCurrentSession()) return;
             }
-            await zp.ShowPasswordResetDialog(address);
+            await owner.ShowPasswordResetDialog(address);
             // The reset dialog may have changed or cleared the session. If this panel is still the
             // shown account view, reload the account route.
-            if (ReferenceEquals(zp.account, repository)
+            if (ReferenceEquals(owner.account, repository)
                 && (repository == null || repository.SessionGeneration != session)
-                && zp.state.Route == ShellRoute.Account)
+                && owner.state.Route == ShellRoute.Account)
             {
-                zp.accountEntryRequested = false;
-                zp.Navigate(ShellRoute.Account);
+                owner.accountEntryRequested = false;
+                owner.Navigate(ShellRoute.Account);
             }
         }
 
         internal void LeaveAccountEntry()
         {
-            zp.accountEntryRequested = false;
-            zp.Navigate(ShellRoute.Account);
+            owner.accountEntryRequested = false;
+            owner.Navigate(ShellRoute.Account);
         }
 
         internal void RefreshNotice(string message)
@@ -344,17 +344,17 @@ public sealed partial class MainWindow
             if (!IsCurrentView()) return;
             if (!IsCurrentSession())
             {
-                zp.accountEntryRequested = false;
-                zp.Navigate(ShellRoute.Account);
+                owner.accountEntryRequested = false;
+                owner.Navigate(ShellRoute.Account);
                 return;
             }
             if (message != null)
             {
                 // If the message matches the shell's stored notice key, the shell's notice is
                 // shown instead of raw text.
-                if (zp.localAccountNotice?.Key == message)
+                if (owner.localAccountNotice?.Key == message)
                 {
-                    zp.PresentAccountNotice(notice);
+                    owner.PresentAccountNotice(notice);
                 }
                 else
                 {
@@ -392,6 +392,6 @@ public sealed partial class MainWindow
         public bool submittedMode;
         public string address;
         public string enteredPassword;
-        public aq panel;
+        public AccountBindingSession panel;
     }
 }

@@ -23,7 +23,7 @@ namespace Gartevan;
 
 public sealed partial class MainWindow
 {
-    private sealed class DevicesPage
+    private sealed partial class DevicesPageState
     {
         public bool busy;
         public MainWindow owner;

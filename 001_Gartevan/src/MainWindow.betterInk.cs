@@ -27,6 +27,13 @@ public sealed partial class MainWindow
         public PasswordBox old = null!;
         public MainWindow window = null!;
         public int generation;
+        public StackPanel panel = null!;
+
+        /// <summary>
+        /// True while this dialog still holds the operations slot and the session it opened for
+        /// is still current.
+        /// </summary>
+        internal bool OperationAvailable() => ReferenceEquals(window.operationsDialog, dialog) && window.account?.SessionGeneration == generation;
 
         internal void OnCancel(object sender, RoutedEventArgs e)
         {
@@ -59,18 +66,38 @@ public sealed partial class MainWindow
             {
                 try
                 {
-                    await window.account.ChangePasswordAsync(old.Password, password.Password, generation, default(CancellationToken));
+                    await window.account!.ChangePasswordAsync(old.Password, password.Password, generation, default(CancellationToken));
                     // All three fields are cleared on both success and failure, so no password
                     // text remains in the boxes.
                     old.Password = password.Password = confirm.Password = "";
+                    // After a successful change, the result is ignored if the email was unbound, the
+                    // dialog lost its slot, or the session changed.
+                    if (window.account.Current?.EmailBound != true || !OperationAvailable()) return;
                     window.SetLocalAccountNotice("密码已修改。如需下线其他设备，请打开设备管理。", null, null);
+                    foreach (UIElement element in panel.Children) element.IsHitTestVisible = false;
+                    ProgressRing progress = new() { IsActive = true, Width = 24, Height = 24, Foreground = Brush("PriralorClark"), HorizontalAlignment = HorizontalAlignment.Center };
+                    panel.Children.Add(progress);
+                    IdentityString success = new("密码已修改");
+                    TextBlock result = LocalText("密码已修改", 16, "PriralorInk");
+                    // When the language of the result text changes, it adds a plain copy of the
+                    // success text and collapses the localized one.
+                    _ = result.RegisterPropertyChangedCallback(TextBlock.LanguageProperty, (element, _) =>
+                    {
+                    if (OperationAvailable()) panel.Children.Add(Text(success.Value, 16, "PriralorInk"));
+                    ((TextBlock)element).Visibility = Visibility.Collapsed;
+                    });
+                    panel.Children.Add(result);
+                    // Keeps the success text and spinner on screen for 800 ms before the dialog hides.
+                    await Task.Delay(800);
                     done = true;
-                }
-                catch (Exception error)
-                {
+                    }
+                    catch (Exception error)
+                    {
                     old.Password = password.Password = confirm.Password = "";
+                    if (!OperationAvailable()) return;
                     SetLocalText(notice, AccountError(error));
-                }
+                    foreach (UIElement element in panel.Children) element.IsHitTestVisible = true;
+                    }
             }
             finally
             {

@@ -25,7 +25,7 @@ public sealed partial class MainWindow : Window
     private Action<string>? refreshAccountEntry;
     private int operationsViewGeneration;
     private ContentDialog? operationsDialog;
-    private (ContentDialog, Action)? operationsInvalidation;
+    private (ContentDialog Dialog, Action Invalidate)? operationsInvalidation;
     private ResourceDownloadQueue? backgroundDownloads;
     private DownloadHistoryStore? backgroundDownloadHistory;
     private HttpClient? backgroundDownloadClient;
@@ -257,16 +257,15 @@ public sealed partial class MainWindow : Window
             PrimaryButtonText = "继续",
             CloseButtonText = "取消",
         };
-        var firstCanceled = FinishDesignDialog(firstDialog, first, false, false);
+        (Button Choice, Button Extra) firstCanceled = FinishDesignDialog(firstDialog, first, false, false);
         SetLocalContent(firstCanceled.Choice, "继续");
         SetLocalContent(firstCanceled.Extra, "取消");
         operationsDialog = firstDialog;
         try
         {
             var firstDialogShown = firstDialog;
-            // A null result or any non-primary choice cancels the deletion.
-            if (await ShowAccountDialogAsync(firstDialog) is not { } firstResult ||
-                !IsDesignPrimary(firstDialogShown, firstResult))
+            // Any non-primary choice cancels the deletion.
+            if (!IsDesignPrimary(firstDialogShown, await ShowAccountDialogAsync(firstDialog)))
             {
                 return;
             }
@@ -298,140 +297,40 @@ public sealed partial class MainWindow : Window
             PrimaryButtonText = "删除账号",
             CloseButtonText = "取消",
         };
-        var actions = FinishDesignDialog(dialog, second, false, true);
+        (Button Choice, Button Extra) actions = FinishDesignDialog(dialog, second, false, true);
         SetLocalContent(actions.Extra, "取消");
         // The delete button stays disabled for three seconds after the final dialog is built;
         // readyAt is measured in Stopwatch ticks, so 3 * Frequency is three seconds regardless of
         // the timer resolution.
-        var readyAt = Stopwatch.GetTimestamp() + 3L * Stopwatch.Frequency;
-        var busy = false;
-        var open = true;
-        var completed = false;
+        var state = new DeleteAccountDialog
+        {
+            window = this,
+            dialog = dialog,
+            agree = agree,
+            notice = notice,
+            actions = actions,
+            generation = generation,
+            readyAt = Stopwatch.GetTimestamp() + 3L * Stopwatch.Frequency,
+            open = true,
+        };
         var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
-        void UpdateActions()
-        {
-            var ready = Stopwatch.GetTimestamp() >= readyAt;
-            // Rounds the remaining time up so the label counts 3, 2, 1 and never shows 0 while the
-            // button is still locked; for example, 1.2 seconds left shows 2s.
-            var seconds = (int)Math.Ceiling(Math.Max(0, readyAt - Stopwatch.GetTimestamp())
-                / (double)Stopwatch.Frequency);
-            SetLocalContent(actions.Choice,
-                busy ? "正在删除…" : ready ? "删除账号" : $"稍后可删除（{seconds}s）");
-            actions.Choice.IsEnabled = !busy && ready && agree.IsChecked == true;
-            actions.Extra.IsEnabled = !busy;
-        }
-        timer.Tick += (_, _) =>
-        {
-            // The 200 ms tick also acts as a watchdog: once the dialog has closed, the window has
-            // lost its XamlRoot or the session generation has changed, the dialog is hidden and
-            // marked completed instead of being refreshed.
-            if (!open || Root.XamlRoot is null || account.SessionGeneration != generation)
-            {
-                completed = true;
-                dialog.Hide();
-                operationsInvalidation = null;
-                return;
-            }
-            UpdateActions();
-        };
+        timer.Tick += state.RefreshTimer_Tick;
         timer.Start();
-        agree.Checked += (_, _) => UpdateActions();
-        agree.Unchecked += (_, _) => UpdateActions();
-        UpdateActions();
-        actions.Extra.Click += (_, _) => dialog.Hide();
-        // Closing is cancelled while a disconnect or delete request is in flight, so the dialog
-        // cannot be dismissed with its outcome still unreported.
-        dialog.Closing += (_, eventArgs) =>
-        {
-            if (busy)
-            {
-                eventArgs.Cancel = true;
-                return;
-            }
-            completed = !open;
-        };
-        actions.Choice.Click += async (_, _) =>
-        {
-            if (busy || account.SessionGeneration != generation ||
-                Stopwatch.GetTimestamp() < readyAt || agree.IsChecked != true)
-            {
-                return;
-            }
-            busy = true;
-            UpdateActions();
-            SetLocalContent(notice, "正在断开 VPN…");
-            try
-            {
-                if (vpn.Busy)
-                {
-                    throw new AccountSwitchUnavailableException("VPN 正在操作，请稍后再删除账号。");
-                }
-                // An unconfirmed VPN status is treated like a live connection and disconnected
-                // too, so deletion only proceeds once the tunnel is known to be down.
-                if (vpn.Connected || !vpn.StatusConfirmed)
-                {
-                    await vpn.DisconnectAsync();
-                }
-                // The status is checked again after the disconnect because DisconnectAsync
-                // returning is not taken as proof; any remaining busy, connected or unconfirmed
-                // state aborts the deletion.
-                if (vpn.Busy || vpn.Connected || !vpn.StatusConfirmed)
-                {
-                    throw new AccountSwitchUnavailableException("VPN 断开尚未确认，请重试后再删除账号。");
-                }
-                // The session can change while the disconnect is awaited; in that case nothing is
-                // deleted and the dialog is left for the watchdog tick to close.
-                if (account.SessionGeneration != generation)
-                {
-                    completed = true;
-                    operationsInvalidation = null;
-                    return;
-                }
-                // accountBusy is set before the request and this handler never clears it, so other
-                // account actions stay blocked for the rest of the flow.
-                accountBusy = true;
-                SetLocalContent(notice, "正在删除账号…");
-                UpdateActions();
-                var result = await account.RequestDeletionAsync(generation);
-                // The dialog closes only on a confirmed Deleted result; Retained and unknown
-                // results keep it open with the cancel button relabelled to close.
-                if (result == AccountDeletionResult.Deleted && !completed)
-                {
-                    completed = true;
-                    open = false;
-                    busy = false;
-                    operationsInvalidation = null;
-                    dialog.Hide();
-                    return;
-                }
-                SetLocalContent(notice, result == AccountDeletionResult.Retained
-                    ? "确认后账号仍然存在，未删除。"
-                    : "删除结果尚未确认，请检查通知或稍后再试。");
-                SetLocalContent(actions.Extra, "关闭");
-                busy = false;
-                UpdateActions();
-            }
-            catch (AccountSwitchUnavailableException exception)
-            {
-                SetLocalContent(notice, exception.Message);
-                SetLocalContent(actions.Extra, "关闭");
-                busy = false;
-                UpdateActions();
-            }
-            catch (Exception exception)
-            {
-                SetLocalContent(notice, AccountError(exception));
-                SetLocalContent(actions.Extra, "关闭");
-                busy = false;
-                UpdateActions();
-            }
-        };
+        agree.Checked += state.Agree_Checked;
+        agree.Unchecked += state.Agree_Unchecked;
+        state.Refresh();
+        actions.Extra.Click += state.CancelDelete_Click;
+        dialog.Closing += state.DeleteDialog_Closing;
+        actions.Choice.Click += state.DeleteAccount;
+        // Leaving the page closes the dialog through the watchdog tick, unless a request is in flight.
+        operationsInvalidation = (dialog, () => state.open = false);
         operationsDialog = dialog;
         try { await ShowAccountDialogAsync(dialog); }
         finally
         {
-            open = false;
+            state.open = false;
             timer.Stop();
+            if (operationsInvalidation?.Dialog == dialog) operationsInvalidation = null;
             if (ReferenceEquals(operationsDialog, dialog))
             {
                 operationsDialog = null;
@@ -487,7 +386,7 @@ public sealed partial class MainWindow : Window
             PrimaryButtonText = "继续登录",
             CloseButtonText = "返回，先绑定当前账号",
         };
-        var result = FinishDesignDialog(dialog, panel, false, false);
+        (Button Choice, Button Extra) result = FinishDesignDialog(dialog, panel, false, false);
         SetLocalContent(result.Choice, "继续登录");
         SetLocalContent(result.Extra, "返回，先绑定当前账号");
         operationsDialog = dialog;
