@@ -10,12 +10,8 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Windows.UI;
 using Windows.UI.ViewManagement;
-using Gartevan.Data.Account;
 using Gartevan.Data.Network;
 using Gartevan.Domain.Entities;
-using Gartevan.Domain.Rules;
-using Gartevan.Presentation.DesignSystem;
-using Gartevan.Presentation.Support;
 using Gartevan.Presentation.Shell;
 using Windows.ApplicationModel.DataTransfer;
 
@@ -35,12 +31,11 @@ public sealed partial class MainWindow
         public StackPanel quota;
 
         /// <summary>
-        /// Loads the devices, then fully rebuilds the controls and the cards. Every branch ends
-        /// with ApplyClientContent so localized text is applied.
+        /// Loads the devices, then fully rebuilds the controls and the cards.
         /// </summary>
         internal async Task LoadDevicesAsync()
         {
-            try { data = await owner.account.DevicesAsync(scope.Session); }
+            try { data = await owner.account!.DevicesAsync(scope.Session); }
             catch (ApiException error)
             {
                 // The account or view may have changed during the request. Stale results and
@@ -48,97 +43,56 @@ public sealed partial class MainWindow
                 if (!owner.OperationsCurrent(scope)) return;
                 controls.Children.Clear();
                 list.Children.Clear();
-                controls.Children.Add(owner.LocalText(AppCopy.Text("device_load_failed", "设备状态暂时不可用"), "Headline"));
-                controls.Children.Add(owner.LocalActionRow(new Dictionary<string, RoutedEventHandler>
-                {
-                    [owner.clientLabels.TryGetValue("list_refresh.label", out string? refreshLabel)
-                        ? refreshLabel : "重新读取"] = (_, _) => owner.LoadDevices().Detach()
-                }));
+                controls.Children.Add(LocalText("设备状态暂时不可用", 16, "BydInk"));
+                controls.Children.Add(owner.LocalBusinessButton("重新读取", () => _ = LoadDevicesAsync()));
                 list.Children.Add(notice);
                 notice.Text = error.UserMessage;
-                owner.ApplyClientContent();
                 return;
             }
             if (!owner.OperationsCurrent(scope)) return;
             controls.Children.Clear();
             list.Children.Clear();
-            Grid remove = owner.DesignButton(AppCopy.Text("device_clear", "全部移除"), true);
-            remove.HorizontalAlignment = HorizontalAlignment.Left;
-            // A server clear decision, when present, overrides the local rule. Otherwise clearing
-            // is allowed when any device other than the current one exists.
-            bool usesServerAction = data.ClearAvailable?.HasDecision == true;
-            bool clearable = data.ClearAvailable?.Available ?? data.Devices.Any(device => !device.Current);
-            // With a server-driven clear, the button also stays enabled when a device carries the
-            // same action id.
-            remove.IsEnabled = clearable || (usesServerAction &&
-                data.Devices.Any(device => device.Action?.Id == data.ClearAvailable!.Value.ActionId));
-            remove.PointerPressed += (_, _) =>
+            // Clearing is allowed when any device other than the current one exists, and never
+            // includes the current device.
+            Button remove = owner.LocalBusinessButton("全部移除", () =>
             {
-                // Rechecks the scope and the enabled state at click time, because the page may
-                // have gone stale since it was built.
-                if (!owner.OperationsCurrent(scope) || !remove.IsEnabled) return;
-                if (usesServerAction)
-                {
-                    owner.ExecuteAccountAction(data.ClearAvailable!.Value.ActionId, new Dictionary<string, string>());
-                    return;
-                }
-                // The local fallback never includes the current device in a bulk remove.
-                owner.RemoveTargets(data.Devices.Where(device => !device.Current).ToArray(),
-                    AppCopy.Text("device_clear", "全部移除"), null);
-            };
+                // Rechecks the scope at click time, because the page may have gone stale since it
+                // was built.
+                if (!owner.OperationsCurrent(scope)) return;
+                _ = RemoveDevicesAsync(data.Devices.Where(device => !device.IsCurrent).ToArray());
+            }, true);
+            remove.HorizontalAlignment = HorizontalAlignment.Left;
+            remove.IsEnabled = data.Devices.Any(device => !device.IsCurrent);
             controls.Children.Add(remove);
             list.Children.Add(notice);
             if (data.Devices.Count == 0)
             {
-                SetUserText(notice, AppCopy.Text("device_empty", "没有绑定设备"));
-                owner.ApplyClientContent();
+                SetLocalText(notice, "没有绑定设备");
                 return;
             }
             foreach (AccountDevice device in data.Devices)
             {
-                Border card = new() { Background = owner.Paint("Surface"), CornerRadius = new(22),
-                    BorderThickness = new(2), BorderBrush = owner.Paint("Line"), Padding = new(16) };
+                Border card = new() { Background = Brush("PriralorSurface"), CornerRadius = new(22),
+                    BorderThickness = new(2), BorderBrush = Brush("PriralorLine"), Padding = new(16) };
                 StackPanel row = new() { Spacing = 6 };
                 StackPanel badges = new() { Orientation = Orientation.Horizontal, Spacing = 6 };
-                if (device.Current) badges.Children.Add(owner.LocalBadge(AppCopy.Text("device_current", "当前设备")));
-                badges.Children.Add(owner.LocalBadge(device.Type));
+                if (device.IsCurrent) badges.Children.Add(LocalText("当前设备", 12, "BydPrimary"));
+                badges.Children.Add(Text(device.Platform, 12, "BydPrimary"));
                 row.Children.Add(badges);
-                row.Children.Add(owner.LocalText(device.Name, "Headline"));
-                // Shows at most the first 8 characters of the UID. Shorter UIDs are shown whole.
+                row.Children.Add(Text(device.Model, 16, "BydInk"));
+                // Shows at most the first 8 characters of the id. Shorter ids are shown whole.
                 Dictionary<string, string> shortUid = new()
-                    { ["uid"] = device.Uid.Length <= 8 ? device.Uid : device.Uid[..8] };
-                owner.LocalTemplate(row, "UID {uid}", shortUid, device.Uid, "BydSecondary");
-                owner.LocalText(row, device.LastSeen == null ? device.CreatedAt :
-                    AppCopy.Options.TryGetValue("device_last_used", out string? usedTemplate)
-                        ? usedTemplate.Replace("{time}", device.LastSeen)
-                        : "上次使用 " + device.LastSeen, "BydSecondary");
-                Dictionary<string, string> subscriptionAge = new()
-                    { ["age"] = owner.ShortAge(device.SubscriptionAgeSeconds) };
-                owner.LocalTemplate(row, "订阅 {age}", subscriptionAge, null, "BydSecondary");
+                    { ["uid"] = device.Id.Length <= 8 ? device.Id : device.Id[..8] };
+                row.Children.Add(LocalTemplate("UID {uid}", shortUid, 13, "BydSecondary"));
+                row.Children.Add(LocalTemplate("上次使用 {time}", "time", device.LastActiveAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm"), 13, "BydSecondary"));
                 list.Children.Add(card);
                 card.Child = row;
-                // A per-device server action takes the place of the local rename and remove row. A
-                // Rename action is prefilled with the current name.
-                if (device.Action != null)
+                if (!device.IsCurrent)
                 {
-                    row.Children.Add(owner.LocalText(AppCopy.Localize(device.Action.Value.Summary) ?? device.Action.Value.Summary, "Caption"));
-                    row.Children.Add(owner.LocalActionRow(AppCopy.Localize(device.Action.Value.Label) ?? device.Action.Value.Label,
-                        (_, _) => owner.ExecuteAccountAction(device.Action.Value.Id, "Rename".Equals(device.Action.Value.Kind, StringComparison.Ordinal)
-                            ? new() { ["device_name"] = device.Name } : new())));
+                    row.Children.Add(owner.LocalBusinessButton("移除", () => _ = RemoveDevicesAsync([device])));
                 }
-                else if (!device.Current && device.CanRemove && string.IsNullOrEmpty(data.ClearAvailable?.ActionId))
-                {
-                    row.Children.Add(owner.LocalActionRow(new Dictionary<string, RoutedEventHandler>
-                    {
-                        [AppCopy.Text("device_rename", "重命名")] = (_, _) => owner.RenameDevice(device),
-                        [AppCopy.Text("device_remove", "移除")] = (_, _) => owner.RemoveTargets([device], AppCopy.Text("device_remove", "移除") + "“" + device.Name + "”？否则会使用会员设备额度。", null)
-                    }));
-                }
-                else if (device.Current) row.Children.Add(owner.LocalText(AppCopy.Text("device_current_hint", "如需更换当前设备，请在其他设备移除。"), "Caption"));
-                else row.Children.Add(owner.LocalText(AppCopy.Text("device_remove_locked_hint", "移除管理保持关闭时，仅支持重命名。"), "Caption"));
+                else row.Children.Add(LocalText("如需更换当前设备，请在其他设备移除。", 13, "BydSecondary"));
             }
-            SnapshotQuota(data);
-            owner.ApplyClientContent();
         }
 
         /// <summary>
@@ -149,23 +103,19 @@ public sealed partial class MainWindow
         {
             if (busy) return;
             busy = true;
-            // The scope is captured before the confirm dialog, so every later step checks against
-            // the view in which the user confirmed.
-            OperationsScope confirmScope = owner.CurrentOperationsScope();
-            if (targets.Any(device => device.Current) &&
-                await ConfirmJitterAsync(AppCopy.Text("device_current_confirm_title", "移除当前设备？"),
-                        AppCopy.Text("device_current_confirm_body", "确认后客户端会立即退出")) is not true)
-            { busy = false; return; }
+            // Every later step checks against the scope of the page on which the user chose to
+            // remove.
+            OperationsScope confirmScope = scope;
             foreach (AccountDevice device in targets)
             {
                 try
                 {
-                    await owner.account.KickDeviceAsync(device.Uid, confirmScope.Session);
+                    await owner.account!.KickDeviceAsync(device.Id, confirmScope.Session);
                 }
                 catch (ApiException error)
                 {
                     if (!owner.OperationsCurrent(confirmScope)) { busy = false; return; }
-                    SetLocalText(notice, AppCopy.Text("device_remove_failed", "移除失败") + "：" + error.UserMessage);
+                    SetLocalText(notice, "移除失败" + "：" + error.UserMessage);
                     busy = false;
                     return;
                 }
@@ -174,12 +124,12 @@ public sealed partial class MainWindow
             busy = false;
             // Removing the current device revokes its session, then signs out on the dispatcher.
             // The scope is rechecked at that point instead of reloading the list.
-            if (targets.Any(device => device.Current))
+            if (targets.Any(device => device.IsCurrent))
             {
-                await owner.account.RevokeCurrentAsync(confirmScope.Uid, confirmScope.Session);
+                await owner.account!.RevokeCurrentAsync(confirmScope.Uid, confirmScope.Session);
                 owner.DispatcherQueue.TryEnqueue(() =>
                 {
-                    if (owner.OperationsCurrent(confirmScope)) owner.SignOutToWelcome();
+                    if (owner.OperationsCurrent(confirmScope)) owner.Navigate(ShellRoute.Account);
                 });
                 return;
             }
