@@ -22,7 +22,7 @@ public sealed partial class MainWindow : Window
 	    void Tile(string icon, string title, string detail, Func<Task> open, bool enabled = true)
 	    {
 		    var index = tiles.Children.Count;
-		    // A new auto-height row is added each time a tile starts a row. With 10 tiles and 3
+		    // A new auto-height row is added each time a tile starts a row. With 12 tiles and 3
 		    // columns this makes 4 rows, and the tenth tile lands in row 3, column 0. Tiles must
 		    // be added through Tile, in order, for the indices to hold.
 		    if (index % columns == 0) tiles.RowDefinitions.Add(new() { Height = GridLength.Auto });
@@ -54,6 +54,8 @@ public sealed partial class MainWindow : Window
 	    Tile("AccountSecurity","设置", "连接、隐私与窗口设置", () => SettingsFromAccount());
 	    Tile("AccountAbout", "关于我们", "PRIRALOR · service-portal.example", () => LegalHome());
 	    Tile("AccountOrders", "兑换卡密", "已有卡密，立即兑换", () => ShowRedeemDialog());
+	    Tile("AccountSecurity", "账号概览", "查看账号信息", () => ShowAccountOverviewDialog(false));
+	    Tile("AccountAbout", "用户协议", "服务条款", () => { Navigate(ShellRoute.Terms); return Task.CompletedTask; });
     }
     private async Task ShowAccountOverviewDialog(bool exists=true)
     {
