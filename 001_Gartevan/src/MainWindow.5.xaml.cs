@@ -266,7 +266,7 @@ public sealed partial class MainWindow : Window
 		    // A late failure is dropped once the dialog no longer applies, as in RefreshSettings.
 		    void ShowError(Exception ex)
 		    {
-		    if (ReferenceEquals(account, bindingAccount) && bindingAccount.SessionGeneration == generation && !bindingLifetime.IsCancellationRequested) notice.Text = AccountError(ex);
+			    if (ReferenceEquals(account, bindingAccount) && bindingAccount.SessionGeneration == generation && !bindingLifetime.IsCancellationRequested) notice.Text = AccountError(ex);
 		    }
 		    // Failures are already shown in the notice by RefreshSettings. This catch keeps a
 		    // stray exception from escaping the async void click handler.
