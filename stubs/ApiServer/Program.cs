@@ -46,6 +46,7 @@ public static class ApiServerHost
     private static void Map(WebApplication app)
     {
         AccountEndpoints.Map(app);
+        MembershipEndpoints.Map(app);
         TestEndpoints.Map(app);
     }
 }

@@ -25,6 +25,7 @@ namespace Gartevan.Data.Network;
 /// 1004 not found, 1005 device account needs a new-account confirmation, 2011 rate limited or a task
 /// already running (with retry_after), 3001 email already registered, 3002 account deletion pending,
 /// 3801-3806 invite codes (invalid, own code, already bound, not eligible, deadline passed, nothing to claim).
+/// 3101 trial refused (used by the account or the device), 3201 order no longer open, 3301 redeem code wrong or used, 3401 channel already bound.
 /// The Date header of each reply corrects <see cref="Now"/>.
 /// </summary>
 public sealed partial class ApiClient : IDisposable
