@@ -75,7 +75,7 @@ public sealed partial class MainWindow
             dialog.Resources["ContentDialogMaxWidth"] = 560d;
             // Applies a server snapshot to the buttons and text. The detail card is rebuilt only
             // when the payment label, status or expired flag differs from what is already shown.
-            async Task Render(CheckoutSnapshot snapshot)
+            async Task Render(PayableOrder snapshot)
             {
                 current = current with { Snapshot = snapshot };
                 // Only an order still awaiting payment can be opened for payment or cancelled.
@@ -121,10 +121,9 @@ public sealed partial class MainWindow
                 // Cancellation caused by closing the dialog is not caught and propagates.
                 try
                 {
-                    // Without an idempotency key there is nothing to poll, and the order stays as
-                    // shown.
-                    var key = current.Snapshot.Current.EffectiveIdempotencyKey;
-                    if (key is not null) await Render(await repository.PollCheckout(key, lifetime.Token));
+                    // The order is polled by its id, in the session it was made for.
+                    var key = current.Snapshot.Id;
+                    if (key is not null) await Render(await repository.GetPayableOrderAsync(key, generation, lifetime.Token));
                 }
                 catch (Exception error) when (!(error is OperationCanceledException && lifetime.IsCancellationRequested))
                 {
@@ -144,18 +143,19 @@ public sealed partial class MainWindow
             // the order cannot be cancelled twice or paid mid-cancel.
             cancel.Click += async (_, _) =>
             {
-                var key = current.Snapshot.Current.EffectiveIdempotencyKey;
+                var key = current.Snapshot.Id;
                 if (key is null || working) return;
                 open.IsEnabled = refresh.IsEnabled = cancel.IsEnabled = false;
                 try
                 {
-                    await Render(await repository.CancelCheckout(key, cancelKey, lifetime.Token));
+                    await repository.CancelOrderAsync(key, cancelKey, generation, lifetime.Token);
+                    await Render(await repository.GetPayableOrderAsync(key, generation, lifetime.Token));
                 }
                 catch (Exception error) when (!(error is OperationCanceledException && lifetime.IsCancellationRequested))
                 {
                     // If the cancel request fails, the locally held checkout is shown. If there is
                     // none, a fresh poll decides the state.
-                    var snapshot = repository.Checkout(key);
+                    PayableOrder? snapshot = current;
                     if (snapshot is not null)
                         await Render(snapshot);
                     else

@@ -222,7 +222,7 @@ public sealed partial class MainWindow
         {if(account is null||loading)return;loading=true;
             try{
                 if(rows.Children.Count==0||rows.Children[0]==notice)notice.Text="正在读取订单…";
-                var page=await account.LoadOrdersAsync(cursor).ConfigureAwait(true);
+                var page=await account.OrdersAsync(cursor).ConfigureAwait(true);
                 if(page.Items.Any()&&rows.Children[0]==notice)rows.Children.Remove(notice);
                 foreach(var order in page.Items){var item=new Grid{ColumnDefinitions={
                             new(){Width=GridLength.Auto},new(){Width=new GridLength(1,GridUnitType.Star)},new(){Width=GridLength.Auto},new(){Width=GridLength.Auto}},

@@ -63,7 +63,7 @@ namespace Gartevan.Domain.Entities
     }
     public sealed record AccountDevice(string Id, string Platform, string Model, string OsVersion, string AppVersion, DateTimeOffset LastActiveAt, DateTimeOffset CreatedAt, bool IsCurrent);
     public sealed record AccountDevices(IReadOnlyList<AccountDevice> Devices, int DeviceLimit);
-    public sealed record OperationsContent(string Id, string Title, string Body, DateTimeOffset UpdatedAt, bool Read, string Link, string Category = "system")
+    public sealed record OperationsContent(string Id, string Title, string Body, DateTimeOffset UpdatedAt, bool Read, string Link, string Category = "system", string? ImageUrl = null)
     {
         /// <summary>
         /// Unknown or null categories count as "system".
