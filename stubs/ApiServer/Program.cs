@@ -47,6 +47,7 @@ public static class ApiServerHost
     {
         AccountEndpoints.Map(app);
         MembershipEndpoints.Map(app);
+        VpnEndpoints.Map(app);
         TestEndpoints.Map(app);
     }
 }
