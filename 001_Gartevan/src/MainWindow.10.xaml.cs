@@ -1,5 +1,4 @@
 using Gartevan.Data.Platform;
-using Gartevan.Data.Web;
 using Gartevan.Domain.Entities;
 using Gartevan.Presentation.Shell;
 using Microsoft.UI;

@@ -131,9 +131,18 @@ public sealed partial class MainWindow : Window
             finally{loading=false;more.IsEnabled=true;}
         }
         more.Click+=async(_,_)=>await LoadAsync();
-        ordersDialog=CommandDialog(null,"",Panel(Title("订单记录"),notice,new ScrollViewer{Content=rows,MaxHeight=360}),new Size(360,520),null);
+        ordersDialog=new ContentDialog{XamlRoot=Root.XamlRoot,Title="订单记录",
+            Content=new StackPanel{Spacing=12,MinWidth=360,Children={notice,new ScrollViewer{Content=rows,MaxHeight=360}}},
+            CloseButtonText="关闭"};SetLocalDialogTitle(ordersDialog,"订单记录");SetLocalDialogClose(ordersDialog,"关闭");
         ordersDialog.Opened+=async(_,_)=>await LoadAsync();
-        await ordersDialog.ShowAsync();
+        await ShowAccountDialogAsync(ordersDialog).ConfigureAwait(true);
+        if(continueOrderId is not null&&account?.Current is not null){
+            // The session generation ties the checkout to the session that loaded the order.
+            var generation=account.SessionGeneration;
+            try{var checkout=await account.GetPayableOrderAsync(continueOrderId,generation).ConfigureAwait(true);
+                await ShowCheckout(checkout,generation).ConfigureAwait(true);
+            }catch(Exception error){await ShowAccountInfo("订单暂时无法读取",AccountError(error));}
+        }
         return continueOrderId;
     }
 }

@@ -5,13 +5,9 @@ using System.Text.Json;
 using Gartevan.Data;
 using Gartevan.Data.Network;
 using Gartevan.Data.Repositories;
-using Gartevan.Data.Security;
 using Gartevan.Domain.Entities;
-using Gartevan.Domain.Routing;
-using Gartevan.Domain.Payments;
 using Gartevan.Presentation.Search;
 using Gartevan.Presentation.Shell;
-using Gartevan.Presentation.Updates;
 using WinRT.Interop;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Security.Cryptography;
@@ -205,65 +201,6 @@ public sealed partial class MainWindow
         await ShowAccountDialogAsync(dialog).ConfigureAwait(true);secret.Password="";
         if(state.Route==ShellRoute.Account)Navigate(ShellRoute.Account);
     }
-    private async Task ShowOrdersDialog()
-    {
-        StackPanel rows=new(){Spacing=16};var notice=LocalText("正在读取订单…",14,"PriralorSecondary");rows.Children.Add(notice);
-        var more=new Button{Content="加载更多",Visibility=Visibility.Collapsed};SetLocalContent(more,"加载更多");string? cursor=null;bool loading=false;
-        string? continueOrderId=null;
-        ContentDialog? ordersDialog=null;
-        // The load-more button always stays the last child; order rows are inserted just before
-        // it.
-        rows.Children.Add(more);more.Click+=async(_,_)=>await loadPage();
-        var dialog=new ContentDialog{XamlRoot=Root.XamlRoot,Title="订单记录",
-            Content=new ScrollViewer{Content=rows,MaxHeight=480,MinWidth=360},
-            CloseButtonText="关闭"};SetLocalDialogTitle(dialog,"订单记录");SetLocalDialogClose(dialog,"关闭");
-        dialog.Opened+=async(_,_)=>await loadPage();
-        async Task loadPage()
-        {if(account is null||loading)return;loading=true;
-            try{
-                if(rows.Children.Count==0||rows.Children[0]==notice)notice.Text="正在读取订单…";
-                var page=await account.OrdersAsync(cursor).ConfigureAwait(true);
-                if(page.Items.Any()&&rows.Children[0]==notice)rows.Children.Remove(notice);
-                foreach(var order in page.Items){var item=new Grid{ColumnDefinitions={
-                            new(){Width=GridLength.Auto},new(){Width=new GridLength(1,GridUnitType.Star)},new(){Width=GridLength.Auto},new(){Width=GridLength.Auto}},
-                        ColumnSpacing=12,Margin=new Thickness(0,0,0,4)};
-                    item.Children.Add(new Border{Background=order.IsPaid?Brush("PriralorSuccess"):Brush("PriralorSecondary"),CornerRadius=new CornerRadius(4),
-                        Width=4,Height=36,VerticalAlignment=VerticalAlignment.Center});
-                    var text=new StackPanel{Spacing=4};Grid.SetColumn(text,1);
-                    text.Children.Add(LocalText(OrderStateText(order.PaymentState)+(order.PaymentState=="superseded"?"（已由新订单取代）":""),14,"PriralorInk"));
-                    text.Children.Add(LocalText(order.SubjectKind+" · "+order.CreatedAt.LocalDateTime.ToString("yyyy 年 M 月 d 日 HH:mm"),12,"PriralorSecondary"));
-                    var price=DirectPayment.DisplayMoney(new(order.ActualAmountFen));
-                    if(order.DiscountFen>0)price+="（优惠 "+DirectPayment.DisplayMoney(new(order.DiscountFen))+"）";
-                    text.Children.Add(LocalText(price,12,"PriralorSecondary"));
-                    var amount=LocalText(DirectPayment.DisplayMoney(new(order.ActualAmountFen)),16,order.IsPaid?"PriralorSuccess":"PriralorInk");
-                    amount.VerticalAlignment=VerticalAlignment.Center;
-                    Grid.SetColumn(amount,2);
-                    item.Children.Add(amount);item.Children.Add(text);rows.Children.Insert(rows.Children.Count-1,item);
-                    if(order.PaymentState!="superseded"&&DirectPayment.CanContinue(order.PaymentState,order.ExpireAt)){
-                        var retry=new Button{Content="继续支付"};
-                        SetLocalContent(retry,"继续支付");
-                        // Payment cannot start inside this dialog, so the order id is stored and
-                        // the dialog hidden; checkout opens only after the dialog has closed.
-                        retry.Click+=(_,_)=>{continueOrderId=order.OrderId;ordersDialog?.Hide();};
-                        Grid.SetColumn(retry,3);item.Children.Add(retry);}}
-                more.Visibility=page.NextCursor is null?Visibility.Collapsed:Visibility.Visible;cursor=page.NextCursor;
-                // Two children means only the notice and the button are left, so this is the first
-                // page and it is empty.
-                if(!page.Items.Any()&&rows.Children.Count==2)notice.Text="暂无订单记录。";
-            }catch(Exception error){notice.Text=AccountError(error);}
-            finally{loading=false;}
-        }
-        ordersDialog=dialog;
-        await ShowAccountDialogAsync(dialog).ConfigureAwait(true);
-        if(continueOrderId is not null&&account?.Current is not null){
-            // The session generation ties the checkout to the session that loaded the order.
-            var generation=account.SessionGeneration;
-            try{var checkout=await account.GetPayableOrderAsync(continueOrderId,generation).ConfigureAwait(true);
-                await ShowCheckout(checkout,generation).ConfigureAwait(true);
-            }catch(Exception error){await ShowAccountInfo("订单暂时无法读取",AccountError(error));}
-        }
-    }
-
     private UIElement FavoritesPage()
     {
         StackPanel panel=new(){Spacing=14};

@@ -7,7 +7,6 @@ using Gartevan.Data.Native;
 using Gartevan.Data.Network;
 using Gartevan.Data.Repositories;
 using Gartevan.Domain.Entities;
-using Gartevan.Presentation.Native;
 using Gartevan.Presentation.Shell;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;

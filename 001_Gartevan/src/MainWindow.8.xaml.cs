@@ -1,13 +1,8 @@
-using Gartevan.Applications.Contracts;
 using Gartevan.Data.Platform;
 using Gartevan.Data.Repositories;
-using Gartevan.Data.Services;
+using Gartevan.Data.Network;
 using Gartevan.Domain.Entities;
-using Gartevan.Domain.Services;
 using Gartevan.Presentation;
-using Gartevan.Presentation.Pages;
-using Gartevan.Presentation.Pages.Components;
-using Gartevan.Presentation.Pages.Connection;
 using Microsoft.UI;
 using Microsoft.UI.Composition.SystemBackdrops;
 using Microsoft.UI.Dispatching;

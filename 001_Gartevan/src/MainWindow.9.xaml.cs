@@ -1,7 +1,6 @@
 using System.Globalization;
 using Gartevan.Data.Native;
 using Gartevan.Data.Network;
-using Gartevan.Data.Payment;
 using Gartevan.Data.Repositories;
 using Gartevan.Domain.Entities;
 using Gartevan.Presentation.Shell;

@@ -1,6 +1,4 @@
 using Gartevan;
-using Gartevan.Data.Models;
-using Gartevan.Domain.Common;
 using Gartevan.Presentation.Search;
 using Gartevan.Presentation.Shell;
 using Microsoft.UI;

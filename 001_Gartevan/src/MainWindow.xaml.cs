@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using Gartevan.Data;
-using Gartevan.Data.Secrets;
 using Gartevan.Domain.Entities;
 using Gartevan.Presentation.Shell;
 using Microsoft.UI.Input;
