@@ -12,13 +12,16 @@ namespace Gartevan;
 
 public sealed partial class MainWindow
 {
-    private async void ShowOperations()
+    /// <summary>
+    /// The Support route: FAQ search and the support tickets (list, thread, new ticket, reply),
+    /// built for PageHost.
+    /// </summary>
+    private UIElement SupportPage()
     {
         // Every await below is followed by an OperationsCurrent check, so results arriving after
         // the user has left this page are dropped.
         var scope = CurrentOperationsScope();
-        if (operationsBusy || !OperationsCurrent(scope)) return;
-        OperationsResetCore();
+        if (operationsBusy || !OperationsCurrent(scope)) return new Grid();
         SetLocalText(PageHeading, "操作与支持"); SetLocalText(PageEyebrow, ""); SetLocalText(SupportEyebrow, "");
         SetLocalText(PageSubtitle, "常见问题与客服工单"); SetLocalContent(OpenSupportButton, "客服支持", null, null); SetLocalText(SocialsTitle, "社交媒体");
         Grid? root = null, split = null; Border? right = null; OperationsStack? questions = null, ticketList = null; TextBox? search = null, title = null, message = null;
@@ -50,7 +53,7 @@ public sealed partial class MainWindow
                         // newest copy wins.
                         if (!more) faqs.Clear();
                         foreach (var item in page.Items) { faqs.RemoveAll(x => x.Id == item.Id); faqs.Add(item); }
-                        faqCursor = page.NextCursor;
+                        faqCursor = page.NextCursor ?? "";
                     }
                     catch (Exception ex) { if (!OperationsCurrent(scope)) return; faqError = AccountError(ex); }
                 }
@@ -64,7 +67,7 @@ public sealed partial class MainWindow
                         if (!OperationsCurrent(scope)) return;
                         if (!ticketMore) tickets.Clear();
                         foreach (var item in ticketPage.Items) { tickets.RemoveAll(x => x.Id == item.Id); tickets.Add(item); }
-                        ticketCursor = ticketPage.NextCursor;
+                        ticketCursor = ticketPage.NextCursor ?? "";
                     }
                     catch (Exception ex) { if (!OperationsCurrent(scope)) return; ticketError = AccountError(ex); }
                 }
@@ -80,7 +83,7 @@ public sealed partial class MainWindow
                 // The notice names only the lists that failed; it is cleared when both loads
                 // succeed.
                 if (faqError is null && ticketError is null) SetUserText(notice!, "");
-                else SetLocalTemplateParts(notice!, faqError is not null && ticketError is not null ? "常见问题：{faq_error}\n工单：{ticket_error}" : faqError is not null ? "常见问题：{faq_error}" : "工单：{ticket_error}", new(), faqError is null ? new() { ["ticket_error"] = ticketError! } : ticketError is null ? new() { ["faq_error"] = faqError } : new() { ["faq_error"] = faqError, ["ticket_error"] = ticketError });
+                else SetLocalTemplateParts(notice!, faqError is not null && ticketError is not null ? "常见问题：{faq_error}\n工单：{ticket_error}" : faqError is not null ? "常见问题：{faq_error}" : "工单：{ticket_error}", new Dictionary<string, string>(), faqError is null ? new Dictionary<string, string> { ["ticket_error"] = ticketError! } : ticketError is null ? new Dictionary<string, string> { ["faq_error"] = faqError } : new Dictionary<string, string> { ["faq_error"] = faqError, ["ticket_error"] = ticketError });
                 RefreshQuestions(); RefreshTickets(); RenderTicket();
             }
             catch (Exception ex) { if (OperationsCurrent(scope)) SetLocalText(notice!, AccountError(ex)); }
@@ -92,37 +95,23 @@ public sealed partial class MainWindow
             // Search only filters FAQs already loaded, which is why the empty text reads "no match
             // among loaded questions" when there are FAQs.
             var query = search!.Text.Trim();
-            foreach (var faq in faqs.Where(x => query.Length == 0 || x.Title.Contains(query, StringComparison.OrdinalIgnoreCase) || x.Body.Contains(query, StringComparison.OrdinalIgnoreCase)).ToArray())
+            foreach (var faq in faqs.Where(x => FaqMatches(x, query)).ToArray())
             {
                 var button = OperationsButton($"{faq.Title}  ›", () => ShowFaq(faq), false); button.HorizontalAlignment = HorizontalAlignment.Stretch; button.HorizontalContentAlignment = HorizontalAlignment.Left; questions.Children.Add(button);
             }
-            if (!faqs.Any(x => query.Length == 0 || x.Title.Contains(query, StringComparison.OrdinalIgnoreCase) || x.Body.Contains(query, StringComparison.OrdinalIgnoreCase))) questions.Children.Add(LocalText(faqs.Count == 0 ? "暂无常见问题。" : "当前已加载的问题中暂无匹配项。", 14, "PriralorSecondary"));
+            if (!faqs.Any(x => FaqMatches(x, query))) questions.Children.Add(LocalText(faqs.Count == 0 ? "暂无常见问题。" : "当前已加载的问题中暂无匹配项。", 14, "PriralorSecondary"));
             // An empty cursor means there is no further page, so the load-more button is hidden.
             if (faqCursor.Length > 0) questions.Children.Add(LocalBusinessButton("加载更多问题", () => _ = LoadFaqAsync(more: true), false));
         }
-        async Task ShowFaq(OperationsContent faq)
-        {
-            var dialog = new ContentDialog { XamlRoot = root!.XamlRoot, Title = faq.Title, CloseButtonText = Loc("关闭"), DefaultButton = ContentDialogButton.Close };
-            var stack = new StackPanel { Spacing = 12 };
-            var body = Text(faq.Body, 14, "PriralorSecondary");
-            body.IsTextSelectionEnabled = true; body.MaxWidth = 520; body.TextWrapping = TextWrapping.Wrap;
-            stack.Children.Add(body);
-            if (!string.IsNullOrWhiteSpace(faq.ImageUrl))
-            {
-                var image = new Microsoft.UI.Xaml.Controls.Image { MaxHeight = 220, Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Left };
-                Core.Presentation.HttpsImageLoader.TryAttach(image, faq.ImageUrl);
-                stack.Children.Add(image);
-            }
-            dialog.Content = new ScrollViewer { Content = stack, MaxHeight = 360 };
-            await dialog.ShowAsync();
-        }
+        // The detail dialog (with the FAQ image) is CustomerServiceAsync in MainWindow.6.
+        Task ShowFaq(OperationsContent faq) => CustomerServiceAsync(faq, busy, scope);
         void RefreshTickets()
         {
             ticketList!.Children.Clear(); ticketList.Children.Add(LocalText("我的工单", 16, "PriralorInk"));
             // Ignored while busy, so the selection and key can't change under a running request.
             ticketList.Children.Add(LocalBusinessButton("新建工单", () => { if (busy) return; selected = null; title!.Text = ""; message!.Text = ""; writeKey = Guid.NewGuid().ToString("D"); RenderTicket(); }, false)); foreach (var ticket in tickets)
             {
-                var button = OperationsButton("", () => { if (busy) return; selected = ticket.Id; message!.Text = ""; writeKey = Guid.NewGuid().ToString("D"); RenderTicket(); }, false); SetLocalContent(button, "{title} · {status}", new() { ["title"] = ticket.Title }, new() { ["status"] = Ov(ticket.Status) }); button.HorizontalAlignment = HorizontalAlignment.Stretch; button.HorizontalContentAlignment = HorizontalAlignment.Left;
+                var button = OperationsButton("", () => SelectTicket(ticket, busy, ref selected, message!, ref writeKey, RenderTicket), false); SetLocalContent(button, "{title} · {status}", new Dictionary<string, string> { ["title"] = ticket.Title }, new Dictionary<string, string> { ["status"] = Ov(ticket.Status) }); button.HorizontalAlignment = HorizontalAlignment.Stretch; button.HorizontalContentAlignment = HorizontalAlignment.Left;
                 ticketList.Children.Add(button);
             }
             if (tickets.Count == 0) ticketList.Children.Add(LocalText("暂无工单。", 14, "PriralorSecondary"));
@@ -138,11 +127,11 @@ public sealed partial class MainWindow
             else
             {
                 SetUserText(heading!, current.Title);
-                SetLocalTemplateParts(stateLabel!, "{status} · 点击刷新获取最新回复", new(), new(){["status"]=Ov(current.Status)});
+                SetLocalTemplateParts(stateLabel!, "{status} · 点击刷新获取最新回复", new Dictionary<string, string>(), new Dictionary<string, string> { ["status"]=Ov(current.Status)});
             }
             foreach (var message in current?.Messages ?? Array.Empty<TicketMessage>())
             {
-                var stack = new StackPanel { Spacing = 4 }; stack.Children.Add(LocalTemplateParts("{role} · {time}", new(){["time"]=message.At.ToLocalTime().ToString("MM-dd HH:mm")}, new(){["role"]=message.Role == "support" ? "客服" : "我"}, 13, "PriralorSecondary")); var content = Text(message.Text, 14, "PriralorInk"); content.IsTextSelectionEnabled = true; stack.Children.Add(content);
+                var stack = new StackPanel { Spacing = 4 }; stack.Children.Add(LocalTemplateParts("{role} · {time}", new Dictionary<string, string> { ["time"]=message.At.ToLocalTime().ToString("MM-dd HH:mm")}, new Dictionary<string, string> { ["role"]=message.Role == "support" ? "客服" : "我"}, 13, "PriralorSecondary")); var content = Text(message.Text, 14, "PriralorInk"); content.IsTextSelectionEnabled = true; stack.Children.Add(content);
                 var bubble = Card(stack, 12); bubble.CornerRadius = new(14); bubble.Background = message.Role == "user" ? Brush("PriralorTint") : Brush("PriralorBackground"); thread!.Children.Add(bubble);
             }
             SetLocalContent(send!, current is null ? "提交工单" : "发送回复", null, null);
@@ -167,7 +156,7 @@ public sealed partial class MainWindow
                 }
                 selected = id; message.Text = ""; writeKey = Guid.NewGuid().ToString("D"); ok = true; SetUserText(notice!, ""); SetLocalText(successNotice!, "已发送。");
             }
-            catch (Exception ex) { if (OperationsCurrent(scope)) SetLocalTemplateParts(notice!, "{error} 可保留原内容重试。", new(), new() { ["error"] = AccountError(ex) }); }
+            catch (Exception ex) { if (OperationsCurrent(scope)) SetLocalTemplateParts(notice!, "{error} 可保留原内容重试。", new Dictionary<string, string>(), new Dictionary<string, string> { ["error"] = AccountError(ex) }); }
             finally { CheckOperationsPageEnd(scope); busy = false; send.IsEnabled = true; title.IsEnabled = true; message.IsEnabled = true; ticketList!.IsEnabled = true; }
             // The reload runs after the finally block has cleared busy; otherwise LoadFaqAsync
             // would see busy and return without fetching. preserveSuccess keeps the "sent" notice
@@ -179,23 +168,23 @@ public sealed partial class MainWindow
         void Layout() { bool narrow = root!.ActualWidth < 900; split!.ColumnDefinitions.Clear(); split.RowDefinitions.Clear(); split.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) }); if (!narrow) split.ColumnDefinitions.Add(new() { Width = new(380) }); split.RowDefinitions.Add(new() { Height = new(1, GridUnitType.Star) }); if (narrow) split.RowDefinitions.Add(new() { Height = new(1, GridUnitType.Star) }); Grid.SetColumn(right!, narrow ? 0 : 1); Grid.SetRow(right!, narrow ? 1 : 0); }
         try
         {
-        Content = root = new Grid { RowSpacing = 12, ColumnSpacing = 16, Padding = new(24), Background = Brush("PriralorBackground") };
+        root = new Grid { RowSpacing = 12, ColumnSpacing = 16, Padding = new(24), Background = Brush("PriralorBackground") };
         root.RowDefinitions.Add(new() { Height = new(1, GridUnitType.Star) });
-        split = new() { ColumnSpacing = 16 }; search = new(); search.TextChanged += (_, _) => RefreshQuestions(); search.PlaceholderText = Loc("搜索常见问题");
+        split = new() { ColumnSpacing = 16 }; search = new(); search.TextChanged += (_, _) => RefreshQuestions(); search.PlaceholderText = L("搜索常见问题");
         questions = new(); var questionsScroll = new ScrollViewer { Content = questions, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         var leftCard = Card(new StackPanel { Spacing = 12, Children = { LocalText("常见问题", 18, "PriralorInk"), search, questionsScroll } }, 18);
         right = new() { CornerRadius = new(18), Background = Brush("PriralorBackground"), BorderThickness = new(1), BorderBrush = Brush("PriralorBorder"), Padding = new(18) };
         // Any edit while idle gets a new write key, so changed content is never sent under a key
         // already used for different text. While busy the key is left alone so the in-flight
         // request keeps its key.
-        title = new TextBox(); title.TextChanged += (_, _) => { if (!busy) writeKey = Guid.NewGuid().ToString("D"); }; title.PlaceholderText = Loc("标题");
-        message = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 140 }; message.TextChanged += (_, _) => { if (!busy) writeKey = Guid.NewGuid().ToString("D"); }; message.PlaceholderText = Loc("描述问题");
-        heading = Text("提交客服工单", 18, "PriralorInk", FontWeights.SemiBold); stateLabel = LocalText("发送后由客服处理，回复状态以后台更新为准。", 13, "PriralorSecondary");
+        title = new TextBox(); title.TextChanged += (_, _) => { if (!busy) writeKey = Guid.NewGuid().ToString("D"); }; title.PlaceholderText = L("标题");
+        message = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 140 }; message.TextChanged += (_, _) => { if (!busy) writeKey = Guid.NewGuid().ToString("D"); }; message.PlaceholderText = L("描述问题");
+        heading = Text("提交客服工单", 18, "PriralorInk"); heading.FontWeight = FontWeights.SemiBold; stateLabel = LocalText("发送后由客服处理，回复状态以后台更新为准。", 13, "PriralorSecondary");
         notice = Text("", 13, "PriralorSecondary"); successNotice = Text("", 13, "PriralorInk");
         ticketList = new();
         thread = new();
         var threadScroll = new ScrollViewer { Content = thread, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        send = new Button(); SetLocalContent(send, "提交工单", null, null); send.Style = styling.BusinessUserFlowActionButtonStyle; send.HorizontalAlignment = HorizontalAlignment.Stretch; send.Click += async (_, _) => await SubmitAsync();
+        send = new Button(); SetLocalContent(send, "提交工单", null, null); send.HorizontalAlignment = HorizontalAlignment.Stretch; send.Click += async (_, _) => await SubmitAsync();
         var rightStack = new StackPanel { Spacing = 12 };
         rightStack.Children.Add(LocalText("我的工单", 18, "PriralorInk"));
         rightStack.Children.Add(ticketList);
@@ -212,5 +201,6 @@ public sealed partial class MainWindow
         }
         catch (Exception) { if (OperationsCurrent(scope) && notice is not null) SetLocalText(notice, "操作与支持未能完整加载。"); }
         finally { CheckOperationsPageEnd(scope); }
+        return root ?? new Grid();
     }
 }

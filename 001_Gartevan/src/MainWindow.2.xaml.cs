@@ -27,22 +27,9 @@ public sealed partial class MainWindow
             checkoutDialogOpen ||
             promotionDialogOpen ||
             trialDialogOpen) return;
-        // Holds the account captured at open, so polls and cancels keep using it even if the field
-        // later changes.
-        var repository = account;
         checkoutDialogOpen = true;
-        var lifetime = new CancellationTokenSource();
         try
         {
-            var current = initial;
-            var closed = false;
-            var working = false;
-            var lastPoll = DateTimeOffset.MinValue;
-            string? renderedPayment = null;
-            string? renderedStatus = null;
-            var renderedExpired = false;
-            // Made once per dialog, so every cancel attempt in this dialog sends the same key.
-            var cancelKey = Guid.NewGuid().ToString("N");
             // Keeps the width between 260 and 440, e.g. a 700-wide root gives min(440, 604) = 440.
             var body = new StackPanel { Spacing = 12, MinWidth = Math.Max(260, Math.Min(440, Root.ActualWidth - 96)) };
             body.Children.Add(LocalText("订单付款", 22));
@@ -50,174 +37,13 @@ public sealed partial class MainWindow
             body.Children.Add(LocalPlanDuration(initial.Snapshot.DurationDays, initial.Snapshot.BonusDays, 14, "PriralorSecondary"));
             body.Children.Add(Text($"{(decimal)initial.Snapshot.AmountCents / 100m:0.00} {initial.Snapshot.Currency}", 26));
             body.Children.Add(LocalTemplate("订单号 {number}", "number", initial.Snapshot.Number, 12, "PriralorSecondary"));
-            var status = LocalText("正在确认付款信息…", 14, "PriralorSecondary");
-            body.Children.Add(status);
-            var details = new StackPanel { Spacing = 8 };
-            body.Children.Add(Card(details, 16));
-            var notice = LocalText("到账与会员开通状态以服务端确认为准。", 12, "PriralorSecondary");
-            body.Children.Add(notice);
-            var open = LocalDesignAction("前往支付", primary: true);
-            var refresh = LocalDesignAction("刷新付款状态");
-            var cancel = LocalDesignAction("取消订单");
-            var pay = LocalDesignAction("稍后支付");
-            foreach (var button in new[] { open, refresh, cancel, pay })
-                body.Children.Add(button);
-            var dialog = new ContentDialog
-            {
-                XamlRoot = Root.XamlRoot,
-                Content = new ScrollViewer
-                {
-                    Content = body,
-                    MaxHeight = Math.Max(250, Root.ActualHeight - 120)
-                }
-            };
-            dialog.Resources["ContentDialogCornerRadius"] = new CornerRadius(24);
-            dialog.Resources["ContentDialogMaxWidth"] = 560d;
-            // Applies a server snapshot to the buttons and text. The detail card is rebuilt only
-            // when the payment label, status or expired flag differs from what is already shown.
-            async Task Render(PayableOrder snapshot)
-            {
-                current = current with { Snapshot = snapshot };
-                // Only an order still awaiting payment can be opened for payment or cancelled.
-                var canCancel = snapshot.Current.Status == "awaiting_payment";
-                open.IsEnabled = canCancel && snapshot.PaymentUrl is not null;
-                // Refresh stays available until the order reaches a terminal status.
-                refresh.IsEnabled = !snapshot.Current.IsTerminal;
-                cancel.IsEnabled = canCancel;
-                refresh.Content = WindowsClientText.Copy("刷新付款状态");
-                if (status is TextBlock statusText) SetLocalText(statusText, CheckoutStatusLabel(snapshot.Current.Status));
-                // Counts as expired only while still awaiting payment and the expiry time has
-                // passed. An order with no expiry never expires here.
-                var expired = canCancel && snapshot.ExpiresAtMilliseconds is long expiry
-                    && DateTimeOffset.UtcNow >= DateTimeOffset.FromUnixTimeMilliseconds(expiry);
-                notice.Text = snapshot.Current.Status == "cancelled"
-                    ? "订单已取消。" : expired ? "订单已超时，请重新购买。" : "到账与会员开通状态以服务端确认为准。";
-                var payment = CheckoutPaymentLabel(snapshot.Snapshot.PaymentMethod, snapshot.Snapshot.AmountCents, snapshot.Snapshot.Currency);
-                // Skips the rebuild when nothing shown has changed, so the one-second tick and
-                // repeated polls do not rebuild the card.
-                if (renderedPayment != payment || renderedStatus != snapshot.Current.Status
-                    || renderedExpired != expired)
-                {
-                    details.Children.Clear();
-                    details.Children.Add(LocalText("支付方式"));
-                    details.Children.Add(LocalText(payment, 13, "PriralorInk"));
-                    if (snapshot.Current.Status == "cancelled") details.Children.Add(LocalText("订单已取消"));
-                    if (expired) details.Children.Add(LocalText("订单已超时"));
-                    renderedPayment = payment;
-                    renderedStatus = snapshot.Current.Status;
-                    renderedExpired = expired;
-                }
-            }
-            // Polls run one at a time. The tick and the refresh button both call this, and a call
-            // made while one is in flight returns at once.
-            async Task Poll()
-            {
-                if (working) return;
-                working = true;
-                // Set before the request, so the five-second spacing in the tick is measured from
-                // the start of a poll, failed ones included.
-                lastPoll = DateTimeOffset.UtcNow;
-                // A failure shows a polling message and leaves the last snapshot in place.
-                // Cancellation caused by closing the dialog is not caught and propagates.
-                try
-                {
-                    // The order is polled by its id, in the session it was made for.
-                    var key = current.Snapshot.Id;
-                    if (key is not null) await Render(await repository.GetPayableOrderAsync(key, generation, lifetime.Token));
-                }
-                catch (Exception error) when (!(error is OperationCanceledException && lifetime.IsCancellationRequested))
-                {
-                    notice.Text = ClientMessages.Polling();
-                }
-                finally { working = false; }
-            }
-            async void Open(object sender, RoutedEventArgs args)
-            {
-                // Only an absolute URL is launched. A missing or relative one does nothing.
-                if (Uri.TryCreate(current.Snapshot.PaymentUrl, UriKind.Absolute, out var target))
-                    await Windows.System.Launcher.LaunchUriAsync(target);
-            }
-            open.Click += Open;
-            refresh.Click += async (_, _) => await Poll();
-            // Cancel needs a key and no poll in flight. All three buttons are disabled first so
-            // the order cannot be cancelled twice or paid mid-cancel.
-            cancel.Click += async (_, _) =>
-            {
-                var key = current.Snapshot.Id;
-                if (key is null || working) return;
-                open.IsEnabled = refresh.IsEnabled = cancel.IsEnabled = false;
-                try
-                {
-                    await repository.CancelOrderAsync(key, cancelKey, generation, lifetime.Token);
-                    await Render(await repository.GetPayableOrderAsync(key, generation, lifetime.Token));
-                }
-                catch (Exception error) when (!(error is OperationCanceledException && lifetime.IsCancellationRequested))
-                {
-                    // If the cancel request fails, the locally held checkout is shown. If there is
-                    // none, a fresh poll decides the state.
-                    PayableOrder? snapshot = current;
-                    if (snapshot is not null)
-                        await Render(snapshot);
-                    else
-                    {
-                        await Poll();
-                        // Re-enables after a failed cancel. Cancel comes back only if the order is
-                        // still awaiting payment, and the open button is left as the poll set it.
-                        open.IsEnabled = refresh.IsEnabled = true;
-                        cancel.IsEnabled = current.Snapshot.Current.Status == "awaiting_payment";
-                    }
-                }
-            };
-            // Marks the dialog closed before hiding, so a tick already queued does not start
-            // another poll.
-            pay.Click += (_, _) => { closed = true; dialog.Hide(); };
-            var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-            timer.Tick += async (_, _) =>
-            {
-                // Milliseconds left before expiry, or 0 when there is no expiry. For example,
-                // 125000 ms shows 2 minutes and 05 seconds.
-                var expires = current.Snapshot.ExpiresAtMilliseconds is long e ? e - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() : 0;
-                var canCancel = current.Snapshot.Current.Status == "awaiting_payment";
-                status.Text = CheckoutStatusLabel(current.Snapshot.Current.Status) + (canCancel && expires > 0 ? " · " + L("剩余 {minutes} 分 {seconds} 秒").Replace("{minutes}", (expires / 60000).ToString("0")).Replace("{seconds}", ((expires / 1000) % 60).ToString("00")) : "");
-                // Once the countdown reaches zero, the expired notice is shown without waiting for
-                // the server.
-                if (canCancel && expires <= 0) notice.Text = ClientMessages.CheckoutExpired;
-                var expired = canCancel && expires <= 0;
-                if (renderedExpired != expired)
-                {
-                    // Adds the expired line only after Render has built the card at least once, so
-                    // it is never added to an empty card.
-                    if (expired && renderedPayment is not null) details.Children.Add(LocalText("订单已超时"));
-                    renderedExpired = expired;
-                }
-                // Auto-polls at most every five seconds, and only while the dialog is open and the
-                // order is awaiting payment.
-                if (!closed && canCancel && DateTimeOffset.UtcNow - lastPoll >= TimeSpan.FromSeconds(5)) await Poll();
-            };
-            dialog.Opened += (_, _) => timer.Start();
-            // The same cleanup runs here and after ShowAccountDialogAsync returns. Every step
-            // repeats without harm, so running both is fine.
-            dialog.Closing += (_, _) =>
-            {
-                closed = true;
-                timer.Stop();
-                // Cancels any poll or cancel request still in flight for this dialog.
-                lifetime.Cancel();
-                checkoutDialogOpen = false;
-            };
-            try { await ShowAccountDialogAsync(dialog); }
-            finally
-            {
-                closed = true;
-                timer.Stop();
-                lifetime.Cancel();
-                checkoutDialogOpen = false;
-            }
+            // The payment part (countdown, polling, web payment and USDT, cancel with its key,
+            // refresh) is the member payment dialog of MainWindow.8, on this same session.
+            await ShowMemberPayment(initial, generation, body);
         }
         finally
         {
-            // Disposed only after both cleanup paths have cancelled it.
-            lifetime.Dispose();
+            checkoutDialogOpen = false;
         }
     }
 

@@ -118,50 +118,13 @@ public sealed partial class MainWindow : Window
         var viewGeneration = operationsViewGeneration;
         var sourceBrowser = browser;
         var browserGeneration = browser?.OwnedModalGeneration ?? 0;
-        DispatcherQueue.TryEnqueue(async () =>
+        // The queued run re-checks these captures (with the operations view and the browser
+        // identity) and carries out the action; see DesktopHotkeyInvocation in MainWindow.9.
+        var invocation = new DesktopHotkeyInvocation { owner = this, generation = generation, viewGeneration = viewGeneration, sourceBrowser = sourceBrowser, browserGeneration = browserGeneration, action = action };
+        DispatcherQueue.TryEnqueue(() =>
         {
-            if (hotkeysClosed || Content is not FrameworkElement root || root.XamlRoot is null || generation != hotkeyGeneration || HotkeyModalOpen || sourceBrowser?.OwnedModalGeneration != browserGeneration) return;
-            switch (action)
-            {
-                case DesktopHotkeyAction.ToggleConnection:
-                    if (!IsOperationsRoute(state.Route) && !vpn.Busy) ToggleVpnFromCommand();
-                    break;
-                case DesktopHotkeyAction.ToggleWindow:
-                    // When the window is visible but inactive or minimized, the key brings it
-                    // forward. Only a window that is already active in front falls through to the
-                    // restore-all path.
-                    if (AppWindow.IsVisible && (!IsActive || WindowState == WindowState.Minimized)) { RestoreFromTray(); break; }
-                    minimizePending = false;
-                    foreach (var window in WindowHelper.GetAllWindows()) window.RestoreFromTray();
-                    if (hiddenToTray) Hide();
-                    break;
-                case DesktopHotkeyAction.AutoFastest:
-                    // With a recommended line available and the VPN idle, the key restarts the VPN
-                    // in place. Otherwise it falls back to opening the VPN control page.
-                    if (!IsOperationsRoute(state.Route) && !vpn.Busy && vpn.RecommendLine().HasValue) { vpn.RestartVpn(false, VpnLaunchSource.TrayCommand); break; }
-                    minimizePending = false;
-                    foreach (var window in WindowHelper.GetAllWindows()) window.RestoreFromTray();
-                    if (hiddenToTray) Hide();
-                    Navigate(ShellRoute.Vpn); ControlToolbarPanel.Visibility = Visibility.Visible;
-                    break;
-                case DesktopHotkeyAction.OpenSearch:
-                    if (state.Route == ShellRoute.Browser) browser?.FocusUrlBar();
-                    break;
-                case DesktopHotkeyAction.NewPrivateTab:
-                    minimizePending = false;
-                    foreach (var window in WindowHelper.GetAllWindows()) window.RestoreFromTray();
-                    if (hiddenToTray) Hide();
-                    Navigate(ShellRoute.Browser); browser?.NewIncognitoTab();
-                    break;
-                case DesktopHotkeyAction.Speedtest:
-                    minimizePending = false;
-                    foreach (var window in WindowHelper.GetAllWindows()) window.RestoreFromTray();
-                    if (hiddenToTray) Hide();
-                    // Awaited inside the dispatcher lambda, so an exception from the speed test
-                    // surfaces on the UI thread instead of being observed here.
-                    Navigate(ShellRoute.Speedtest); await speedtestCtrl.StartSpeedTestAsync();
-                    break;
-            }
+            if (hotkeysClosed || Content is not FrameworkElement root || root.XamlRoot is null) return;
+            invocation.Run();
         });
     }
 
@@ -185,23 +148,10 @@ public sealed partial class MainWindow : Window
             IsEnabled = hotkeysReady && hotkeysReadable && hotkeyRegistrar is not null && !hotkeysSaving
         };
         WindowsClientText.Bind(enabled, "开", (target, value) => { var control = (ToggleSwitch)target; control.OnContent = value; control.OffContent = L("关"); }, "text", null, null);
-        enabled.Toggled += async (_, _) =>
-        {
-            // Turning the switch off needs confirmation, while turning it on does not. Leaving the
-            // page or cancelling the dialog snaps the switch back to the stored value.
-            if (!pageCurrent() || !enabled.IsOn && !await L("启用全局快捷键", "关闭后所有快捷键会停止工作，VPN 连接不会中断。", "取消", "关闭"))
-            {
-                if (pageCurrent()) { enabled.IsOn = hotkeyPreferences.Enabled; notice("未保存设置"); }
-                return;
-            }
-            // WithEnabled keeps the existing bindings and changes only the flag.
-            try { await SaveDesktopHotkeys(hotkeyPreferences.WithEnabled(enabled.IsOn)); notice("设置已保存"); }
-            catch (DesktopHotkeyConflictException) { notice("快捷键已被占用"); }
-            catch (Exception) { notice("未保存设置"); }
-            // Re-rendering rebuilds the page from hotkeyPreferences, so the switch and rows always
-            // match whatever was actually saved, whether the save succeeded or failed.
-            render();
-        };
+        // The handlers (confirmation, save, error notices, re-render) live in
+        // DesktopHotkeySettingsPage and DesktopHotkeyRow (MainWindow.9).
+        var page = new DesktopHotkeySettingsPage { owner = this, pageCurrent = pageCurrent, enabled = enabled, notice = notice, render = render };
+        enabled.Toggled += page.EnabledToggled;
         group.Children.Add(row("启用全局快捷键", "在其他应用或窗口隐藏时也能使用。", enabled));
         if (!hotkeysReady) group.Children.Add(LocalText("正在读取", 13, "PriralorSecondary"));
         if (hotkeyNotice is not null) group.Children.Add(LocalText(hotkeyNotice, 13, "PriralorSecondary"));
@@ -216,15 +166,9 @@ public sealed partial class MainWindow : Window
             // Clear is offered only for an action that has a binding, because clearing an unbound
             // action would save identical preferences.
             clearButton.IsEnabled = enabled.IsEnabled && hotkeyPreferences.Bindings.ContainsKey(action);
-            recordButton.Click += (_, _) => _ = RecordDesktopHotkey(action, pageCurrent);
-            clearButton.Click += async (_, _) =>
-            {
-                if (!pageCurrent() || !await L("清除全局快捷键", "清除后保留其他已设置的快捷键组合。", "取消", "清除")) return;
-                // A null binding removes only this action and leaves the other chords in place.
-                try { await SaveDesktopHotkeys(hotkeyPreferences.WithBinding(action, null)); notice("设置已保存"); }
-                catch (Exception) { notice("未保存设置"); }
-                render();
-            };
+            var hotkeyRow = new DesktopHotkeyRow { page = page, action = action, record = recordButton, clear = clearButton };
+            recordButton.Click += hotkeyRow.RecordClick;
+            clearButton.Click += hotkeyRow.ClearClick;
             actions.Children.Add(recordButton);
             actions.Children.Add(clearButton);
             group.Children.Add(row(HotkeyTitle(action), hotkeyPreferences.Bindings.TryGetValue(action, out var binding) ? binding.ToString() : "未设置", actions));
@@ -232,15 +176,8 @@ public sealed partial class MainWindow : Window
         var reset = LocalButton("恢复默认快捷键", () => { }, false);
         reset.Name = "GlobalHotkeysReset";
         reset.IsEnabled = enabled.IsEnabled;
-        reset.Click += async (_, _) =>
-        {
-            if (!pageCurrent() || !await L("恢复默认快捷键", "恢复默认会关闭全局快捷键，并还原窗口和 VPN 的预设组合。", "取消", "恢复")) return;
-            // Per the confirmation text, the defaults turn global hotkeys off and restore the
-            // preset window and VPN chords.
-            try { await SaveDesktopHotkeys(DesktopHotkeyPreferences.Default); notice("已恢复默认"); }
-            catch (Exception) { notice("未保存设置"); }
-            render();
-        };
+        page.reset = reset;
+        reset.Click += page.ResetClick;
         group.Children.Add(reset);
         group.Children.Add(LocalText("恢复默认会关闭全局快捷键，并还原窗口和 VPN 的预设组合。", 13, "PriralorSecondary"));
     }
@@ -271,9 +208,12 @@ public sealed partial class MainWindow : Window
         SetLocalDialogTitle(dialog, "录制全局快捷键", null);
         SetLocalDialogPrimary(dialog, "保存");
         SetLocalDialogClose(dialog, "取消");
+        var recorder = new DesktopHotkeyRecorder { owner = this, current = current, action = action, input = input, hint = hint, dialog = dialog };
         input.KeyDown += (_, args) =>
         {
             var key = args.Key;
+            // Tab and Escape pass through so focus moves and the dialog can close.
+            if (key is DesktopChar.Tab or DesktopChar.Escape) return;
             // Every key is marked handled, so keystrokes never reach the read-only box or trigger
             // dialog shortcuts.
             args.Handled = true;
@@ -289,10 +229,12 @@ public sealed partial class MainWindow : Window
             // Bare F12 and the Windows keys are ignored, as are combinations whose flags do not
             // form a single defined DesktopHotkeyModifiers value.
             if ((key == DesktopChar.F12 && (modifiers & ~DesktopHotkeyModifiers.Window) == DesktopHotkeyModifiers.None) || key is DesktopChar.LeftWindows or DesktopChar.RightWindows || !Enum.IsDefined(typeof(DesktopHotkeyModifiers), (int)modifiers)) return;
-            input.Text = new DesktopHotkeyChord(modifiers, key).ToString();
-            recorded = new DesktopHotkeyChord(modifiers, key);
-            // The chord runs through the same parser used for stored settings. A chord the parser
+            // The recorder refuses a chord another action already holds (WithBinding), then the
+            // chord runs through the same parser used for stored settings. A chord the parser
             // would drop from the bindings cannot be saved, so save and load accept the same set.
+            recorder.Record((uint)modifiers, (uint)key);
+            recorded = recorder.recorded;
+            if (recorded is null) return;
             dialog.IsPrimaryButtonEnabled = DesktopHotkeyPreferences.Parse($$$"""{"version":1,"enabled":true,"bindings":{"{{{action}}}":"{{{recorded}}}"}}""").Bindings.ContainsKey(action);
             hint.Text = dialog.IsPrimaryButtonEnabled ? "" : L("需要包含 Ctrl 或 Alt");
         };
@@ -303,6 +245,9 @@ public sealed partial class MainWindow : Window
             // A chord that arrives after this dialog stopped being the operations dialog is
             // discarded.
             if (operationsDialog != dialog) return;
+            // Only while this window is in front and the recording box has focus.
+            recorder.PreviewChord(chord);
+            if (recorder.recorded is not { } previewed || previewed != chord) return;
             recorded = chord;
             input.Text = chord.ToString();
             dialog.IsPrimaryButtonEnabled = DesktopHotkeyPreferences.Parse($$$"""{"version":1,"enabled":true,"bindings":{"{{{action}}}":"{{{chord}}}"}}""").Bindings.ContainsKey(action);
@@ -316,7 +261,7 @@ public sealed partial class MainWindow : Window
         operationsDialog = dialog;
         try
         {
-            dialog.Opened += (_, _) => input.Focus(FocusState.Programmatic);
+            dialog.Opened += recorder.DialogOpened;
             saved = await ShowClientDialogAsync(dialog, true) == ContentDialogResult.Primary;
         }
         finally
@@ -386,24 +331,26 @@ public sealed partial class MainWindow : Window
         // close() returning true means a programmatic close, which is always allowed.
         dialog.Closing += (_, args) => { var current = bound ? profile.OfferingCode == input.Text.Trim() : repository.Current?.Uid == uid; if (!close() && (busy || !current)) args.Cancel = true; };
         ownerTimer.Tick += OwnerTick;
+        // Restarts the focus keeper after a bind or claim changed which controls are enabled.
+        void ScheduleFocusRefresh() { ownerTimer.Tick -= OwnerTick; ownerTimer.Tick += OwnerTick; ownerTimer.Start(); }
         bool Current() => !closed && operationsViewGeneration == view && operationsDialog == dialog && repository.Current?.Uid == uid && repository.SessionGeneration == generation;
         async Task Bind()
         {
             if (busy || !Current()) return;
-            busy = true; Playbill.ScheduleFocusRefresh(); notice.Text = "正在绑定"; bind.IsEnabled = claim.IsEnabled = input.IsEnabled = dialog.IsPrimaryButtonEnabled = false;
+            busy = true; ScheduleFocusRefresh(); notice.Text = "正在绑定"; bind.IsEnabled = claim.IsEnabled = input.IsEnabled = dialog.IsPrimaryButtonEnabled = false;
             // The bind succeeded, so busy is cleared before close(), which would otherwise refuse
             // to hide the dialog.
             try { await repository.BindInviteFriendCodeAsync(input.Text, generation, lifetime.Token); if (!Current()) throw new OperationCanceledException(); bound = true; profileChanged = true; busy = false; close(); }
             catch (OperationCanceledException) when (!Current()) { }
-            catch (Exception error) { if (!Current()) throw new OperationCanceledException(); notice.Text = InviteError(error); bind.IsEnabled = claim.IsEnabled = input.IsEnabled = dialog.IsPrimaryButtonEnabled = true; busy = false; Playbill.ScheduleFocusRefresh(); if (VisualTreeHelper.GetOpenPopupsForXamlRoot(Root.XamlRoot).Count == 0) { if (!Focus(FocusState.Programmatic)) input.Focus(FocusState.Programmatic); } }
+            catch (Exception error) { if (!Current()) throw new OperationCanceledException(); notice.Text = InviteError(error); bind.IsEnabled = claim.IsEnabled = input.IsEnabled = dialog.IsPrimaryButtonEnabled = true; busy = false; ScheduleFocusRefresh(); if (VisualTreeHelper.GetOpenPopupsForXamlRoot(Root.XamlRoot).Count == 0) { if (!Root.Focus(FocusState.Programmatic)) input.Focus(FocusState.Programmatic); } }
         }
         async Task Claim()
         {
             if (busy || !Current()) return;
-            busy = true; Playbill.ScheduleFocusRefresh(); notice.Text = "正在领取"; bind.IsEnabled = claim.IsEnabled = input.IsEnabled = dialog.IsPrimaryButtonEnabled = false;
+            busy = true; ScheduleFocusRefresh(); notice.Text = "正在领取"; bind.IsEnabled = claim.IsEnabled = input.IsEnabled = dialog.IsPrimaryButtonEnabled = false;
             try { var result = await repository.ClaimInviteRewardAsync(generation, lifetime.Token); if (!Current()) throw new OperationCanceledException(); busy = false; close(); await O($"领取成功，您可以获得{result.RewardAmount}{InviteRewardUnit(result.RewardUnit)}奖励"); }
             catch (OperationCanceledException) when (!Current()) { }
-            catch (Exception error) { if (!Current()) throw new OperationCanceledException(); notice.Text = InviteError(error); bind.IsEnabled = claim.IsEnabled = input.IsEnabled = dialog.IsPrimaryButtonEnabled = true; busy = false; Playbill.ScheduleFocusRefresh(); if (VisualTreeHelper.GetOpenPopupsForXamlRoot(Root.XamlRoot).Count == 0) { if (!Focus(FocusState.Programmatic)) claim.Focus(FocusState.Programmatic); } }
+            catch (Exception error) { if (!Current()) throw new OperationCanceledException(); notice.Text = InviteError(error); bind.IsEnabled = claim.IsEnabled = input.IsEnabled = dialog.IsPrimaryButtonEnabled = true; busy = false; ScheduleFocusRefresh(); if (VisualTreeHelper.GetOpenPopupsForXamlRoot(Root.XamlRoot).Count == 0) { if (!Root.Focus(FocusState.Programmatic)) claim.Focus(FocusState.Programmatic); } }
         }
         bind.Click += async (_, _) => await Bind(); claim.Click += async (_, _) => await Claim();
         ownerTimer.Start();
@@ -573,6 +520,10 @@ public sealed partial class MainWindow : Window
                 // while the splash dialog is still open, because promotionDialogOpen is set.
                 if (trigger == "launch") await ShowLaunchPromotion(data, generation, "splash", trigger);
                 await ShowLaunchPromotion(data, generation, "popup", trigger);
+                // The ads ("ads", with their local per-user ledger) follow in the same slots, each
+                // skipped while another promotion dialog is open.
+                if (trigger == "launch") await Promotion(generation, "splash", trigger, data);
+                await Promotion(generation, "popup", trigger, data);
             }
         }
         catch (Exception) { }

@@ -12,13 +12,19 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
     /// is no longer current, or while any other account or promotion dialog is open, so only one
     /// dialog is up at a time.
     /// </summary>
-    async Task CustomerServiceAsync(OperationsContent faq)
+    async Task CustomerServiceAsync(OperationsContent faq, bool busy, OperationsScope scope)
     {
         if (busy || !OperationsCurrent(scope) || operationsDialog != null || promotionDialogOpen || trialDialogOpen || checkoutDialogOpen) return;
         var panel = new StackPanel { Spacing = 16 };
         var body = Text(faq.Body, 14, "BydInk");
         body.IsTextSelectionEnabled = true;
         panel.Children.Add(body);
+        if (!string.IsNullOrWhiteSpace(faq.ImageUrl))
+        {
+            var image = new Image { MaxHeight = 220, Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Left };
+            HttpsImageLoader.TryAttach(image, faq.ImageUrl);
+            panel.Children.Add(image);
+        }
         ContentDialog msgBox = new()
         {
             XamlRoot = Root.XamlRoot, Title = faq.Title,
@@ -41,7 +47,7 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
         return query.Length == 0 || x.Title.Contains(query, StringComparison.OrdinalIgnoreCase) || x.Body.Contains(query, StringComparison.OrdinalIgnoreCase);
     }
 
-    void SelectTicket(SupportTicket ticket)
+    static void SelectTicket(SupportTicket ticket, bool busy, ref string? selected, TextBox message, ref string writeKey, Action RedrawSupport)
     {
         if (busy) return;
         selected = ticket.Id;

@@ -39,7 +39,7 @@ namespace Gartevan
             IReadOnlyDictionary<string, string>? LocalizedArguments = null);
 
         private sealed record PromotionStamp(string Day, int Count, DateTimeOffset Last);
-        private async void ShowMemberPayment(PayableOrder initial)
+        private async Task ShowMemberPayment(PayableOrder initial, int generation, StackPanel body)
         {
             if (account is not { } repository) return;
             string cancelKey = "payment-cancel-" + Guid.NewGuid().ToString("N");
@@ -50,30 +50,29 @@ namespace Gartevan
             Button open = LocalDesignAction("打开付款页面");
             Button cancel = LocalDesignAction("取消订单");
             Button refresh = LocalDesignAction("刷新状态");
-            Button close = LocalDesignAction("关闭");
+            Button close = LocalDesignAction("稍后支付");
             bool working = false;
             PaymentPayload? renderedPayment = null;
             string renderedStatus = "";
             bool renderedExpired = false;
             bool closed = false;
             DateTimeOffset lastPoll = DateTimeOffset.UtcNow;
-            int generation = repository.SessionGeneration;
             // Linked to modalLifetime, so tearing down the modal also cancels this order's
             // requests.
             CancellationTokenSource lifetime = CancellationTokenSource.CreateLinkedTokenSource(modalLifetime.Token);
-            StackPanel body = new() { Spacing = 10 };
             body.Children.Add(status); body.Children.Add(notice);
-            body.Children.Add(details);
+            body.Children.Add(Card(details, 16));
             body.Children.Add(open); body.Children.Add(refresh); body.Children.Add(cancel);
             body.Children.Add(close);
             ContentDialog dialog = new()
             {
                 Title = "支付",
-                Content = body,
-                Width = 401,
-                XamlRoot = Content.XamlRoot
+                Content = new ScrollViewer { Content = body, MaxHeight = Math.Max(250, Root.ActualHeight - 120) },
+                XamlRoot = Root.XamlRoot
             };
-            SetLocalText(dialog, "支付");
+            SetLocalDialogTitle(dialog, "支付");
+            dialog.Resources["ContentDialogCornerRadius"] = new CornerRadius(24);
+            dialog.Resources["ContentDialogMaxWidth"] = 560d;
             void Copy(string text)
             {
                 DataPackage package = new();
@@ -129,6 +128,9 @@ namespace Gartevan
                         copyAmount.Click += (_, _) => Copy(usdt.AmountText);
                         details.Children.Add(copyAmount);
                         details.Children.Add(LocalText("仅使用 TRC20 网络，转账金额必须完全一致。", 12, "BydSecondary"));
+                        Button usdtDetail = LocalDesignAction("采购详情");
+                        usdtDetail.Click += (_, _) => OpenUsdtPayment(usdt);
+                        details.Children.Add(usdtDetail);
                         if (usdt.RequiredConfirmations is { } required)
                             details.Children.Add(LocalTemplate("区块确认 {count} / {required}", new Dictionary<string, string>
                             {
@@ -141,13 +143,19 @@ namespace Gartevan
                             Button shortfallCopy = LocalDesignAction("复制待补金额");
                             shortfallCopy.Click += (_, _) => Copy(shortfall);
                             details.Children.Add(shortfallCopy);
+                            Button shortfallDetail = LocalDesignAction("采购详情");
+                            shortfallDetail.Click += (_, _) => AutoOpenShortfallContact(shortfall);
+                            details.Children.Add(shortfallDetail);
                         }
                         break;
                     case WebPayment web:
                         details.Children.Add(LocalText("将在系统浏览器完成支付", 14, "BydInk"));
                         Button copyUrl = LocalDesignAction("复制付款链接");
-                        copyUrl.Click += (_, _) => Copy(web.Url);
+                        copyUrl.Click += (_, _) => Copy(web.Url.AbsoluteUri);
                         details.Children.Add(copyUrl);
+                        Button webDetail = LocalDesignAction("采购详情");
+                        webDetail.Click += (_, _) => OpenWebPayment(web);
+                        details.Children.Add(webDetail);
                         break;
                     default:
                         details.Children.Add(LocalText("收款信息尚未准备好，可刷新或稍后从订单记录继续。", 14, "BydSecondary"));
@@ -221,7 +229,7 @@ namespace Gartevan
                 timer.Stop();
                 lifetime.Cancel();
             };
-            await ShowLocalDialogAsync(dialog);
+            await ShowAccountDialogAsync(dialog);
         }
 
         /// <summary>

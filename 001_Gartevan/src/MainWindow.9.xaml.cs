@@ -109,7 +109,7 @@ public sealed partial class MainWindow : Window
                         owner.browser?.OpenPrivateTab();
                         break;
                     case DesktopHotkeyAction.Speedtest:
-                        owner.Navigate(ShellRoute.Settings);
+                        owner.Navigate(ShellRoute.Speedtest);
                         break;
                 }
             }
@@ -145,18 +145,25 @@ public sealed partial class MainWindow : Window
         {
             if (!Ready() || owner.hotkeysSaving)
                 return;
+            // Turning the switch off needs confirmation, while turning it on does not. Leaving the
+            // page or cancelling the dialog snaps the switch back to the stored value.
+            if (!enabled.IsOn && !await owner.L("启用全局快捷键", "关闭后所有快捷键会停止工作，VPN 连接不会中断。", "取消", "关闭") || !Ready())
+            {
+                if (Ready()) { enabled.IsOn = owner.hotkeyPreferences.Enabled; notice("未保存设置"); }
+                return;
+            }
             // Disabled until render runs, so a second toggle cannot start another save.
             enabled.IsEnabled = false;
-            await SaveAsync(() => owner.hotkeyPreferences.WithEnabled(enabled.IsOn));
+            await SaveAsync(() => owner.hotkeyPreferences.WithEnabled(enabled.IsOn), "设置已保存");
         }
 
         internal async void ResetClick(object sender, RoutedEventArgs args)
         {
-            if (!Ready() || owner.hotkeysSaving)
+            if (!Ready() || owner.hotkeysSaving || !await owner.L("恢复默认快捷键", "恢复默认会关闭全局快捷键，并还原窗口和 VPN 的预设组合。", "取消", "恢复") || !Ready())
                 return;
             reset.IsEnabled = false;
             // Reset writes a disabled state with no bindings.
-            await SaveAsync(() => new DesktopHotkeyPreferences(false, null));
+            await SaveAsync(() => DesktopHotkeyPreferences.Default, "已恢复默认");
         }
 
         /// <summary>
@@ -164,11 +171,12 @@ public sealed partial class MainWindow : Window
         /// is reported like a save failure. Render runs in every outcome so disabled buttons come
         /// back.
         /// </summary>
-        internal async Task SaveAsync(Func<DesktopHotkeyPreferences> value)
+        internal async Task SaveAsync(Func<DesktopHotkeyPreferences> value, string saved = "设置已保存")
         {
             try
             {
                 await owner.SaveDesktopHotkeys(value());
+                if (Ready()) notice(saved);
             }
             catch (DesktopHotkeyConflictException) { Report("快捷键已被占用，请更换组合。"); }
             catch (ArgumentException) { Report("此组合已用于其他操作，请更换。"); }
@@ -209,7 +217,7 @@ public sealed partial class MainWindow : Window
 
         internal async void ClearClick(object sender, RoutedEventArgs args)
         {
-            if (!page.Ready() || page.owner.hotkeysSaving)
+            if (!page.Ready() || page.owner.hotkeysSaving || !await page.owner.L("清除全局快捷键", "清除后保留其他已设置的快捷键组合。", "取消", "清除") || !page.Ready())
                 return;
             clear.IsEnabled = false;
             await page.SaveAsync(() => page.owner.hotkeyPreferences.WithBinding(action, null));

@@ -48,6 +48,8 @@ public sealed partial class MainWindow
         var ledger = File.Exists(path)
             ? JsonSerializer.Deserialize<Dictionary<string, PromotionStamp>>(File.ReadAllText(path)) ?? []
             : [];
+        var scope = new PromotionScope { ledger = ledger, day = day, now = now, owner = this, audience = audience, generation = generation, slot = slot, path = path };
+        bool Exposure(string key, int maximum, int interval) => scope.IsDue(key, maximum, interval);
         // Ads are tried in ascending "sort" order and at most one is shown per call.
         foreach (var item in data.GetProperty("ads").EnumerateArray().OrderBy(item => item.GetProperty("sort").GetInt32()))
         {
@@ -167,7 +169,7 @@ public sealed partial class MainWindow
                 // tick.
                 if (--duration > 0)
                 {
-                    buttons.Secondary.Content = $"跳过 {duration}s";
+                    buttons.Close.Content = $"跳过 {duration}s";
                     return;
                 }
                 if (dialog.XamlRoot is not null)

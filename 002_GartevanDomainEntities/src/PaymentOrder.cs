@@ -4,7 +4,8 @@ public sealed record PaymentChannel(string Id, string Name, bool Enabled, long? 
 
 public abstract record PaymentPayload;
 
-public sealed record WebPayment(Uri Url) : PaymentPayload {
+/// <summary>Authorization, when set, is the same-window grant the payment page was issued with.</summary>
+public sealed record WebPayment(Uri Url, string? Authorization = null) : PaymentPayload {
     /// <summary>
     /// ToString is overridden so the payment link never ends up in logs.
     /// </summary>
