@@ -83,7 +83,7 @@ public sealed partial class MainWindow
                 // The notice names only the lists that failed; it is cleared when both loads
                 // succeed.
                 if (faqError is null && ticketError is null) SetUserText(notice!, "");
-                else SetLocalTemplateParts(notice!, faqError is not null && ticketError is not null ? "常见问题：{faq_error}\n工单：{ticket_error}" : faqError is not null ? "常见问题：{faq_error}" : "工单：{ticket_error}", new Dictionary<string, string>(), faqError is null ? new Dictionary<string, string> { ["ticket_error"] = ticketError! } : ticketError is null ? new Dictionary<string, string> { ["faq_error"] = faqError } : new Dictionary<string, string> { ["faq_error"] = faqError, ["ticket_error"] = ticketError });
+                else SetLocalTemplateParts(notice!, faqError is not null && ticketError is not null ? "常见问题：{faq_error}\n工单：{ticket_error}" : faqError is not null ? "常见问题：{faq_error}" : "工单：{ticket_error}", faqError is null ? new Dictionary<string, string> { ["ticket_error"] = ticketError! } : ticketError is null ? new Dictionary<string, string> { ["faq_error"] = faqError } : new Dictionary<string, string> { ["faq_error"] = faqError, ["ticket_error"] = ticketError }, new Dictionary<string, string>());
                 RefreshQuestions(); RefreshTickets(); RenderTicket();
             }
             catch (Exception ex) { if (OperationsCurrent(scope)) SetLocalText(notice!, AccountError(ex)); }
@@ -156,7 +156,7 @@ public sealed partial class MainWindow
                 }
                 selected = id; message.Text = ""; writeKey = Guid.NewGuid().ToString("D"); ok = true; SetUserText(notice!, ""); SetLocalText(successNotice!, "已发送。");
             }
-            catch (Exception ex) { if (OperationsCurrent(scope)) SetLocalTemplateParts(notice!, "{error} 可保留原内容重试。", new Dictionary<string, string>(), new Dictionary<string, string> { ["error"] = AccountError(ex) }); }
+            catch (Exception ex) { if (OperationsCurrent(scope)) SetLocalTemplateParts(notice!, "{error} 可保留原内容重试。", new Dictionary<string, string> { ["error"] = AccountError(ex) }, new Dictionary<string, string>()); }
             finally { CheckOperationsPageEnd(scope); busy = false; send.IsEnabled = true; title.IsEnabled = true; message.IsEnabled = true; ticketList!.IsEnabled = true; }
             // The reload runs after the finally block has cleared busy; otherwise LoadFaqAsync
             // would see busy and return without fetching. preserveSuccess keeps the "sent" notice

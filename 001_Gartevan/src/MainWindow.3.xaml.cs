@@ -489,7 +489,7 @@ public sealed partial class MainWindow : Window
                 RunLaunchBackground(async () =>
                 {
                     var claimedRecord = await account.RecordLaunchDeliveryAsync(generation, item, "claimed", true);
-                    if ((claimedRecord || account.Current?.Uid != item.Uid) && item.TargetRoute is { } route) { dialog.Hide(); ActivationCommands.Dispatch(route + (item.TargetUrl is null ? "" : "\t" + item.TargetUrl)); account.CommitPromotion(item); }
+                    if ((claimedRecord || account.Current?.Uid != item.Uid) && item.TargetRoute is { } route) { dialog.Hide(); await OpenPromotionTarget(route, item.TargetUrl); account.CommitPromotion(item); }
                     else if (claimedRecord) { dialog.Hide(); account.CommitPromotion(item); }
                     else LaunchBanner.Show(L("优惠推荐暂时不可用"), InfoBarSeverity.Error);
                 });

@@ -193,7 +193,7 @@ public sealed partial class MainWindow
                 {
                     Navigate(destinationRoute);
                     if (routeName == "invite")
-                        await ShowAccountOverviewDialog(false);
+                        await ShowInviteOverviewDialog();
                 }
                 if (browserDestination is not null || destination is not null)
                 {
