@@ -72,6 +72,8 @@ public sealed record Node(string Id, string Name, string CountryCode, string Cou
 {
     public int Capacity { get; init; } = 100;
     public bool Maintenance { get; set; }
+    /// <summary>The port the node is reached at instead of the stand-in's own (a closed one takes the node down).</summary>
+    public int? Port { get; set; }
 }
 
 /// <summary>The pinned route, as the profile answers it.</summary>

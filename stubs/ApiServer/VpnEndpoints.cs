@@ -89,7 +89,7 @@ public static class VpnEndpoints
                 node = new { node_id = node.Id, name = node.Name, country_code = node.CountryCode, country_name = node.CountryName, city_name = node.City, route_type = node.RouteType },
                 outbound = new
                 {
-                    protocol = "vless", security = "reality", address = request.Host.Host, port, uuid = new Guid(Convert.FromHexString(grant.Handle)),
+                    protocol = "vless", security = "reality", address = request.Host.Host, port = node.Port ?? port, uuid = new Guid(Convert.FromHexString(grant.Handle)),
                     flow = "xtls-rprx-vision", server_name = "localhost", public_key = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)), short_id = Random(4),
                 },
                 routing = new { mode = account.RoutingMode },

@@ -12,7 +12,7 @@ using Gartevan.Stubs.TunnelService;
 namespace Gartevan.Tests;
 
 /// <summary>The VPN's data: the repository's node, pin, profile and speed-test calls, the tunnel pipe and the speed test.</summary>
-public sealed class VpnDataTests : IAsyncLifetime
+public sealed partial class VpnDataTests : IAsyncLifetime
 {
     private readonly string pipeName = "gartevan-test-" + Guid.NewGuid().ToString("N")[..12];
     private RunningApiServer server = null!;
@@ -33,13 +33,13 @@ public sealed class VpnDataTests : IAsyncLifetime
 
     private TunnelPipeClient Pipe(string? name = null) => new(Path.Combine(AppContext.BaseDirectory, "GartevanService.exe"), name ?? pipeName);
 
-    /// <summary>A signed-in account of the tier, a member for 30 days unless <paramref name="member"/> is false.</summary>
+    /// <summary>A signed-in account of the tier, a member for 30 days unless <paramref name="member"/> is false (then the trial is open).</summary>
     private async Task<AccountRepository> SignedIn(string tier, bool member = true)
     {
         Account account;
         lock (State.Sync)
         {
-            account = State.NewAccount(trialEligible: false);
+            account = State.NewAccount(trialEligible: !member);
             account.Email = account.Uid + "@example.com";
             account.PasswordHash = ApiState.Hash(account.Uid, "secret123");
             account.Tier = tier;
