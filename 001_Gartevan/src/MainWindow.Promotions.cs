@@ -1,6 +1,4 @@
 using Gartevan;
-using Gartevan.Data.Models;
-using Gartevan.Domain.Common;
 using Gartevan.Presentation.Search;
 using Gartevan.Presentation.Shell;
 using Microsoft.UI;
@@ -50,6 +48,8 @@ public sealed partial class MainWindow
         var ledger = File.Exists(path)
             ? JsonSerializer.Deserialize<Dictionary<string, PromotionStamp>>(File.ReadAllText(path)) ?? []
             : [];
+        var scope = new PromotionScope { ledger = ledger, day = day, now = now, owner = this, audience = audience, generation = generation, slot = slot, path = path };
+        bool Exposure(string key, int maximum, int interval) => scope.IsDue(key, maximum, interval);
         // Ads are tried in ascending "sort" order and at most one is shown per call.
         foreach (var item in data.GetProperty("ads").EnumerateArray().OrderBy(item => item.GetProperty("sort").GetInt32()))
         {
@@ -169,7 +169,7 @@ public sealed partial class MainWindow
                 // tick.
                 if (--duration > 0)
                 {
-                    buttons.Secondary.Content = $"跳过 {duration}s";
+                    buttons.Close.Content = $"跳过 {duration}s";
                     return;
                 }
                 if (dialog.XamlRoot is not null)
@@ -193,7 +193,7 @@ public sealed partial class MainWindow
                 {
                     Navigate(destinationRoute);
                     if (routeName == "invite")
-                        await ShowAccountOverviewDialog(false);
+                        await ShowInviteOverviewDialog();
                 }
                 if (browserDestination is not null || destination is not null)
                 {
