@@ -344,7 +344,7 @@ public int columns;
 
 internal async void OnPurchase(object sender, RoutedEventArgs e)
 {
-await owner.ShowPurchase();
+owner.ChoosePlatinum();
 }
 }
 }

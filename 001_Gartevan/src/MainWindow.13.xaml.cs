@@ -15,7 +15,6 @@ using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.Media;
 using Gartevan.Data;
 using Gartevan.Domain.Entities;
-using Gartevan.Narrative;
 using Gartevan.Presentation.Shell;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Graphics;
@@ -144,7 +143,8 @@ public sealed partial class MainWindow : Window, IComponentConnector
     private sealed partial class SettingsView
     {
             public int generation;
-            public MainWindow window;
+            public MainWindow owner;
+            public Action refresh;
             public TextBlock notice;
             public Grid root;
             public ScrollViewer body;
@@ -153,18 +153,18 @@ public sealed partial class MainWindow : Window, IComponentConnector
             public bool adBlockRestored;
             public bool adBlockReady;
             public Func<string, bool> matchesSection;
-            public bool IsCurrent()
+            public bool IsOpen()
             {
                 // A view is current only while its generation still matches the window's and the
                 // route is still SettingsOperations. Late async work from a replaced view must
                 // check this before touching the UI.
-                if (generation == window.operationsViewGeneration)
+                if (generation == owner.operationsViewGeneration)
                 {
-                    return window.state.Route == ShellRoute.Settings;
+                    return owner.state.Route == ShellRoute.Settings;
                 }
                 return false;
             }
-            public void ShowNotice(string value)
+            public void Toast(string value)
             {
                 SetLocalText(notice, value);
                 notice.Visibility = Visibility.Visible;
@@ -214,31 +214,32 @@ public sealed partial class MainWindow : Window, IComponentConnector
             {
                 // Section switches are ignored while desktop or hotkey settings are saving, so a
                 // pending save never has its page torn down under it.
-                if (!window.desktopSaving && !window.hotkeysSaving)
+                if (!owner.desktopSaving && !owner.hotkeysSaving)
                 {
-                    window.settingsSection = section;
-                    afs();
+                    owner.settingsSection = section;
+                    RefreshControls();
                 }
             }
+            public void RefreshControls() => refresh();
             public void OpenChannel()
             {
-                window.ShowChannelAsync();
+                owner.ShowChannelAsync();
             }
             public void OpenAccountFiles()
             {
-                window.Navigate(ShellRoute.Devices);
+                owner.Navigate(ShellRoute.Devices);
             }
             public void ShowAbout()
             {
-                window.ShowAccountInfo("关于 PRIRALOR", "PRIRALOR 浏览器\n官网：www.product.example\nAndroid、Mac、Windows、iOS 账号通用。");
+                owner.ShowAccountInfo("关于 PRIRALOR", "PRIRALOR 浏览器\n官网：www.product.example\nAndroid、Mac、Windows、iOS 账号通用。");
             }
             public void OpenUpdate()
             {
-                window.ShowWindowsUpdateAsync();
+                owner.ShowWindowsUpdateAsync();
             }
             public void OpenDesktopSettings()
             {
-                window.Navigate(ShellRoute.Settings);
+                owner.Navigate(ShellRoute.Settings);
             }
             public StackPanel AddCard(string title)
             {
@@ -252,16 +253,16 @@ public sealed partial class MainWindow : Window, IComponentConnector
             }
             public ToggleSwitch CreateToggle(bool value, Func<bool, Task> save, bool enabled = true)
             {
-                ca aa_ = new ca();
-                aa_.agh = this;
+                DesktopToggleHandler aa_ = new DesktopToggleHandler();
+                aa_.page = this;
                 aa_.save = save;
-                ca a = aa_;
+                DesktopToggleHandler a = aa_;
                 // The toggle stays disabled until desktop preferences are loaded and while a
                 // desktop save is running, even when the caller passes enabled.
                 ToggleSwitch toggleSwitch = (a.toggle = new ToggleSwitch
                 {
                     IsOn = value,
-                    IsEnabled = (enabled && window.desktopPreferencesReady && !window.desktopSaving)
+                    IsEnabled = (enabled && owner.desktopPreferencesReady && !owner.desktopSaving)
                 });
                 a.ignore = false;
                 WindowsClientText.Bind(a.toggle, "开", delegate(object o, string s)
@@ -270,7 +271,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
                 }, "text", null, null);
                 // The handler is attached only after IsOn has been set. The initial value
                 // therefore never fires Toggled and never triggers a save.
-                a.toggle.Toggled += a.agi;
+                a.toggle.Toggled += a.OnToggled;
                 return a.toggle;
             }
         }

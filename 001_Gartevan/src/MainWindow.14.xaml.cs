@@ -20,7 +20,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
         public bool ignore;
         public ToggleSwitch toggle;
         public Func<bool, Task> save;
-        public SettingsPage page;
+        public SettingsView page;
 
         internal async void OnToggled(object sender, RoutedEventArgs e)
         {
@@ -71,7 +71,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
         public int accountGeneration;
         public TextBlock status;
         public Button revoke;
-        public SettingsPage page;
+        public SettingsView page;
 
         internal async Task RefreshStatusAsync()
         {
@@ -154,7 +154,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
         public CheckBox cache;
         public Button clear;
         public ComboBox range;
-        public SettingsPage page;
+        public SettingsView page;
 
         internal void OnClearClicked(object sender, RoutedEventArgs e)
         {
@@ -278,6 +278,13 @@ public sealed partial class MainWindow : Window, IComponentConnector
                     page.Toast("所选浏览数据已清除。");
                 }
             }
+            catch (OperationCanceledException)
+            {
+                if (page.IsOpen())
+                {
+                    page.Toast("已取消清除。");
+                }
+            }
             catch (Exception)
             {
                 if (page.IsOpen())
@@ -341,7 +348,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
         public Func<string> read;
         public string[] codes;
         public Func<string, DesktopPreferences> update;
-        public SettingsPage page;
+        public SettingsView page;
 
         internal async void OnSelectionChanged(
             object sender,
@@ -368,7 +375,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
                     combo.SelectedIndex = Array.IndexOf(codes, read());
                     return;
                 }
-                await page.SavePreferencesAsync(update(code));
+                await page.owner.SaveDesktopPreferencesAsync(update(code));
             }
             catch (Exception)
             {
@@ -389,7 +396,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
     private sealed class CloseBehaviorHandler
     {
         public ComboBox close;
-        public SettingsPage page;
+        public SettingsView page;
 
         internal async void OnSelectionChanged(
             object sender,
@@ -411,7 +418,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
             close.IsEnabled = false;
             try
             {
-                await page.SavePreferencesAsync(page.owner.desktopPreferences with
+                await page.owner.SaveDesktopPreferencesAsync(page.owner.desktopPreferences with
                 {
                     CloseToTray = close.SelectedIndex == 0
                 });
@@ -433,7 +440,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
         }
     }
 
-    private sealed partial class SpeedtestPage
+    private sealed partial class SpeedtestView
     {
         public Line needle;
         public PathGeometry progressTrack;
@@ -464,7 +471,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
             // Speed is clamped to 0..1000 and mapped to a 270-degree arc starting at 135; for
             // example 500 gives a sweep of 135, so the needle points at 270.
             double sweep = Math.Clamp(speed, 0, 1000) * 0.27;
-            Point tip = GaugePoint(135 + sweep, 150);
+            Point tip = PolarPoint(135 + sweep, 150);
             needle.X2 = tip.X;
             needle.Y2 = tip.Y;
             progressTrack.Figures.Clear();
@@ -482,7 +489,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
             {
                 figure.Segments.Add(new LineSegment
                 {
-                    Point = GaugePoint(135 + sweep * step / steps, 150)
+                    Point = PolarPoint(135 + sweep * step / steps, 150)
                 });
             }
             progressTrack.Figures.Add(figure);

@@ -11,9 +11,9 @@ using Microsoft.UI.Xaml.Shapes;
 using WinRT.Interop;
 using Gartevan.Data.Repositories;
 using Gartevan.Data.Platform;
-using Gartevan.Data.Services;
-using Gartevan.Domain.Models;
-using Gartevan.Data.Http;
+using Gartevan.Domain.Entities;
+using Gartevan.Presentation.Shell;
+using Gartevan.Data.Network;
 using Gartevan.Data.Local;
 using Path = Microsoft.UI.Xaml.Shapes.Path;
 
@@ -75,12 +75,12 @@ public sealed partial class MainWindow : Window
         // 135° ≈ 306.1, with the centre at (200, 200) and length 150.
         var needle = new Line { X1 = 200, Y1 = 200, X2 = 93.9, Y2 = 306.1, Stroke = Brush("PriralorPrimary"), StrokeThickness = 5 };
         var track = new PathGeometry();
-        var start = Point(135, 150);
+        var start = PolarPoint(135, 150);
         var figure = new PathFigure { StartPoint = start };
         // The track is 90 segments of 3° each, so it spans 270° starting at 135°. The progress arc
         // and the needle use the same start angle and step.
         for (var angle = 1; angle <= 90; angle++)
-            figure.Segments.Add(new LineSegment { Point = Point(135 + angle * 3, 150) });
+            figure.Segments.Add(new LineSegment { Point = PolarPoint(135 + angle * 3, 150) });
         track.Figures.Add(figure);
         gauge.Children.Add(new Path { Data = track, Stroke = Brush("PriralorTint"), StrokeThickness = 26, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round });
         var progressTrack = new PathGeometry();
@@ -90,11 +90,11 @@ public sealed partial class MainWindow : Window
         for (var index = 0; index <= 10; index++)
         {
             double angle = 135 + index * 27;
-            var outer = Point(angle, 127);
-            var inner = Point(angle, 139);
+            var outer = PolarPoint(angle, 127);
+            var inner = PolarPoint(angle, 139);
             gauge.Children.Add(new Line { X1 = outer.X, Y1 = outer.Y, X2 = inner.X, Y2 = inner.Y, Stroke = Brush("PriralorSecondary"), StrokeThickness = 2 });
             var scale = Text((index * 100).ToString(), 13, "PriralorSecondary");
-            var point = Point(angle, 109);
+            var point = PolarPoint(angle, 109);
             scale.Width = 40;
             scale.TextAlignment = TextAlignment.Center;
             Canvas.SetLeft(scale, point.X - 20);
@@ -152,205 +152,26 @@ public sealed partial class MainWindow : Window
         records.Children.Add(LocalText("测速记录", 18, "PriralorInk"));
         var rows = new StackPanel { Name = "SpeedtestHistoryRows", Spacing = 12 };
         records.Children.Add(rows);
-        Button? action = null;
-        Button? clear = null;
-        // Rebuilds the history list from the repository. The rows' handlers are detached before
-        // the rows are cleared.
-        void RefreshHistory()
+        // The page object holds the run, history and cancel handlers; this builder only lays it out.
+        var view = new SpeedtestView
         {
-            foreach (var child in rows.Children) RemoveChildHandlers(child);
-            rows.Children.Clear();
-            var result = history.Result();
-            // When history is not loaded, for example signed out or failed, the repository's
-            // guidance is shown and Start is enabled only when idle and a user is signed in.
-            if (result.State != SpeedtestHistoryState.Loaded)
-            {
-                Clear(number);
-                status.Text = result.Guidance;
-                if (action is not null) action.IsEnabled = !busy && scope.Uid.Length > 0;
-                return;
-            }
-            // During a run the list stays empty and the live values stay untouched, so the result
-            // is not overwritten with stale history.
-            if (busy) return;
-            // clear is assigned before the page can load or run, so it is not null by this point.
-            clear!.IsEnabled = result.Records.Count > 0;
-            if (result.Records.Count == 0)
-            {
-                Clear(number);
-                status.Text = "点击开始测速，将测量下载、上传与丢包。";
-                return;
-            }
-            Ink(number);
-            number.Text = result.Records[0].Download.ToString("0.0");
-            foreach (var record in result.Records)
-            {
-                var row = new StackPanel { Spacing = 4 };
-                row.Children.Add(LocalText($"{record.Date} · {(string.IsNullOrWhiteSpace(record.Target) ? "目标未记录" : record.Target)}",
-                    13, "PriralorInk"));
-                row.Children.Add(LocalText(StatisticsPresentation.FormatBytes(record.Bytes)
-                    + $" · ↑ {record.Upload:F1} Mbps · 延迟 {record.Latency:F0} ms · 抖动 {record.Jitter:F0} ms · 丢包 {record.Packet:F1}%",
-                    13, "PriralorSecondary"));
-                rows.Children.Add(Divider());
-                rows.Children.Add(row);
-            }
-            // Records[0] is treated as the newest result and fills the five tiles. Indexing from
-            // Count - 5 resolves to 0 through 4.
-            var item = result.Records[0];
-            foreach (var field in fields)
-                Ink(field);
-            fields[fields.Count - 5].Text = item.Download.ToString("F1");
-            fields[fields.Count - 4].Text = item.Upload.ToString("F1");
-            fields[fields.Count - 3].Text = item.Latency.ToString("F0");
-            fields[fields.Count - 2].Text = item.Jitter.ToString("F0");
-            fields[fields.Count - 1].Text = item.Packet.ToString("F1");
-            if (action is not null) action.IsEnabled = !busy && scope.Uid.Length > 0;
-        }
-        action = LocalBusinessButton("开始测速", () =>
-        {
-            // Ignores clicks while a run is active. HandleAsync runs fire-and-forget, and its own
-            // catch blocks handle every failure.
-            if (busy) return;
-            HandleAsync();
-            async Task HandleAsync()
-            {
-            try
-            {
-            busy = true;
-            clear!.IsEnabled = false;
-            serverName.Text = "正在选择测速服务器";
-            number.Text = "—";
-            acceptingProgress = true;
-            void ShowProgress(SpeedtestReading reading)
-            {
-                // Readings that arrive after acceptingProgress is cleared are dropped, so a
-                // finished or abandoned run cannot move the gauge.
-                if (!acceptingProgress) return;
-                status.Text = reading.Mode switch
-                {
-                    "download" => "正在测量下载",
-                    "upload" => "正在测量上传",
-                    "latency" => "正在测量延迟",
-                    _ => "等待开始"
-                };
-                if (reading.Mode == "download")
-                {
-                    // Speed is clamped to 1000 Mbps and mapped onto 270°. For example, 250 Mbps
-                    // gives a 67.5° sweep, so the needle sits at 202.5° and the arc is drawn with
-                    // (int)(67.5 / 3) = 22 segments.
-                    var sweep = Math.Min(1000, reading.Mbps) / 1000 * 270;
-                    needle.X2 = 200 + 150 * Math.Cos((135 + sweep) * Math.PI / 180);
-                    needle.Y2 = 200 + 150 * Math.Sin((135 + sweep) * Math.PI / 180);
-                    var arc = new PathFigure { StartPoint = start };
-                    for (var step = 1; step <= (int)(sweep / 3); step++)
-                        arc.Segments.Add(new LineSegment { Point = Point(135 + step * 3, 150) });
-                    progressTrack.Figures.Clear();
-                    progressTrack.Figures.Add(arc);
-                }
-                Ink(number);
-                number.Text = reading.Mbps >= 100 ? $"{reading.Mbps:F0}" : $"{reading.Mbps:F1}";
-                if (reading.Latency >= 0) fields[2].Text = reading.Latency.ToString("F0");
-            }
-            // Runs before every UI update and before saving. A detached page (null XamlRoot)
-            // cancels quietly. A signed-out or switched account, a changed node or routing mode,
-            // or an unconfirmed or changed connection aborts the run with a message shown in the
-            // status line.
-            void Validate()
-            {
-                if (rows.XamlRoot is null) throw new OperationCanceledException();
-                if (!scope.Matches(account?.Current?.Uid, account?.SessionGeneration ?? 0)) throw new InvalidOperationException("账号已退出或切换，测速已放弃");
-                if (nodeId != controller.NodeId || routingMode != controller.RoutingMode) throw new InvalidOperationException("VPN线路已变化，请重新测速以计入当前条件");
-                if (!controller.StatusConfirmed || controller.Connected != throughVpn) throw new InvalidOperationException("VPN状态已变化，请重新测速以计入当前条件");
-            }
-            // Yields so the busy state and placeholder text are shown before measurement starts.
-            await Task.Yield();
-            var result = await SpeedtestSupport.MeasureAsync(controller, all: false, ignoreCert: false,
-                (latency, jitter, packet) =>
-                {
-                    Validate();
-                    Ink(number);
-                    number.Text = latency.ToString("F0");
-                    fields[2].Text = latency.ToString("F0");
-                    fields[3].Text = jitter.ToString("F0");
-                    fields[4].Text = packet.ToString("F0");
-                }, CancellationToken.None,
-                (name, latency) =>
-                {
-                    Validate();
-                    serverName.Text = latency is int ms ? $"{name} · {ms} ms" : name;
-                },
-                reading =>
-                {
-                    Validate();
-                    ShowProgress(reading);
-                }, ignoreSourceBind: !throughVpn);
-            // Checked again after the await, because the account or VPN may have changed during
-            // the final phase.
-            Validate();
-            acceptingProgress = false;
-            Ink(number);
-            number.Text = result.Download >= 100 ? $"{result.Download:F0}" : $"{result.Download:F1}";
-            fields[0].Text = result.Download.ToString("F1");
-            fields[1].Text = result.Upload.ToString("F1");
-            fields[2].Text = result.Latency.ToString("F0");
-            fields[3].Text = result.Jitter.ToString("F0");
-            fields[4].Text = result.Packet.ToString("F1");
-            // A run with no node is "local". Otherwise Proxy maps to "global", File to "geosite"
-            // and every other mode to "whitelist".
-            var speedtestMode = "local";
-            if (nodeId is not null)
-                speedtestMode = routingMode == RoutingMode.Proxy ? "global"
-                    : routingMode == RoutingMode.File ? "geosite"
-                    : "whitelist";
-            var completedResult = new SpeedtestResult(result.Download, result.Upload, speedtestMode,
-                nodeId, controller.NodeName, controller.NodeNameIsLocalFallback,
-                result.Latency, result.Jitter, result.Packet,
-                result.TargetName, result.TotalBytes);
-            // Validated immediately before saving, so a record is never stored under a scope or
-            // route that changed in the meantime.
-            Validate(); await history.AddAsync(completedResult, scope, CancellationToken.None);
-            serverName.Text = string.IsNullOrWhiteSpace(completedResult.TargetName)
-                ? $"{completedResult.Node ?? "本地网络"} · {completedResult.Latency} ms"
-                : $"{completedResult.TargetName} · {completedResult.Latency} ms";
-            status.Text = result.FastEndpointsExhausted ? "已完成，但本地 Fast 端点不可用，已使用 Cloudflare 完成下载与上传计算。"
-                : result.UploadFallback ? "已完成，但本地上传端点不可用，已使用 Cloudflare 完成计算。"
-                : result.ProtocolNegotiationFailed ? "已完成，本地端点按协议判定；自动服务质量不代表本地 Fast 或 Speedtest 结果。"
-                : "测量完成，结果已保存。";
-            busy = false;
-            if (action is not null) action.Content = "重新测速";
-            // Usage is refreshed only when the VPN is still up and the same account session is
-            // active.
-            if (vpn.Connected && account is not null && scope.Matches(account.Current?.Uid, account.SessionGeneration))
-            {
-                budget.Text = $"{StatisticsPresentation.FormatBytes(account.Current?.VpnUsed ?? 0)} / " +
-                    $"{StatisticsPresentation.FormatBytes(account.Current?.VpnLimit ?? 0)} 本月已用";
-            }
-            RefreshHistory();
-            }
-            catch (OperationCanceledException) { acceptingProgress = false; busy = false; if (rows.XamlRoot is not null) RefreshHistory(); }
-            catch (Exception exception)
-            {
-                acceptingProgress = false;
-                busy = false;
-                if (rows.XamlRoot is not null) { RefreshHistory(); status.Text = exception.Message; }
-            }
-            }
-        }, true);
+            needle = needle, progressTrack = progressTrack, start = start, history = history, scope = scope, owner = this,
+            rows = rows, controller = controller, throughVpn = throughVpn, nodeId = nodeId, fields = fields, number = number,
+            status = status, routingMode = routingMode, budget = budget, serverName = serverName, root = root, split = split, side = side
+        };
+        var action = view.action = LocalBusinessButton("开始测速", view.StartRun, true);
         action.Name = "SpeedtestAction";
         action.Width = 220;
         action.MinHeight = 46;
         action.CornerRadius = new CornerRadius(23);
         action.HorizontalAlignment = HorizontalAlignment.Center;
         left.Children.Add(action);
-        clear = LocalBusinessButton("清空记录", async () =>
-        {
-            // Clearing is refused during a run or when the account session differs from the one
-            // this page was built for.
-            if (busy || !scope.Matches(account?.Current?.Uid, account?.SessionGeneration ?? 0)) return;
-            try { await history.ClearAsync(scope, CancellationToken.None); }
-            catch (Exception exception) { status.Text = exception.Message; return; }
-            RefreshHistory();
-        }, false);
+        var cancel = LocalBusinessButton("停止测速", () => view.OnCancelClicked(this, new RoutedEventArgs()));
+        cancel.HorizontalAlignment = HorizontalAlignment.Center;
+        left.Children.Add(cancel);
+        var nodes = LocalBusinessButton(account?.Current?.Pinned is null ? "选择线路 · 自动极速" : "选择线路 · 已固定", view.OpenNodes);
+        detail.Children.Add(nodes);
+        var clear = view.clear = LocalBusinessButton("清空记录", view.StartClear, false);
         clear.Name = "SpeedtestClear";
         records.Children.Add(clear);
         side.Children.Add(Card(detail, 18));
@@ -360,18 +181,14 @@ public sealed partial class MainWindow : Window
         content.CornerRadius = new CornerRadius(24);
         split.Children.Add(content);
         split.Children.Add(side);
-        root.SizeChanged += (_, args) => SizeLayout(root, split, side, args.NewSize.Width);
-        root.Children.Add(OperationsHeading("网络测速", () => acceptingProgress = false));
+        root.SizeChanged += view.OnSizeChanged;
+        root.Children.Add(OperationsHeading("网络测速", () => view.acceptingProgress = false));
         root.Children.Add(split);
         var page = new ScrollViewer { Content = root, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
         // On reload, the history is not refreshed while a run is active, so live values are not
         // replaced.
-        page.Loaded += (_, _) =>
-        {
-            if (busy) return;
-            RefreshHistory();
-        };
-        page.Unloaded += (_, _) => acceptingProgress = false;
+        page.Loaded += view.OnLoaded;
+        page.Unloaded += (_, _) => view.acceptingProgress = false;
         return page;
     }
 
@@ -442,7 +259,8 @@ public sealed partial class MainWindow : Window
         using var updater = new WindowsUpdater(
             WindowsUpdateConfiguration.Approved(),
             new WindowsUpdatePublisherVerifier(),
-            new WindowsSetupInstaller());
+            new WindowsSetupInstaller(),
+            new AppUpdateGate(this.vpn, this.account!));
 
         // CancellationTokenSource is disposable. We keep this lifetime bound to
         // the modal so cancellation outlives any one background checking attempt.
@@ -482,6 +300,7 @@ public sealed partial class MainWindow : Window
         dialog.Closing += (_, args) =>
         {
             if (closed) return;
+            closed = true;
             args.Cancel = true;
             lifetime.Cancel();
             CloseDialog(dialog);
@@ -496,6 +315,8 @@ public sealed partial class MainWindow : Window
             {
                 if (release is { } approved)
                 {
+                    // Account and VPN actions and quitting wait while the gate is taken and the installer runs.
+                    this.updateBusy = true;
                     notice.Text = $"正在下载并等待合并：{Formatting.Bytes(approved.Package.Length)}。";
                     var staged = await updater.StageApprovedUpdateAsync(
                         new Progress<long>(value => notice.Text = $"正在下载并等待合并：{Formatting.Bytes(value)} / {Formatting.Bytes(approved.Package.Length)}。"),
@@ -557,7 +378,7 @@ public sealed partial class MainWindow : Window
                 notice.Text = $"更新发生错误，当前版本未更改。诊断详情：{error.Message}";
                 buttons.Item2.IsEnabled = true;
             }
-            finally { if (!closed) SetDialogBusy(buttons, false); }
+            finally { this.updateBusy = false; if (!closed) SetDialogBusy(buttons, false); }
         });
         this.operationsDialog = dialog;
         try { await this.ShowClientDialogAsync(dialog); }

@@ -17,6 +17,7 @@ namespace Gartevan
         {
             // A preview profile, when given, replaces the signed-in account for rendering.
             var profile = preview ?? account?.Current;
+            var scope = new bp { ady = this };
             var layout = new Grid { Name = "NodesLayout", ColumnSpacing = 20, RowSpacing = 16 };
             // Below 950 px of content width the layout collapses to one column, and the inspector
             // moves to a second row (see 215–216).
@@ -30,29 +31,29 @@ namespace Gartevan
             var search = new Grid { ColumnSpacing = 12 };
             search.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             search.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            this.search = new TextBox { Name = "NodeSearch", PlaceholderText = "搜索国家、城市或省份", Text = nodeSearch, CornerRadius = new CornerRadius(12), MinHeight = 38 };
-            SetLocalPlaceholder(this.search, "搜索国家、城市或省份");
-            search.Children.Add(this.search);
+            scope.search = new TextBox { Name = "NodeSearch", PlaceholderText = "搜索国家、城市或省份", Text = nodeSearch, CornerRadius = new CornerRadius(12), MinHeight = 38 };
+            SetLocalPlaceholder(scope.search, "搜索国家、城市或省份");
+            search.Children.Add(scope.search);
             var all = new Button { Content = nodeCountry is null ? "返回主页" : "全部节点", CornerRadius = new CornerRadius(12), MinHeight = 38 };
             SetLocalContent(all, nodeCountry is null ? "返回主页" : "全部节点");
             // Both captions call the same clear-filter action with a null area.
-            all.Click += (_, _) => _ = ApplyAreaFilterAsync(null);
+            all.Click += (_, _) => LeaveNodeCountry();
             Grid.SetColumn(all, 1);
             search.Children.Add(all);
             list.Children.Add(search);
-            filters = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+            scope.filters = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
             if (nodeAreas is { } areaCatalog)
             {
-                AddFilter("all", "全部省份", nodeAreaFilter, true, true);
+                AddNodeFilter(scope.filters, "all", "全部省份", nodeAreaFilter, true, true);
                 foreach (var area in areaCatalog.GetProperty("areas").EnumerateArray())
-                    AddFilter(Field(area, "area_code"), Field(area, "name"), nodeAreaFilter, true, false);
+                    AddNodeFilter(scope.filters, Field(area, "area_code"), Field(area, "name"), nodeAreaFilter, true, false);
             }
             else
             {
-                AddFilter("all", "全部", nodeFilter, false, true);
-                AddFilter("inbound_cn", "回国线路", nodeFilter, false, true);
+                AddNodeFilter(scope.filters, "all", "全部", nodeFilter, false, true);
+                AddNodeFilter(scope.filters, "inbound_cn", "回国线路", nodeFilter, false, true);
             }
-            list.Children.Add(new ScrollViewer { Content = filters, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled });
+            list.Children.Add(new ScrollViewer { Content = scope.filters, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled });
             var status = profile is not null
                 ? nodeLoadError ?? (nodeLoading ? "正在加载线路…" : vpn.Connected ? "选择的线路将在下次连接生效。" : "普通会员自动匹配；铂金可固定国家、省份或服务器。")
                 : "登录后查看可用线路。";
@@ -60,7 +61,7 @@ namespace Gartevan
             if (profile is null)
             {
                 var login = LocalDesignAction("登录账号", true);
-                login.Click += (_, _) => _ = RefreshAccountAsync();
+                login.Click += (_, _) => OpenAccount();
                 list.Children.Add(login);
             }
             else if (nodeLoadError is not null)
@@ -71,13 +72,13 @@ namespace Gartevan
                     // Catalog state is cleared before the page is rebuilt, so the rebuilt page's
                     // Loaded handler starts a fresh load instead of showing the old error.
                     ResetNodeCatalogState();
-                    ShowCurrentPage();
+                    Navigate(state.Route);
                 };
                 list.Children.Add(retry);
             }
 
-            rows = new StackPanel { Name = "NodeRows", Spacing = 4 };
-            list.Children.Add(rows);
+            scope.rows = new StackPanel { Name = "NodeRows", Spacing = 4 };
+            list.Children.Add(scope.rows);
             if (nodeAreas is { } areaData)
             {
                 // A missing province_count shows as 0. Invariant culture keeps the digits free of
@@ -99,7 +100,7 @@ namespace Gartevan
                     provinces.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 var rendered = 0;
                 // Areas the member cannot use are skipped entirely rather than shown as locked.
-                foreach (var province in areaData.GetProperty("areas").EnumerateArray().Where(item => !NodeAreaLocked(item)))
+                foreach (var province in areaData.GetProperty("areas").EnumerateArray().Where(item => !NodeAreaLocked(item) && InNodeAreaFilter(item)))
                     foreach (var item0 in province.GetProperty("provinces").EnumerateArray())
                     {
                         var name = Field(item0, "name");
@@ -123,7 +124,7 @@ namespace Gartevan
                             HorizontalAlignment = HorizontalAlignment.Stretch,
                             HorizontalContentAlignment = HorizontalAlignment.Stretch
                         };
-                        button.Click += (_, _) => ChooseProvince(name, code);
+                        button.Click += new ProvinceChoice { name = name, code = code, scope = scope }.OnClick;
                         // Buttons fill the grid row by row, and a new row is added each time the
                         // count reaches a multiple of columnCount. With 3 columns, the fifth
                         // button (rendered = 4) lands in row 1, column 1.
@@ -133,8 +134,8 @@ namespace Gartevan
                         provinces.Children.Add(button);
                         rendered++;
                     }
-                rows.Children.Add(provinces);
-                if (rendered == 0) rows.Children.Add(LocalText("没有符合条件的可用省份", 14, "BydSecondary"));
+                scope.rows.Children.Add(provinces);
+                if (rendered == 0) scope.rows.Children.Add(LocalText("没有符合条件的可用省份", 14, "BydSecondary"));
             }
             else if (nodeCatalog is { } catalog)
             {
@@ -159,8 +160,8 @@ namespace Gartevan
                     auto.Children.Add(check);
                 }
                 var autoButton = new Button { Name = "NodeAuto", Content = auto, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch, Background = Brush("BydTint"), BorderBrush = Brush(automatic ? "BydPrimary" : "BydLine"), CornerRadius = new CornerRadius(16), Padding = new Thickness(14), IsEnabled = !nodeSaving };
-                autoButton.Click += (_, _) => SelectAutomaticNode();
-                rows.Children.Add(autoButton);
+                autoButton.Click += (_, _) => SelectAutoNode();
+                scope.rows.Children.Add(autoButton);
 
                 foreach (var country in catalog.GetProperty("countries").EnumerateArray())
                 {
@@ -177,7 +178,7 @@ namespace Gartevan
                     var locked = Flag(country, "locked") || profile?.Subscription.CanPinNode != true;
                     // Locked countries stay clickable so the Platinum prompt can still be reached.
                     // Unlocked countries are enabled only when they have at least one node.
-                    AddRegion(name, code, inbound ? $"回国专线 · {count} 节点" : $"{count} 节点", LocalTemplate(inbound ? "回国专线 · {count} 节点" : "{count} 节点", "count", count.ToString(System.Globalization.CultureInfo.InvariantCulture), 10, "BydSecondary"), Number(country, "min_latency_ms"), LocalText(LoadName(Field(country, "load_level")), 10, "BydSecondary"), locked ? "铂金" : "选择", () => ChooseCountry(name, code), locked || count > 0);
+                    NodeRow(scope.rows, name, code, inbound ? $"回国专线 · {count} 节点" : $"{count} 节点", LocalTemplate(inbound ? "回国专线 · {count} 节点" : "{count} 节点", "count", count.ToString(System.Globalization.CultureInfo.InvariantCulture), 10, "BydSecondary"), Number(country, "min_latency_ms"), LocalText(LoadName(Field(country, "load_level")), 10, "BydSecondary"), locked ? "铂金" : "选择", new CountryChoice { country = country, locked = locked, name = name, code = code, scope = scope }.SelectAsync, locked || count > 0);
                 }
                 // Individual servers are listed only inside a single country and only for members
                 // who can pin a route.
@@ -187,18 +188,18 @@ namespace Gartevan
                         var name = Field(node, "name");
                         // The city name falls back to the city field. An exact load_pct is
                         // preferred over the load level name.
-                        AddRegion(name, Field(node, "country_code"), Field(node, "city_name", Field(node, "city")), Text(Field(node, "city_name", Field(node, "city")), 10, "BydSecondary"), Number(node, "latency_ms"), Number(node, "load_pct") is { } load ? Text($"{load}%", 10, "BydSecondary") : LocalText(LoadName(Field(node, "load_level")), 10, "BydSecondary"), "固定", () => ChooseNode(name), Flag(node, "available"));
+                        NodeRow(scope.rows, name, Field(node, "country_code"), Field(node, "city_name", Field(node, "city")), Text(Field(node, "city_name", Field(node, "city")), 10, "BydSecondary"), Number(node, "latency_ms"), Number(node, "load_pct") is { } load ? Text($"{load}%", 10, "BydSecondary") : LocalText(LoadName(Field(node, "load_level")), 10, "BydSecondary"), "固定", new NodeChoice { node = node, name = name, scope = scope }.SelectAsync, Flag(node, "available"));
                     }
                 // A count of 1 means only the automatic button was added, because every country
                 // was filtered out.
-                if (rows.Children.Count == 1) rows.Children.Add(LocalText("没有符合条件的线路", 14, "BydSecondary"));
+                if (scope.rows.Children.Count == 1) scope.rows.Children.Add(LocalText("没有符合条件的线路", 14, "BydSecondary"));
             }
 
             // The handler is attached only after the rows exist. The following RenderRows call
             // applies the search text restored from nodeSearch to this fresh page.
-            this.search.TextChanged += (_, _) => { nodeSearch = this.search.Text; RenderRows(); };
-            RenderRows();
-            this.search.KeyDown += async (_, e) => { if (e.Key == Windows.System.VirtualKey.Enter) await ApplyAreaFilterAsync(this.search.Text); };
+            scope.search.TextChanged += (_, _) => ApplyNodeSearch(scope.search, scope.rows);
+            ApplyNodeSearch(scope.search, scope.rows);
+            scope.search.KeyDown += (_, e) => NodeSearchKeyDown(scope.search, e);
             layout.Children.Add(Card(list, 20));
 
             var inspector = new StackPanel { Spacing = 16 };
@@ -235,7 +236,7 @@ namespace Gartevan
                 premium.Children.Add(text);
             }
             var upgrade = LocalDesignAction("查看铂金套餐", true, true);
-            upgrade.Click += async (_, _) => { RememberPage(); page = "订阅"; await RefreshSubscriptionAsync(); };
+            upgrade.Click += (_, _) => ChoosePlatinum();
             premium.Children.Add(upgrade);
             var premiumCard = Card(premium, 18);
             premiumCard.Background = Brush("BydInk");

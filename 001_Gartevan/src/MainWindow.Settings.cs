@@ -11,30 +11,30 @@ namespace Gartevan;
 
 public sealed partial class MainWindow
 {
-    void ShowDesktopSettings()
+    void ShowDesktopSettings(SettingsView view)
     {
         void RefreshSettings()
         {
-            foreach (var button in sectionButtons)
+            foreach (var button in view.sectionButtons)
             {
                 var selected = button.Key == settingsSection;
                 button.Value.Background = Brush(selected ? "PriralorTint" : "PriralorSurface");
                 button.Value.Foreground = Brush(selected ? "PriralorPrimary" : "PriralorSecondary");
             }
 
-            content.Children.Clear();
-            notice.Visibility = string.IsNullOrEmpty(notice.Text) ? Visibility.Collapsed : Visibility.Visible;
-            content.Children.Add(notice);
+            view.content.Children.Clear();
+            view.notice.Visibility = string.IsNullOrEmpty(view.notice.Text) ? Visibility.Collapsed : Visibility.Visible;
+            view.content.Children.Add(view.notice);
             if (settingsSection == "连接与安全")
             {
-                var connection = Page("连接");
+                var connection = view.AddCard("连接");
                 var startup = false;
                 // Reading the startup state can throw; the row then shows off and a notice
                 // explains the failure instead of aborting the whole page.
                 try { startup = desktopStartup?.Enabled == true; }
-                catch (Exception) { ShowCurrentPageNotice("开机启动状态读取失败。"); }
-                connection.Children.Add(Row("登录 Windows 时打开", "在当前 Windows 用户登录后启动 PRIRALOR 浏览器。",
-                    Toggle(startup, value =>
+                catch (Exception) { view.Toast("开机启动状态读取失败。"); }
+                connection.Children.Add(LabeledControl("登录 Windows 时打开", "在当前 Windows 用户登录后启动 PRIRALOR 浏览器。",
+                    view.CreateToggle(startup, value =>
                     {
                         // Only reachable when desktopStartup is non-null, because the toggle is
                         // disabled otherwise.
@@ -44,24 +44,24 @@ public sealed partial class MainWindow
                 var autoConnectAllowed = DesktopAutoConnectPolicy.Allows(
                     account?.Current,
                     accountClient?.Now ?? DateTimeOffset.UtcNow);
-                connection.Children.Add(Row("启动后自动连接", autoConnectAllowed
+                connection.Children.Add(LabeledControl("启动后自动连接", autoConnectAllowed
                         ? "使用账号当前线路偏好；普通会员自动极速。"
                         : "仅会员或免费试用进行中可启用；不会自动开始试用。",
-                    Toggle(desktopPreferences.AutoConnect,
+                    view.CreateToggle(desktopPreferences.AutoConnect,
                         value => SaveDesktopPreferencesAsync(desktopPreferences with { AutoConnect = value }),
                         autoConnectAllowed || desktopPreferences.AutoConnect)));
-                connection.Children.Add(Row("连接协议", "单一协议，无需选择。", LocalText("VLESS · REALITY", 14)));
-                var privacy = Page("隐私与安全");
+                connection.Children.Add(LabeledControl("连接协议", "单一协议，无需选择。", LocalText("VLESS · REALITY", 14)));
+                var privacy = view.AddCard("隐私与安全");
                 var routeState = !vpn.StatusConfirmed ? "状态待确认"
                     : !vpn.Connected ? "连接后生效"
                     : vpn.RoutingMode == "global" ? "当前全局线路已生效" : "当前分流线路已生效";
-                privacy.Children.Add(Row("DNS 与真实 IP 保护",
+                privacy.Children.Add(LabeledControl("DNS 与真实 IP 保护",
                     "保护范围由后台下发的线路规则决定；分流不代表所有流量进入隧道。", LocalText(routeState, 14)));
-                privacy.Children.Add(Row("局域网访问",
+                privacy.Children.Add(LabeledControl("局域网访问",
                     "本地私有网段按后台直连规则访问；没有新增独立开关。", LocalText("遵循线路规则", 14)));
-                privacy.Children.Add(Row("设备与账号", "下线其他设备需确认；本机退出在个人中心处理。",
+                privacy.Children.Add(LabeledControl("设备与账号", "下线其他设备需确认；本机退出在个人中心处理。",
                     LocalButton("设备管理", () => Navigate(ShellRoute.Devices))));
-                var consent = Page("内容处理同意");
+                var consent = view.AddCard("内容处理同意");
                 consent.Children.Add(LocalText(
                     "翻译、识图、语音与智能客服分别征得同意。撤回先在本机生效；上报失败会保留待同步记录。", 14));
                 var items = new (string Title, string Purpose)[] {
@@ -82,16 +82,16 @@ public sealed partial class MainWindow
                     var detail = new StackPanel { Spacing = 4 };
                     detail.Children.Add(status);
                     detail.Children.Add(revoke);
-                    consent.Children.Add(Row(item.Title, "仅本账号；重新发送前可再次同意。", detail));
+                    consent.Children.Add(LabeledControl(item.Title, "仅本账号；重新发送前可再次同意。", detail));
                     async ValueTask RefreshAsync()
                     {
                         if (account?.Current is null)
                         {
-                            WindowsClientText.SetText(status, "登录后查看");
+                            SetLocalText(status, "登录后查看");
                             revoke.IsEnabled = false;
                             return;
                         }
-                        WindowsClientText.SetText(status, "正在读取");
+                        SetLocalText(status, "正在读取");
                         try
                         {
                             var current = await account.Client.ContentConsentAsync(item.Purpose);
@@ -99,7 +99,7 @@ public sealed partial class MainWindow
                             // read was pending; a stale result must not overwrite the status of
                             // the current session.
                             if (generation != account.SessionGeneration) return;
-                            WindowsClientText.SetText(status, current.State is "granted" or "sending"
+                            SetLocalText(status, current.State is "granted" or "sending"
                                 ? "已同意" : current.State == "revoking" ? "正在撤回" : "未同意");
                             revoke.IsEnabled = current.State == "granted";
                         }
@@ -107,7 +107,7 @@ public sealed partial class MainWindow
                         {
                             if (generation == account.SessionGeneration)
                             {
-                                WindowsClientText.SetText(status, "状态读取失败");
+                                SetLocalText(status, "状态读取失败");
                                 revoke.IsEnabled = false;
                             }
                         }
@@ -125,11 +125,11 @@ public sealed partial class MainWindow
                             // unchanged; a true result means a locally stored voice-input consent
                             // was cleared too.
                             var reset = await account.ResetVoiceInputConsentForPurposeAsync(item.Purpose, CancellationToken.None);
-                            ShowCurrentPageNotice(reset ? "已撤回并清除语音同意" : "已撤回，后续再次发送前会继续询问");
+                            view.Toast(reset ? "已撤回并清除语音同意" : "已撤回，后续再次发送前会继续询问");
                         }
                         catch (Exception)
                         {
-                            if (generation == account.SessionGeneration) ShowCurrentPageNotice("撤回失败，请重试。");
+                            if (generation == account.SessionGeneration) view.Toast("撤回失败，请重试。");
                         }
                         finally
                         {
@@ -151,61 +151,44 @@ public sealed partial class MainWindow
             }
             if (settingsSection == "快捷键")
             {
-                var hotkeys = Page("全局快捷键");
-                AddDesktopHotkeySettings(hotkeys, Row, IsCurrent, RefreshSettings, ShowCurrentPageNotice);
-                var keys = Page("键盘快捷键");
+                var hotkeys = view.AddCard("全局快捷键");
+                AddDesktopHotkeySettings(hotkeys, LabeledControl, view.IsOpen, RefreshSettings, view.Toast);
+                var keys = view.AddCard("键盘快捷键");
                 foreach (var item in new[] { ("搜索或输入网址", "Ctrl + K"), ("当前标签地址栏", "Ctrl + L"),
                     ("新建标签", "Ctrl + T"), ("新建无痕标签", "Ctrl + Shift + N"), ("关闭当前标签", "Ctrl + W") })
-                    keys.Children.Add(Row(item.Item1, "", Text(item.Item2, 14, "PriralorSecondary")));
+                    keys.Children.Add(LabeledControl(item.Item1, "", Text(item.Item2, 14, "PriralorSecondary")));
                 return;
             }
             // Everything from here on is the ad-block and clear-data view, used for any section
             // not matched above.
             var policy = BrowserAdBlockSettings;
-            var ad = Page("广告屏蔽");
+            var section = new BrowserDataSection { policy = policy, page = view };
+            var ad = view.AddCard("广告屏蔽");
             // Before restore finishes the page says it is loading; after restore an unavailable
             // policy gets its own message.
-            if (!adBlockRestored) ad.Children.Add(LocalText("正在读取"));
+            if (!view.adBlockRestored) ad.Children.Add(LocalText("正在读取"));
             else if (!policy.Available) ad.Children.Add(LocalText("广告屏蔽暂时不可用"));
-            if (adBlockReady)
+            if (view.adBlockReady)
             {
-                ad.Children.Add(Row("屏蔽网页广告", "规则随应用固定；开关和站点例外只保存在本机。",
-                    Toggle(policy.Preferences.Enabled, policy.SetEnabledAsync, true)));
+                ad.Children.Add(LabeledControl("屏蔽网页广告", "规则随应用固定；开关和站点例外只保存在本机。",
+                    view.CreateToggle(policy.Preferences.Enabled, policy.SetEnabledAsync, true)));
                 ad.Children.Add(LocalText("允许广告的站点", 14, "PriralorInk"));
                 if (policy.Preferences.Exceptions.Count == 0)
                     ad.Children.Add(LocalText("没有站点例外"));
             }
             foreach (var host in policy.Preferences.Exceptions
-                .Where(_ => adBlockReady).Order(StringComparer.Ordinal))
+                .Where(_ => view.adBlockReady).Order(StringComparer.Ordinal))
             {
                 var remove = LocalButton("移除例外", () => { });
-                remove.IsEnabled = adBlockReady;
-                remove.Click += (_, _) =>
-                {
-                    try
-                    {
-                        FireAndForget(async () =>
-                        {
-                            await policy.RemoveExceptionAsync(host);
-                            // Reapplies ad blocking in a live browser view so the removed
-                            // exception takes effect without a restart.
-                            if (BrowserView.IsCreated) await BrowserView.RestoreAdBlockAsync();
-                            // The removal may finish off the UI thread; the page is rebuilt
-                            // directly when already on it, otherwise queued, and skipped if the
-                            // window is no longer fully constructed.
-                            if (DispatcherQueue == null || DispatcherQueue.HasThreadAccess) ShowDesktopSettings();
-                            else DispatcherQueue.TryEnqueue(() => { if (ConstructionComplete) ShowDesktopSettings(); });
-                        }, BrowserException, AdBlockRestoreBoundary, BrowserView.IsCreated ? AdBlockFailure : null);
-                    }
-                    catch (Exception exception) { BrowserException(exception); }
-                };
-                ad.Children.Add(Row(host, "", remove));
+                remove.IsEnabled = view.adBlockReady;
+                remove.Click += new AllowedSiteRow { host = host, remove = remove, section = section }.OnRemoveClicked;
+                ad.Children.Add(LabeledControl(host, "", remove));
             }
             var license = LocalButton("广告规则与开源许可", () => { });
             license.Click += async (_, _) =>
             {
                 // Ignores clicks from a settings view that has since been replaced.
-                if (!IsCurrent()) return;
+                if (!view.IsOpen()) return;
                 var dialog = new ContentDialog
                 {
                     XamlRoot = Root.XamlRoot,
@@ -218,7 +201,7 @@ public sealed partial class MainWindow
                 _ = await ShowClientDialogAsync(dialog);
             };
             ad.Children.Add(license);
-            var clear = Page("清除浏览数据");
+            var clear = view.AddCard("清除浏览数据");
             clear.Children.Add(LocalText(
                 "普通浏览配置的数据可按时间范围清除；收藏、下载文件和 PRIRALOR 登录信息会保留。无痕数据随会话结束释放。", 14));
             var range = new ComboBox { Name = "SettingsClearRange", HorizontalAlignment = HorizontalAlignment.Stretch };
@@ -241,44 +224,8 @@ public sealed partial class MainWindow
             clear.Children.Add(cookies);
             clear.Children.Add(cache);
             var clearButton = LocalButton("清除所选数据", () => { });
-            clearButton.Click += async (_, _) =>
-            {
-                if (!ConstructionComplete) return;
-                // The label is taken from the index so any unexpected index falls back to one
-                // hour.
-                var selectedRange = range.SelectedIndex switch
-                {
-                    1 => "最近一天",
-                    2 => "最近七天",
-                    3 => "全部时间",
-                    _ => "最近一小时"
-                };
-                var request = new BrowsingDataClearRequest(
-                    TimeSpan.FromHours(selectedRange == "最近一小时" ? 1
-                        : selectedRange == "最近一天" ? 24 : selectedRange == "最近七天" ? 168 : 43_800 * 24),
-                    history.IsChecked == true, cookies.IsChecked == true,
-                    cache.IsChecked == true, false, false);
-                // With nothing ticked there is no request to send, so the user is asked to choose
-                // instead.
-                if (!request.ClearsAny)
-                {
-                    ShowNotice("请选择要清除的数据类型。", Tone.Warning);
-                    return;
-                }
-                clearButton.IsEnabled = false;
-                try
-                {
-                    await BrowserView.ClearBrowsingDataAsync(request);
-                    // When history is not being kept, the message reflects what was actually
-                    // removed rather than claiming history was cleared.
-                    ShowNotice(historyDisabled
-                        ? request.Cookies || request.Cache ? "站点数据和网络缓存已清除。" : "当前设置不保存浏览历史。"
-                        : "所选浏览数据已清除。", Tone.Success);
-                }
-                catch (OperationCanceledException) { ShowNotice("已取消清除。", Tone.Warning); }
-                catch (Exception exception) { BrowserException(exception); ShowNotice("清除失败，请重试。", Tone.Warning); }
-                finally { if (ConstructionComplete) clearButton.IsEnabled = true; }
-            };
+            (section.range, section.history, section.cookies, section.cache, section.clear) = (range, history, cookies, cache, clearButton);
+            clearButton.Click += section.OnClearClicked;
             clear.Children.Add(clearButton);
         }
 
@@ -303,32 +250,13 @@ public sealed partial class MainWindow
             combo.SelectedIndex = Array.IndexOf(codes, read());
             var saving = false;
             BindChoiceText(combo);
-            combo.SelectionChanged += async (_, _) =>
-            {
-                // Out-of-range indexes fall back to the stored value, which the next check then
-                // treats as "no change".
-                var value = combo.SelectedIndex >= 0 && combo.SelectedIndex < codes.Length
-                    ? (string)((ComboBoxItem)combo.Items[combo.SelectedIndex]).Tag : read();
-                if (!ConstructionComplete || combo.SelectedIndex < 0 || combo.SelectedIndex >= codes.Length
-                    || value == read()) return;
-                // Only one save may run at a time; a change made during another save is discarded
-                // by re-rendering from the stored preferences.
-                if (desktopSaving)
-                {
-                    RefreshSettings();
-                    return;
-                }
-                combo.IsEnabled = false;
-                try { await SaveDesktopPreferencesAsync(update(value)); }
-                catch (Exception) { if (ConstructionComplete) ShowCurrentPageNotice("保存失败，请重试。"); }
-                finally { if (ConstructionComplete) RefreshSettings(); }
-            };
+            combo.SelectionChanged += new PreferenceComboHandler { combo = combo, read = read, codes = codes, update = update, page = view }.OnSelectionChanged;
             return combo;
         }
 
         void AddDesktopGeneral()
         {
-            var page = Page("窗口与通用");
+            var page = view.AddCard("窗口与通用");
             var close = new ComboBox
             {
                 Tag = "window-close",
@@ -344,49 +272,19 @@ public sealed partial class MainWindow
             }
             close.SelectedIndex = desktopPreferences.CloseToTray ? 0 : 1;
             BindChoiceText(close);
-            close.SelectionChanged += async (_, _) =>
-            {
-                // Ignores the programmatic initial selection and any choice equal to the stored
-                // setting.
-                if (!IsCurrent() || close.SelectedIndex < 0 || (close.SelectedIndex == 0) == desktopPreferences.CloseToTray)
-                    return;
-                if (desktopSaving)
-                {
-                    RefreshSettings();
-                    return;
-                }
-                close.IsEnabled = false;
-                try { await SaveDesktopPreferencesAsync(desktopPreferences with { CloseToTray = close.SelectedIndex == 0 }); }
-                catch (Exception) { if (IsCurrent()) ShowCurrentPageNotice("保存失败，请重试。"); }
-                finally { if (IsCurrent()) RefreshSettings(); }
-            };
-            page.Children.Add(Row("关闭窗口时", "通知区域不可用时不会隐藏窗口，以免无法找回。", close));
+            close.SelectionChanged += new CloseBehaviorHandler { close = close, page = view }.OnSelectionChanged;
+            page.Children.Add(LabeledControl("关闭窗口时", "通知区域不可用时不会隐藏窗口，以免无法找回。", close));
             page.Children.Add(LocalText(desktopPreferences.CloseToTray
                 ? "保留在通知区域；从图标菜单选择退出可断开 VPN 并退出。" : "退出应用；连接中的 VPN 会先断开。", 14));
-            page.Children.Add(Row("界面语言", "切换语言后，导航和设置立即更新。", AppearanceSelector(
+            page.Children.Add(LabeledControl("界面语言", "切换语言后，导航和设置立即更新。", AppearanceSelector(
                 "appearance-language", DesktopAppearance.Languages,
                 new[] { "跟随系统", "简体中文", "繁體中文", "English", "Español", "日本語", "한국어" },
                 () => desktopPreferences.Language,
                 value => desktopPreferences with { Language = value })));
-            page.Children.Add(Row("外观", "浅色、深色或跟随 Windows 系统外观。", AppearanceSelector("appearance-theme",
+            page.Children.Add(LabeledControl("外观", "浅色、深色或跟随 Windows 系统外观。", AppearanceSelector("appearance-theme",
                 DesktopAppearance.Themes, new[] { "跟随系统", "浅色", "深色" },
                 () => desktopPreferences.Theme,
                 value => desktopPreferences with { Theme = value })));
-        }
-
-        async Task SaveDesktopPreferencesAsync(DesktopPreferences value)
-        {
-            // Callers check desktopSaving first; this guard turns a concurrent save into an error
-            // rather than letting two writes race.
-            if (desktopSaving) throw new InvalidOperationException("Another preference is being saved.");
-            desktopSaving = true;
-            // In-memory preferences change only after the write succeeds, so a failed write leaves
-            // the previous values in force.
-            try { await desktopPreferencesStore.WriteAsync(value); desktopPreferences = value; desktopNotice = null; }
-            finally { desktopSaving = false; }
-            // Appearance is applied only after a successful save; an exception from the write
-            // skips it.
-            ApplyDesktopAppearance();
         }
 
         async Task RestoreAdBlock()
@@ -394,17 +292,36 @@ public sealed partial class MainWindow
             await BrowserAdBlockSettings.ReadyAsync();
             // The ready wait may outlive this settings view, so state is not touched once another
             // page is showing.
-            if (!IsCurrent()) return;
-            adBlockRestored = true;
+            if (!view.IsOpen()) return;
+            view.adBlockRestored = true;
             // Restore finishing does not imply readable preferences; only readable ones enable the
             // toggle and exception list.
-            adBlockReady = BrowserAdBlockSettings.PreferencesReadable;
+            view.adBlockReady = BrowserAdBlockSettings.PreferencesReadable;
             RefreshSettings();
         }
 
-        RefreshSettings();
-        // The ad-block state is loaded lazily, only when its section is opened and not yet
-        // restored; the first render shows a loading state.
-        if (settingsSection.StartsWith("广告屏蔽", StringComparison.Ordinal) && !adBlockRestored) _ = RestoreAdBlock();
+        view.refresh = () =>
+        {
+            RefreshSettings();
+            // The ad-block state is loaded lazily, only when its section is opened and not yet
+            // restored; the first render shows a loading state.
+            if (settingsSection == "搜索与浏览器" && !view.adBlockRestored) _ = RestoreAdBlock();
+        };
+        view.refresh();
+    }
+
+    async Task SaveDesktopPreferencesAsync(DesktopPreferences value)
+    {
+        // Callers check desktopSaving first; this guard turns a concurrent save into an error
+        // rather than letting two writes race.
+        if (desktopSaving) throw new InvalidOperationException("Another preference is being saved.");
+        desktopSaving = true;
+        // In-memory preferences change only after the write succeeds, so a failed write leaves
+        // the previous values in force.
+        try { await desktopPreferencesStore.WriteAsync(value); desktopPreferences = value; desktopNotice = null; }
+        finally { desktopSaving = false; }
+        // Appearance is applied only after a successful save; an exception from the write
+        // skips it.
+        ApplyDesktopAppearance();
     }
 }

@@ -7,14 +7,10 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Windows.UI;
-using Gartevan.Data.Account;
 using Gartevan.Data.Local;
 using Gartevan.Data.Network;
 using Gartevan.Data.Platform;
 using Gartevan.Domain.Entities;
-using Gartevan.Domain.Rules;
-using Gartevan.Presentation.DesignSystem;
-using Gartevan.Presentation.Support;
 using Gartevan.Presentation.Shell;
 using Windows.UI.ViewManagement;
 using Windows.ApplicationModel.DataTransfer;
@@ -23,7 +19,7 @@ namespace Gartevan;
 
 public sealed partial class MainWindow
 {
-    private sealed partial class SpeedtestPage
+    private sealed partial class SpeedtestView
     {
         /// <summary>
         /// Rebuilds the history list from storage for the current account. The read is async, so
@@ -230,6 +226,11 @@ public sealed partial class MainWindow
                                 ["result"] = completion
                             });
                 }
+                // Usage is refreshed only when the VPN is still up and the same account session is
+                // active.
+                if (owner.vpn.Connected && owner.OperationsCurrent(scope))
+                    SetUserText(budget, $"{Formatting.Bytes(owner.account.Current?.VpnUsed ?? 0)} / " +
+                        $"{Formatting.Bytes(owner.account.Current?.VpnLimit ?? 0)} 本月已用");
             }
             catch (OperationCanceledException)
             {

@@ -372,30 +372,30 @@ namespace Gartevan
             root.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
             root.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
             var sectionButtons = new Dictionary<string, Button>();
+            var view = new SettingsView { generation = operationsViewGeneration, owner = this, notice = notice, root = root, body = body, content = content, sectionButtons = sectionButtons };
             foreach (var section in new[] { "连接与安全", "搜索与浏览器", "窗口与通用", "快捷键" })
-                sidebar.Children.Add(LocalButton(section, () => { }, true).Tap(x => {
+                sidebar.Children.Add(LocalButton(section, () => view.SelectSection(section), true).Tap(x => {
                     x.HorizontalContentAlignment = HorizontalAlignment.Left;
                     x.Padding = new Thickness(14, 8, 14, 8);
                     x.BorderThickness = new Thickness(0);
                     sectionButtons[section] = x;
                 }));
-            sidebar.Children.Add(LocalButton("渠道信息", ShowChannelInformation, true));
-            sidebar.Children.Add(LocalButton("账号与设备", ShowAccountDevices, true));
-            sidebar.Children.Add(LocalButton("关于 BYD VPN", ShowAboutBrand, true));
-            sidebar.Children.Add(LocalButton("检查浏览器更新", ProbeSbe095Async, true));
+            sidebar.Children.Add(LocalButton("渠道信息", view.OpenChannel, true));
+            sidebar.Children.Add(LocalButton("账号与设备", view.OpenAccountFiles, true));
+            sidebar.Children.Add(LocalButton("关于 BYD VPN", view.ShowAbout, true));
+            sidebar.Children.Add(LocalButton("检查浏览器更新", view.OpenUpdate, true));
             sidebar.Children.Add(LocalButton("返回个人中心", () => Navigate(ShellRoute.Account), true));
             // The generation is captured so that unloading a page that has since been replaced
             // does not change the browser ad-block state.
             var settingsGeneration = operationsViewGeneration;
-            bool adBlockReady = false, adBlockRestored = false;
             content.Unloaded += async (_, _) =>
             {
-                if (!adBlockReady || settingsGeneration != operationsViewGeneration) return;
-                var restore = adBlockRestored;
+                if (!view.adBlockReady || settingsGeneration != operationsViewGeneration) return;
+                var restore = view.adBlockRestored;
                 try { await browser.SetAdBlockAsync(restore); }
                 catch (Exception) { }
             };
-            Init();
+            ShowDesktopSettings(view);
             // SizeChanged fires only on later resizes, so the first layout is applied directly.
             LayoutSettings();
             root.SizeChanged += (_, _) => LayoutSettings();
