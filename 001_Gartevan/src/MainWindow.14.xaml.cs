@@ -503,6 +503,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
             owner.OperationsCurrent(scope) &&
             controller.Connected == throughVpn &&
             controller.NodeId == nodeId &&
+            controller.RoutingMode == routingMode &&
             controller.StatusConfirmed;
 
         internal SpeedtestTransport CreateTransport() =>

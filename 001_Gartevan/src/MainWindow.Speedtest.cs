@@ -82,7 +82,7 @@ public sealed partial class MainWindow
         internal async Task RunSpeedtestAsync()
         {
             if (busy) { owner.CancelSpeedtest(); return; }
-            if (!StillValid())
+            if (!IsStillCurrent())
             {
                 if (scope.Uid.Length == 0) owner.Navigate(ShellRoute.Account);
                 else owner.Navigate(ShellRoute.Speedtest);
@@ -150,7 +150,7 @@ public sealed partial class MainWindow
                     // A stop pressed while the dialog was open ends the run here, before any
                     // server request is made.
                     cancellation.Token.ThrowIfCancellationRequested();
-                    if (!confirmed || !StillValid())
+                    if (!confirmed || !IsStillCurrent())
                     {
                         SetLocalText(status, "已取消测速，本次不保存记录。");
                         return;
@@ -161,7 +161,7 @@ public sealed partial class MainWindow
                     throughVpn ? nodeId : null, routingMode, scope.Session, cancellation.Token);
                 // The network or VPN state may have changed while the server list was loading.
                 // Cancelling also stops any progress callbacks that are still queued.
-                if (!StillValid())
+                if (!IsStillCurrent())
                 {
                     cancellation.Cancel();
                     return;
@@ -182,7 +182,7 @@ public sealed partial class MainWindow
                         // This handler runs on the UI thread, possibly after the run ended or was
                         // stopped, so each of these conditions drops the update.
                         if (!busy || !acceptingProgress || cancellation.IsCancellationRequested) return;
-                        if (!StillValid()) { cancellation.Cancel(); return; }
+                        if (!IsStillCurrent()) { cancellation.Cancel(); return; }
                         PresentSpeedtestProgress(status, serverName, progress);
                         if (progress.Mbps is { } speed)
                         {
@@ -194,7 +194,7 @@ public sealed partial class MainWindow
                     }), cancellation.Token);
                 // Stops late progress updates from overwriting the final numbers below.
                 acceptingProgress = false;
-                if (!StillValid()) return;
+                if (!IsStillCurrent()) return;
                 SetUserText(fields[0], result.DownloadMbps.ToString("0.00") + (result.DownloadLowerBound ? "+" : ""));
                 if (result.UploadMbps is { } upload) SetUserText(fields[1], upload.ToString("0.00") + (result.UploadLowerBound ? "+" : ""));
                 else SetLocalText(fields[1], "未测量");
@@ -214,12 +214,12 @@ public sealed partial class MainWindow
                 try
                 {
                     await history.AddAsync(scope.Uid, result, cancellation.Token);
-                    if (StillValid()) await LoadHistoryAsync();
+                    if (IsStillCurrent()) await LoadHistoryAsync();
                 }
                 catch (OperationCanceledException) { throw; }
                 catch
                 {
-                    if (StillValid())
+                    if (IsStillCurrent())
                         SetLocalTemplateParts(status, "{result}；记录保存失败。",
                             new Dictionary<string, string>(), new Dictionary<string, string>
                             {
@@ -237,7 +237,7 @@ public sealed partial class MainWindow
                 // A cancel caused by a validity change gets a different message from a user stop.
                 // Both are shown only while the page is current.
                 if (owner.OperationsCurrent(scope))
-                    SetLocalText(status, StillValid() ? "测速已停止，本次不保存记录。" : "网络或 VPN 状态已变化，测速已中止。");
+                    SetLocalText(status, IsStillCurrent() ? "测速已停止，本次不保存记录。" : "网络或 VPN 状态已变化，测速已中止。");
             }
             catch (Exception ex)
             {
