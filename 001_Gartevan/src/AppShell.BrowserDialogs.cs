@@ -11,6 +11,30 @@ sealed partial class BrowserView
 
     internal bool HasOwnedModal => this.browserModalCount > 0 || this.closeDialogOpen || this.shortcutDialogOpen;
     internal long OwnedModalGeneration { get; private set; }
+    bool presentationModalOpen;
+
+    /// <summary>
+    /// A dialog the window shows over the browser (a promotion) counts as an owned modal while it
+    /// is open, and ends picture-in-picture first like the view's own dialogs.
+    /// </summary>
+    internal void SetPresentationModalOpen(bool open)
+    {
+        if (open == this.presentationModalOpen)
+        {
+            return;
+        }
+        this.presentationModalOpen = open;
+        if (open)
+        {
+            this.OwnedModalGeneration++;
+            this.browserModalCount++;
+            this.ExitVideoPictureInPicture(true);
+        }
+        else
+        {
+            this.browserModalCount--;
+        }
+    }
 
     /// <summary>
     /// Every dialog counts as an owned modal while shown. Picture-in-picture ends first so it

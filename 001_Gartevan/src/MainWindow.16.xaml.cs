@@ -11,87 +11,102 @@ using ApiException = Gartevan.Data.Network.ApiException;
 namespace Gartevan;
 public sealed partial class MainWindow : Window
 {
-    private async void Choose_Click(object sender, RoutedEventArgs e)
+    sealed partial class BrowserAssistDialog
+    {
+    internal async void Choose_Click(object sender, RoutedEventArgs e)
     {
         // While recording, the same button acts as stop; it invokes the callback that the recorder
         // handed over.
         if (recording) { stopRecording!.Invoke(); return; }
-        if (busy || !Interface()) return;
-        choose.IsEnabled = false; media = null; result.Text = "";
+        if (busy || !IsCurrent()) return;
+        choose!.IsEnabled = false; media = null; result.Text = "";
         try
         {
             if (task == "vision")
             {
                 var picker = new FileOpenPicker { SuggestedStartLocation = PickerLocationId.PicturesLibrary };
                 foreach (var type in new[] { ".png", ".jpg", ".jpeg", ".webp" }) picker.FileTypeFilter.Add(type);
-                InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
+                InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(window));
                 var file = await picker.PickSingleFileAsync();
                 // The window may have become inactive while the picker was open, so check again
                 // after each await before touching state.
-                if (file is null || !Interface()) return;
+                if (file is null || !IsCurrent()) return;
                 var properties = await file.GetBasicPropertiesAsync();
                 // 6291456 bytes is 6 × 1024 × 1024, so the limit is 6 MB. Empty files are also
                 // rejected.
                 if (properties.Size is > 6291456UL or 0) throw new ArgumentException("图片最多 6 MB。");
                 var buffer = await Windows.Storage.FileIO.ReadBufferAsync(file); var data = new byte[buffer.Length];
                 using (var reader = Windows.Storage.Streams.DataReader.FromBuffer(buffer)) reader.ReadBytes(data);
+                // The picture is encoded again before it is kept, so its metadata is not sent.
+                if (await AssistJpegAsync(data) is not { } jpeg) { window.SetLocalToolNotice(info, "图片处理后仍超过 400 KB；请换用更小的图片。", InfoBarSeverity.Warning); return; }
+                data = jpeg;
                 BrowserAssistPolicy.Validate(task, null, null, data);
-                if (!Interface()) return;
+                if (!IsCurrent()) return;
                 // Bytes are only held locally here; nothing is uploaded until the user confirms
                 // recognition.
                 media = data; BrowserLocalText.SetText(info, "已选择：{name}（{size} KB）。点击识别才上传。", new Dictionary<string, string> { ["name"] = file.Name, ["size"] = (data.Length / 1024).ToString(CultureInfo.InvariantCulture) }); return;
             }
             // Re-enable the button during recording so it can be clicked to stop.
             recording = true; choose.IsEnabled = true; BrowserLocalText.Content(choose, "停止录音");
-            var data2 = await RecordBrowserVoiceAsync(lifetime.Token, value => BrowserLocalText.SetText(info, value), action => stopRecording = action);
-            if (!Interface()) return;
+            var data2 = await window.RecordBrowserAudioAsync(SetStopRecording, ShowInfo, lifetime.Token);
+            if (!IsCurrent()) return;
             media = data2; BrowserLocalText.SetText(info, "录音已停止，点击识别才上传。");
         }
-        catch (OperationCanceledException) { if (Interface()) BrowserLocalText.SetText(info, "录音已取消，没有上传。"); }
-        catch (Exception) { if (Interface()) BrowserLocalText.SetText(info, task == "vision" ? "无法读取图片，请检查格式或重新选择。" : "无法录音，请检查麦克风权限或重试。"); }
-        finally { recording = false; if (Interface()) { choose.IsEnabled = !busy; BrowserLocalText.Content(choose, task == "vision" ? "重新选择图片" : "重新录音"); } }
+        catch (OperationCanceledException) { if (IsCurrent()) BrowserLocalText.SetText(info, "录音已取消，没有上传。"); }
+        catch (Exception) { if (IsCurrent()) BrowserLocalText.SetText(info, task == "vision" ? "无法读取图片，请检查格式或重新选择。" : "无法录音，请检查麦克风权限或重试。"); }
+        finally { recording = false; if (IsCurrent()) { choose.IsEnabled = !busy; BrowserLocalText.Content(choose, task == "vision" ? "重新选择图片" : "重新录音"); } }
+    }
     }
 }
 sealed partial class MainWindow
 {
+    sealed partial class ResourceDownloadDialog
+    {
     /// <summary>
-    /// Closing the search dialog also cancels any resource download still running.
+    /// Closing the progress dialog also cancels any resource download still running.
     /// </summary>
-    void SearchDialogClosing(ContentDialog sender, ContentDialogClosingEventArgs e) => tab.CancelResourceDownload();
+    internal void SearchDialogClosing(ContentDialog sender, ContentDialogClosingEventArgs e) => tab.CancelResource();
 
     /// <summary>
     /// Hide is queued on the dispatcher so it runs on the UI thread even when this is called from
     /// another thread.
     /// </summary>
-    void HideDialog() => DispatcherQueue.TryEnqueue(dialog.Hide);
+    internal void HideDialog() => window.DispatcherQueue.TryEnqueue(dialog.Hide);
+    }
 }
 sealed partial class MainWindow
 {
-    void CancelDownload_Click(object sender, RoutedEventArgs e)
+    sealed partial class ResourceDownloadDialog
     {
-        tab.CancelResourceDownload();
+    internal void CancelDownload_Click(object sender, RoutedEventArgs e)
+    {
+        BrowserLocalText.SetText(progressText, tab.IsPrivateResource ? "正在取消…" : "正在暂停…");
+        tab.CancelResource();
         progress.Hide();
     }
 
-    void Progress_Opened(ContentDialog sender, ContentDialogOpenedEventArgs e) => opened.TrySetResult();
+    internal void Progress_Opened(ContentDialog sender, ContentDialogOpenedEventArgs e) => opened.TrySetResult();
 
-    void HideProgress() => DispatcherQueue.TryEnqueue(progress.Hide);
+    internal void HideProgress() => window.DispatcherQueue.TryEnqueue(progress.Hide);
 
-    void DownloadProgress(long received, long? total)
+    internal void DownloadProgress(long received, long? total)
     {
         // Throttle label updates to at most one every 200 ms, so fast progress callbacks do not
-        // flood the UI.
-        if ((DateTimeOffset.UtcNow - last).TotalMilliseconds < 200) return;
+        // flood the UI; the last one (received equals total) always passes.
+        if ((DateTimeOffset.UtcNow - last).TotalMilliseconds < 200 && received != total) return;
         last = DateTimeOffset.UtcNow;
         var values = new Dictionary<string, string> { ["received"] = (received / 1024).ToString("N0", CultureInfo.CurrentCulture) };
         // An unknown or zero total shows only the received count.
         if (total is > 0) values["total"] = (total.Value / 1024).ToString("N0", CultureInfo.CurrentCulture);
         BrowserLocalText.SetText(progressText, total is > 0 ? "已下载 {received} / {total} KB" : "已下载 {received} KB", values);
     }
+    }
 }
 sealed partial class MainWindow
 {
-    void ResetSearch()
+    sealed partial class BrowserSearchDialog
+    {
+    internal void ResetSearch()
     {
         // Bumping the version before cancelling makes any in-flight search see itself as stale.
         // Its catch and finally blocks then leave the notice, paging buttons and busy flag alone.
@@ -104,7 +119,7 @@ sealed partial class MainWindow
         next.IsEnabled = false;
     }
 
-    void ClearResults()
+    internal void ClearResults()
     {
         ResetSearch();
         rows.Children.Clear();
@@ -114,7 +129,7 @@ sealed partial class MainWindow
         BrowserLocalText.SetText(pageLabel, "第 {page} 页", new Dictionary<string, string> { ["page"] = "1" });
     }
 
-    async Task ConsentChanged()
+    internal async Task ConsentChanged()
     {
         ClearResults();
         if (!Active()) return;
@@ -123,7 +138,7 @@ sealed partial class MainWindow
         catch (Exception) { if (Active()) { consent.IsChecked = ai.IsChecked = false; BrowserLocalText.SetText(notice, "账号或同意状态已变化，请关闭后重新打开。"); } }
     }
 
-    async Task Search(int targetPage)
+    internal async Task Search(int targetPage)
     {
         if (busy || !Active()) return;
         if (consent.IsChecked != true) { BrowserLocalText.SetText(notice, "请先明确同意网页检索。"); return; }
@@ -197,7 +212,8 @@ sealed partial class MainWindow
         }
     }
 
-    bool Active() => !lifetime.IsCancellationRequested && account == repository && repository.Current?.Uid == owner.Uid && repository.SessionGeneration == generation;
+    bool Active() => !lifetime.IsCancellationRequested && window.account == repository && repository.Current?.Uid == owner.Uid && repository.SessionGeneration == generation;
+    }
 }
 sealed partial class MainWindow
 {

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using Gartevan.Data.Local;
+using Gartevan.Data.Network;
 using Gartevan.Domain.Entities;
 using Gartevan.Presentation.Shell;
 using Microsoft.UI.Xaml;
@@ -42,11 +45,12 @@ public sealed partial class MainWindow : Window
         };
         FinishDesignDialog(dialog, content, false, false);
         operationsDialog = dialog;
+        var resource = new ResourceDownloadDialog { window = this, tab = tab, dialog = dialog };
         try
         {
             // If the tab's resource token is cancelled while the confirmation is open, the dialog
             // hides itself and the result is not primary.
-            using var registration = tab.ResourceToken.Register(() => dialog.Hide());
+            using var registration = tab.ResourceToken.Register(resource.HideDialog);
             var result = await ShowClientDialogAsync(dialog, false);
             if (!IsDesignPrimary(dialog, result)) return;
             tab.ResourceToken.ThrowIfCancellationRequested();
@@ -71,7 +75,7 @@ public sealed partial class MainWindow : Window
                 tab.BackgroundDownloadQueued();
                 return;
             }
-            var progressText = Text("正在下载…", 14, "BydSecondary");
+            var progressText = LocalBrowserToolText("正在下载…", 14, "BydSecondary");
             var progressContent = new StackPanel { MaxWidth = 380, Spacing = 14, Padding = new Thickness(28) };
             progressContent.Children.Add(Text("保存网页资源", 22, "BydInk"));
             progressContent.Children.Add(progressText);
@@ -81,35 +85,25 @@ public sealed partial class MainWindow : Window
                 Content = progressContent,
                 CloseButtonText = tab.IsPrivateResource ? "取消下载" : "暂停下载"
             };
-            FinishDesignDialog(progress, progressContent, false, true).Item2.Click += (_, _) => progressText.Text = tab.IsPrivateResource ? "正在取消…" : "正在暂停…";
+            resource.progress = progress;
+            resource.progressText = progressText;
+            FinishDesignDialog(progress, progressContent, false, true).Item2.Click += resource.CancelDownload_Click;
             // Closing the progress dialog by any route cancels the resource, which pauses a
             // resumable save or cancels a private one.
-            progress.Closing += (_, _) => tab.CancelResource();
+            progress.Closing += resource.SearchDialogClosing;
             operationsDialog = progress;
-            var opened = new TaskCompletionSource();
-            progress.Opened += (_, _) => opened.TrySetResult();
+            progress.Opened += resource.Progress_Opened;
             var shown = ShowClientDialogAsync(progress, false);
             // Waits until the progress dialog is actually open before registering Hide, because
             // hiding a dialog that has not opened yet would leave it showing later.
-            await opened.Task.WaitAsync(tab.ResourceToken);
-            using var progressRegistration = tab.ResourceToken.Register(() => progress.Hide());
-            var last = DateTimeOffset.MinValue;
+            await resource.opened.Task.WaitAsync(tab.ResourceToken);
+            using var progressRegistration = tab.ResourceToken.Register(resource.HideProgress);
             try
             {
+                // The callback may run off the UI thread, so the label update is marshalled
+                // through the dispatcher.
                 await tab.SaveResourceAsync(url, kind, path, (received, total) =>
-                {
-                    var now = DateTimeOffset.UtcNow;
-                    // Updates are throttled to one per 250 ms, but the final callback where
-                    // received equals total always passes so the dialog can reach 100%.
-                    if (now - last < TimeSpan.FromMilliseconds(250) && received != total) return;
-                    last = now;
-                    // The callback may run off the UI thread, so the label update is marshalled
-                    // through the dispatcher. With an unknown or zero total it shows kilobytes
-                    // instead of a percentage, e.g. 5000 of 20000 bytes shows 25%.
-                    DispatcherQueue.TryEnqueue(() => progressText.Text = total is > 0
-                        ? $"正在下载… {received * 100 / total.Value}%"
-                        : $"正在下载… {received / 1024} KB");
-                });
+                    DispatcherQueue.TryEnqueue(() => resource.DownloadProgress(received, total)));
             }
             finally
             {
@@ -201,21 +195,62 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async Task RefreshBrowserSearchTemplateAsync()
+    /// <summary>
+    /// The 30-second search-template refresh's own source (RefreshBrowserSearchAsync), apart from
+    /// browserSearchLifetime, so a refresh never cancels an open search dialog.
+    /// </summary>
+    private CancellationTokenSource? browserSearchRefresh;
+
+    private BrowserAdBlockService BrowserAdBlockSettings => browserAdBlockSettings ??= BrowserAdBlockService.CreateDefault();
+
+    private static TextBlock LocalBrowserToolText(string key, double size = 14, string color = "PriralorInk")
     {
-        // The flag prevents overlapping refreshes; a call made while one is running simply
-        // returns.
-        if (account is null || refreshingSearch) return;
-        refreshingSearch = true;
-        try
+        var text = Text("", size, color);
+        BrowserLocalText.SetText(text, key);
+        return text;
+    }
+
+    private void SetLocalToolNotice(TextBlock target, string key, InfoBarSeverity severity)
+    {
+        BrowserLocalText.SetText(target, key);
+        target.Foreground = Brush(severity switch
         {
-            browserSearchTemplate = await account.BrowserSearchTemplateAsync(default);
-            browser?.SetSearchTemplate(browserSearchTemplate);
-        }
+            InfoBarSeverity.Success => "PriralorSuccess",
+            InfoBarSeverity.Informational => "PriralorSecondary",
+            _ => "PriralorInk",
+        });
+    }
+
+    /// <summary>Stops a running assist recording (window deactivated, hidden or closed).</summary>
+    private void CancelBrowserRecording() => browserRecordingCancellation?.Cancel();
+
+    /// <summary>
+    /// The background queue for saved web resources, created once with its own HttpClient (no
+    /// cookies or credentials) and the download history it shares with the browser view.
+    /// </summary>
+    private ResourceDownloadQueue? PublicDownloadQueue()
+    {
+        if (backgroundDownloads is not null) return backgroundDownloads;
+        var store = new WindowsSecureStore(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BYDvpn", "Windows", "browser-secure"));
+        backgroundDownloadHistory ??= new DownloadHistoryStore(store);
+        backgroundDownloadClient ??= new HttpClient(new SocketsHttpHandler { UseCookies = false, Credentials = null, PreAuthenticate = false });
+        return backgroundDownloads = new ResourceDownloadQueue(backgroundDownloadClient, backgroundDownloadHistory, store);
+    }
+
+    /// <summary>Takes up the tasks kept by the last run; an unreadable queue is reported in the view.</summary>
+    private async Task RestoreBackgroundDownloadsAsync(BrowserView view)
+    {
+        if (backgroundDownloads is null) return;
+        try { await backgroundDownloads.RestoreAsync(); }
+        catch (Exception) { view.BackgroundDownloadRestoreFailed(); }
+    }
+
+    /// <summary>At window close the running task is stopped and kept for the next start.</summary>
+    private async Task CloseBackgroundDownloadsAsync()
+    {
+        if (backgroundDownloads is null) return;
+        try { await backgroundDownloads.StopAsync(); }
         catch (Exception) { }
-        finally
-        {
-            refreshingSearch = false;
-        }
+        backgroundDownloadClient?.Dispose();
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.Threading;
+using Gartevan.Data.Repositories;
 using Gartevan.Domain.Entities;
+using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 
@@ -163,6 +165,78 @@ public sealed partial class MainWindow
                 if (IsCurrent() && task == "translate")
                     BrowserLocalText.SetText(info, "没有读取到网页文字，可手动输入待翻译内容。", null);
             }
+        }
+    }
+    /// <summary>
+    /// State of one resource save: the confirmation, then (private tabs, or without the background
+    /// queue) the progress dialog of the foreground save. Built by ConfirmResourceDownloadAsync.
+    /// </summary>
+    sealed partial class ResourceDownloadDialog
+    {
+        public MainWindow window = null!;
+        public BrowserTab tab = null!;
+        public ContentDialog dialog = null!;
+        public ContentDialog progress = null!;
+        public TaskCompletionSource opened = new();
+        public DateTimeOffset last = DateTimeOffset.MinValue;
+        public TextBlock progressText = null!;
+    }
+
+    /// <summary>
+    /// State of the BYD search dialog built by ShowBrowserSearchAsync; every request carries the
+    /// owner's uid and the session generation it was opened under.
+    /// </summary>
+    sealed partial class BrowserSearchDialog
+    {
+        public MainWindow window = null!;
+        public AccountRepository repository = null!;
+        public UserProfile owner = null!;
+        public int generation;
+        public CancellationTokenSource lifetime = null!;
+        public CancellationTokenSource? request, suggest;
+        public int requestVersion, page = 1;
+        public bool busy, more;
+        public (Button, Button) buttons;
+        public Button previous = null!, next = null!;
+        public StackPanel rows = null!, suggestions = null!;
+        public TextBlock pageLabel = null!, notice = null!;
+        public TextBox query = null!;
+        public CheckBox consent = null!, ai = null!;
+        public BrowserTab tab = null!;
+        public ContentDialog dialog = null!;
+
+        /// <summary>A response is used only while the dialog is current and no newer search replaced it.</summary>
+        bool IsCurrentRequest(int version) => Active() && version == requestVersion;
+
+        /// <summary>A result or summary source; a click opens it in the tab the dialog came from.</summary>
+        void AddSourceLink(string text, Uri url, string? key, Dictionary<string, string>? args)
+        {
+            var open = new Button { HorizontalAlignment = HorizontalAlignment.Stretch };
+            // Forced left-to-right so URLs and mixed-script titles keep their reading
+            // order.
+            open.FlowDirection = Microsoft.UI.Xaml.FlowDirection.LeftToRight;
+            var link = new TextBlock { Text = text, Foreground = Brush("BydInk"),
+                TextWrapping = TextWrapping.Wrap, FontWeight = FontWeights.SemiBold };
+            if (key is not null) BrowserLocalText.SetText(link, key, args);
+            open.Content = link;
+            open.Click += async (_, _) =>
+            {
+                if (lifetime.IsCancellationRequested)
+                    return;
+                try
+                {
+                    await tab.NavigateAsync(url);
+                    if (lifetime.IsCancellationRequested)
+                        return;
+                    dialog.Hide();
+                }
+                catch (Exception problem)
+                {
+                    if (!lifetime.IsCancellationRequested)
+                        SetUserText(notice, AccountError(problem));
+                }
+            };
+            rows.Children.Add(open);
         }
     }
 }

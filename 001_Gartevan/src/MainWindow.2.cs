@@ -12,10 +12,8 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Gartevan.Data.Repositories;
-using Gartevan.Data.Services;
+using Gartevan;
 using Gartevan.Domain.Entities;
-using Gartevan.Domain.Services;
-using Gartevan.Presentation.Authentication;
 using Gartevan.Presentation.Shell;
 using Microsoft.UI;
 using Microsoft.UI.Input;
@@ -107,10 +105,12 @@ public sealed partial class MainWindow
         var consent = new CheckBox { Name = "AssistConsent", IsChecked = false };
         BrowserLocalText.Content(consent, "我同意将本次所选内容发送到 PRIRALOR 服务进行处理");
         var progress = new ProgressRing { IsActive = false, Width = 24, Height = 24, Visibility = Visibility.Collapsed };
-        byte[]? media = null;
-        var busy = false;
-        var recording = false;
-        Action stopRecording = () => { };
+        // The dialog's state and handlers live in BrowserAssistDialog; this method only builds it.
+        var assist = new BrowserAssistDialog
+        {
+            lifetime = lifetime, window = this, owner = owner, generation = generation, task = task, tab = tab,
+            info = info, result = result, input = input, language = language, consent = consent, progress = progress,
+        };
         Button? choose = null;
         if (task is "translate" or "support")
         {
@@ -123,181 +123,8 @@ public sealed partial class MainWindow
             choose.Name = "AssistChoose";
             BrowserLocalText.Content(choose, task == "vision" ? "选择图片" : "开始录音");
             panel.Children.Add(choose);
-            choose.Click += async (_, _) =>
-            {
-                if (busy)
-                    return;
-                try
-                {
-                    if (task == "transcribe")
-                    {
-                        if (recording)
-                        {
-                            stopRecording();
-                            return;
-                        }
-                        busy = true;
-                        choose.IsEnabled = false;
-                        // Consent is cleared whenever new content is being prepared, so agreement
-                        // given for earlier content never carries over to the new recording or
-                        // image.
-                        consent.IsChecked = false;
-                        SetLocalToolNotice(info, "正在准备录音。", InfoBarSeverity.Informational);
-                        var recorder = new MediaCapture();
-                        var directory = await StorageFolder.GetFolderFromPathAsync(Path.GetTempPath());
-                        // A fresh random name keeps concurrent or leftover recordings from
-                        // colliding in the shared temp folder.
-                        var file = await directory.CreateFileAsync("gartevan-briefing-" + Guid.NewGuid().ToString("N") + ".m4a", CreationCollisionOption.GenerateUniqueName);
-                        try
-                        {
-                            var initialization = new MediaCaptureInitializationSettings { StreamingCaptureMode = StreamingCaptureMode.Audio };
-                            await recorder.InitializeAsync(initialization);
-                            var profile = Media.MediaEncodingProfile.CreateM4a(Media.AudioEncodingQuality.Low);
-                            profile.Audio = new Media.AudioEncodingProperties
-                            {
-                                Subtype = "AAC", Bitrate = 64_000, ChannelCount = 1, SampleRate = 16_000
-                            };
-                            var capture = await recorder.PrepareLowLagRecordToStorageFileAsync(profile, file);
-                            var stopped = new TaskCompletionSource();
-                            await capture.StartAsync();
-                            // stopRecording is swapped in only after capture has started, so
-                            // clicking the button before then cannot complete a recording that
-                            // never began.
-                            stopRecording = () => stopped.TrySetResult();
-                            recording = true;
-                            busy = false;
-                            choose.IsEnabled = true;
-                            SetLocalToolNotice(info, "正在录音。再次点击停止，最多 29 秒。", InfoBarSeverity.Informational);
-                            // Recording ends on whichever comes first: a second click
-                            // (stopRecording completes the task) or the 29-second limit.
-                            // Cancelling the lifetime token makes the delay finish as cancelled
-                            // instead of waiting out the time.
-                            await Task.WhenAny(stopped.Task, Task.Delay(TimeSpan.FromSeconds(29), lifetime.Token));
-                            // From here the dialog is busy again until the file is finalized,
-                            // which blocks Close and a second click during FinishAsync.
-                            recording = false;
-                            stopRecording = () => { };
-                            busy = true;
-                            choose.IsEnabled = false;
-                            await capture.FinishAsync();
-                            // The size check runs only after FinishAsync, because the file is not
-                            // complete until the capture has finished.
-                            var status = BrowserAssistValidation.Audio(tab.TabId, lifetime.IsCancellationRequested, (await file.GetBasicPropertiesAsync()).Size);
-                            if (status is not null)
-                            {
-                                SetLocalToolNotice(info, status, InfoBarSeverity.Warning);
-                                return;
-                            }
-                            var recorded = await FileIO.ReadBufferAsync(file);
-                            media = recorded.ToArray();
-                            result.Text = "";
-                            SetLocalToolNotice(info, "录音已完成。请确认内容可以发送到 PRIRALOR 后再点击识别。", InfoBarSeverity.Informational);
-                        }
-                        finally
-                        {
-                            // The temporary audio file is deleted on every path, including
-                            // validation failure and exceptions, so no recording outlives this
-                            // click.
-                            recording = false;
-                            stopRecording = () => { };
-                            recorder.Dispose();
-                            await file.DeleteAsync();
-                        }
-                        return;
-                    }
-                    var picker = new FileOpenPicker { FileTypeFilter = { ".png", ".jpg", ".jpeg", ".webp" }, SuggestedStartLocation = PickerLocationId.PicturesLibrary };
-                    InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
-                    var selected = await picker.PickSingleFileAsync();
-                    if (selected is null) return;
-                    busy = true;
-                    choose.IsEnabled = false;
-                    consent.IsChecked = false;
-                    byte[]? selectedMedia = null;
-                    try
-                    {
-                        var properties = await selected.GetBasicPropertiesAsync();
-                        var status = BrowserAssistValidation.Image(tab.TabId, lifetime.IsCancellationRequested, properties.Size);
-                        if (status is not null)
-                        {
-                            SetLocalToolNotice(info, status, InfoBarSeverity.Warning);
-                            return;
-                        }
-                        using var source = await selected.OpenAsync(FileAccessMode.Read);
-                        var bytes = new byte[source.Size];
-                        using (var reader = new DataReader(source.GetInputStreamAt(0)))
-                        {
-                            await reader.LoadAsync((uint)source.Size);
-                            reader.ReadBytes(bytes);
-                        }
-                        using var buffer = new InMemoryRandomAccessStream();
-                        await buffer.WriteAsync(bytes.AsBuffer());
-                        buffer.Seek(0);
-                        // The decoder reads from the in-memory copy, so the picked file is opened
-                        // only once and the stream can be rewound for pixel extraction.
-                        var dimensions = await BitmapDecoder.CreateAsync(buffer);
-                        buffer.Seek(0);
-                        // The shorter side is scaled to 1024 pixels and the aspect ratio is kept.
-                        // For example, 4000×3000 becomes 1366×1024, since ceil(1024×4000/3000) =
-                        // 1366.
-                        var edge = Math.Min(dimensions.PixelWidth, dimensions.PixelHeight);
-                        var settings = new BitmapTransform
-                        {
-                            ScaledWidth = (uint)Math.Ceiling(1024d * dimensions.PixelWidth / edge),
-                            ScaledHeight = (uint)Math.Ceiling(1024d * dimensions.PixelHeight / edge)
-                        };
-                        var frame = await dimensions.GetPixelDataAsync(BitmapPixelFormat.Bgra8,
-                            BitmapAlphaMode.Straight, settings, ExifOrientationMode.RespectExifOrientation,
-                            ColorManagementMode.ColorManageToSRgb);
-                        var encoded = new InMemoryRandomAccessStream();
-                        var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, encoded);
-                        encoder.BitmapTransform.ScaledWidth = settings.ScaledWidth;
-                        encoder.BitmapTransform.ScaledHeight = settings.ScaledHeight;
-                        // Alpha is ignored here because JPEG stores no transparency, and the
-                        // pixels are already scaled, so the encoder transform sizes simply match
-                        // the frame.
-                        encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore,
-                            settings.ScaledWidth, settings.ScaledHeight, dimensions.DpiX, dimensions.DpiY,
-                            frame.DetachPixelData());
-                        await encoder.FlushAsync();
-                        // The limit of 409,600 bytes is 400 × 1024, which matches the 400 KB shown
-                        // in the warning.
-                        if (encoded.Size is > 409_600)
-                        {
-                            SetLocalToolNotice(info, "图片处理后仍超过 400 KB；请换用更小的图片。", InfoBarSeverity.Warning);
-                            return;
-                        }
-                        selectedMedia = new byte[encoded.Size];
-                        encoded.Seek(0);
-                        using (var reader = new DataReader(encoded.GetInputStreamAt(0)))
-                        {
-                            await reader.LoadAsync((uint)encoded.Size);
-                            reader.ReadBytes(selectedMedia);
-                        }
-                    }
-                    catch (Exception exception) when (exception is not (OperationCanceledException or ArgumentOutOfRangeException))
-                    {
-                        SetLocalToolNotice(info, exception is COMException ? "图片格式不受支持。" : "图片无法读取。", InfoBarSeverity.Warning);
-                        return;
-                    }
-                    // media is assigned only after the whole pipeline succeeds, so a failed
-                    // re-pick never leaves partial bytes behind.
-                    media = selectedMedia;
-                    result.Text = "";
-                    choose.Content = "重新选择图片";
-                    SetLocalToolNotice(info, "图片已处理完成。请确认图片中没有敏感信息后点击处理。", InfoBarSeverity.Informational);
-                }
-                catch (Exception exception)
-                {
-                    stopRecording();
-                    SetLocalToolNotice(info, exception is TimeoutException or OperationCanceledException ? "本次操作没有完成。" : "暂时无法选择图片，请重试。", InfoBarSeverity.Warning);
-                }
-                finally
-                {
-                    if (choose is not null)
-                        choose.IsEnabled = true;
-                    busy = false;
-                }
-            };
+            choose.Click += assist.Choose_Click;
+            assist.choose = choose;
         }
         panel.Children.Add(consent);
         panel.Children.Add(info);
@@ -314,125 +141,12 @@ public sealed partial class MainWindow
         BrowserLocalText.Content(buttons.Primary, task == "vision" || task == "transcribe" ? "识别所选内容" : task == "translate" ? "翻译" : "发送问题");
         BrowserLocalText.Content(buttons.Close, "取消");
         operationsDialog = dialog;
-        buttons.Close.Click += (_, _) =>
-        {
-            // Close does nothing while busy, matching the Closing guard. When it does close, it
-            // also ends any recording so the capture loop stops waiting.
-            if (busy) return;
-            lifetime.Cancel();
-            stopRecording();
-            dialog.Hide();
-        };
-        dialog.Closing += (_, eventArgs) =>
-        {
-            // While a request or capture is busy, closing is refused so the dialog cannot be torn
-            // down under an awaiting handler. Otherwise the lifetime is cancelled so pending waits
-            // end.
-            if (busy) eventArgs.Cancel = true; else lifetime.Cancel();
-        };
-        buttons.Primary.Click += async (_, _) =>
-        {
-            if (busy) return;
-            busy = true;
-            buttons.Primary.IsEnabled = false;
-            buttons.Close.IsEnabled = false;
-            consent.IsEnabled = language.IsEnabled = false;
-            progress.Visibility = Visibility.Visible;
-            progress.IsActive = true;
-            try
-            {
-                // The preview check runs with zero lengths only to re-check the tab and
-                // cancellation state before anything is sent.
-                var generationStatus = BrowserAssistValidation.Preview(tab.TabId, lifetime.IsCancellationRequested, 0, 0);
-                if (generationStatus is not null)
-                {
-                    SetLocalToolNotice(info, generationStatus, InfoBarSeverity.Warning);
-                    return;
-                }
-                // The session generation captured when the dialog opened must still match, and the
-                // signed-in account must still match the owner, so content is never sent under an
-                // account the user did not see when consenting.
-                if (generation != account.SessionGeneration || !owner.MatchesSession(account.Current))
-                {
-                    SetLocalToolNotice(info, BrowserAssistValidation.ChangedAccount, InfoBarSeverity.Warning);
-                    return;
-                }
-                if (task is "vision" or "transcribe")
-                {
-                    if (media is null)
-                    {
-                        SetLocalToolNotice(info, task == "vision" ? "请先选择一张图片。" : "请先完成本次录音。", InfoBarSeverity.Warning);
-                        return;
-                    }
-                }
-                else
-                {
-                    var text = input.Text.Trim();
-                    var validation = BrowserAssistValidation.Input(text);
-                    if (validation is not null)
-                    {
-                        SetLocalToolNotice(info, validation, InfoBarSeverity.Warning);
-                        return;
-                    }
-                    // Text is carried as UTF-8 bytes in the same buffer as media, so the wipe in
-                    // the finally covers text input too.
-                    media = System.Text.Encoding.UTF8.GetBytes(text);
-                }
-                PriralorCloudResult<PriralorCloudAssistResult> answer;
-                try
-                {
-                    answer = task switch
-                    {
-                        "translate" => await account.TranslateBrowserTextAsync(owner, language.SelectedValue as string ?? "zh", Encoding.UTF8.GetString(media), lifetime.Token),
-                        "vision" => await account.DescribeBrowserImageAsync(owner, media, lifetime.Token),
-                        "transcribe" => await account.TranscribeAudioAsync(owner, media, lifetime.Token),
-                        _ => await account.AskBySupportAsync(owner, Encoding.UTF8.GetString(media), lifetime.Token)
-                    };
-                }
-                finally
-                {
-                    // The payload is wiped in a finally so the bytes of the recording, image or
-                    // text do not linger in memory whether the request succeeds, fails or is
-                    // cancelled; media is then nulled so a retry requires a fresh selection.
-                    media.AsSpan().Clear();
-                    media = null;
-                }
-                // After the await, the result is dropped silently if the account session changed
-                // or another tab took focus, so an answer is never shown against a different
-                // session or page.
-                if (generation != account.SessionGeneration || tab.TabId != BrowserWindowController.FocusedId)
-                    return;
-                if (answer.Success && answer.Value is not null)
-                {
-                    result.Text = answer.Value.Text;
-                    SetLocalToolNotice(info, answer.Value.Text, InfoBarSeverity.Success);
-                }
-                else
-                {
-                    result.Text = "";
-                    SetLocalToolNotice(info, string.IsNullOrWhiteSpace(answer.Message) ? "智能服务暂时不可用。" : answer.Message, InfoBarSeverity.Warning);
-                }
-            }
-            catch (Exception exception)
-            {
-                result.Text = "";
-                SetLocalToolNotice(info, exception is OperationCanceledException || exception is TimeoutException ? "请求已停止。" : "智能服务暂时不可用。", InfoBarSeverity.Warning);
-            }
-            finally
-            {
-                stopRecording();
-                progress.IsActive = false;
-                progress.Visibility = Visibility.Collapsed;
-                buttons.Close.IsEnabled = true;
-                consent.IsEnabled = true;
-                language.IsEnabled = task == "translate";
-                // Primary is re-enabled only when there is something to send and consent is still
-                // checked. For translate and support that means non-empty trimmed text; for the
-                // other tasks it means retained media.
-                buttons.Primary.IsEnabled = task is "translate" or "support" ? input.Text.Trim().Length > 0 && consent.IsChecked == true : media is not null && consent.IsChecked == true;
-                busy = false;
-            }
-        };
+        assist.dialog = dialog;
+        assist.buttons = buttons;
+        buttons.Close.Click += assist.OnCancel;
+        dialog.Closing += assist.OnClosing;
+        buttons.Primary.Click += assist.OnRun;
+        dialog.Opened += assist.OnOpened;
         dialog.Opened += (_, _) => (task == "translate" || task == "support" ? (Control)input : choose!).Focus(FocusState.Programmatic);
         // The finally block runs however the dialog ends. It cancels pending work, stops any
         // recording, zeroes leftover media and clears the text boxes, and it releases
@@ -445,10 +159,62 @@ public sealed partial class MainWindow
         {
             lifetime.Cancel();
             CancelBrowserRecording();
-            if (media is not null) CryptographicOperations.ZeroMemory(media);
+            if (assist.media is not null) CryptographicOperations.ZeroMemory(assist.media);
             input.Text = result.Text = string.Empty;
             if (ReferenceEquals(operationsDialog, dialog)) operationsDialog = null;
         }
+    }
+
+    /// <summary>
+    /// An assist image is decoded and encoded again as JPEG before it is kept, so only its pixels
+    /// (no metadata) are sent; null when the result is still over 400 KB.
+    /// </summary>
+    private static async Task<byte[]?> AssistJpegAsync(byte[] bytes)
+    {
+        using var buffer = new InMemoryRandomAccessStream();
+        await buffer.WriteAsync(bytes.AsBuffer());
+        buffer.Seek(0);
+        // The decoder reads from the in-memory copy, so the picked file is opened
+        // only once and the stream can be rewound for pixel extraction.
+        var dimensions = await BitmapDecoder.CreateAsync(buffer);
+        buffer.Seek(0);
+        // The shorter side is scaled to 1024 pixels and the aspect ratio is kept.
+        // For example, 4000×3000 becomes 1366×1024, since ceil(1024×4000/3000) =
+        // 1366.
+        var edge = Math.Min(dimensions.PixelWidth, dimensions.PixelHeight);
+        var settings = new BitmapTransform
+        {
+            ScaledWidth = (uint)Math.Ceiling(1024d * dimensions.PixelWidth / edge),
+            ScaledHeight = (uint)Math.Ceiling(1024d * dimensions.PixelHeight / edge)
+        };
+        var frame = await dimensions.GetPixelDataAsync(BitmapPixelFormat.Bgra8,
+            BitmapAlphaMode.Straight, settings, ExifOrientationMode.RespectExifOrientation,
+            ColorManagementMode.ColorManageToSRgb);
+        var encoded = new InMemoryRandomAccessStream();
+        var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, encoded);
+        encoder.BitmapTransform.ScaledWidth = settings.ScaledWidth;
+        encoder.BitmapTransform.ScaledHeight = settings.ScaledHeight;
+        // Alpha is ignored here because JPEG stores no transparency, and the
+        // pixels are already scaled, so the encoder transform sizes simply match
+        // the frame.
+        encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore,
+            settings.ScaledWidth, settings.ScaledHeight, dimensions.DpiX, dimensions.DpiY,
+            frame.DetachPixelData());
+        await encoder.FlushAsync();
+        // The limit of 409,600 bytes is 400 × 1024, which matches the 400 KB shown
+        // in the warning.
+        if (encoded.Size is > 409_600)
+        {
+            return null;
+        }
+        var selectedMedia = new byte[encoded.Size];
+        encoded.Seek(0);
+        using (var reader = new DataReader(encoded.GetInputStreamAt(0)))
+        {
+            await reader.LoadAsync((uint)encoded.Size);
+            reader.ReadBytes(selectedMedia);
+        }
+        return selectedMedia;
     }
 
     private BrowserView AttachBrowserFullscreen(BrowserView view)
@@ -574,7 +340,7 @@ public sealed partial class MainWindow
             // picture-in-picture and asks the page to restore the window.
             if ((args.DidPresenterChange && AppWindow.Presenter.Kind != AppWindowPresenterKind.CompactOverlay)
                 || (args.DidVisibilityChange && !AppWindow.IsVisible))
-                browser?.ExitVideoPictureInPicture(restoreWindow: true);
+                browser?.ExitVideoPictureInPicture(pause: true);
         };
     }
 
@@ -644,7 +410,7 @@ public sealed partial class MainWindow
     }
 
     private Task DownloadBrowserResourceAsync(BrowserTab tab, Uri url, string kind)
-        => DownloadBrowserResourceAsync(tab, url, kind, null, null);
+        => ConfirmResourceDownloadAsync(tab, url, kind, null, null);
 
     private static string ResourceExtension(Uri url, string kind)
     {

@@ -249,7 +249,7 @@ public sealed partial class MainWindow
         view.AssistRequested = ShowBrowserAssistAsync;
         view.SetSearchTemplate(browserSearchTemplate);
         view.ResumeResourceDownload = async (tab, record) =>
-            await DownloadBrowserResourceAsync(
+            await ConfirmResourceDownloadAsync(
                 tab, new Uri(record.SourceUrl), record.ResourceKind,
                 record.FilePath, record.Id);
         return AttachBrowserFullscreen(AttachBrowserPictureInPicture(view));

@@ -146,13 +146,13 @@ public sealed partial class MainWindow : Window
                     Navigate(ShellRoute.Vpn); ControlToolbarPanel.Visibility = Visibility.Visible;
                     break;
                 case DesktopHotkeyAction.OpenSearch:
-                    if (state.Route == ShellRoute.Browser) browser?.FocusUrlBar();
+                    if (state.Route == ShellRoute.Browser) browser?.FocusAddress();
                     break;
                 case DesktopHotkeyAction.NewPrivateTab:
                     minimizePending = false;
                     foreach (var window in WindowHelper.GetAllWindows()) window.RestoreFromTray();
                     if (hiddenToTray) Hide();
-                    Navigate(ShellRoute.Browser); browser?.NewIncognitoTab();
+                    Navigate(ShellRoute.Browser); browser?.OpenPrivateTab();
                     break;
                 case DesktopHotkeyAction.Speedtest:
                     minimizePending = false;

@@ -127,9 +127,9 @@ public sealed partial class MainWindow : Window
         Debug.Assert(DispatcherQueue.HasThreadAccess);
         // Cancels any earlier refresh; only the most recent call, identified by reference to its
         // own token source, may store or apply its result.
-        browserSearchLifetime?.Cancel();
+        browserSearchRefresh?.Cancel();
         var lifetime = new CancellationTokenSource();
-        browserSearchLifetime = lifetime;
+        browserSearchRefresh = lifetime;
         var token = lifetime.Token;
         var template = browserSearchTemplate;
         // ownsTemplate is true only when no cached template existed at the start.
@@ -140,7 +140,7 @@ public sealed partial class MainWindow : Window
                 BrowserSettings.Load(), () => accountClient.GetAsync("/api/desktop/search-config", token), token);
             // The resolved template is cached only if no newer refresh has replaced this one and
             // it was not cancelled.
-            if (ReferenceEquals(browserSearchLifetime, lifetime) && !token.IsCancellationRequested)
+            if (ReferenceEquals(browserSearchRefresh, lifetime) && !token.IsCancellationRequested)
             {
                 browserSearchTemplate = template;
             }
@@ -153,20 +153,20 @@ public sealed partial class MainWindow : Window
         }
         finally
         {
-            if (ownsTemplate && ReferenceEquals(browserSearchLifetime, lifetime))
+            if (ownsTemplate && ReferenceEquals(browserSearchRefresh, lifetime))
             {
-                browserSearchLifetime = null;
+                browserSearchRefresh = null;
             }
             // The source is disposed here, but it can still be referenced from
-            // browserSearchLifetime afterwards; later reference checks compare identity only.
+            // browserSearchRefresh afterwards; later reference checks compare identity only.
             lifetime.Dispose();
         }
         // The search controls are rebound only when the browser route and a tab are current, so a
         // stale refresh never touches another page.
-        if (ReferenceEquals(browserSearchLifetime, lifetime) && !token.IsCancellationRequested
-            && state.Route == ShellRoute.Browser && AppState.CurrentTab is not null)
+        if (ReferenceEquals(browserSearchRefresh, lifetime) && !token.IsCancellationRequested
+            && browser is not null)
         {
-            UpdateSearchBinding(browser.BrowserSearchControls(SearchTemplateResolver.Display(template)));
+            browser.SetSearchTemplate(template);
         }
     }
     private UIElement PendingAccountDeletionPage()
