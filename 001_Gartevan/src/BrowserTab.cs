@@ -218,7 +218,7 @@ internal sealed class BrowserTab : UserControl
             <!doctype html><html><head><meta charset="utf-8"><title>{{title}}</title>
             <style>body{margin:0;background:#111;color:#eee;font-family:sans-serif}form{display:flex;gap:8px;padding:12px}input{flex:1;padding:6px}video{width:100%;height:calc(100vh - 56px);background:#000}</style></head>
             <body><form id="f"><input id="u" type="url" placeholder="{{placeholder}}" required><button>{{open}}</button></form><video id="v" controls></video>
-            <script>document.getElementById('f').onsubmit=e=>{e.preventDefault();const u=document.getElementById('u').value.trim();if(/^https?:\/\//i.test(u)){const v=document.getElementById('v');v.src=u;v.play();}};</script></body></html>
+            <script>document.getElementById('f').onsubmit=e=>{e.preventDefault();const u=document.getElementById('u').value.trim();if(/^https?:\/\//i.test(u)){const v=document.getElementById('v');v.src=u;v.play();} };</script></body></html>
             """);
     }
 

@@ -161,8 +161,8 @@ public sealed partial class MainWindow : Window
             // browserSearchRefresh afterwards; later reference checks compare identity only.
             lifetime.Dispose();
         }
-        // The search controls are rebound only when the browser route and a tab are current, so a
-        // stale refresh never touches another page.
+        // The template reaches the browser's tabs only from the current refresh, so a stale
+        // refresh never overrides a newer one.
         if (ReferenceEquals(browserSearchRefresh, lifetime) && !token.IsCancellationRequested
             && browser is not null)
         {

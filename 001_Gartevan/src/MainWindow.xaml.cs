@@ -102,20 +102,24 @@ public sealed partial class MainWindow : Window
             BrowserLocalText.Content(buttons.Primary, "搜索");
             BrowserLocalText.Content(buttons.Close, "关闭");
             operationsDialog = dialog;
-            CancellationTokenSource? request = null, suggest = null;
-            int requestVersion = 0, page = 1;
-            var busy = false;
-            var more = false;
+            // The dialog's state and its search and consent handlers live in BrowserSearchDialog;
+            // this method only builds it.
+            var search = new BrowserSearchDialog
+            {
+                window = this, repository = repository, owner = owner, generation = generation, lifetime = lifetime,
+                buttons = buttons, previous = previous, next = next, rows = rows, suggestions = suggestions,
+                pageLabel = pageLabel, notice = notice, query = query, consent = consent, ai = aiConsent, tab = tab, dialog = dialog,
+            };
             query.TextChanged += (_, _) =>
             {
                 // Any edit cancels a running search, so results always match the text in the box.
-                request?.Cancel(); request?.Dispose(); request = null;
+                search.ResetSearch();
                 if (!query.Text.ToString().Contains('\0') &&
                     query.Text.ToString().Trim().Length <= 512)
                 {
-                    suggest?.Cancel(); suggest?.Dispose();
+                    search.suggest?.Cancel(); search.suggest?.Dispose();
                     var currentSuggest = new CancellationTokenSource();
-                    suggest = currentSuggest;
+                    search.suggest = currentSuggest;
                     // Suggestions are debounced by 200 ms; each keystroke cancels the previous
                     // timer, and only the latest timer may touch the UI.
                     _ = Task.Delay(200, currentSuggest.Token).ContinueWith(task =>
@@ -129,7 +133,7 @@ public sealed partial class MainWindow : Window
                             // changed after the delay ended. Empty, over-512 or NUL-bearing input
                             // shows nothing.
                             if (lifetime.IsCancellationRequested ||
-                                currentSuggest != suggest ||
+                                currentSuggest != search.suggest ||
                                 operationsDialog != dialog ||
                                 query.Text.ToString().Contains('\0') ||
                                 query.Text.ToString().Trim().Length is < 1 or > 512)
@@ -145,150 +149,32 @@ public sealed partial class MainWindow : Window
                     });
                 }
             };
-            consent.Checked += (_, _) => aiConsent.IsEnabled = true;
-            // Withdrawing web consent also withdraws AI consent and disables Search, so the AI
-            // option can never stay on without the base consent.
-            consent.Unchecked += (_, _) =>
+            // Every change of either consent is saved before anything else is sent (and clears the
+            // results); withdrawing web consent also withdraws AI consent and disables Search, so
+            // the AI option can never stay on without the base consent.
+            consent.Checked += async (_, _) => { aiConsent.IsEnabled = true; await search.ConsentChanged(); };
+            consent.Unchecked += async (_, _) =>
             {
+                var saving = search.ConsentChanged();
                 aiConsent.IsChecked = false;
                 aiConsent.IsEnabled = false;
                 buttons.Primary.IsEnabled = false;
+                await saving;
             };
-            aiConsent.Checked += (_, _) => buttons.Primary.IsEnabled = true;
-            aiConsent.Unchecked += (_, _) => buttons.Primary.IsEnabled = false;
-            async Task Search()
-            {
-                if (busy || lifetime.IsCancellationRequested)
-                    return;
-                string terms = query.Text.ToString();
-                // Input is checked again at send time: 1 to 512 characters after trimming, no NUL,
-                // and the consent box ticked.
-                if (terms.Contains('\0') || terms.Trim().Length is < 1 or > 512 ||
-                    consent.IsChecked != true)
-                {
-                    notice.Text = "请输入 1–512 字关键词并先完成上传同意";
-                    return;
-                }
-                request?.Cancel();
-                request?.Dispose();
-                var currentRequest = new CancellationTokenSource();
-                request = currentRequest;
-                // Linking the two tokens lets either the dialog closing or a newer search cancel
-                // the call in flight.
-                var linked = CancellationTokenSource.CreateLinkedTokenSource(
-                    lifetime.Token, currentRequest.Token);
-                busy = true;
-                previous.IsEnabled = next.IsEnabled = buttons.Primary.IsEnabled = false;
-                notice.Text = "正在检索…";
-                rows.Children.Clear();
-                try
-                {
-                    var data = await repository.BrowserSearchAsync(
-                        terms, page, includeAi: aiConsent.IsChecked == true,
-                        generation, linked.Token);
-                    // Results are dropped if the dialog was closed, the session changed, or a
-                    // newer search replaced this one while the request was awaited, so stale pages
-                    // never overwrite newer ones.
-                    if (lifetime.IsCancellationRequested ||
-                        currentRequest != request || operationsDialog != dialog ||
-                        browserSearchLifetime != lifetime)
-                        return;
-                    foreach (var result in data.Results)
-                    {
-                        // At most 12 rows are rendered for a page, however many results the
-                        // service returns.
-                        if (rows.Children.Count >= 12) break;
-                        string title = result.GetProperty("title").GetString() ?? "";
-                        string url = result.GetProperty("url").GetString() ?? "";
-                        string snippet =
-                            result.GetProperty("snippet").GetString() ?? "";
-                        var open = new Button { HorizontalAlignment = HorizontalAlignment.Stretch };
-                        // Forced left-to-right so URLs and mixed-script titles keep their reading
-                        // order.
-                        open.FlowDirection = Microsoft.UI.Xaml.FlowDirection.LeftToRight;
-                        var item = new StackPanel { Spacing = 4 };
-                        var link = new TextBlock { Text = title, Foreground = Brush("BydInk"),
-                            TextWrapping = TextWrapping.Wrap, FontWeight = FontWeights.SemiBold };
-                        var domain = new TextBlock { Text = UrlDisplay(url),
-                            Foreground = Brush("BydSecondary"), TextWrapping = TextWrapping.Wrap };
-                        var text = new TextBlock { Text = snippet, MaxLines = 3,
-                            Foreground = Brush("BydSecondary"), TextWrapping = TextWrapping.Wrap };
-                        item.Children.Add(link); item.Children.Add(domain); item.Children.Add(text);
-                        open.Content = item;
-                        open.Click += async (_, _) =>
-                        {
-                            if (lifetime.IsCancellationRequested)
-                                return;
-                            try
-                            {
-                                // The tab is loaded through the repository first, with the session
-                                // generation the dialog opened under; the browser URL is set and
-                                // the dialog hidden only if that succeeds and the dialog is still
-                                // open.
-                                await repository.LoadBrowserTabAsync(tab.Id, url, true,
-                                    generation, lifetime.Token);
-                                if (lifetime.IsCancellationRequested)
-                                    return;
-                                LoadBrowserURL(url);
-                                dialog.Hide();
-                            }
-                            catch (Exception problem)
-                            {
-                                if (!lifetime.IsCancellationRequested)
-                                    notice.Text = AccountError(problem);
-                            }
-                        };
-                        rows.Children.Add(open);
-                    }
-                    if (rows.Children.Count == 0)
-                    {
-                        rows.Children.Add(LocalBrowserToolText(
-                            "这一页没有可打开的结果。", 13, "BydSecondary"));
-                    }
-                    // A service notice takes priority; otherwise any retrieval status other than
-                    // "complete" is reported as partial.
-                    notice.Text = data.Notice ??
-                        (data.RetrievalStatus == "complete" ? "检索已完成" : "部分结果不可用");
-                    pageLabel.Text = $"第 {page} 页";
-                    more = data.HasNextPage;
-                    previous.IsEnabled = page > 1;
-                    next.IsEnabled = more;
-                }
-                catch (OperationCanceledException)
-                {
-                    if (!lifetime.IsCancellationRequested)
-                        notice.Text = "检索已取消";
-                }
-                catch (Exception problem)
-                {
-                    if (!lifetime.IsCancellationRequested)
-                        notice.Text = AccountError(problem);
-                }
-                finally
-                {
-                    busy = false;
-                    linked.Dispose();
-                    // Only the request that still owns the slot clears it and re-enables Search; a
-                    // request that was superseded leaves the newer request's state alone.
-                    if (request == currentRequest)
-                    {
-                        request = null;
-                        buttons.Primary.IsEnabled = consent.IsChecked == true;
-                    }
-                }
-            }
-            buttons.Primary.Click += async (_, _) => { page = 1; await Search(); };
-            // The page is changed before searching; Previous is enabled only when page > 1 and
-            // Next only when the service reported a further page, so page stays at 1 or above.
-            previous.Click += async (_, _) => { page--; await Search(); };
-            next.Click += async (_, _) => { page++; await Search(); };
+            aiConsent.Checked += async (_, _) => await search.ConsentChanged();
+            aiConsent.Unchecked += async (_, _) => { if (consent.IsChecked == true) await search.ConsentChanged(); };
+            buttons.Primary.Click += async (_, _) => await search.Search(1);
+            // Previous is enabled only when page > 1 and Next only when the service reported a
+            // further page (at most page 10), so the page stays between 1 and 10.
+            previous.Click += async (_, _) => await search.Search(search.page - 1);
+            next.Click += async (_, _) => await search.Search(search.page + 1);
             buttons.Close.Click += (_, _) => dialog.Hide();
             // Closing is refused while a search is in flight so its finally block can still reset
             // busy and the buttons; once idle, closing cancels the lifetime, which makes every
             // pending callback and click handler below a no-op.
             dialog.Closing += (_, arguments) =>
             {
-                if (busy)
+                if (search.busy)
                     arguments.Cancel = true;
                 else
                     lifetime.Cancel();
@@ -318,8 +204,8 @@ public sealed partial class MainWindow : Window
             finally
             {
                 lifetime.Cancel();
-                request?.Cancel();
-                suggest?.Cancel();
+                search.request?.Cancel();
+                search.suggest?.Cancel();
                 ownerTimer.Stop();
                 query.Text = "";
                 rows.Children.Clear();
