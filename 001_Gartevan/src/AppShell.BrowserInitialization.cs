@@ -54,19 +54,6 @@ sealed partial class BrowserView
     internal static Task RestoreAdBlockAsync() =>
         created is not null && created.TryGetTarget(out var view) ? view.SetAdBlockAsync(true) : Task.CompletedTask;
 
-    /// <summary>Clears the normal profile's data through an open normal tab (private tabs keep none).</summary>
-    internal static async Task ClearBrowsingDataAsync(BrowsingDataClearRequest request)
-    {
-        if (created is null || !created.TryGetTarget(out var view)) throw new InvalidOperationException("The browser is not open.");
-        var tab = view.tabs.TabItems.OfType<TabViewItem>().Where(x => (bool?)x.Tag != true).Select(x => (BrowserTab)x.Content).FirstOrDefault()
-            ?? view.AddTab(false) ?? throw new InvalidOperationException("No tab.");
-        var kinds = default(Microsoft.Web.WebView2.Core.CoreWebView2BrowsingDataKinds);
-        if (request.History) kinds |= Microsoft.Web.WebView2.Core.CoreWebView2BrowsingDataKinds.BrowsingHistory;
-        if (request.Cookies) kinds |= Microsoft.Web.WebView2.Core.CoreWebView2BrowsingDataKinds.AllSite;
-        if (request.Cache) kinds |= Microsoft.Web.WebView2.Core.CoreWebView2BrowsingDataKinds.DiskCache;
-        var now = DateTime.UtcNow;
-        await tab.ClearBrowsingDataAsync(kinds, now - request.Range, now);
-    }
     internal void SetSearchTemplate(string template)
     {
         // Invalid templates fall back to the default, so tabs always get a usable template.

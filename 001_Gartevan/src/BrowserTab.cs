@@ -293,12 +293,6 @@ internal sealed class BrowserTab : UserControl
         return text.Length > 6000 ? text[..6000] : text;
     }
 
-    internal async Task ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds kinds, DateTime start, DateTime end)
-    {
-        await EnsureAsync();
-        await web.CoreWebView2.Profile.ClearBrowsingDataAsync(kinds, start, end);
-    }
-
     /// <summary>Applies the ad-block settings again and tells the view.</summary>
     internal void RefreshAdBlock()
     {

@@ -6,7 +6,6 @@ using Gartevan.Data.Local;
 using Gartevan.Data.Native;
 using Gartevan.Data.Network;
 using Gartevan.Data.Platform;
-using Gartevan.Data.Platform.Windows;
 using Gartevan.Data.Repositories;
 using Gartevan.Domain.Entities;
 using Gartevan.Presentation;
