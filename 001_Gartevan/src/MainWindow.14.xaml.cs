@@ -182,6 +182,8 @@ public sealed partial class MainWindow : Window, IComponentConnector
             {
                 kinds |= CoreWebView2BrowsingDataKinds.DiskCache;
             }
+            // With nothing ticked there is no request to send, so the user is asked to choose
+            // instead.
             if (kinds == 0)
             {
                 page.Toast("请选择要清除的数据。");
@@ -410,6 +412,8 @@ public sealed partial class MainWindow : Window, IComponentConnector
             {
                 return;
             }
+            // Only one save may run at a time; a change made during another save is discarded
+            // by re-rendering from the stored preferences.
             if (page.owner.desktopSaving)
             {
                 page.RefreshControls();
@@ -523,6 +527,8 @@ public sealed partial class MainWindow : Window, IComponentConnector
 
         internal async Task ClearHistoryAsync()
         {
+            // Clearing is refused during a run or when the account session differs from the one
+            // this page was built for.
             if (busy || !owner.OperationsCurrent(scope) ||
                 clear is null || !clear.IsEnabled)
             {

@@ -42,6 +42,8 @@ public sealed partial class MainWindow : Window
                 data = jpeg;
                 BrowserAssistPolicy.Validate(task, null, null, data);
                 if (!IsCurrent()) return;
+                // media is assigned only after the whole pipeline succeeds, so a failed
+                // re-pick never leaves partial bytes behind.
                 // Bytes are only held locally here; nothing is uploaded until the user confirms
                 // recognition.
                 media = data; BrowserLocalText.SetText(info, "已选择：{name}（{size} KB）。点击识别才上传。", new Dictionary<string, string> { ["name"] = file.Name, ["size"] = (data.Length / 1024).ToString(CultureInfo.InvariantCulture) }); return;
@@ -166,6 +168,9 @@ sealed partial class MainWindow
             await repository.SetBrowserSearchConsentAsync(true, summary, owner.Uid, generation, cancellation.Token);
             if (!IsCurrentRequest(version)) return;
             var response = await repository.BrowserSearchAsync(submitted, targetPage, summary, owner.Uid, generation, cancellation.Token);
+            // Results are dropped if the dialog was closed, the session changed, or a
+            // newer search replaced this one while the request was awaited, so stale pages
+            // never overwrite newer ones.
             if (!IsCurrentRequest(version)) return;
             page = targetPage;
             more = response.HasMore;

@@ -41,7 +41,10 @@ namespace Gartevan
         private sealed record PromotionStamp(string Day, int Count, DateTimeOffset Last);
         private async Task ShowMemberPayment(PayableOrder initial, int generation, StackPanel body)
         {
+            // Holds the account captured at open, so polls and cancels keep using it even if the field
+            // later changes.
             if (account is not { } repository) return;
+            // Made once per dialog, so every cancel attempt in this dialog sends the same key.
             string cancelKey = "payment-cancel-" + Guid.NewGuid().ToString("N");
             PayableOrder current = initial;
             TextBlock status = new() { Foreground = Brush("BydInk"), TextWrapping = TextWrapping.Wrap };
@@ -87,12 +90,15 @@ namespace Gartevan
                 // Expiry is judged against the account client's clock when one is available, so
                 // the countdown agrees with server time rather than the local clock.
                 bool expired = current.ExpiresAt <= now;
+                // Once the countdown reaches zero, the expired notice is shown without waiting for
+                // the server.
                 if (expired && active) SetLocalText(status, "订单已过期，请重新选择套餐。");
                 else if (active)
                     SetLocalTemplateParts(status, "{status} · 剩余 {time}",
                         new Dictionary<string, string> { ["time"] = (current.ExpiresAt - now).ToString(@"mm\:ss") },
                         new Dictionary<string, string> { ["status"] = current.Snapshot.StatusName });
                 else SetLocalText(status, current.Snapshot.StatusName);
+                // Only an order still awaiting payment can be opened for payment or cancelled.
                 open.IsEnabled = !working && active && !expired && current.Payment is WebPayment;
                 cancel.IsEnabled = !working && active && !expired;
                 refresh.IsEnabled = !working;
@@ -162,6 +168,8 @@ namespace Gartevan
                         break;
                 }
             }
+            // Polls run one at a time. The tick and the refresh button both call this, and a call
+            // made while one is in flight returns at once.
             async Task PullAsync(bool cancelOrder = false)
             {
                 if (working || closed) return;
@@ -227,6 +235,7 @@ namespace Gartevan
             {
                 closed = true;
                 timer.Stop();
+                // Cancels any poll or cancel request still in flight for this dialog.
                 lifetime.Cancel();
             };
             await ShowAccountDialogAsync(dialog);

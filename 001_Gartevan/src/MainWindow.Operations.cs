@@ -80,7 +80,7 @@ public sealed partial class MainWindow
                 badges.Children.Add(Text(device.Platform, 12, "BydPrimary"));
                 row.Children.Add(badges);
                 row.Children.Add(Text(device.Model, 16, "BydInk"));
-                // Shows at most the first 8 characters of the id. Shorter ids are shown whole.
+                // Shows at most the first 8 characters of the UID. Shorter UIDs are shown whole.
                 Dictionary<string, string> shortUid = new()
                     { ["uid"] = device.Id.Length <= 8 ? device.Id : device.Id[..8] };
                 row.Children.Add(LocalTemplate("UID {uid}", shortUid, 13, "BydSecondary"));

@@ -181,6 +181,8 @@ public sealed partial class MainWindow
                     {
                         // This handler runs on the UI thread, possibly after the run ended or was
                         // stopped, so each of these conditions drops the update.
+                        // Readings that arrive after acceptingProgress is cleared are dropped, so a
+                        // finished or abandoned run cannot move the gauge.
                         if (!busy || !acceptingProgress || cancellation.IsCancellationRequested) return;
                         if (!IsStillCurrent()) { cancellation.Cancel(); return; }
                         PresentSpeedtestProgress(status, serverName, progress);
@@ -194,6 +196,8 @@ public sealed partial class MainWindow
                     }), cancellation.Token);
                 // Stops late progress updates from overwriting the final numbers below.
                 acceptingProgress = false;
+                // Checked again after the await, because the account or VPN may have changed during
+                // the final phase.
                 if (!IsStillCurrent()) return;
                 SetUserText(fields[0], result.DownloadMbps.ToString("0.00") + (result.DownloadLowerBound ? "+" : ""));
                 if (result.UploadMbps is { } upload) SetUserText(fields[1], upload.ToString("0.00") + (result.UploadLowerBound ? "+" : ""));

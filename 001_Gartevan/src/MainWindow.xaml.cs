@@ -148,10 +148,11 @@ public sealed partial class MainWindow : Window
                     });
                 }
             };
-            // Every change of either consent is saved before anything else is sent (and clears the
-            // results); withdrawing web consent also withdraws AI consent and disables Search, so
-            // the AI option can never stay on without the base consent.
+            // Every change of either consent is saved before anything else is sent, and clears the
+            // results.
             consent.Checked += async (_, _) => { aiConsent.IsEnabled = true; await search.ConsentChanged(); };
+            // Withdrawing web consent also withdraws AI consent and disables Search, so the AI
+            // option can never stay on without the base consent.
             consent.Unchecked += async (_, _) =>
             {
                 var saving = search.ConsentChanged();
