@@ -117,6 +117,8 @@ public sealed partial class MainWindow : Window
                     item.Children.Add(LocalTemplate("订单号 {number}\n{time}",new Dictionary<string,string>{{"number",order.Number},{"time",order.CreatedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm")}},14,"PriralorSecondary"));
                     // Only unpaid states can be resumed. The chosen order id is returned once the
                     // dialog closes.
+                    // Payment cannot start inside this dialog, so the order id is stored and
+                    // the dialog hidden; checkout opens only after the dialog has closed.
                     if(order.Status is "created" or "pending" or "underpaid"){var resume=LocalDesignAction("继续支付",true,false);resume.Click+=(_,_)=>{continueOrderId=order.Id;ordersDialog?.Hide();};item.Children.Add(resume);}
                     // Orders are inserted before the last child, which keeps the load-more button
                     // at the bottom of the list.

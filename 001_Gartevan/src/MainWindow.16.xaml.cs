@@ -19,7 +19,7 @@ public sealed partial class MainWindow : Window
         // handed over.
         if (recording) { stopRecording!.Invoke(); return; }
         if (busy || !IsCurrent()) return;
-        choose!.IsEnabled = false; media = null; result.Text = "";
+        choose.IsEnabled = false; media = null; result.Text = "";
         try
         {
             if (task == "vision")

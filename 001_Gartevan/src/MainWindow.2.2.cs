@@ -71,6 +71,9 @@ public sealed partial class MainWindow
 
         internal async void OnRun(object sender, RoutedEventArgs e)
         {
+            // The session generation captured when the dialog opened must still match, and the
+            // signed-in account must still match the owner, so content is never sent under an
+            // account the user did not see when consenting.
             if (busy || recording || !IsCurrent()) return;
             result.Text = "";
             try

@@ -126,7 +126,7 @@ public sealed partial class MainWindow
             // The scope is rechecked at that point instead of reloading the list.
             if (targets.Any(device => device.IsCurrent))
             {
-                await owner.account!.RevokeCurrentAsync(confirmScope.Uid, confirmScope.Session);
+                await owner.account.RevokeCurrentAsync(confirmScope.Uid, confirmScope.Session);
                 owner.DispatcherQueue.TryEnqueue(() =>
                 {
                     if (owner.OperationsCurrent(confirmScope)) owner.Navigate(ShellRoute.Account);

@@ -89,6 +89,7 @@ public sealed partial class MainWindow
                 return;
             }
             busy = true;
+            // clear is assigned before the page can load or run, so it is not null by this point.
             clear.IsEnabled = false;
             // Progress callbacks arrive on the dispatcher after the transport returns. This flag
             // lets late updates be ignored once results are drawn.

@@ -51,6 +51,7 @@ public sealed partial class MainWindow
         /// </summary>
         internal async void OnSave(object sender, RoutedEventArgs e)
         {
+            // The busy flag stops a second click from sending another change request.
             if (busy) return;
             // Mismatched entries are rejected locally without a request or clearing the fields.
             if (password.Password != confirm.Password)
@@ -66,7 +67,7 @@ public sealed partial class MainWindow
             {
                 try
                 {
-                    await window.account!.ChangePasswordAsync(old.Password, password.Password, generation, default(CancellationToken));
+                    await window.account.ChangePasswordAsync(old.Password, password.Password, generation, default(CancellationToken));
                     // All three fields are cleared on both success and failure, so no password
                     // text remains in the boxes.
                     old.Password = password.Password = confirm.Password = "";
@@ -87,7 +88,7 @@ public sealed partial class MainWindow
                     ((TextBlock)element).Visibility = Visibility.Collapsed;
                     });
                     panel.Children.Add(result);
-                    // Keeps the success text and spinner on screen for 800 ms before the dialog hides.
+                    // Keeps the success text and spinner on screen for 800 ms.
                     await Task.Delay(800);
                     done = true;
                     }
