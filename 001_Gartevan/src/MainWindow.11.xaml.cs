@@ -93,6 +93,8 @@ public sealed partial class MainWindow : Window
     private async Task<string?> ShowOrdersDialog()
     {
         var loading=false;string? cursor=null;string? continueOrderId=null;ContentDialog? ordersDialog=null;
+        // The load-more button always stays the last child; order rows are inserted just before
+        // it.
         var notice=LocalText("正在加载…",13,"PriralorSecondary");var more=LocalDesignAction("加载更多",false,false);var rows=new StackPanel{Spacing=16};rows.Children.Add(more);
         async Task LoadAsync()
         {

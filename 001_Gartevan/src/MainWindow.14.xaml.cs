@@ -404,6 +404,8 @@ public sealed partial class MainWindow : Window, IComponentConnector
             object sender,
             SelectionChangedEventArgs e)
         {
+            // Ignores the programmatic initial selection and any choice equal to the stored
+            // setting.
             // Index 0 means close to tray; when the selection already matches the stored
             // CloseToTray value, including the programmatic sync in RefreshControls, nothing is
             // saved.

@@ -208,6 +208,8 @@ sealed partial class MainWindow
         }
         finally
         {
+            // Only the request that still owns the slot clears it and re-enables Search; a
+            // request that was superseded leaves the newer request's state alone.
             // Clear the shared field only if it still points at this source. A newer search may
             // already have stored its own, and that one must stay cancellable.
             if (ReferenceEquals(request, cancellation)) request = null;
@@ -260,6 +262,8 @@ sealed partial class MainWindow
                 {
                     throw new AccountSwitchUnavailableException("VPN 正在操作，请稍后再删除账号。");
                 }
+                // Disconnect when the VPN is connected or its state is unknown. Then check again,
+                // because deletion must not start unless disconnection is confirmed.
                 // An unconfirmed VPN status is treated like a live connection and disconnected
                 // too, so deletion only proceeds once the tunnel is known to be down.
                 if (vpn.Connected || !vpn.StatusConfirmed)
@@ -334,6 +338,8 @@ sealed partial class MainWindow
             var ready = Stopwatch.GetTimestamp() >= readyAt;
             // Rounds the remaining time up so the label counts 3, 2, 1 and never shows 0 while the
             // button is still locked; for example, 1.2 seconds left shows 2s.
+            // Remaining countdown rounded up to whole seconds, never negative. For example, 2.1 s left
+            // shows as 3, and the button enables only at 0.
             var seconds = (int)Math.Ceiling(Math.Max(0, readyAt - Stopwatch.GetTimestamp())
                 / (double)Stopwatch.Frequency);
             if (busy) SetLocalContent(actions.Item1, "正在删除…");
@@ -371,6 +377,7 @@ sealed partial class MainWindow
         {
             // Closing is cancelled while a disconnect or delete request is in flight, so the dialog
             // cannot be dismissed with its outcome still unreported.
+            // Keep the dialog open while deletion runs, so the outcome is always shown.
             if (busy)
             {
                 e.Cancel = true;

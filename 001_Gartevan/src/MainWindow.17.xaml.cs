@@ -160,6 +160,10 @@ public sealed partial class MainWindow : Window
             status("正在录音，再次点击停止；最长 29 秒。录音不会自动上传。");
             // Recording ends on the stop callback, on cancellation, or after 29 seconds; the
             // timeout is swallowed so the clip recorded so far is kept.
+            // Recording ends on whichever comes first: a second click
+            // (stopRecording completes the task) or the 29-second limit.
+            // Cancelling the lifetime token makes the delay finish as cancelled
+            // instead of waiting out the time.
             try { await finished.Task.WaitAsync(TimeSpan.FromSeconds(29), cancellation.Token); }
             catch (TimeoutException) { }
             await capture.StopRecordAsync();

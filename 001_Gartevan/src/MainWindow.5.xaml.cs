@@ -187,6 +187,8 @@ public sealed partial class MainWindow : Window
 		    send.Visibility = code.Visibility = Visibility.Collapsed;
 		    void SetDialogState(bool working)
 		    {
+			    // Send and bind stay disabled until the verification settings have loaded, since without
+			    // them it is unknown whether a code must be sent.
 			    // Confirm and send stay disabled until the verification rules have loaded, so a
 			    // bind can never be submitted against unknown rules.
 			    busy = working; actions.Confirm.IsEnabled = !working && settingsLoaded;

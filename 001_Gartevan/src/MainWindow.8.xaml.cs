@@ -106,6 +106,8 @@ namespace Gartevan
                 // Details are rebuilt only when the payment, status or expiry flag changes. The
                 // per-second timer therefore updates just the countdown and button states, and the
                 // address TextBox is not recreated while the user is selecting text.
+                // Skips the rebuild when nothing shown has changed, so the one-second tick and
+                // repeated polls do not rebuild the card.
                 if (Equals(renderedPayment, current.Payment)
                     && renderedStatus == current.Snapshot.Status && renderedExpired == expired) return;
                 renderedPayment = current.Payment;
