@@ -306,7 +306,7 @@ public sealed partial class MainWindow : Window
         var generation = repository.SessionGeneration;
         var view = operationsViewGeneration;
         using var lifetime = new CancellationTokenSource();
-        var closed = false; var busy = false; var bound = false; var profileChanged = false;
+        var closed = false;
         var panel = new StackPanel { Spacing = 12 };
         var summary = LocalText("正在读取", 14, "PriralorInk");
         panel.Children.Add(summary);
@@ -327,32 +327,14 @@ public sealed partial class MainWindow : Window
         // An outside invalidation marks the dialog closed before cancelling. close() then returns
         // true, and the Closing handler lets the hide through even while busy.
         operationsInvalidation = (dialog, () => { closed = true; lifetime.Cancel(); dialog.Hide(); });
+        // Bind and claim run on the dialog's session state (MainWindow.9), with the controls above.
+        var session = new InviteDialogSession { owner = this, lifetime = lifetime, repository = repository, uid = uid, generation = generation, view = view, ownerTimer = ownerTimer, input = input, bind = bind, claim = claim, notice = notice, panel = panel, dialog = dialog };
         // An ordinary close is blocked while an operation is running or after the account changed.
         // close() returning true means a programmatic close, which is always allowed.
-        dialog.Closing += (_, args) => { var current = bound ? profile.OfferingCode == input.Text.Trim() : repository.Current?.Uid == uid; if (!close() && (busy || !current)) args.Cancel = true; };
+        dialog.Closing += (_, args) => { var current = session.bound ? profile.OfferingCode == input.Text.Trim() : repository.Current?.Uid == uid; if (!close() && (session.busy || !current)) args.Cancel = true; };
         ownerTimer.Tick += OwnerTick;
-        // Restarts the focus keeper after a bind or claim changed which controls are enabled.
-        void ScheduleFocusRefresh() { ownerTimer.Tick -= OwnerTick; ownerTimer.Tick += OwnerTick; ownerTimer.Start(); }
         bool Current() => !closed && operationsViewGeneration == view && operationsDialog == dialog && repository.Current?.Uid == uid && repository.SessionGeneration == generation;
-        async Task Bind()
-        {
-            if (busy || !Current()) return;
-            busy = true; ScheduleFocusRefresh(); notice.Text = "正在绑定"; bind.IsEnabled = claim.IsEnabled = input.IsEnabled = dialog.IsPrimaryButtonEnabled = false;
-            // The bind succeeded, so busy is cleared before close(), which would otherwise refuse
-            // to hide the dialog.
-            try { await repository.BindInviteFriendCodeAsync(input.Text, generation, lifetime.Token); if (!Current()) throw new OperationCanceledException(); bound = true; profileChanged = true; busy = false; close(); }
-            catch (OperationCanceledException) when (!Current()) { }
-            catch (Exception error) { if (!Current()) throw new OperationCanceledException(); notice.Text = InviteError(error); bind.IsEnabled = claim.IsEnabled = input.IsEnabled = dialog.IsPrimaryButtonEnabled = true; busy = false; ScheduleFocusRefresh(); if (VisualTreeHelper.GetOpenPopupsForXamlRoot(Root.XamlRoot).Count == 0) { if (!Root.Focus(FocusState.Programmatic)) input.Focus(FocusState.Programmatic); } }
-        }
-        async Task Claim()
-        {
-            if (busy || !Current()) return;
-            busy = true; ScheduleFocusRefresh(); notice.Text = "正在领取"; bind.IsEnabled = claim.IsEnabled = input.IsEnabled = dialog.IsPrimaryButtonEnabled = false;
-            try { var result = await repository.ClaimInviteRewardAsync(generation, lifetime.Token); if (!Current()) throw new OperationCanceledException(); busy = false; close(); await O($"领取成功，您可以获得{result.RewardAmount}{InviteRewardUnit(result.RewardUnit)}奖励"); }
-            catch (OperationCanceledException) when (!Current()) { }
-            catch (Exception error) { if (!Current()) throw new OperationCanceledException(); notice.Text = InviteError(error); bind.IsEnabled = claim.IsEnabled = input.IsEnabled = dialog.IsPrimaryButtonEnabled = true; busy = false; ScheduleFocusRefresh(); if (VisualTreeHelper.GetOpenPopupsForXamlRoot(Root.XamlRoot).Count == 0) { if (!Root.Focus(FocusState.Programmatic)) claim.Focus(FocusState.Programmatic); } }
-        }
-        bind.Click += async (_, _) => await Bind(); claim.Click += async (_, _) => await Claim();
+        bind.Click += session.BindClick; claim.Click += session.ClaimClick;
         ownerTimer.Start();
         try
         {
@@ -370,10 +352,7 @@ public sealed partial class MainWindow : Window
                     // Invariant culture keeps the count free of culture-specific digit grouping.
                     panel.Children.Add(LocalTemplate(data.CountCapped ? "已邀请 {count}+ 人" : "已邀请 {count} 人", "count", data.InvitedCount.ToString(global::System.Globalization.CultureInfo.InvariantCulture), 14, "PriralorInk"));
                     var copy = new Button(); SetLocalContent(copy, "复制邀请码", null, null);
-                    // The code is read from the latest profile at click time and falls back to the
-                    // profile captured at open. The confirmation toast is queued so it appears
-                    // after this dialog has closed.
-                    copy.Click += (_, _) => { var package = new DataPackage(); package.SetText((repository.Current ?? profile).OfferingCode ?? string.Empty); Clipboard.SetContent(package); close(); DispatcherQueue.TryEnqueue(async () => { try { await O("邀请码已复制"); } catch { } }); };
+                    copy.Click += new InviteCodeCopy { data = data, copy = copy, session = session }.CopyClick;
                     panel.Children.Add(copy);
                     var activities = new StackPanel { Spacing = 10 }; activities.Children.Add(input); activities.Children.Add(LocalText("邀请码绑定资格和可填写期限由服务端确认。", 14, "PriralorInk")); activities.Children.Add(bind); activities.Children.Add(claim); activities.Children.Add(notice);
                     activities.Children.Add(LocalText("邀请活动", 16, "PriralorInk"));
@@ -393,13 +372,13 @@ public sealed partial class MainWindow : Window
             // Cleared unconditionally, unlike operationsInvalidation, which is cleared only if it
             // still belongs to this dialog.
             operationsDialog = null;
-            if (profileChanged) LayoutProfiles();
+            if (session.profileChanged) LayoutProfiles();
             ClearAccountFocus();
         }
         bool close()
         {
             if (closed) return true;
-            if (busy) return false;
+            if (session.busy) return false;
             closed = true;
             dialog.Hide();
             return true;

@@ -262,6 +262,7 @@ public sealed partial class MainWindow : Window
             appearanceSystem.ColorValuesChanged -= SystemAppearanceChanged;
             CancelBrowserRecording();
             CancelBrowserSearch();
+            modalLifetime.Cancel();
             CloseDesktopHotkeys();
             notificationArea?.Dispose();
             // Once the window has closed, these timers, the browser and the account client are
