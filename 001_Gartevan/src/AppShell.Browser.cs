@@ -71,7 +71,6 @@ internal sealed partial class BrowserView : Grid
         this.backgroundQueue = backgroundQueue;
         WindowsClientText.RegisterRoot(this);
         WindowsClientText.RegisterRoot(Toolbar);
-        created = new WeakReference<BrowserView>(this);
         var secureStore = shortcutSecureStore ?? new Gartevan.Data.Local.WindowsSecureStore(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BYDvpn", "Windows", "browser-secure"));
         this.shortcutStore = new Gartevan.Data.Local.BrowserShortcutStore(secureStore);
         // Loaded can fire again when the view is re-added to the tree, so preferences are read

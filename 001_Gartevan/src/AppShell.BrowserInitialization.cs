@@ -33,10 +33,6 @@ sealed partial class BrowserView
     }
     internal BrowserAdBlockService AdBlock { get; }
 
-    /// <summary>The open view, so the settings page can reach it without holding it; cleared by Close.</summary>
-    static WeakReference<BrowserView>? created;
-    internal static bool IsCreated => created is not null && created.TryGetTarget(out _);
-
     /// <summary>Applies the saved ad-block settings again in every open tab.</summary>
     internal async Task SetAdBlockAsync(bool restore)
     {
@@ -50,9 +46,6 @@ sealed partial class BrowserView
             ((BrowserTab)item.Content).RefreshAdBlock();
         }
     }
-
-    internal static Task RestoreAdBlockAsync() =>
-        created is not null && created.TryGetTarget(out var view) ? view.SetAdBlockAsync(true) : Task.CompletedTask;
 
     internal void SetSearchTemplate(string template)
     {

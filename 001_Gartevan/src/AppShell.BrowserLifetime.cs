@@ -337,10 +337,6 @@ sealed partial class BrowserView
     {
         // Detached first so queue events arriving during teardown no longer update this view.
         DetachBackgroundDownloads();
-        if (created is not null && created.TryGetTarget(out var current) && ReferenceEquals(current, this))
-        {
-            created = null;
-        }
         // Restore the page layout before the picture window disappears.
         ExitVideoPictureInPicture(true);
         ExitVideoFullscreen();

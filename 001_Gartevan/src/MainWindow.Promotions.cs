@@ -145,21 +145,13 @@ public sealed partial class MainWindow
             // the dialog, so a concurrent call is turned away.
             handledPromotionSlots.Add(slot);
             promotionDialogOpen = true;
+            // The dialog's state (MainWindow.10) counts the impression in the per-user ledger and
+            // reports it, and closes the dialog once its audience, session or end time is gone.
             // MaxValue keeps the impression from being counted until the Opened event has fired.
-            var openedAt = DateTimeOffset.MaxValue;
-            dialog.Opened += (_, _) => openedAt = DateTimeOffset.UtcNow;
-            var impression = false;
+            var shown = new PromotionDialogState { ad = item, openedAt = DateTimeOffset.MaxValue, dialog = dialog, buttons = buttons, duration = duration, id = id, scope = scope };
+            dialog.Opened += shown.OnOpened;
             var refresh = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
-            refresh.Tick += (_, _) =>
-            {
-                // An impression is reported once, after the dialog has been visible for two
-                // seconds.
-                if (openedAt < DateTimeOffset.UtcNow.AddSeconds(-2) && !impression)
-                {
-                    impression = true;
-                    _ = account.TrackPromotionAsync(id, slot, false, generation);
-                }
-            };
+            refresh.Tick += shown.OnTick;
             refresh.Start();
             // Popups get a one-day interval, but this timer is only started for splash dialogs.
             var second = new DispatcherTimer { Interval = TimeSpan.FromSeconds(slot == "splash" ? duration : 86400) };
