@@ -19,7 +19,7 @@ public sealed partial class MainWindow : Window
         // handed over.
         if (recording) { stopRecording!.Invoke(); return; }
         if (busy || !IsCurrent()) return;
-        choose!.IsEnabled = false; media = null; result.Text = "";
+        choose.IsEnabled = false; media = null; result.Text = "";
         try
         {
             if (task == "vision")
@@ -42,6 +42,8 @@ public sealed partial class MainWindow : Window
                 data = jpeg;
                 BrowserAssistPolicy.Validate(task, null, null, data);
                 if (!IsCurrent()) return;
+                // media is assigned only after the whole pipeline succeeds, so a failed
+                // re-pick never leaves partial bytes behind.
                 // Bytes are only held locally here; nothing is uploaded until the user confirms
                 // recognition.
                 media = data; BrowserLocalText.SetText(info, "已选择：{name}（{size} KB）。点击识别才上传。", new Dictionary<string, string> { ["name"] = file.Name, ["size"] = (data.Length / 1024).ToString(CultureInfo.InvariantCulture) }); return;
@@ -166,6 +168,9 @@ sealed partial class MainWindow
             await repository.SetBrowserSearchConsentAsync(true, summary, owner.Uid, generation, cancellation.Token);
             if (!IsCurrentRequest(version)) return;
             var response = await repository.BrowserSearchAsync(submitted, targetPage, summary, owner.Uid, generation, cancellation.Token);
+            // Results are dropped if the dialog was closed, the session changed, or a
+            // newer search replaced this one while the request was awaited, so stale pages
+            // never overwrite newer ones.
             if (!IsCurrentRequest(version)) return;
             page = targetPage;
             more = response.HasMore;
@@ -203,6 +208,8 @@ sealed partial class MainWindow
         }
         finally
         {
+            // Only the request that still owns the slot clears it and re-enables Search; a
+            // request that was superseded leaves the newer request's state alone.
             // Clear the shared field only if it still points at this source. A newer search may
             // already have stored its own, and that one must stay cancellable.
             if (ReferenceEquals(request, cancellation)) request = null;
@@ -255,6 +262,8 @@ sealed partial class MainWindow
                 {
                     throw new AccountSwitchUnavailableException("VPN 正在操作，请稍后再删除账号。");
                 }
+                // Disconnect when the VPN is connected or its state is unknown. Then check again,
+                // because deletion must not start unless disconnection is confirmed.
                 // An unconfirmed VPN status is treated like a live connection and disconnected
                 // too, so deletion only proceeds once the tunnel is known to be down.
                 if (vpn.Connected || !vpn.StatusConfirmed)
@@ -329,6 +338,8 @@ sealed partial class MainWindow
             var ready = Stopwatch.GetTimestamp() >= readyAt;
             // Rounds the remaining time up so the label counts 3, 2, 1 and never shows 0 while the
             // button is still locked; for example, 1.2 seconds left shows 2s.
+            // Remaining countdown rounded up to whole seconds, never negative. For example, 2.1 s left
+            // shows as 3, and the button enables only at 0.
             var seconds = (int)Math.Ceiling(Math.Max(0, readyAt - Stopwatch.GetTimestamp())
                 / (double)Stopwatch.Frequency);
             if (busy) SetLocalContent(actions.Item1, "正在删除…");
@@ -366,6 +377,7 @@ sealed partial class MainWindow
         {
             // Closing is cancelled while a disconnect or delete request is in flight, so the dialog
             // cannot be dismissed with its outcome still unreported.
+            // Keep the dialog open while deletion runs, so the outcome is always shown.
             if (busy)
             {
                 e.Cancel = true;

@@ -80,7 +80,7 @@ public sealed partial class MainWindow
                 badges.Children.Add(Text(device.Platform, 12, "BydPrimary"));
                 row.Children.Add(badges);
                 row.Children.Add(Text(device.Model, 16, "BydInk"));
-                // Shows at most the first 8 characters of the id. Shorter ids are shown whole.
+                // Shows at most the first 8 characters of the UID. Shorter UIDs are shown whole.
                 Dictionary<string, string> shortUid = new()
                     { ["uid"] = device.Id.Length <= 8 ? device.Id : device.Id[..8] };
                 row.Children.Add(LocalTemplate("UID {uid}", shortUid, 13, "BydSecondary"));
@@ -126,7 +126,7 @@ public sealed partial class MainWindow
             // The scope is rechecked at that point instead of reloading the list.
             if (targets.Any(device => device.IsCurrent))
             {
-                await owner.account!.RevokeCurrentAsync(confirmScope.Uid, confirmScope.Session);
+                await owner.account.RevokeCurrentAsync(confirmScope.Uid, confirmScope.Session);
                 owner.DispatcherQueue.TryEnqueue(() =>
                 {
                     if (owner.OperationsCurrent(confirmScope)) owner.Navigate(ShellRoute.Account);

@@ -89,6 +89,7 @@ public sealed partial class MainWindow
                 return;
             }
             busy = true;
+            // clear is assigned before the page can load or run, so it is not null by this point.
             clear.IsEnabled = false;
             // Progress callbacks arrive on the dispatcher after the transport returns. This flag
             // lets late updates be ignored once results are drawn.
@@ -181,6 +182,8 @@ public sealed partial class MainWindow
                     {
                         // This handler runs on the UI thread, possibly after the run ended or was
                         // stopped, so each of these conditions drops the update.
+                        // Readings that arrive after acceptingProgress is cleared are dropped, so a
+                        // finished or abandoned run cannot move the gauge.
                         if (!busy || !acceptingProgress || cancellation.IsCancellationRequested) return;
                         if (!IsStillCurrent()) { cancellation.Cancel(); return; }
                         PresentSpeedtestProgress(status, serverName, progress);
@@ -194,6 +197,8 @@ public sealed partial class MainWindow
                     }), cancellation.Token);
                 // Stops late progress updates from overwriting the final numbers below.
                 acceptingProgress = false;
+                // Checked again after the await, because the account or VPN may have changed during
+                // the final phase.
                 if (!IsStillCurrent()) return;
                 SetUserText(fields[0], result.DownloadMbps.ToString("0.00") + (result.DownloadLowerBound ? "+" : ""));
                 if (result.UploadMbps is { } upload) SetUserText(fields[1], upload.ToString("0.00") + (result.UploadLowerBound ? "+" : ""));
