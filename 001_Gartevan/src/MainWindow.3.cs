@@ -32,6 +32,7 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 
 using Windows.ApplicationModel;
+using WinCopyData = global::Windows.ApplicationModel.DataTransfer.DataPackage;
 using Windows.Foundation;
 using Encoding = System.Text.Encoding;
 

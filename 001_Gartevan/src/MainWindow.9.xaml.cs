@@ -154,6 +154,7 @@ public sealed partial class MainWindow : Window
             }
             // Disabled until render runs, so a second toggle cannot start another save.
             enabled.IsEnabled = false;
+            // WithEnabled keeps the existing bindings and changes only the flag.
             await SaveAsync(() => owner.hotkeyPreferences.WithEnabled(enabled.IsOn), "设置已保存");
         }
 
@@ -162,7 +163,8 @@ public sealed partial class MainWindow : Window
             if (!Ready() || owner.hotkeysSaving || !await owner.L("恢复默认快捷键", "恢复默认会关闭全局快捷键，并还原窗口和 VPN 的预设组合。", "取消", "恢复") || !Ready())
                 return;
             reset.IsEnabled = false;
-            // Reset writes a disabled state with no bindings.
+            // Per the confirmation text, the defaults turn global hotkeys off and restore the
+            // preset window and VPN chords.
             await SaveAsync(() => DesktopHotkeyPreferences.Default, "已恢复默认");
         }
 
@@ -181,6 +183,8 @@ public sealed partial class MainWindow : Window
             catch (DesktopHotkeyConflictException) { Report("快捷键已被占用，请更换组合。"); }
             catch (ArgumentException) { Report("此组合已用于其他操作，请更换。"); }
             catch (Exception) { Report("保存失败，请重试。"); }
+            // Re-rendering rebuilds the page from hotkeyPreferences, so the switch and rows always
+            // match whatever was actually saved, whether the save succeeded or failed.
             finally { if (Ready()) render(); }
         }
 
@@ -220,6 +224,7 @@ public sealed partial class MainWindow : Window
             if (!page.Ready() || page.owner.hotkeysSaving || !await page.owner.L("清除全局快捷键", "清除后保留其他已设置的快捷键组合。", "取消", "清除") || !page.Ready())
                 return;
             clear.IsEnabled = false;
+            // A null binding removes only this action and leaves the other chords in place.
             await page.SaveAsync(() => page.owner.hotkeyPreferences.WithBinding(action, null));
         }
     }

@@ -31,9 +31,9 @@ namespace Gartevan
             var search = new Grid { ColumnSpacing = 12 };
             search.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             search.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            scope.search = new TextBox { Name = "NodeSearch", PlaceholderText = "搜索国家、城市或省份", Text = nodeSearch, CornerRadius = new CornerRadius(12), MinHeight = 38 };
-            SetLocalPlaceholder(scope.search, "搜索国家、城市或省份");
-            search.Children.Add(scope.search);
+            this.search = new TextBox { Name = "NodeSearch", PlaceholderText = "搜索国家、城市或省份", Text = nodeSearch, CornerRadius = new CornerRadius(12), MinHeight = 38 };
+            SetLocalPlaceholder(this.search, "搜索国家、城市或省份");
+            search.Children.Add(this.search);
             var all = new Button { Content = nodeCountry is null ? "返回主页" : "全部节点", CornerRadius = new CornerRadius(12), MinHeight = 38 };
             SetLocalContent(all, nodeCountry is null ? "返回主页" : "全部节点");
             // Both captions call the same clear-filter action with a null area.
@@ -41,19 +41,19 @@ namespace Gartevan
             Grid.SetColumn(all, 1);
             search.Children.Add(all);
             list.Children.Add(search);
-            scope.filters = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+            filters = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
             if (nodeAreas is { } areaCatalog)
             {
-                AddNodeFilter(scope.filters, "all", "全部省份", nodeAreaFilter, true, true);
+                AddFilter("all", "全部省份", nodeAreaFilter, true, true);
                 foreach (var area in areaCatalog.GetProperty("areas").EnumerateArray())
-                    AddNodeFilter(scope.filters, Field(area, "area_code"), Field(area, "name"), nodeAreaFilter, true, false);
+                    AddFilter(Field(area, "area_code"), Field(area, "name"), nodeAreaFilter, true, false);
             }
             else
             {
-                AddNodeFilter(scope.filters, "all", "全部", nodeFilter, false, true);
-                AddNodeFilter(scope.filters, "inbound_cn", "回国线路", nodeFilter, false, true);
+                AddFilter("all", "全部", nodeFilter, false, true);
+                AddFilter("inbound_cn", "回国线路", nodeFilter, false, true);
             }
-            list.Children.Add(new ScrollViewer { Content = scope.filters, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled });
+            list.Children.Add(new ScrollViewer { Content = filters, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled });
             var status = profile is not null
                 ? nodeLoadError ?? (nodeLoading ? "正在加载线路…" : vpn.Connected ? "选择的线路将在下次连接生效。" : "普通会员自动匹配；铂金可固定国家、省份或服务器。")
                 : "登录后查看可用线路。";
@@ -77,8 +77,8 @@ namespace Gartevan
                 list.Children.Add(retry);
             }
 
-            scope.rows = new StackPanel { Name = "NodeRows", Spacing = 4 };
-            list.Children.Add(scope.rows);
+            rows = new StackPanel { Name = "NodeRows", Spacing = 4 };
+            list.Children.Add(rows);
             if (nodeAreas is { } areaData)
             {
                 // A missing province_count shows as 0. Invariant culture keeps the digits free of
@@ -134,8 +134,8 @@ namespace Gartevan
                         provinces.Children.Add(button);
                         rendered++;
                     }
-                scope.rows.Children.Add(provinces);
-                if (rendered == 0) scope.rows.Children.Add(LocalText("没有符合条件的可用省份", 14, "BydSecondary"));
+                rows.Children.Add(provinces);
+                if (rendered == 0) rows.Children.Add(LocalText("没有符合条件的可用省份", 14, "BydSecondary"));
             }
             else if (nodeCatalog is { } catalog)
             {
@@ -161,7 +161,7 @@ namespace Gartevan
                 }
                 var autoButton = new Button { Name = "NodeAuto", Content = auto, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch, Background = Brush("BydTint"), BorderBrush = Brush(automatic ? "BydPrimary" : "BydLine"), CornerRadius = new CornerRadius(16), Padding = new Thickness(14), IsEnabled = !nodeSaving };
                 autoButton.Click += (_, _) => SelectAutoNode();
-                scope.rows.Children.Add(autoButton);
+                rows.Children.Add(autoButton);
 
                 foreach (var country in catalog.GetProperty("countries").EnumerateArray())
                 {
@@ -178,7 +178,7 @@ namespace Gartevan
                     var locked = Flag(country, "locked") || profile?.Subscription.CanPinNode != true;
                     // Locked countries stay clickable so the Platinum prompt can still be reached.
                     // Unlocked countries are enabled only when they have at least one node.
-                    NodeRow(scope.rows, name, code, inbound ? $"回国专线 · {count} 节点" : $"{count} 节点", LocalTemplate(inbound ? "回国专线 · {count} 节点" : "{count} 节点", "count", count.ToString(System.Globalization.CultureInfo.InvariantCulture), 10, "BydSecondary"), Number(country, "min_latency_ms"), LocalText(LoadName(Field(country, "load_level")), 10, "BydSecondary"), locked ? "铂金" : "选择", new CountryChoice { country = country, locked = locked, name = name, code = code, scope = scope }.SelectAsync, locked || count > 0);
+                    NodeRow(rows, name, code, inbound ? $"回国专线 · {count} 节点" : $"{count} 节点", LocalTemplate(inbound ? "回国专线 · {count} 节点" : "{count} 节点", "count", count.ToString(System.Globalization.CultureInfo.InvariantCulture), 10, "BydSecondary"), Number(country, "min_latency_ms"), LocalText(LoadName(Field(country, "load_level")), 10, "BydSecondary"), locked ? "铂金" : "选择", new CountryChoice { country = country, locked = locked, name = name, code = code, scope = scope }.SelectAsync, locked || count > 0);
                 }
                 // Individual servers are listed only inside a single country and only for members
                 // who can pin a route.
@@ -188,18 +188,18 @@ namespace Gartevan
                         var name = Field(node, "name");
                         // The city name falls back to the city field. An exact load_pct is
                         // preferred over the load level name.
-                        NodeRow(scope.rows, name, Field(node, "country_code"), Field(node, "city_name", Field(node, "city")), Text(Field(node, "city_name", Field(node, "city")), 10, "BydSecondary"), Number(node, "latency_ms"), Number(node, "load_pct") is { } load ? Text($"{load}%", 10, "BydSecondary") : LocalText(LoadName(Field(node, "load_level")), 10, "BydSecondary"), "固定", new NodeChoice { node = node, name = name, scope = scope }.SelectAsync, Flag(node, "available"));
+                        NodeRow(rows, name, Field(node, "country_code"), Field(node, "city_name", Field(node, "city")), Text(Field(node, "city_name", Field(node, "city")), 10, "BydSecondary"), Number(node, "latency_ms"), Number(node, "load_pct") is { } load ? Text($"{load}%", 10, "BydSecondary") : LocalText(LoadName(Field(node, "load_level")), 10, "BydSecondary"), "固定", new NodeChoice { node = node, name = name, scope = scope }.SelectAsync, Flag(node, "available"));
                     }
                 // A count of 1 means only the automatic button was added, because every country
                 // was filtered out.
-                if (scope.rows.Children.Count == 1) scope.rows.Children.Add(LocalText("没有符合条件的线路", 14, "BydSecondary"));
+                if (rows.Children.Count == 1) rows.Children.Add(LocalText("没有符合条件的线路", 14, "BydSecondary"));
             }
 
             // The handler is attached only after the rows exist. The following RenderRows call
             // applies the search text restored from nodeSearch to this fresh page.
-            scope.search.TextChanged += (_, _) => ApplyNodeSearch(scope.search, scope.rows);
-            ApplyNodeSearch(scope.search, scope.rows);
-            scope.search.KeyDown += (_, e) => NodeSearchKeyDown(scope.search, e);
+            this.search.TextChanged += (_, _) => { nodeSearch = this.search.Text; RenderRows(); };
+            RenderRows();
+            this.search.KeyDown += (_, e) => NodeSearchKeyDown(this.search, e);
             layout.Children.Add(Card(list, 20));
 
             var inspector = new StackPanel { Spacing = 16 };

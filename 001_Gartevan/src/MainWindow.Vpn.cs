@@ -14,10 +14,14 @@ public sealed partial class MainWindow
     private sealed class bp
     {
         public MainWindow ady;
-        public TextBox search;
-        public StackPanel filters;
-        public StackPanel rows;
     }
+
+    /// <summary>The node page's search box, filter chips and rows, as NodesPage builds them.</summary>
+    TextBox search = null!;
+    StackPanel filters = null!, rows = null!;
+    // The forms NodesPage calls, on the page's own filter chips and rows.
+    void AddFilter(string key, string name, string current, bool area, bool localName = false) => AddNodeFilter(filters, key, name, current, area, localName);
+    void RenderRows() => ApplyNodeSearch(search, rows);
 
     /// <summary>
     /// The VPN home page: the power button with its state, clock and caption, the line chooser,
