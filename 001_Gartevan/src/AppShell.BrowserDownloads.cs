@@ -383,7 +383,11 @@ sealed partial class BrowserView
                 var tab = AddTab(false);
                 if (tab is null) { BrowserLocalText.SetText(this.downloadNotice, "请先关闭一个标签后重试。"); return; }
                 retry.IsEnabled = false;
-                try { await tab.RequestResourceResumeAsync(record.Id, () => this.ResumeResourceDownload!(tab, record)); } finally { retry.IsEnabled = true; }
+                try
+                {
+                    try { await tab.RequestResourceResumeAsync(record.Id, () => this.ResumeResourceDownload!(tab, record)); } finally { retry.IsEnabled = true; }
+                }
+                catch (Exception) { BrowserLocalText.SetText(this.downloadNotice, "后台任务未能更新，请重试。"); }
                 return;
             }
             await RetryDownloadAsync(record.SourceUrl, privacy);

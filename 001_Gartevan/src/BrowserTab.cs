@@ -158,7 +158,15 @@ internal sealed class BrowserTab : UserControl
     internal void GoBack()
     {
         // Back from the home page returns to the page that was showing.
-        if (showingHome) { if (hasPage) ShowWeb(); return; }
+        if (showingHome)
+        {
+            if (!hasPage) return;
+            ShowWeb();
+            // ShowHome cleared the address and title; the page's own come back with it.
+            if (!ownedPlayer && web.Source is { } source) address.Text = source.AbsoluteUri;
+            TitleChanged?.Invoke(web.CoreWebView2?.DocumentTitle);
+            return;
+        }
         web.CoreWebView2?.GoBack();
     }
 
@@ -440,7 +448,8 @@ internal sealed class BrowserTab : UserControl
             // The view lists downloads itself, so the runtime's own download box stays hidden.
             e.Handled = true;
             downloads.Add(e.DownloadOperation);
-            e.DownloadOperation.StateChanged += (operation, _) => { if (operation.State != CoreWebView2DownloadState.InProgress) downloads.Remove(operation); };
+            // A paused download that resumes is tracked again, so closing the tab still asks first.
+            e.DownloadOperation.StateChanged += (operation, _) => { if (operation.State != CoreWebView2DownloadState.InProgress) downloads.Remove(operation); else if (!downloads.Contains(operation)) downloads.Add(operation); };
             DownloadStarted?.Invoke(e.DownloadOperation);
         };
         core.ContextMenuRequested += ContextMenuRequested;

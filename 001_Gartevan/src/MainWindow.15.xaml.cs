@@ -201,6 +201,7 @@ public sealed partial class MainWindow
         }
         catch (Exception) { if (OperationsCurrent(scope) && notice is not null) SetLocalText(notice, "操作与支持未能完整加载。"); }
         finally { CheckOperationsPageEnd(scope); }
-        return root ?? new Grid();
+        // PageHost does not scroll: the page scrolls as a whole, so the ticket form stays reachable.
+        return root is null ? new Grid() : new ScrollViewer { Content = root, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
     }
 }

@@ -216,6 +216,8 @@ sealed partial class MainWindow
             // Only the current, still-active request restores controls. The next button is capped
             // at page 10 even when the server reports more results.
             if (Active() && version == requestVersion) { busy = false; buttons.Item1.IsEnabled = true; previous.IsEnabled = page > 1; next.IsEnabled = more && page < 10; }
+            // A dialog whose lifetime ended mid-search must still close: its Closing guard reads busy.
+            else if (!Active()) busy = false;
         }
     }
 

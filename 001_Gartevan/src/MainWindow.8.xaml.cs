@@ -95,7 +95,7 @@ namespace Gartevan
                 if (expired && active) SetLocalText(status, "订单已过期，请重新选择套餐。");
                 else if (active)
                     SetLocalTemplateParts(status, "{status} · 剩余 {time}",
-                        new Dictionary<string, string> { ["time"] = (current.ExpiresAt - now).ToString(@"mm\:ss") },
+                        new Dictionary<string, string> { ["time"] = (current.ExpiresAt - now).ToString(current.ExpiresAt - now >= TimeSpan.FromHours(1) ? @"h\:mm\:ss" : @"mm\:ss") },
                         new Dictionary<string, string> { ["status"] = current.Snapshot.StatusName });
                 else SetLocalText(status, current.Snapshot.StatusName);
                 // Only an order still awaiting payment can be opened for payment or cancelled.

@@ -126,7 +126,8 @@ public sealed partial class MainWindow : Window
         Debug.Assert(DispatcherQueue.HasThreadAccess);
         // Cancels any earlier refresh; only the most recent call, identified by reference to its
         // own token source, may store or apply its result.
-        browserSearchRefresh?.Cancel();
+        // The earlier source may already be disposed (see finally); cancelling it then has nothing left to stop.
+        try { browserSearchRefresh?.Cancel(); } catch (ObjectDisposedException) { }
         var lifetime = new CancellationTokenSource();
         browserSearchRefresh = lifetime;
         var token = lifetime.Token;
@@ -150,6 +151,8 @@ public sealed partial class MainWindow : Window
             // cached, so a later refresh tries again.
             template = SearchTemplateResolver.BuiltIn;
         }
+        // Cancelled by a newer refresh: nothing is cached or applied below.
+        catch (OperationCanceledException) when (token.IsCancellationRequested) { }
         finally
         {
             if (ownsTemplate && ReferenceEquals(browserSearchRefresh, lifetime))
