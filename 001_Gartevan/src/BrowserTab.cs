@@ -28,6 +28,11 @@ internal sealed class BrowserTab : UserControl
     static readonly HttpClient ResourceClient = new(new SocketsHttpHandler { UseCookies = false, Credentials = null, PreAuthenticate = false });
     static Task<CoreWebView2Environment>? environment;
 
+    /// <summary>The browser's WebView2 environment (its data folder under %LOCALAPPDATA%), made once.</summary>
+    internal static Task<CoreWebView2Environment> SharedEnvironment => environment ??= CoreWebView2Environment.CreateWithOptionsAsync(null,
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BYDvpn", "Windows", "WebView2"),
+        new CoreWebView2EnvironmentOptions()).AsTask();
+
     /// <summary>
     /// Page side of picture-in-picture: a page's requestPictureInPicture asks the host, which may
     /// turn the window into a small overlay; the video then fills the page until the host or the
@@ -410,10 +415,7 @@ internal sealed class BrowserTab : UserControl
         }
         try
         {
-            environment ??= CoreWebView2Environment.CreateWithOptionsAsync(null,
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BYDvpn", "Windows", "WebView2"),
-                new CoreWebView2EnvironmentOptions()).AsTask();
-            var created = await environment;
+            var created = await SharedEnvironment;
             if (privacy)
             {
                 var options = created.CreateCoreWebView2ControllerOptions();

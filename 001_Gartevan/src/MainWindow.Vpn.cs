@@ -200,10 +200,8 @@ public sealed partial class MainWindow
         host.Children.Add(view);
         try
         {
-            // The browser's own data folder (as BrowserTab opens it), so its profile is the one cleared.
-            await view.EnsureCoreWebView2Async(await CoreWebView2Environment.CreateWithOptionsAsync(null,
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BYDvpn", "Windows", "WebView2"),
-                new CoreWebView2EnvironmentOptions()));
+            // The browser's own environment, so its profile is the one cleared.
+            await view.EnsureCoreWebView2Async(await BrowserTab.SharedEnvironment);
             var profile = view.CoreWebView2.Profile;
             if (since is { } start) await profile.ClearBrowsingDataAsync(kinds, start, until);
             else await profile.ClearBrowsingDataAsync(kinds);

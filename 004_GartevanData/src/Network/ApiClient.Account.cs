@@ -3,9 +3,6 @@ namespace Gartevan.Data.Network;
 /// <summary>The account calls made on the client itself, with the session it holds.</summary>
 public sealed partial class ApiClient
 {
-    /// <summary>Revokes the held session on the service (POST /api/auth/logout).</summary>
-    public Task RevokeCurrentSessionAsync() => SendAsync(HttpMethod.Post, "/api/auth/logout", null, null);
-
     /// <summary>The rules of binding an email (GET /api/auth/rules), refused when the session is no longer <paramref name="generation"/>.</summary>
     public async Task<SecuritySettings> SecuritySettingsAsync(int generation, CancellationToken cancellationToken)
     {

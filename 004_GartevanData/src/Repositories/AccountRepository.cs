@@ -177,9 +177,6 @@ public sealed partial class AccountRepository
 
     // ---- sign-out ----
 
-    /// <summary>Ends the session here only (the caller has revoked it on the service).</summary>
-    public void SignOut() => _ = ClearSessionAsync().ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
-
     /// <summary>Revokes this session on the service, then ends it here.</summary>
     public Task LogoutAsync() => ChangeSessionAsync(async () =>
     {
