@@ -115,7 +115,7 @@ public sealed partial class MainWindow
                 catch (ApiException error)
                 {
                     if (!owner.OperationsCurrent(confirmScope)) { busy = false; return; }
-                    SetLocalText(notice, "移除失败" + "：" + error.UserMessage);
+                    SetLocalTemplate(notice, "移除失败：{message}", new Dictionary<string, string> { ["message"] = error.UserMessage });
                     busy = false;
                     return;
                 }

@@ -234,8 +234,11 @@ public sealed partial class MainWindow
                 // Usage is refreshed only when the VPN is still up and the same account session is
                 // active.
                 if (owner.vpn.Connected && owner.OperationsCurrent(scope))
-                    SetUserText(budget, $"{Formatting.Bytes(owner.account.Current?.VpnUsed ?? 0)} / " +
-                        $"{Formatting.Bytes(owner.account.Current?.VpnLimit ?? 0)} 本月已用");
+                    SetLocalTemplate(budget, "{used} / {limit} 本月已用", new Dictionary<string, string>
+                    {
+                        ["used"] = Formatting.Bytes(owner.account.Current?.VpnUsed ?? 0),
+                        ["limit"] = Formatting.Bytes(owner.account.Current?.VpnLimit ?? 0)
+                    });
             }
             catch (OperationCanceledException)
             {

@@ -23,6 +23,17 @@ public sealed partial class TextCatalogTests
         ["SetLocalToolTip"] = [1], ["SetLocalAutomationName"] = [1], ["SetLocalToolNotice"] = [1], ["WindowsClientText.Bind"] = [1],
         ["WindowsClientText.SetText"] = [1], ["BrowserLocalText.Content"] = [1], ["BrowserLocalText.SetText"] = [1],
         ["BrowserLocalText.Placeholder"] = [1], ["BrowserLocalText.Header"] = [1], ["BrowserLocalText.IconLabel"] = [1], ["BrowserLocalText.Menu"] = [1],
+        ["CenteredLocalButton"] = [0], ["OperationsHeading"] = [0], ["AdBlockNoticeAsync"] = [0], ["AddSourceLink"] = [2],
+        // Hands its argument on as the {operation} localized argument of the sign-in notice.
+        ["OpenSidebarAccountDialog"] = [0],
+    };
+
+    // Helpers that take a localized-arguments dictionary, and its position: WindowsClientText renders each value of
+    // that dictionary as a key and throws when it is not one.
+    static readonly Dictionary<string, int> LocalizedArgumentHelpers = new()
+    {
+        ["BusinessNotice"] = 2, ["SetLocalAccountNotice"] = 2, ["LocalTemplateParts"] = 2, ["SetLocalTemplateParts"] = 3,
+        ["SetLocalContent"] = 3, ["WindowsClientText.Bind"] = 5,
     };
 
     [Fact]
@@ -64,21 +75,119 @@ public sealed partial class TextCatalogTests
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!Directory.Exists(Path.Combine(root.FullName, "001_Gartevan"))) root = root.Parent!;
         var keys = new HashSet<string>(StringComparer.Ordinal);
-        foreach (var path in Directory.GetFiles(Path.Combine(root.FullName, "001_Gartevan", "src"), "*.cs"))
+        var sources = Directory.GetFiles(Path.Combine(root.FullName, "001_Gartevan", "src"), "*.cs")
+            .Select(path => Comments().Replace(File.ReadAllText(path), x => x.Value.StartsWith('/') ? " " : x.Value)).ToArray();
+        foreach (var code in sources)
         {
-            var code = Comments().Replace(File.ReadAllText(path), x => x.Value.StartsWith('/') ? " " : x.Value);
             foreach (var (name, positions) in Helpers)
-                foreach (Match call in new Regex((name.Contains('.') ? @"(?<![\w.])" : @"(?<!\w)") + Regex.Escape(name) + @"\s*\(").Matches(code))
+                foreach (Match call in Calls(code, name))
                 {
                     var arguments = Arguments(code, call.Index + call.Length - 1);
-                    foreach (var position in positions.Where(x => x < arguments.Count)) keys.UnionWith(TopLiterals(arguments[position]));
+                    foreach (var position in positions.Where(x => x < arguments.Count)) keys.UnionWith(Sources(sources, code, call.Index, arguments[position], 0));
+                }
+            foreach (var (name, position) in LocalizedArgumentHelpers)
+                foreach (Match call in Calls(code, name))
+                {
+                    var arguments = Arguments(code, call.Index + call.Length - 1);
+                    if (position >= arguments.Count || !arguments[position].TrimStart().StartsWith("new Dictionary<string, string>", StringComparison.Ordinal)) continue;
+                    var open = arguments[position].IndexOf('{');
+                    foreach (var entry in open < 0 ? [] : Arguments(arguments[position], open))
+                        keys.UnionWith(Sources(sources, code, call.Index, EntryName().Replace(entry, ""), 0));
                 }
             foreach (Match notice in NoticeAssignment().Matches(code)) keys.UnionWith(TopLiterals(notice.Groups[1].Value));
         }
         return keys;
     }
 
-    // Splits the argument list that opens at code[open] == '(' by top-level commas.
+    static MatchCollection Calls(string code, string name) =>
+        new Regex((name.Contains('.') ? @"(?<![\w.])" : @"(?<!\w)") + Regex.Escape(name) + @"\s*\(").Matches(code);
+
+    // The literals an expression hands on: its own (ternary arms included), the arms of a switch expression in it,
+    // the elements of the array or the value that a local or foreach variable it names was last given before `at`,
+    // and what a method of the app that it calls returns.
+    static IEnumerable<string> Sources(string[] sources, string code, int at, string expression, int depth)
+    {
+        var found = new List<string>(TopLiterals(expression));
+        if (depth > 4) return found;
+        // A parenthesized ternary arm, as in a ? (b ? "x" : "y") : "z".
+        foreach (Match arm in ParenthesizedArm().Matches(expression))
+            if (Arguments(expression, arm.Index + arm.Length - 1) is [var inner]) found.AddRange(Sources(sources, code, at, inner, depth + 1));
+        foreach (Match arms in SwitchBody().Matches(expression))
+            foreach (var arm in Arguments(expression, arms.Index + arms.Length - 1))
+            {
+                var result = arm.IndexOf("=>", StringComparison.Ordinal);
+                if (result >= 0) found.AddRange(Sources(sources, code, at, arm[(result + 2)..], depth + 1));
+            }
+        var reference = Reference().Match(expression.Trim());
+        if (reference.Success)
+        {
+            var member = reference.Groups["member"].Success ? reference.Groups["member"].Value : null;
+            var declaration = Declaration(reference.Groups["name"].Value).Matches(code[..at]).LastOrDefault(x => InScope(code, x.Index, at));
+            if (declaration is null) return found;
+            var value = ValueAt(code, declaration.Index + declaration.Length, declaration.Groups["each"].Success);
+            var array = ArrayOpen().Match(value);
+            if (array.Success)
+            {
+                // A named tuple element is found by the names of the tuple type, ItemN by its number.
+                var statement = code.LastIndexOfAny([';', '{', '}'], declaration.Index) + 1;
+                var names = TupleNames().Match(code[statement..(declaration.Index + declaration.Length)] + array.Value);
+                var index = member is null ? -1 : member.StartsWith("Item", StringComparison.Ordinal) && int.TryParse(member[4..], out var n) ? n - 1
+                    : names.Success ? Array.IndexOf(names.Groups[1].Value.Split(',').Select(x => x.Trim().Split(' ')[^1]).ToArray(), member) : -2;
+                foreach (var element in Arguments(value, array.Length - 1))
+                {
+                    var tuple = element.Trim();
+                    if (index == -1) found.AddRange(TopLiterals(element));
+                    else if (index >= 0 && tuple.StartsWith('(') && Arguments(tuple, 0) is var parts && index < parts.Count) found.AddRange(TopLiterals(parts[index]));
+                }
+            }
+            // A variable that holds an element of another, as in var item = items[index] or foreach (var item in items).
+            else if (Reference().Match(value.Trim()) is { Success: true, Groups: var inner })
+                found.AddRange(Sources(sources, code, declaration.Index, inner["name"].Value
+                    + (inner["index"].Success || declaration.Groups["each"].Success ? "[0]" : "") + (member is null ? "" : "." + member), depth + 1));
+            else if (member is null) found.AddRange(Sources(sources, code, declaration.Index, value, depth + 1));
+            return found;
+        }
+        var invocation = Invocation().Match(expression.Trim());
+        if (invocation.Success)
+            foreach (var source in sources)
+                foreach (Match method in MethodDeclaration(invocation.Groups[1].Value).Matches(source))
+                {
+                    var start = method.Index + method.Length;
+                    if (method.Groups["arrow"].Success) found.AddRange(Sources(sources, source, start, ValueAt(source, start, false), depth + 1));
+                    else
+                        foreach (Match returned in Return().Matches(ValueAt(source, start, true)))
+                            found.AddRange(Sources(sources, source, start, ValueAt(source, start + returned.Index + returned.Length, false), depth + 1));
+                }
+        return found;
+    }
+
+    // Whether code[from..to] stays inside the block it starts in, so that a local declared at `from` is still seen at `to`.
+    static bool InScope(string code, int from, int to)
+    {
+        var depth = 0;
+        for (var i = from; i < to; i++)
+        {
+            if (code[i] is '"' or '\'') { i = SkipLiteral(code, i) - 1; continue; }
+            if (code[i] == '{') depth++;
+            else if (code[i] == '}' && --depth < 0) return false;
+        }
+        return true;
+    }
+
+    // The expression that starts at code[start]: up to the ';' (or, for a foreach, the ')') that ends it.
+    static string ValueAt(string code, int start, bool each)
+    {
+        var depth = 0;
+        for (var i = start; i < code.Length; i++)
+        {
+            if (code[i] is '"' or '\'') { i = SkipLiteral(code, i) - 1; continue; }
+            if (code[i] is '(' or '[' or '{') depth++;
+            else if (code[i] is ')' or ']' or '}' && --depth < 0 || code[i] == ';' && depth == 0 && !each) return code[start..i];
+        }
+        return code[start..];
+    }
+
+    // Splits the list that opens at code[open] (a '(', '[' or '{') by top-level commas.
     static List<string> Arguments(string code, int open)
     {
         var result = new List<string>();
@@ -87,6 +196,8 @@ public sealed partial class TextCatalogTests
         for (var i = open; i < code.Length; i++)
         {
             if (code[i] is '"' or '\'') { i = SkipLiteral(code, i) - 1; continue; }
+            // The commas of a generic type's arguments, as in Dictionary<string, string>, do not split.
+            if (code[i] == '<' && i > 0 && char.IsLetterOrDigit(code[i - 1]) && TypeArguments().Match(code, i) is { Success: true } type) { i += type.Length - 1; continue; }
             if (code[i] is '(' or '[' or '{') depth++;
             else if (code[i] is ')' or ']' or '}' && --depth == 0) { result.Add(code[start..i]); return result; }
             else if (code[i] == ',' && depth == 1) { result.Add(code[start..i]); start = i + 1; }
@@ -154,4 +265,35 @@ public sealed partial class TextCatalogTests
 
     [GeneratedRegex(@"\{\w+\}")]
     private static partial Regex PlaceholderPattern();
+
+    [GeneratedRegex(@"^\s*\[[^\]]*\]\s*=")]
+    private static partial Regex EntryName();
+
+    [GeneratedRegex(@"\G<[\w.?]+(?:\s*,\s*[\w.?]+)*>")]
+    private static partial Regex TypeArguments();
+
+    [GeneratedRegex(@"[?:]\s*\(")]
+    private static partial Regex ParenthesizedArm();
+
+    [GeneratedRegex(@"\bswitch\s*\{")]
+    private static partial Regex SwitchBody();
+
+    [GeneratedRegex(@"^(?<name>[A-Za-z_]\w*)(?<index>\[\w+\])?(?:\.(?<member>\w+))?$")]
+    private static partial Regex Reference();
+
+    [GeneratedRegex(@"^([A-Za-z_]\w*)\s*\(")]
+    private static partial Regex Invocation();
+
+    [GeneratedRegex(@"^(?:new\s*(?:\([^)]*\)|\w+)?\s*\[\]\s*\{|\[)")]
+    private static partial Regex ArrayOpen();
+
+    [GeneratedRegex(@"\(((?:\s*\w+\s+\w+\s*,)+\s*\w+\s+\w+\s*)\)\s*\[\]")]
+    private static partial Regex TupleNames();
+
+    [GeneratedRegex(@"\breturn\s+")]
+    private static partial Regex Return();
+
+    static Regex Declaration(string name) => new(@"(?<each>\bforeach\s*\(\s*var\s+" + name + @"\s+in\s+)|[\w\])>?]\s+" + name + @"\s*=(?![=>])\s*");
+
+    static Regex MethodDeclaration(string name) => new(@"[\w>\]?]\s+" + name + @"\s*\([^;{}()]*\)\s*(?:(?<arrow>=>)|\{)\s*");
 }
