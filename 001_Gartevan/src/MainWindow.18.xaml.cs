@@ -202,6 +202,8 @@ public sealed partial class MainWindow : Window
         // Every call increments hotkeyGeneration and counts one more open modal. The finally block
         // below decrements the count even when showing throws.
         ApplyDesignDialogTheme(dialog);
+        // A dialog built without a XamlRoot is shown on the window's; ShowAsync throws without one.
+        dialog.XamlRoot ??= Root.XamlRoot;
         hotkeyGeneration++; clientModalCount++; try
         {
             browser?.ExitVideoPictureInPicture(true);

@@ -73,6 +73,8 @@ public sealed partial class MainWindow
                 for (var index = 0; index < items.Length; index++)
                 {
                     var item = items[index];
+                    // The service keeps each consent under its purpose, the name browser assist grants it by.
+                    item.Purpose = BrowserAssistPolicy.Consent(item.Purpose).Purpose;
                     var status = LocalText(account?.Current is null ? "登录后查看" : "正在读取");
                     var revoke = LocalButton("撤回同意", () => { });
                     revoke.IsEnabled = account?.Current is not null;

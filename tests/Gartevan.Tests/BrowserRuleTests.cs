@@ -68,7 +68,7 @@ public class BrowserShortcutPreferencesTests
 
 public class BrowserAssistPolicyTests
 {
-    static byte[] Wav(uint rate = 16_000, int dataLength = 320, bool withData = true, int declaredData = -1)
+    internal static byte[] Wav(uint rate = 16_000, int dataLength = 320, bool withData = true, int declaredData = -1)
     {
         var stream = new MemoryStream();
         var w = new BinaryWriter(stream);

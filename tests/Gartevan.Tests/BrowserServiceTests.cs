@@ -197,13 +197,27 @@ public sealed class BrowserServiceTests : IAsyncLifetime
         var busy = await Assert.ThrowsAsync<ApiException>(() => repo.BrowserAssistAsync("translate", "Again", "zh", null, generation, default));
         Assert.Equal(2011, busy.Code);
         Assert.Equal("[zh] Hello", await first);
+    }
 
-        // A withdrawal on the service shows at once; the voice consent kept here is forgotten by the reset.
-        await repo.Client.RevokeContentConsentAsync("web_translation");
-        Assert.False(await repo.BrowserAssistConsentAsync("translate", default));
-        await repo.SetBrowserAssistConsentAsync("transcribe", true, generation, default);
-        Assert.True(await repo.ResetVoiceInputConsentForPurposeAsync("voice_input", default));
-        Assert.False(await repo.BrowserAssistConsentAsync("transcribe", default));
+    [Fact]
+    public async Task SettingsCardReadsAndWithdrawsTheConsentThatAssistGranted()
+    {
+        var repo = await SignedIn(new MemorySecureStore());
+        var generation = repo.SessionGeneration;
+        // As the settings card calls them: its row's tool name taken to the tool's consent purpose.
+        foreach (var (tool, voice) in new[] { ("translate", false), ("transcribe", true) })
+        {
+            await repo.SetBrowserAssistConsentAsync(tool, true, generation, default);
+            var purpose = BrowserAssistPolicy.Consent(tool).Purpose;
+            Assert.Equal("granted", (await repo.Client.ContentConsentAsync(purpose)).State);
+            await repo.Client.RevokeContentConsentAsync(purpose);
+            Assert.Equal(voice, await repo.ResetVoiceInputConsentForPurposeAsync(purpose, default));
+            Assert.False(await repo.BrowserAssistConsentAsync(tool, default));
+        }
+        // The service refuses the withdrawn translation; the forgotten voice consent is refused before sending.
+        var refused = await Assert.ThrowsAsync<ApiException>(() => repo.BrowserAssistAsync("translate", "Hello", "zh", null, generation, default));
+        Assert.Equal(1002, refused.Code);
+        await Assert.ThrowsAsync<BrowserAssistLocalException>(() => repo.BrowserAssistAsync("transcribe", null, null, BrowserAssistPolicyTests.Wav(), generation, default));
     }
 
     [Fact]
