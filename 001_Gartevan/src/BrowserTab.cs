@@ -432,7 +432,7 @@ internal sealed class BrowserTab : UserControl
         }
         var core = web.CoreWebView2;
         await core.AddScriptToExecuteOnDocumentCreatedAsync(PageScript);
-        core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
+        core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All, CoreWebView2WebResourceRequestSourceKinds.All);
         core.WebResourceRequested += WebResourceRequested;
         core.NavigationStarting += NavigationStarting;
         core.SourceChanged += (_, _) => { if (!showingHome) address.Text = ownedPlayer ? "" : web.Source?.AbsoluteUri ?? ""; };

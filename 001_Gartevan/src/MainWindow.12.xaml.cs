@@ -105,7 +105,7 @@ public sealed partial class MainWindow
 
     void LeaveNodeCountry()
     {
-        if(nodeCountry is null){Navigate(ShellRoute.Nodes);return;}
+        if(nodeCountry is null){Navigate(ShellRoute.Vpn);return;}
         // Bumping the request revision lets in-flight node loads for the left country recognize
         // they are stale.
         nodeCountry=null;nodeAreasMode=false;nodeAreas=null;nodeLoadError=null;

@@ -342,6 +342,7 @@ public sealed partial class MainWindow : Window
         refreshAccountEntry = null;
         if (route != ShellRoute.Account) accountEntryRequested = false;
         state.Navigate(route);
+        UpdateSidebarAccountLines();
         PageHost.Margin = route == ShellRoute.Browser ? new(6, 0, 6, 6) : new(28, 4, 28, 28);
         SetLocalText(PageTitle, state.Title);
         UpdateSidebarAccountActions();

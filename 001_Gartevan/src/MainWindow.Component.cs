@@ -176,6 +176,10 @@ public sealed partial class MainWindow : IComponentConnector
         Navigate(ShellRoute.Membership);
     }
 
+    /// <summary>The sidebar's 未登录 and sign-in lines show only while no account is signed in.</summary>
+    void UpdateSidebarAccountLines() =>
+        SignedOutLabel.Visibility = MembershipCta.Visibility = account?.Current is null ? Visibility.Visible : Visibility.Collapsed;
+
     // The tree is built in code, so there are no markup connections to make.
     void IComponentConnector.Connect(int connectionId, object target) { }
     IComponentConnector IComponentConnector.GetBindingConnector(int connectionId, object target) => null!;
