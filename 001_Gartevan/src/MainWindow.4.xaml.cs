@@ -342,10 +342,10 @@ public sealed partial class MainWindow : Window
         refreshAccountEntry = null;
         if (route != ShellRoute.Account) accountEntryRequested = false;
         state.Navigate(route);
-        UpdateSidebarAccountLines();
         PageHost.Margin = route == ShellRoute.Browser ? new(6, 0, 6, 6) : new(28, 4, 28, 28);
         SetLocalText(PageTitle, state.Title);
         UpdateSidebarAccountActions();
+        UpdateSidebarAccountLines();
         foreach (var item in nav)
         {
             // Nodes and Speedtest highlight the VPN item. Operations routes and Settings highlight
