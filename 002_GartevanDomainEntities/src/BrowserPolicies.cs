@@ -28,7 +28,7 @@ public static class BrowserSearchPolicy
             || uri.Scheme is not ("https" or "http")
             || uri.UserInfo.Length != 0 || uri.Port is not (80 or 443)
             || uri.Host.Length == 0) return false;
-        string host = uri.DnsSafeHost.ToLowerInvariant();
+        string host = uri.DnsSafeHost.ToLowerInvariant().TrimEnd('.');
         // Names that point at the local machine or local network are refused by suffix.
         if (host is "localhost" || host.EndsWith(".localhost", StringComparison.Ordinal)
             || host.EndsWith(".local", StringComparison.Ordinal)) return false;
