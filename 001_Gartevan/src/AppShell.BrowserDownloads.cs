@@ -243,9 +243,6 @@ sealed partial class BrowserView
 
     async Task ClearDownloadHistoryAsync()
     {
-        // Pending writes finish before the clear, so they cannot re-add rows afterwards.
-        await FlushDownloadHistoryAsync();
-        await this.downloadLoadGate.WaitAsync();
         // Live rows are hidden before the clear so their later saves are skipped. They are
         // unhidden if the clear does not commit.
         var previouslyVisible = this.liveDownloads.Where(x => !x.HiddenHistory).ToArray();
@@ -253,6 +250,9 @@ sealed partial class BrowserView
         {
             download.HiddenHistory = true;
         }
+        // Pending writes finish before the clear, so they cannot re-add rows afterwards.
+        await FlushDownloadHistoryAsync();
+        await this.downloadLoadGate.WaitAsync();
         var cleared = false;
         try
         {
@@ -591,16 +591,17 @@ sealed partial class BrowserView
         remove.Click += async (_, _) =>
         {
             remove.IsEnabled = false;
-            // Holding the gate serializes this with loads, clears and other removes.
-            await this.downloadLoadGate.WaitAsync();
             // Hiding the row first keeps queued writes from saving it again.
             var wasHidden = live.HiddenHistory;
             live.HiddenHistory = true;
+            // Writes that were queued before the row was hidden must finish, or they would
+            // re-add the record after removal. They finish before the gate is taken, since
+            // resource writes wait for it.
+            await FlushDownloadHistoryAsync();
+            // Holding the gate serializes this with loads, clears and other removes.
+            await this.downloadLoadGate.WaitAsync();
             try
             {
-                // Writes that were queued before the row was hidden must finish, or they would
-                // re-add the record after removal.
-                await FlushDownloadHistoryAsync();
                 if (!privacy)
                 {
                     await this.downloadStore.RemoveAsync(live.Id);

@@ -99,6 +99,8 @@ public sealed partial class MainWindow
     }
     void ChoosePlatinum()
     {
+        // As in ChooseTier, a plan of the old tier is no longer selected.
+        if(membershipTier!="platinum")selectedPlanId=null;
         membershipTier="platinum";
         Navigate(ShellRoute.Membership);
     }

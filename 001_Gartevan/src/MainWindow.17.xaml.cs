@@ -94,9 +94,10 @@ public sealed partial class MainWindow : Window
             operationsDialog = progress;
             progress.Opened += resource.Progress_Opened;
             var shown = ShowClientDialogAsync(progress, false);
-            // Waits until the progress dialog is actually open before registering Hide, because
-            // hiding a dialog that has not opened yet would leave it showing later.
-            await resource.opened.Task.WaitAsync(tab.ResourceToken);
+            // Waits until the progress dialog is actually open (or its show has ended) before
+            // registering Hide, because hiding a dialog that has not opened yet would leave it
+            // showing later. A cancel from before then runs the registration at once.
+            await Task.WhenAny(resource.opened.Task, shown);
             using var progressRegistration = tab.ResourceToken.Register(resource.HideProgress);
             try
             {

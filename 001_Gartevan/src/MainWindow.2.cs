@@ -371,8 +371,10 @@ public sealed partial class MainWindow
             pictureReturnButton.Visibility = Visibility.Visible;
             Root.UpdateLayout();
             // Success is reported only if the presenter actually became compact overlay, since the
-            // platform may not honour the change.
-            return AppWindow.Presenter.Kind == AppWindowPresenterKind.CompactOverlay;
+            // platform may not honour the change; then the layout change is undone as on failure.
+            if (AppWindow.Presenter.Kind == AppWindowPresenterKind.CompactOverlay) return true;
+            RestorePictureWindow();
+            return false;
         }
         catch (Exception)
         {

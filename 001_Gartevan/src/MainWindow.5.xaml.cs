@@ -180,8 +180,7 @@ public sealed partial class MainWindow : Window
 		    SetLocalContent(actions.Confirm, "绑定邮箱"); SetLocalContent(actions.Cancel, "取消");
 		    var busy = false; var settingsLoaded = false;
 		    // codeRequired starts as true, so the code field and send button begin visible. The
-		    // retry button only appears after a failed load, and only when the last known rule did
-		    // not require a code.
+		    // retry button appears after a failed load.
 		    var codeRequired = true; var closed = false; var retrySettings = new Button { Content = "重新加载验证规则", Visibility = Visibility.Collapsed };
 		    SetLocalContent(retrySettings, "重新加载验证规则"); body.Children.Insert(2, retrySettings);
 		    send.Visibility = code.Visibility = Visibility.Collapsed;
@@ -208,7 +207,7 @@ public sealed partial class MainWindow : Window
 				    // A late failure from a stale session or a closed dialog is discarded, so the
 				    // error is not written into a dialog that no longer applies.
 				    if (!ReferenceEquals(bindingAccount.Client, client) || !ReferenceEquals(bindingAccount, account) || bindingAccount.SessionGeneration != generation || bindingLifetime.IsCancellationRequested) return;
-				    notice.Text = AccountError(ex); SetDialogState(false); return;
+				    notice.Text = AccountError(ex); SetDialogState(false); retrySettings.Visibility = Visibility.Visible; return;
 			    }
 			    if (!ReferenceEquals(bindingAccount.Client, client) || !ReferenceEquals(bindingAccount, account) || bindingAccount.Current?.Uid != user.Uid || bindingAccount.SessionGeneration != generation || bindingLifetime.IsCancellationRequested) return;
 			    settingsLoaded = true; codeRequired = requiresEmailCode;

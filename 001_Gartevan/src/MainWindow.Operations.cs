@@ -65,6 +65,8 @@ public sealed partial class MainWindow
             remove.IsEnabled = data.Devices.Any(device => !device.IsCurrent);
             controls.Children.Add(remove);
             list.Children.Add(notice);
+            // An earlier error or empty-list text does not stay above the new cards.
+            SetUserText(notice, "");
             if (data.Devices.Count == 0)
             {
                 SetLocalText(notice, "没有绑定设备");

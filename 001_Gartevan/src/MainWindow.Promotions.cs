@@ -154,11 +154,11 @@ public sealed partial class MainWindow
             refresh.Tick += shown.OnTick;
             refresh.Start();
             // Popups get a one-day interval, but this timer is only started for splash dialogs.
-            var second = new DispatcherTimer { Interval = TimeSpan.FromSeconds(slot == "splash" ? duration : 86400) };
+            var second = new DispatcherTimer { Interval = TimeSpan.FromSeconds(slot == "splash" ? 1 : 86400) };
             second.Tick += (_, _) =>
             {
-                // The timer first fires after the full duration and then counts down by one each
-                // tick.
+                // The timer fires every second and counts down by one each tick, closing the dialog
+                // once the duration has passed.
                 if (--duration > 0)
                 {
                     buttons.Close.Content = $"跳过 {duration}s";

@@ -51,7 +51,7 @@ public sealed partial class MainWindow
                     panel.Children.Add(row.UploadMbps is { } upload
                         ? LocalTemplate("↓ {download} / ↑ {upload} Mbps", new Dictionary<string, string>(values)
                         {
-                            ["upload"] = upload.ToString("0.00")
+                            ["upload"] = upload.ToString("0.00") + (row.UploadLowerBound ? "+" : "")
                         }, 14, "BydSecondary")
                         : LocalTemplateParts("↓ {download} / ↑ {upload} Mbps", values, new Dictionary<string, string>
                         {

@@ -165,8 +165,9 @@ public sealed partial class MainWindow : Window
         }
         // The template reaches the browser's tabs only from the current refresh, so a stale
         // refresh never overrides a newer one.
-        if (ReferenceEquals(browserSearchRefresh, lifetime) && !token.IsCancellationRequested
-            && browser is not null)
+        // A refresh that owned the template cleared the field itself in finally and is still the current one.
+        if ((ReferenceEquals(browserSearchRefresh, lifetime) || ownsTemplate && browserSearchRefresh is null)
+            && !token.IsCancellationRequested && browser is not null)
         {
             browser.SetSearchTemplate(template);
         }

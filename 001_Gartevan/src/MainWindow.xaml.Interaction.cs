@@ -109,7 +109,8 @@ namespace Gartevan
             }
             catch (Exception e)
             {
-                nodeLoadError = AccountError(e);
+                // As for loads, an error of a previous session is dropped.
+                if (account.Current?.Uid == user.Uid && account.SessionGeneration == generation) nodeLoadError = AccountError(e);
                 if (state.Route == ShellRoute.Nodes) Navigate(ShellRoute.Nodes);
             }
             finally
@@ -359,6 +360,9 @@ namespace Gartevan
                 Grid.SetRow(body, compact ? 1 : 0);
                 Grid.SetColumnSpan(sidebarCard, compact ? 2 : 1);
                 Grid.SetRowSpan(sidebarCard, compact ? 1 : 2);
+                // The compact layout needs the second row; the wide one keeps the grid's single row.
+                root.RowDefinitions.Clear();
+                if (compact) { root.RowDefinitions.Add(new() { Height = GridLength.Auto }); root.RowDefinitions.Add(new()); }
                 sidebar.Orientation = compact ? Orientation.Horizontal : Orientation.Vertical;
                 sidebar.Spacing = compact ? 8 : 6;
                 sidebarCard.Padding = compact ? new Thickness(10) : new Thickness(12);
