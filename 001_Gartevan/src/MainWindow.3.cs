@@ -71,7 +71,6 @@ public sealed partial class MainWindow
                 Navigate(ShellRoute.Account);}
         }catch(Exception){}
         finally{refreshingAccount=false;UpdateSidebarAccountActions();
-            UpdateSidebarAccountLines();
             // Runs even after errors: operations and account pages need a signed-in user, so a
             // lost session always falls back to account entry.
             if((IsOperationsRoute(state.Route)||state.Route==ShellRoute.Account)&&account?.Current is null)Navigate(ShellRoute.Account);}

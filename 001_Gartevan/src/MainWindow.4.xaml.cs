@@ -291,7 +291,11 @@ public sealed partial class MainWindow : Window
     static Border Card(UIElement content, double padding = 24) => new() { Background = Brush("PriralorSurface"), CornerRadius = new(20), Padding = new(padding), Child = content };
     void OnNavigate(object sender, RoutedEventArgs e) { if (sender is Button { Tag: string tag } && Enum.TryParse<ShellRoute>(tag, out var route)) Navigate(route); }
     bool CanOpenSidebarAccountActions => !accountBusy && !updateBusy && !sidebarAccountDialogOpen;
-    void UpdateSidebarAccountActions() => RedeemNav.IsEnabled = OrdersNav.IsEnabled = CanOpenSidebarAccountActions;
+    void UpdateSidebarAccountActions()
+    {
+        RedeemNav.IsEnabled = OrdersNav.IsEnabled = CanOpenSidebarAccountActions;
+        UpdateSidebarAccountLines();
+    }
     async void OnSidebarRedeem(object sender, RoutedEventArgs e) => await OpenSidebarAccountDialog("兑换卡密", ShowRedeemDialog);
     async void OnSidebarOrders(object sender, RoutedEventArgs e) => await OpenSidebarAccountDialog("查看订单记录", ShowOrdersDialog);
     async Task OpenSidebarAccountDialog(string operation, Func<Task> show)
@@ -345,7 +349,6 @@ public sealed partial class MainWindow : Window
         PageHost.Margin = route == ShellRoute.Browser ? new(6, 0, 6, 6) : new(28, 4, 28, 28);
         SetLocalText(PageTitle, state.Title);
         UpdateSidebarAccountActions();
-        UpdateSidebarAccountLines();
         foreach (var item in nav)
         {
             // Nodes and Speedtest highlight the VPN item. Operations routes and Settings highlight

@@ -323,7 +323,6 @@ public sealed partial class MainWindow : Window
 		    SetLocalAccountNotice(message); await ShowAccountInfo("操作未完成", message);
 	    }
 	    finally { accountBusy = false; UpdateSidebarAccountActions(); if (state.Route == ShellRoute.Account) Navigate(ShellRoute.Account); }
-	    UpdateSidebarAccountLines();
     }
     private async Task InitializeAccountAsync(ApiClient startupClient, DeviceIdentity identity, ISecureStore secure, Func<MachineFingerprint> readFingerprint)
     {
