@@ -193,7 +193,9 @@ public sealed class BrowserServiceTests : IAsyncLifetime
         Assert.True(await repo.BrowserAssistConsentAsync("translate", default));
         server.State.AssistDelay = TimeSpan.FromMilliseconds(500);
         var first = repo.BrowserAssistAsync("translate", "Hello", "zh", null, generation, default);
-        await Task.Delay(150);
+        // The second request goes once the service holds the first, not after a guessed delay.
+        while (!FirstRunning() && !first.IsCompleted) await Task.Delay(10);
+        bool FirstRunning() { lock (server.State.Sync) return server.State.AssistRunning.Count != 0; }
         var busy = await Assert.ThrowsAsync<ApiException>(() => repo.BrowserAssistAsync("translate", "Again", "zh", null, generation, default));
         Assert.Equal(2011, busy.Code);
         Assert.Equal("[zh] Hello", await first);
