@@ -73,9 +73,9 @@ public sealed partial class TextCatalogTests
     static HashSet<string> AppKeys()
     {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(root.FullName, "001_Gartevan"))) root = root.Parent!;
+        while (!Directory.Exists(Path.Combine(root.FullName, "Gartevan"))) root = root.Parent!;
         var keys = new HashSet<string>(StringComparer.Ordinal);
-        var sources = Directory.GetFiles(Path.Combine(root.FullName, "001_Gartevan", "src"), "*.cs")
+        var sources = Directory.GetFiles(Path.Combine(root.FullName, "Gartevan", "src"), "*.cs")
             .Select(path => Comments().Replace(File.ReadAllText(path), x => x.Value.StartsWith('/') ? " " : x.Value)).ToArray();
         foreach (var code in sources)
         {
