@@ -20,7 +20,7 @@ namespace Gartevan
             var scope = new bp { ady = this };
             var layout = new Grid { Name = "NodesLayout", ColumnSpacing = 20, RowSpacing = 16 };
             // Below 950 px of content width the layout collapses to one column, and the inspector
-            // moves to a second row (see 215–216).
+            // moves to a second row (the Grid.SetColumn and SetRow of inspector below).
             var narrow = Root.ActualWidth - SidebarColumn.Width.Value < 950;
             layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             if (!narrow) layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(320) });

@@ -145,7 +145,7 @@ public sealed partial class MainWindow
             // the dialog, so a concurrent call is turned away.
             handledPromotionSlots.Add(slot);
             promotionDialogOpen = true;
-            // The dialog's state (MainWindow.10) counts the impression in the per-user ledger and
+            // The dialog's state (PromotionDialogState) counts the impression in the per-user ledger and
             // reports it, and closes the dialog once its audience, session or end time is gone.
             // MaxValue keeps the impression from being counted until the Opened event has fired.
             var shown = new PromotionDialogState { ad = item, openedAt = DateTimeOffset.MaxValue, dialog = dialog, buttons = buttons, duration = duration, id = id, scope = scope };

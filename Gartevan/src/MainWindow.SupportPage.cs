@@ -103,7 +103,7 @@ public sealed partial class MainWindow
             // An empty cursor means there is no further page, so the load-more button is hidden.
             if (faqCursor.Length > 0) questions.Children.Add(LocalBusinessButton("加载更多问题", () => _ = LoadFaqAsync(more: true), false));
         }
-        // The detail dialog (with the FAQ image) is CustomerServiceAsync in MainWindow.6.
+        // The detail dialog (with the FAQ image) is CustomerServiceAsync.
         Task ShowFaq(OperationsContent faq) => CustomerServiceAsync(faq, busy, scope);
         void RefreshTickets()
         {

@@ -38,7 +38,7 @@ public sealed partial class MainWindow
             body.Children.Add(Text($"{(decimal)initial.Snapshot.AmountCents / 100m:0.00} {initial.Snapshot.Currency}", 26));
             body.Children.Add(LocalTemplate("订单号 {number}", "number", initial.Snapshot.Number, 12, "PriralorSecondary"));
             // The payment part (countdown, polling, web payment and USDT, cancel with its key,
-            // refresh) is the member payment dialog of MainWindow.8, on this same session.
+            // refresh) is the member payment dialog (ShowMemberPayment), on this same session.
             await ShowMemberPayment(initial, generation, body);
         }
         finally
@@ -48,7 +48,7 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
-    /// Client dialogs take the same path as account dialogs (MainWindow.18), so the theme, the
+    /// Client dialogs take the same path as account dialogs (ShowAccountDialogAsync), so the theme, the
     /// modal count and the hotkey guard cover every dialog.
     /// </summary>
     private Task<ContentDialogResult> ShowClientDialogAsync(

@@ -119,7 +119,7 @@ public sealed partial class MainWindow : Window
         var sourceBrowser = browser;
         var browserGeneration = browser?.OwnedModalGeneration ?? 0;
         // The queued run re-checks these captures (with the operations view and the browser
-        // identity) and carries out the action; see DesktopHotkeyInvocation in MainWindow.9.
+        // identity) and carries out the action; see DesktopHotkeyInvocation.
         var invocation = new DesktopHotkeyInvocation { owner = this, generation = generation, viewGeneration = viewGeneration, sourceBrowser = sourceBrowser, browserGeneration = browserGeneration, action = action };
         DispatcherQueue.TryEnqueue(() =>
         {
@@ -149,7 +149,7 @@ public sealed partial class MainWindow : Window
         };
         WindowsClientText.Bind(enabled, "开", (target, value) => { var control = (ToggleSwitch)target; control.OnContent = value; control.OffContent = L("关"); }, "text", null, null);
         // The handlers (confirmation, save, error notices, re-render) live in
-        // DesktopHotkeySettingsPage and DesktopHotkeyRow (MainWindow.9).
+        // DesktopHotkeySettingsPage and DesktopHotkeyRow.
         var page = new DesktopHotkeySettingsPage { owner = this, pageCurrent = pageCurrent, enabled = enabled, notice = notice, render = render };
         enabled.Toggled += page.EnabledToggled;
         group.Children.Add(row("启用全局快捷键", "在其他应用或窗口隐藏时也能使用。", enabled));
@@ -327,7 +327,7 @@ public sealed partial class MainWindow : Window
         // An outside invalidation marks the dialog closed before cancelling. close() then returns
         // true, and the Closing handler lets the hide through even while busy.
         operationsInvalidation = (dialog, () => { closed = true; lifetime.Cancel(); dialog.Hide(); });
-        // Bind and claim run on the dialog's session state (MainWindow.9), with the controls above.
+        // Bind and claim run on the dialog's session state (InviteDialogSession), with the controls above.
         var session = new InviteDialogSession { owner = this, lifetime = lifetime, repository = repository, uid = uid, generation = generation, view = view, ownerTimer = ownerTimer, input = input, bind = bind, claim = claim, notice = notice, panel = panel, dialog = dialog };
         // An ordinary close is blocked while an operation is running or after the account changed.
         // close() returning true means a programmatic close, which is always allowed.
