@@ -294,7 +294,7 @@ public sealed partial class MainWindow
             if (!loginMode && !loadedRules) return;
             // The address, password and mode are captured before the first await. Later edits or
             // mode switches then cannot change what is submitted.
-            var submission = new ar
+            var submission = new AccountSubmission
             {
                 panel = this,
                 address = email.Text.Trim(),
@@ -387,7 +387,7 @@ public sealed partial class MainWindow
         }
     }
 
-    private sealed partial class ar
+    private sealed partial class AccountSubmission
     {
         public bool submittedMode;
         public string address;

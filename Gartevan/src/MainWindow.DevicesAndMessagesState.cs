@@ -278,7 +278,7 @@ public sealed partial class MainWindow
         }
     }
 
-    private sealed partial class cm
+    private sealed partial class MessagesPageState
     {
         public Grid split;
 
@@ -288,7 +288,7 @@ public sealed partial class MainWindow
 
         public bool busy;
 
-        public MainWindow ahz;
+        public MainWindow owner;
 
         public OperationsScope scope;
 

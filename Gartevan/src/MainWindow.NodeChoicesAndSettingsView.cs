@@ -32,28 +32,28 @@ public sealed partial class MainWindow : Window, IComponentConnector
         {
             public bool area;
             public string key;
-            public bp scope;
+            public NodePageScope scope;
             /// <summary>
             /// The area flag decides whether the key sets the area filter or the node filter. The
             /// list is then re-rendered with it.
             /// </summary>
-            public void OnClick(object a, RoutedEventArgs b) { if (area) scope.ady.nodeAreaFilter = key; else scope.ady.nodeFilter = key; scope.ady.Navigate(ShellRoute.Nodes); }
+            public void OnClick(object a, RoutedEventArgs b) { if (area) scope.owner.nodeAreaFilter = key; else scope.owner.nodeFilter = key; scope.owner.Navigate(ShellRoute.Nodes); }
         }
         private sealed class ProvinceChoice
         {
             public string code;
             public string name;
-            public bp scope;
+            public NodePageScope scope;
             public void OnClick(object a, RoutedEventArgs b)
             {
-                scope.ady.nodeHasSelection = true;
+                scope.owner.nodeHasSelection = true;
                 // Province choices are always pinned under country code CN.
-                scope.ady.nodeSelection = new PinnedScope("province", null, "CN", code);
-                scope.ady.nodeSelectionName = "中国大陆 · " + name;
-                scope.ady.nodeSelectionCaption = new BusinessNotice("{country} · {province}",
+                scope.owner.nodeSelection = new PinnedScope("province", null, "CN", code);
+                scope.owner.nodeSelectionName = "中国大陆 · " + name;
+                scope.owner.nodeSelectionCaption = new BusinessNotice("{country} · {province}",
                     new Dictionary<string, string> { ["province"] = name },
                     new Dictionary<string, string> { ["country"] = "中国大陆" });
-                scope.ady.Navigate(ShellRoute.Nodes);
+                scope.owner.Navigate(ShellRoute.Nodes);
             }
         }
         private sealed class CountryChoice
@@ -62,39 +62,39 @@ public sealed partial class MainWindow : Window, IComponentConnector
             public bool locked;
             public string name;
             public string code;
-            public bp scope;
+            public NodePageScope scope;
             public async Task SelectAsync()
             {
                 // Locked countries only show the upgrade prompt and leave the current selection
                 // unchanged.
                 if (locked)
                 {
-                    await scope.ady.ShowNodeUpgradeAsync(name, code);
+                    await scope.owner.ShowNodeUpgradeAsync(name, code);
                 }
                 else if (!Flag(country, "has_areas"))
                 {
                     // Countries without areas are pinned directly as the whole-country selection,
                     // and any province caption is cleared.
-                    scope.ady.nodeSelection = new PinnedScope("country", null, code, null);
-                    scope.ady.nodeSelectionName = name;
-                    scope.ady.nodeSelectionCaption = null;
-                    scope.ady.nodeHasSelection = true;
-                    scope.ady.nodeCountry = code;
-                    scope.ady.nodeCountryName = name;
-                    scope.ady.Navigate(ShellRoute.Nodes);
+                    scope.owner.nodeSelection = new PinnedScope("country", null, code, null);
+                    scope.owner.nodeSelectionName = name;
+                    scope.owner.nodeSelectionCaption = null;
+                    scope.owner.nodeHasSelection = true;
+                    scope.owner.nodeCountry = code;
+                    scope.owner.nodeCountryName = name;
+                    scope.owner.Navigate(ShellRoute.Nodes);
                 }
                 else
                 {
                     // Countries with areas switch to area mode instead of selecting. Old areas,
                     // search text and the area filter are reset before reloading, so results from
                     // the previous country never show.
-                    scope.ady.nodeCountry = code;
-                    scope.ady.nodeCountryName = name;
-                    scope.ady.nodeAreasMode = true;
-                    scope.ady.nodeAreas = null;
-                    scope.ady.nodeSearch = "";
-                    scope.ady.nodeAreaFilter = "all";
-                    await scope.ady.LoadNodesAsync();
+                    scope.owner.nodeCountry = code;
+                    scope.owner.nodeCountryName = name;
+                    scope.owner.nodeAreasMode = true;
+                    scope.owner.nodeAreas = null;
+                    scope.owner.nodeSearch = "";
+                    scope.owner.nodeAreaFilter = "all";
+                    await scope.owner.LoadNodesAsync();
                 }
             }
         }
@@ -102,28 +102,28 @@ public sealed partial class MainWindow : Window, IComponentConnector
         {
             public JsonElement node;
             public string name;
-            public bp scope;
+            public NodePageScope scope;
             public Task SelectAsync()
             {
                 // The node is pinned under the country currently browsed. A node without node_id
                 // gets an empty id.
-                scope.ady.nodeSelection = new PinnedScope("node", Field(node, "node_id", ""), scope.ady.nodeCountry, null);
-                scope.ady.nodeSelectionName = name;
-                scope.ady.nodeSelectionCaption = null;
-                scope.ady.nodeHasSelection = true;
-                scope.ady.Navigate(ShellRoute.Nodes);
+                scope.owner.nodeSelection = new PinnedScope("node", Field(node, "node_id", ""), scope.owner.nodeCountry, null);
+                scope.owner.nodeSelectionName = name;
+                scope.owner.nodeSelectionCaption = null;
+                scope.owner.nodeHasSelection = true;
+                scope.owner.Navigate(ShellRoute.Nodes);
                 return Task.CompletedTask;
             }
         }
         private sealed class NodeAction
         {
             public Func<Task> click;
-            public bp scope;
+            public NodePageScope scope;
             public async void OnClick(object a, RoutedEventArgs b)
             {
                 // Clicks are dropped while a node save is in progress. This handler is async void,
                 // so every exception must be caught here or it would escape to the dispatcher.
-                if (scope.ady.nodeSaving) return;
+                if (scope.owner.nodeSaving) return;
                 try
                 {
                     await click();
@@ -132,10 +132,10 @@ public sealed partial class MainWindow : Window, IComponentConnector
                 {
                     // A failure is shown as a load error. The list is redrawn only if the user is
                     // still on it, so no other page gets navigated away from.
-                    scope.ady.nodeLoadError = AccountError(ex);
-                    if (scope.ady.state.Route == ShellRoute.Nodes)
+                    scope.owner.nodeLoadError = AccountError(ex);
+                    if (scope.owner.state.Route == ShellRoute.Nodes)
                     {
-                        scope.ady.Navigate(ShellRoute.Nodes);
+                        scope.owner.Navigate(ShellRoute.Nodes);
                     }
                 }
             }

@@ -17,7 +17,7 @@ namespace Gartevan
         {
             // A preview profile, when given, replaces the signed-in account for rendering.
             var profile = preview ?? account?.Current;
-            var scope = new bp { ady = this };
+            var scope = new NodePageScope { owner = this };
             var layout = new Grid { Name = "NodesLayout", ColumnSpacing = 20, RowSpacing = 16 };
             // Below 950 px of content width the layout collapses to one column, and the inspector
             // moves to a second row (the Grid.SetColumn and SetRow of inspector below).

@@ -122,7 +122,7 @@ public sealed partial class MainWindow
             Foreground=Brush(current==key?"PriralorPrimary":"PriralorSecondary"),
             CornerRadius=new CornerRadius(12),Padding=new Thickness(12,6,12,6) };
         if (localName) SetLocalContent(button,name);
-        button.Click+=new NodeFilterChip{area=area,key=key,scope=new bp{ady=this}}.OnClick;
+        button.Click+=new NodeFilterChip{area=area,key=key,scope=new NodePageScope{owner=this}}.OnClick;
         filters.Children.Add(button);
     }
 
@@ -167,7 +167,7 @@ public sealed partial class MainWindow
             HorizontalAlignment=HorizontalAlignment.Stretch,HorizontalContentAlignment=HorizontalAlignment.Stretch,
             Background=Brush("PriralorSurface"),BorderThickness=new Thickness(0),CornerRadius=new CornerRadius(12),
             Padding=new Thickness(12,10,12,10) };
-        row.Click+=new NodeAction{click=click,scope=new bp{ady=this}}.OnClick;rows.Children.Add(row);
+        row.Click+=new NodeAction{click=click,scope=new NodePageScope{owner=this}}.OnClick;rows.Children.Add(row);
     }
 
     void ApplyNodeSearch(TextBox search,StackPanel rows)

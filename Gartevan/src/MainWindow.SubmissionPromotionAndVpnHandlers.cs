@@ -30,7 +30,7 @@ namespace Gartevan;
 
 public sealed partial class MainWindow : Window
 {
-private sealed partial class ar
+private sealed partial class AccountSubmission
 {
 internal async Task SubmitAsync()
 {
@@ -333,7 +333,7 @@ else if (index == 2 && (panel.owner.vpnPower?.IsEnabled ?? false))
 }
 }
 
-private sealed partial class ay
+private sealed partial class VpnTilePanel
 {
 public MainWindow owner;
 

@@ -10,10 +10,10 @@ namespace Gartevan;
 
 public sealed partial class MainWindow
 {
-    /// <summary>The node page's scope: the window (ady) and the controls the row helpers fill.</summary>
-    private sealed class bp
+    /// <summary>The node page's scope: the window the node choice handlers act on.</summary>
+    private sealed class NodePageScope
     {
-        public MainWindow ady;
+        public MainWindow owner;
     }
 
     /// <summary>The node page's search box, filter chips and rows, as NodesPage builds them.</summary>
@@ -84,11 +84,11 @@ public sealed partial class MainWindow
         var speedtest = LocalDesignAction("网络测速");
         speedtest.Click += (_, _) => Navigate(ShellRoute.Speedtest);
         actions.Children.Add(speedtest);
-        var membership = new ay { owner = this, columns = 4 };
+        var tilePanel = new VpnTilePanel { owner = this, columns = 4 };
         if (account?.Current is { Subscription.IsPlatinum: false })
         {
             var purchase = LocalDesignAction("查看铂金权益", true, true);
-            purchase.Click += membership.OnPurchase;
+            purchase.Click += tilePanel.OnPurchase;
             actions.Children.Add(purchase);
         }
         status.Children.Add(actions);
@@ -98,11 +98,11 @@ public sealed partial class MainWindow
         grid.Children.Add(Card(top, 28));
 
         // Four tiles: protection notes, a private tab, the power toggle and the membership page.
-        membership.tiles = new Grid { ColumnSpacing = 12 };
+        tilePanel.tiles = new Grid { ColumnSpacing = 12 };
         var labels = new[] { "IP 与流量保护", "新无痕标签", "VPN", "会员权益" };
         for (var index = 0; index < labels.Length; index++)
         {
-            membership.tiles.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            tilePanel.tiles.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             var tile = new Button
             {
                 Content = LocalText(labels[index], 14, "PriralorInk"), Padding = new Thickness(16),
@@ -111,11 +111,11 @@ public sealed partial class MainWindow
             };
             AutomationProperties.SetName(tile, labels[index]);
             tile.Click += new NetworkTile { index = index, panel = panel }.OnClick;
-            Grid.SetColumn(tile, index % membership.columns);
-            membership.tiles.Children.Add(tile);
+            Grid.SetColumn(tile, index % tilePanel.columns);
+            tilePanel.tiles.Children.Add(tile);
         }
-        Grid.SetRow(membership.tiles, 1);
-        grid.Children.Add(membership.tiles);
+        Grid.SetRow(tilePanel.tiles, 1);
+        grid.Children.Add(tilePanel.tiles);
 
         viewport.Content = grid;
         viewport.SizeChanged += panel.OnViewportSizeChanged;
