@@ -453,8 +453,8 @@ sealed partial class BrowserView
                     var selectedFile = await Windows.Storage.StorageFile.GetFileFromPathAsync(path);
                     options.ItemsToSelect.Add(selectedFile);
                 }
-                var opened = await Launcher.LaunchFolderAsync(parent, options);
-                if (!opened)
+                var folderOpened = await Launcher.LaunchFolderAsync(parent, options);
+                if (!folderOpened)
                 {
                     BrowserLocalText.SetText(this.downloadNotice, "系统未能打开，请在所在文件夹中选择打开方式。");
                 }
@@ -464,8 +464,8 @@ sealed partial class BrowserView
 
             var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(path!);
             // Downloaded files come from the web, so launch them as untrusted.
-            var opened2 = await Launcher.LaunchFileAsync(file, new LauncherOptions { TreatAsUntrusted = true });
-            if (!opened2)
+            var fileOpened = await Launcher.LaunchFileAsync(file, new LauncherOptions { TreatAsUntrusted = true });
+            if (!fileOpened)
             {
                 BrowserLocalText.SetText(this.downloadNotice, "系统未能打开，请在所在文件夹中选择打开方式。");
             }
@@ -635,10 +635,10 @@ sealed partial class BrowserView
         stack.Children.Add(progress);
         stack.Children.Add(details);
         stack.Children.Add(new ScrollViewer { Content = actions, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, HorizontalScrollMode = ScrollMode.Enabled, VerticalScrollMode = ScrollMode.Disabled });
-        void Changed(CoreWebView2DownloadOperation _, object _x) => Update();
+        void Changed(CoreWebView2DownloadOperation _, object args) => Update();
         // Finished writes are pruned on each state change so the list does not grow over a long
         // download.
-        void StateChanged(CoreWebView2DownloadOperation _, object _x) { Update(); this.historyWrites.RemoveAll(x => x.IsCompleted); this.historyWrites.Add(Save()); }
+        void StateChanged(CoreWebView2DownloadOperation _, object args) { Update(); this.historyWrites.RemoveAll(x => x.IsCompleted); this.historyWrites.Add(Save()); }
         operation.BytesReceivedChanged += Changed;
         operation.StateChanged += StateChanged;
         // Detach unhooks both handlers. It is called when the row is dropped or the view closes.

@@ -32,7 +32,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 
 using Windows.ApplicationModel;
-using WinCopyData = global::Windows.ApplicationModel.DataTransfer.DataPackage;
 using Windows.Foundation;
 using Encoding = System.Text.Encoding;
 

@@ -50,9 +50,9 @@ public sealed partial class MainWindow : Window
             }
             // Re-enable the button during recording so it can be clicked to stop.
             recording = true; choose.IsEnabled = true; BrowserLocalText.Content(choose, "停止录音");
-            var data2 = await window.RecordBrowserAudioAsync(SetStopRecording, ShowInfo, lifetime.Token);
+            var audio = await window.RecordBrowserAudioAsync(SetStopRecording, ShowInfo, lifetime.Token);
             if (!IsCurrent()) return;
-            media = data2; BrowserLocalText.SetText(info, "录音已停止，点击识别才上传。");
+            media = audio; BrowserLocalText.SetText(info, "录音已停止，点击识别才上传。");
         }
         catch (OperationCanceledException) { if (IsCurrent()) BrowserLocalText.SetText(info, "录音已取消，没有上传。"); }
         catch (Exception) { if (IsCurrent()) BrowserLocalText.SetText(info, task == "vision" ? "无法读取图片，请检查格式或重新选择。" : "无法录音，请检查麦克风权限或重试。"); }

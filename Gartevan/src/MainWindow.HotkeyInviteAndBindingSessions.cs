@@ -289,7 +289,7 @@ public sealed partial class MainWindow : Window
         {
             // Chords arriving from outside the input take effect only while this window is
             // foreground and the recorder input has focus.
-            if (HotkeyForegroundWindow() == WindowNative.GetWindowHandle(owner)
+            if (GetForegroundWindow() == WindowNative.GetWindowHandle(owner)
                 && ReferenceEquals(FocusManager.GetFocusedElement(owner.Root.XamlRoot), input))
                 Record(chord.Modifiers, chord.Key);
         }

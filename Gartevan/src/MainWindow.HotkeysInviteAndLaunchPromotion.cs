@@ -18,7 +18,6 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Dispatching;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.System;
-using DesktopChar = Windows.System.VirtualKey;
 
 namespace Gartevan;
 
@@ -213,14 +212,14 @@ public sealed partial class MainWindow : Window
         {
             var key = args.Key;
             // Tab and Escape pass through so focus moves and the dialog can close.
-            if (key is DesktopChar.Tab or DesktopChar.Escape) return;
+            if (key is VirtualKey.Tab or VirtualKey.Escape) return;
             // Every key is marked handled, so keystrokes never reach the read-only box or trigger
             // dialog shortcuts.
             args.Handled = true;
             var modifiers = DesktopHotkeyModifierReader.Current();
             // A lone modifier key only updates the hint and clears any earlier chord. Save stays
             // disabled until a non-modifier key arrives.
-            if (key is DesktopChar.Control or DesktopChar.Menu or DesktopChar.LeftControl or DesktopChar.RightControl or DesktopChar.LeftMenu or DesktopChar.RightMenu)
+            if (key is VirtualKey.Control or VirtualKey.Menu or VirtualKey.LeftControl or VirtualKey.RightControl or VirtualKey.LeftMenu or VirtualKey.RightMenu)
             {
                 input.Text = string.Empty; recorded = null; dialog.IsPrimaryButtonEnabled = false;
                 hint.Text = modifiers == (DesktopHotkeyModifiers.Control | DesktopHotkeyModifiers.Alt) ? L("Ctrl + Alt + ？") : modifiers.HasFlag(DesktopHotkeyModifiers.Alt) ? "Alt + ?" : modifiers.HasFlag(DesktopHotkeyModifiers.Control) ? "Ctrl + ?" : "";
@@ -228,7 +227,7 @@ public sealed partial class MainWindow : Window
             }
             // Bare F12 and the Windows keys are ignored, as are combinations whose flags do not
             // form a single defined DesktopHotkeyModifiers value.
-            if ((key == DesktopChar.F12 && (modifiers & ~DesktopHotkeyModifiers.Window) == DesktopHotkeyModifiers.None) || key is DesktopChar.LeftWindows or DesktopChar.RightWindows || !Enum.IsDefined(typeof(DesktopHotkeyModifiers), (int)modifiers)) return;
+            if ((key == VirtualKey.F12 && (modifiers & ~DesktopHotkeyModifiers.Window) == DesktopHotkeyModifiers.None) || key is VirtualKey.LeftWindows or VirtualKey.RightWindows || !Enum.IsDefined(typeof(DesktopHotkeyModifiers), (int)modifiers)) return;
             // The recorder refuses a chord another action already holds (WithBinding), then the
             // chord runs through the same parser used for stored settings. A chord the parser
             // would drop from the bindings cannot be saved, so save and load accept the same set.

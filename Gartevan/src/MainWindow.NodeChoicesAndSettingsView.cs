@@ -253,26 +253,25 @@ public sealed partial class MainWindow : Window, IComponentConnector
             }
             public ToggleSwitch CreateToggle(bool value, Func<bool, Task> save, bool enabled = true)
             {
-                DesktopToggleHandler aa_ = new DesktopToggleHandler();
-                aa_.page = this;
-                aa_.save = save;
-                DesktopToggleHandler a = aa_;
+                DesktopToggleHandler handler = new DesktopToggleHandler();
+                handler.page = this;
+                handler.save = save;
                 // The toggle stays disabled until desktop preferences are loaded and while a
                 // desktop save is running, even when the caller passes enabled.
-                ToggleSwitch toggleSwitch = (a.toggle = new ToggleSwitch
+                handler.toggle = new ToggleSwitch
                 {
                     IsOn = value,
                     IsEnabled = (enabled && owner.desktopPreferencesReady && !owner.desktopSaving)
-                });
-                a.ignore = false;
-                WindowsClientText.Bind(a.toggle, "开", delegate(object o, string s)
+                };
+                handler.ignore = false;
+                WindowsClientText.Bind(handler.toggle, "开", delegate(object o, string s)
                 {
                     ((ToggleSwitch)o).OnContent = s;
                 }, "text", null, null);
                 // The handler is attached only after IsOn has been set. The initial value
                 // therefore never fires Toggled and never triggers a save.
-                a.toggle.Toggled += a.OnToggled;
-                return a.toggle;
+                handler.toggle.Toggled += handler.OnToggled;
+                return handler.toggle;
             }
         }
     }

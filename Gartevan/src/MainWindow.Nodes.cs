@@ -100,18 +100,18 @@ namespace Gartevan
                     provinces.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 var rendered = 0;
                 // Areas the member cannot use are skipped entirely rather than shown as locked.
-                foreach (var province in areaData.GetProperty("areas").EnumerateArray().Where(item => !NodeAreaLocked(item) && InNodeAreaFilter(item)))
-                    foreach (var item0 in province.GetProperty("provinces").EnumerateArray())
+                foreach (var area in areaData.GetProperty("areas").EnumerateArray().Where(item => !NodeAreaLocked(item) && InNodeAreaFilter(item)))
+                    foreach (var province in area.GetProperty("provinces").EnumerateArray())
                     {
-                        var name = Field(item0, "name");
-                        var count = Number(item0, "node_count") ?? 0;
-                        var code = Field(item0, "province_code");
+                        var name = Field(province, "name");
+                        var count = Number(province, "node_count") ?? 0;
+                        var code = Field(province, "province_code");
                         var content = new StackPanel { Spacing = 8 };
                         content.Children.Add(Text(name, 14, "BydInk"));
-                        content.Children.Add(Number(item0, "min_latency_ms") is { } latency
+                        content.Children.Add(Number(province, "min_latency_ms") is { } latency
                             ? LocalTemplate("{latency} ms · {count} 节点", new Dictionary<string, string> { ["latency"] = latency.ToString(System.Globalization.CultureInfo.InvariantCulture), ["count"] = count.ToString(System.Globalization.CultureInfo.InvariantCulture) }, 12, "BydSecondary")
                             : LocalTemplate("{count} 节点", "count", count.ToString(System.Globalization.CultureInfo.InvariantCulture), 12, "BydSecondary"));
-                        content.Children.Add(LocalText(LoadName(Field(item0, "load_level")), 10, "BydSecondary"));
+                        content.Children.Add(LocalText(LoadName(Field(province, "load_level")), 10, "BydSecondary"));
                         var button = new Button
                         {
                             Tag = $"{name} {code}",

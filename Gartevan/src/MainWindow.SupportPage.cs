@@ -111,7 +111,7 @@ public sealed partial class MainWindow
             // Ignored while busy, so the selection and key can't change under a running request.
             ticketList.Children.Add(LocalBusinessButton("新建工单", () => { if (busy) return; selected = null; title!.Text = ""; message!.Text = ""; writeKey = Guid.NewGuid().ToString("D"); RenderTicket(); }, false)); foreach (var ticket in tickets)
             {
-                var button = OperationsButton("", () => SelectTicket(ticket, busy, ref selected, message!, ref writeKey, RenderTicket), false); SetLocalContent(button, "{title} · {status}", new Dictionary<string, string> { ["title"] = ticket.Title }, new Dictionary<string, string> { ["status"] = Ov(ticket.Status) }); button.HorizontalAlignment = HorizontalAlignment.Stretch; button.HorizontalContentAlignment = HorizontalAlignment.Left;
+                var button = OperationsButton("", () => SelectTicket(ticket, busy, ref selected, message!, ref writeKey, RenderTicket), false); SetLocalContent(button, "{title} · {status}", new Dictionary<string, string> { ["title"] = ticket.Title }, new Dictionary<string, string> { ["status"] = TicketStatusLabel(ticket.Status) }); button.HorizontalAlignment = HorizontalAlignment.Stretch; button.HorizontalContentAlignment = HorizontalAlignment.Left;
                 ticketList.Children.Add(button);
             }
             if (tickets.Count == 0) ticketList.Children.Add(LocalText("暂无工单。", 14, "PriralorSecondary"));
@@ -127,7 +127,7 @@ public sealed partial class MainWindow
             else
             {
                 SetUserText(heading!, current.Title);
-                SetLocalTemplateParts(stateLabel!, "{status} · 点击刷新获取最新回复", new Dictionary<string, string>(), new Dictionary<string, string> { ["status"]=Ov(current.Status)});
+                SetLocalTemplateParts(stateLabel!, "{status} · 点击刷新获取最新回复", new Dictionary<string, string>(), new Dictionary<string, string> { ["status"]=TicketStatusLabel(current.Status)});
             }
             foreach (var message in current?.Messages ?? Array.Empty<TicketMessage>())
             {

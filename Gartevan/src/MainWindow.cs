@@ -112,7 +112,7 @@ public sealed partial class MainWindow : Window
     private bool updateBusy;
 
     [DllImport("user32.dll", EntryPoint = "GetForegroundWindow")]
-    private static extern nint HotkeyForegroundWindow();
+    private static extern nint GetForegroundWindow();
 
     [DllImport("user32.dll", EntryPoint = "GetDpiForWindow")]
     private static extern uint GetDpiForWindow(nint window);

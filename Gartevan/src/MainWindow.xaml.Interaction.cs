@@ -277,7 +277,7 @@ namespace Gartevan
                 Navigate(ShellRoute.Vpn);
                 // The power button is invoked through its automation peer, so connecting from the
                 // tray runs the same click handler and checks as a user click.
-                if (vpnPower is { IsEnabled: true }) OperationsInvokeProduction(vpnPower);
+                if (vpnPower is { IsEnabled: true }) InvokeButton(vpnPower);
             }
         }
         async Task QuitDesktop()
@@ -325,7 +325,7 @@ namespace Gartevan
             }
             finally { backgroundDownloadClosePending = false; }
         }
-        static void OperationsInvokeProduction(Button button)
+        static void InvokeButton(Button button)
             => ((IInvokeProvider)new ButtonAutomationPeer(button).GetPattern(PatternInterface.Invoke)).Invoke();
         async Task RunStartupAutoConnect()
         {

@@ -118,7 +118,7 @@ internal static class WindowsClientText
         if (target is ItemsControl itemsControl) foreach (var item in itemsControl.Items.OfType<DependencyObject>()) Refresh(item, visited);
         if (target is ContentControl content && content.Content is DependencyObject contentObject) Refresh(contentObject, visited);
         if (target is Button { Flyout: DependencyObject flyout }) Refresh(flyout, visited);
-        if (target is FrameworkElement { ContextFlyout: DependencyObject flyout2 }) Refresh(flyout2, visited);
+        if (target is FrameworkElement { ContextFlyout: DependencyObject contextFlyout }) Refresh(contextFlyout, visited);
         if (target is Microsoft.UI.Xaml.Controls.Flyout { Content: UIElement flyoutContent }) Refresh(flyoutContent, visited);
         if (target is Microsoft.UI.Xaml.Controls.MenuFlyout menu) foreach (var item in menu.Items) Refresh(item, visited);
         // Bindings are copied first so a setter that binds or unbinds a slot on the same target
