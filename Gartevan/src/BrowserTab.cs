@@ -102,7 +102,7 @@ internal sealed class BrowserTab : UserControl
     internal event Action<bool>? FullscreenChanged;
     internal event Action<BrowserTab>? PictureInPictureEnded;
     internal event Action<CoreWebView2DownloadOperation>? DownloadStarted;
-    internal event Action<DownloadHistoryEntry>? ResourceCompleted;
+    internal event Action<DownloadHistoryEntry>? ResourceStateChanged;
     internal Func<BrowserTab, bool>? PictureInPictureRequested { get; set; }
     internal Func<Uri, string, Task>? ResourceDownloadRequested { get; set; }
 
@@ -338,7 +338,7 @@ internal sealed class BrowserTab : UserControl
         var part = path + ".part";
         DownloadHistoryEntry Entry(string state) => new(id, Path.GetFileName(path), state, DateTimeOffset.UtcNow,
             DownloadHistoryStore.IsLocalFilePath(path) ? path : null, DownloadHistoryStore.RetryUrl(url.AbsoluteUri), kind);
-        if (!privacy) ResourceCompleted?.Invoke(Entry("active"));
+        if (!privacy) ResourceStateChanged?.Invoke(Entry("active"));
         try
         {
             long offset = resumeHistoryId is not null && File.Exists(part) ? new FileInfo(part).Length : 0;
@@ -364,12 +364,12 @@ internal sealed class BrowserTab : UserControl
             }
             if (total is { } expected && received != expected) throw new IOException("The download ended early.");
             File.Move(part, path, true);
-            ResourceCompleted?.Invoke(Entry("completed"));
+            ResourceStateChanged?.Invoke(Entry("completed"));
         }
         catch (Exception)
         {
             if (privacy) { try { File.Delete(part); } catch (IOException) { } }
-            else ResourceCompleted?.Invoke(Entry("interrupted"));
+            else ResourceStateChanged?.Invoke(Entry("interrupted"));
             throw;
         }
     }

@@ -34,7 +34,7 @@ sealed partial class BrowserView
     internal BrowserAdBlockService AdBlock { get; }
 
     /// <summary>Applies the saved ad-block settings again in every open tab.</summary>
-    internal async Task SetAdBlockAsync(bool restore)
+    internal async Task ReapplyAdBlockAsync(bool restore)
     {
         await this.AdBlock.ReadyAsync();
         if (!restore)

@@ -111,7 +111,7 @@ sealed partial class BrowserView
                 await resourceDownload(browser, url, kind);
             }
         };
-        browser.ResourceCompleted += entry => RecordResourceDownload(entry, privacy);
+        browser.ResourceStateChanged += entry => RecordResourceDownload(entry, privacy);
         UpdateTabTitle(tab, privacy, null);
         browser.TitleChanged += title => UpdateTabTitle(tab, privacy, title);
         // Links that open a new tab keep the opener's privacy mode. If the tab limit is reached,

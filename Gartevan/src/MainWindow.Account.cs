@@ -280,7 +280,7 @@ public sealed partial class MainWindow
 
     private Task LegalHome() => ShowAccountInfo("关于 PRIRALOR", "PRIRALOR 浏览器\n官网：browser-home.example\n账号权益在 Android、Mac、Windows、iOS 通用。");
 
-    private static Task CopyLocalTextAsync(string text)
+    private static Task CopyToClipboardAsync(string text)
     {
         var package = new DataPackage();
         package.SetText(text);

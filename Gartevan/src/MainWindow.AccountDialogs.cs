@@ -137,7 +137,7 @@ public sealed partial class MainWindow : Window
                         // When count_capped is true the count is shown with a trailing "+".
                         panel.Children.Add(LocalTemplate(data.TryGetProperty("count_capped", out JsonElement capped) && capped.ValueKind == JsonValueKind.True ? "已邀请 {count}+ 人" : "已邀请 {count} 人", "count", data.GetProperty("invited_count").GetInt32().ToString(System.Globalization.CultureInfo.InvariantCulture), 14, "PriralorInk"));
                         Button copy = new(); SetLocalContent(copy, "复制邀请码", null, null);
-                        copy.Click += (_, _) => _ = CopyLocalTextAsync(inviteCode);
+                        copy.Click += (_, _) => _ = CopyToClipboardAsync(inviteCode);
                         panel.Children.Add(copy);
                     }
                 }

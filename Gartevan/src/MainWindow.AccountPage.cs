@@ -176,8 +176,8 @@ public sealed partial class MainWindow : Window
 		    foreach (var itemText in new UIElement[] { notice, email, send, code, password }) body.Children.Add(itemText);
 		    var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "绑定邮箱", Content = body, PrimaryButtonText = "绑定邮箱", CloseButtonText = "取消" };
 		    SetLocalDialogTitle(dialog, "绑定邮箱");
-		    (Button Confirm, Button Cancel) actions = FinishDesignDialog(dialog, body, false, true);
-		    SetLocalContent(actions.Confirm, "绑定邮箱"); SetLocalContent(actions.Cancel, "取消");
+		    (Button Primary, Button Close) actions = FinishDesignDialog(dialog, body, false, true);
+		    SetLocalContent(actions.Primary, "绑定邮箱"); SetLocalContent(actions.Close, "取消");
 		    var busy = false; var settingsLoaded = false;
 		    // codeRequired starts as true, so the code field and send button begin visible. The
 		    // retry button appears after a failed load.
@@ -190,8 +190,8 @@ public sealed partial class MainWindow : Window
 			    // them it is unknown whether a code must be sent.
 			    // Confirm and send stay disabled until the verification rules have loaded, so a
 			    // bind can never be submitted against unknown rules.
-			    busy = working; actions.Confirm.IsEnabled = !working && settingsLoaded;
-			    actions.Cancel.Content = working ? "完成当前操作后关闭" : "取消";
+			    busy = working; actions.Primary.IsEnabled = !working && settingsLoaded;
+			    actions.Close.Content = working ? "完成当前操作后关闭" : "取消";
 			    send.IsEnabled = !working && settingsLoaded; retrySettings.IsEnabled = !working;
 			    retrySettings.Visibility = settingsLoaded || codeRequired ? Visibility.Collapsed : Visibility.Visible;
 			    send.Visibility = code.Visibility = codeRequired ? Visibility.Visible : Visibility.Collapsed;
@@ -217,7 +217,7 @@ public sealed partial class MainWindow : Window
 		    // Pressing the primary button must not close the dialog by itself. SubmitAsync hides
 		    // the dialog only after binding succeeds, so a failure keeps the entered values
 		    // visible.
-		    void Closed(ContentDialog sender, ContentDialogClosingEventArgs args)
+		    void GuardClosing(ContentDialog sender, ContentDialogClosingEventArgs args)
 		    {
 			    // While a send or bind call is in flight, closing is refused as well.
 			    if (args.Result == ContentDialogResult.Primary || busy)
@@ -245,7 +245,7 @@ public sealed partial class MainWindow : Window
 			    // The closing guard is removed before Hide, otherwise the guard would cancel the
 			    // programmatic close. Cancelling the token first makes any in-flight settings or
 			    // code request drop its result.
-			    dialog.Closing -= Closed;
+			    dialog.Closing -= GuardClosing;
 			    bindingLifetime.Cancel();
 			    dialog.Hide();
 			    Navigate(ShellRoute.Account);
@@ -254,8 +254,8 @@ public sealed partial class MainWindow : Window
 		    dialog.Opened += async (_, _) => await RefreshSettings();
 		    // Cancel closes immediately. It cancels the token so that pending requests ignore
 		    // their results, and it removes the guard so the close can proceed.
-		    actions.Cancel.Click += (_, _) => { closed = true; dialog.Closing -= Closed; bindingLifetime.Cancel(); dialog.Hide(); };
-		    dialog.Closing += Closed;
+		    actions.Close.Click += (_, _) => { closed = true; dialog.Closing -= GuardClosing; bindingLifetime.Cancel(); dialog.Hide(); };
+		    dialog.Closing += GuardClosing;
 		    send.Click += async (_, _) =>
 			    {
 			    if (busy || !settingsLoaded || !codeRequired) return;
@@ -272,7 +272,7 @@ public sealed partial class MainWindow : Window
 		    // Failures are already shown in the notice by RefreshSettings. This catch keeps a
 		    // stray exception from escaping the async void click handler.
 		    retrySettings.Click += async (_, _) => { try { await RefreshSettings(); } catch { } };
-		    actions.Confirm.Click += async (_, _) => await SubmitAsync();
+		    actions.Primary.Click += async (_, _) => await SubmitAsync();
 	    operationsDialog = dialog;
 	    // The password is cleared however the dialog ends. The slot is only released if it still
 	    // holds this dialog, so a newer dialog's registration is never cleared.

@@ -55,7 +55,7 @@ public sealed partial class MainWindow
             // The node picker depends on the user and on whether pinning is allowed, so it is
             // rebuilt when either changes.
             if(state.Route==ShellRoute.Nodes&&(previous?.Uid!=account.Current?.Uid||previous?.Subscription.CanPinNode!=account.Current?.Subscription.CanPinNode))
-                await ShowNodeDialog().ConfigureAwait(true);
+                await OpenNodesPage().ConfigureAwait(true);
             if(state.Route==ShellRoute.Account&&(accountEntryCard?.IsLoaded!=true||previous?.Uid!=account.Current?.Uid||previous?.EmailBound!=account.Current?.EmailBound))
                 Navigate(ShellRoute.Account);
         }catch(ApiException error){SetLocalAccountNotice(error.UserMessage);
@@ -155,7 +155,7 @@ public sealed partial class MainWindow
             trialNoticeUid=user.Uid;if(IsDesignPrimary(dialog,result))Navigate(ShellRoute.Membership);
         }finally{trialDialogOpen=false;}
     }
-    private Task ShowNodeDialog()
+    private Task OpenNodesPage()
     {
         if(account is null||account.Current is null){Navigate(ShellRoute.Account);return Task.CompletedTask;}
         // Bumping nodeRequestRevision lets any node load still in flight recognise its result as

@@ -67,7 +67,7 @@ sealed partial class MainWindow
     /// <summary>
     /// Closing the progress dialog also cancels any resource download still running.
     /// </summary>
-    internal void SearchDialogClosing(ContentDialog sender, ContentDialogClosingEventArgs e) => tab.CancelResource();
+    internal void Progress_Closing(ContentDialog sender, ContentDialogClosingEventArgs e) => tab.CancelResource();
 
     /// <summary>
     /// Hide is queued on the dispatcher so it runs on the UI thread even when this is called from

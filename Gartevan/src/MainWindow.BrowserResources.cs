@@ -90,7 +90,7 @@ public sealed partial class MainWindow : Window
             FinishDesignDialog(progress, progressContent, false, true).Item2.Click += resource.CancelDownload_Click;
             // Closing the progress dialog by any route cancels the resource, which pauses a
             // resumable save or cancels a private one.
-            progress.Closing += resource.SearchDialogClosing;
+            progress.Closing += resource.Progress_Closing;
             operationsDialog = progress;
             progress.Opened += resource.Progress_Opened;
             var shown = ShowClientDialogAsync(progress, false);
@@ -206,7 +206,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private CancellationTokenSource? browserSearchRefresh;
 
-    private BrowserAdBlockService BrowserAdBlockSettings => browserAdBlockSettings ??= BrowserAdBlockService.CreateDefault();
+    private BrowserAdBlockService BrowserAdBlock => browserAdBlock ??= BrowserAdBlockService.CreateDefault();
 
     private static TextBlock LocalBrowserToolText(string key, double size = 14, string color = "PriralorInk")
     {

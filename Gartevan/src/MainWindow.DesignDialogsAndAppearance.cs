@@ -68,7 +68,7 @@ public sealed partial class MainWindow
             ConfirmClearDownloadsAsync,
             DownloadBrowserResourceAsync,
             null,
-            BrowserAdBlockSettings,
+            BrowserAdBlock,
             downloadQueue);
         // Restores background downloads without awaiting them, so the view is returned at once.
         _ = RestoreBackgroundDownloadsAsync(view);

@@ -16,18 +16,18 @@ namespace Gartevan;
 
 public sealed partial class MainWindow : Window
 {
-    private async void OpenUsdtPayment(UsdtPayment usdt)
+    private async void ShowUsdtPaymentDetails(UsdtPayment usdt)
     {
         await OpenDetailPopupAsync("采购详情", "USDT 充值详情", [("收款地址", usdt.Address), ("金额", usdt.AmountText)], [new("复制地址", (_, _) => CopyText(usdt.Address)), new("复制金额", (_, _) => CopyText(usdt.AmountText))]);
     }
 
-    private async void OpenWebPayment(WebPayment web)
+    private async void ShowWebPaymentDetails(WebPayment web)
     {
         var authorization = string.IsNullOrEmpty(web.Authorization) ? "" : "已签发的同一窗口授权";
         await OpenDetailPopupAsync("采购详情", "线上充值", [("地址", authorization.Length == 0 ? web.Url.AbsoluteUri : WindowsPaymentBrowserPolicy.RedactedLocation(web.Url)), ("授权", authorization)], [new("复制地址", (_, _) => CopyText(web.Url.AbsoluteUri))]);
     }
 
-    private async void AutoOpenShortfallContact(string shortfall) => await OpenDetailPopupAsync("采购详情", "补足剩余 95%", [("金额", shortfall), ("处理方式", "完成线上或 USDT 充值后，自动计算剩余 95% 并生成 AA。")], [new("复制金额", (_, _) => CopyText(shortfall))]);
+    private async void ShowShortfallDetails(string shortfall) => await OpenDetailPopupAsync("采购详情", "补足剩余 95%", [("金额", shortfall), ("处理方式", "完成线上或 USDT 充值后，自动计算剩余 95% 并生成 AA。")], [new("复制金额", (_, _) => CopyText(shortfall))]);
 
     private sealed class DesktopHotkeyInvocation
     {

@@ -371,7 +371,7 @@ public sealed partial class MainWindow : Window
             // Cleared unconditionally, unlike operationsInvalidation, which is cleared only if it
             // still belongs to this dialog.
             operationsDialog = null;
-            if (session.profileChanged) LayoutProfiles();
+            if (session.profileChanged) ReloadAccountPage();
             ClearAccountFocus();
         }
         bool close()
@@ -429,7 +429,7 @@ public sealed partial class MainWindow : Window
                     BorderThickness = new Thickness(1),
                     Shadow = new ThemeShadow(),
                     Translation = new global::System.Numerics.Vector3(0, 0, 36),
-                    Child = RoundedWinUI(new Image
+                    Child = RoundedCorners(new Image
                     {
                         Source = image,
                         Width = 332,
@@ -500,8 +500,8 @@ public sealed partial class MainWindow : Window
                 await ShowLaunchPromotion(data, generation, "popup", trigger);
                 // The ads ("ads", with their local per-user ledger) follow in the same slots, each
                 // skipped while another promotion dialog is open.
-                if (trigger == "launch") await Promotion(generation, "splash", trigger, data);
-                await Promotion(generation, "popup", trigger, data);
+                if (trigger == "launch") await ShowPromotionAsync(generation, "splash", trigger, data);
+                await ShowPromotionAsync(generation, "popup", trigger, data);
             }
         }
         catch (Exception) { }

@@ -164,7 +164,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
                 }
                 return false;
             }
-            public void Toast(string value)
+            public void ShowNotice(string value)
             {
                 SetLocalText(notice, value);
                 notice.Visibility = Visibility.Visible;
@@ -225,7 +225,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
             {
                 owner.ShowChannelAsync();
             }
-            public void OpenAccountFiles()
+            public void OpenDevices()
             {
                 owner.Navigate(ShellRoute.Devices);
             }

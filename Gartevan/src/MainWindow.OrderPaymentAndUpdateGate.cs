@@ -137,7 +137,7 @@ namespace Gartevan
                         details.Children.Add(copyAmount);
                         details.Children.Add(LocalText("仅使用 TRC20 网络，转账金额必须完全一致。", 12, "BydSecondary"));
                         Button usdtDetail = LocalDesignAction("采购详情");
-                        usdtDetail.Click += (_, _) => OpenUsdtPayment(usdt);
+                        usdtDetail.Click += (_, _) => ShowUsdtPaymentDetails(usdt);
                         details.Children.Add(usdtDetail);
                         if (usdt.RequiredConfirmations is { } required)
                             details.Children.Add(LocalTemplate("区块确认 {count} / {required}", new Dictionary<string, string>
@@ -152,7 +152,7 @@ namespace Gartevan
                             shortfallCopy.Click += (_, _) => Copy(shortfall);
                             details.Children.Add(shortfallCopy);
                             Button shortfallDetail = LocalDesignAction("采购详情");
-                            shortfallDetail.Click += (_, _) => AutoOpenShortfallContact(shortfall);
+                            shortfallDetail.Click += (_, _) => ShowShortfallDetails(shortfall);
                             details.Children.Add(shortfallDetail);
                         }
                         break;
@@ -162,7 +162,7 @@ namespace Gartevan
                         copyUrl.Click += (_, _) => Copy(web.Url.AbsoluteUri);
                         details.Children.Add(copyUrl);
                         Button webDetail = LocalDesignAction("采购详情");
-                        webDetail.Click += (_, _) => OpenWebPayment(web);
+                        webDetail.Click += (_, _) => ShowWebPaymentDetails(web);
                         details.Children.Add(webDetail);
                         break;
                     default:

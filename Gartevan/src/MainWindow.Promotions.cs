@@ -25,7 +25,7 @@ public sealed partial class MainWindow
     /// Shows the first current promotion for a slot within its exposure limits. The promotion is dropped when the
     /// session changes before it is shown or when its image is outside the allowed size.
     /// </summary>
-    private async Task Promotion(int generation, string slot, string trigger, JsonElement data)
+    private async Task ShowPromotionAsync(int generation, string slot, string trigger, JsonElement data)
     {
         // Nothing is shown while another promotion dialog is open, while the user is interacting
         // with the browser, or without a signed-in account; a launch trigger fires at most once

@@ -32,7 +32,7 @@ public sealed partial class MainWindow
                 // Reading the startup state can throw; the row then shows off and a notice
                 // explains the failure instead of aborting the whole page.
                 try { startup = desktopStartup?.Enabled == true; }
-                catch (Exception) { view.Toast("开机启动状态读取失败。"); }
+                catch (Exception) { view.ShowNotice("开机启动状态读取失败。"); }
                 connection.Children.Add(LabeledControl("登录 Windows 时打开", "在当前 Windows 用户登录后启动 PRIRALOR 浏览器。",
                     view.CreateToggle(startup, value =>
                     {
@@ -127,11 +127,11 @@ public sealed partial class MainWindow
                             // unchanged; a true result means a locally stored voice-input consent
                             // was cleared too.
                             var reset = await account.ResetVoiceInputConsentForPurposeAsync(item.Purpose, CancellationToken.None);
-                            view.Toast(reset ? "已撤回并清除语音同意" : "已撤回，后续再次发送前会继续询问");
+                            view.ShowNotice(reset ? "已撤回并清除语音同意" : "已撤回，后续再次发送前会继续询问");
                         }
                         catch (Exception)
                         {
-                            if (generation == account.SessionGeneration) view.Toast("撤回失败，请重试。");
+                            if (generation == account.SessionGeneration) view.ShowNotice("撤回失败，请重试。");
                         }
                         finally
                         {
@@ -154,7 +154,7 @@ public sealed partial class MainWindow
             if (settingsSection == "快捷键")
             {
                 var hotkeys = view.AddCard("全局快捷键");
-                AddDesktopHotkeySettings(hotkeys, LabeledControl, view.IsOpen, RefreshSettings, view.Toast);
+                AddDesktopHotkeySettings(hotkeys, LabeledControl, view.IsOpen, RefreshSettings, view.ShowNotice);
                 var keys = view.AddCard("键盘快捷键");
                 foreach (var item in new[] { ("搜索或输入网址", "Ctrl + K"), ("当前标签地址栏", "Ctrl + L"),
                     ("新建标签", "Ctrl + T"), ("新建无痕标签", "Ctrl + Shift + N"), ("关闭当前标签", "Ctrl + W") })
@@ -163,7 +163,7 @@ public sealed partial class MainWindow
             }
             // Everything from here on is the ad-block and clear-data view, used for any section
             // not matched above.
-            var policy = BrowserAdBlockSettings;
+            var policy = BrowserAdBlock;
             var section = new BrowserDataSection { policy = policy, page = view };
             var ad = view.AddCard("广告屏蔽");
             // Before restore finishes the page says it is loading; after restore an unavailable
@@ -291,14 +291,14 @@ public sealed partial class MainWindow
 
         async Task RestoreAdBlock()
         {
-            await BrowserAdBlockSettings.ReadyAsync();
+            await BrowserAdBlock.ReadyAsync();
             // The ready wait may outlive this settings view, so state is not touched once another
             // page is showing.
             if (!view.IsOpen()) return;
             view.adBlockRestored = true;
             // Restore finishing does not imply readable preferences; only readable ones enable the
             // toggle and exception list.
-            view.adBlockReady = BrowserAdBlockSettings.PreferencesReadable;
+            view.adBlockReady = BrowserAdBlock.PreferencesReadable;
             RefreshSettings();
         }
 

@@ -48,7 +48,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
             {
                 if (page.IsOpen())
                 {
-                    page.Toast("保存失败，请重试。");
+                    page.ShowNotice("保存失败，请重试。");
                 }
             }
             finally
@@ -119,7 +119,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
                         item.Item2, false, accountGeneration, default);
                     if (page.IsOpen())
                     {
-                        page.Toast("已撤回此项内容处理同意。");
+                        page.ShowNotice("已撤回此项内容处理同意。");
                     }
                 }
                 catch (Exception)
@@ -128,7 +128,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
                     {
                         // The failure toast still states that the local revocation keeps blocking
                         // uploads, so a failed sync is reported as incomplete rather than as lost.
-                        page.Toast("撤回同步未完成；请重试。已保存的本机撤回会继续阻止上传。");
+                        page.ShowNotice("撤回同步未完成；请重试。已保存的本机撤回会继续阻止上传。");
                     }
                 }
             }
@@ -186,7 +186,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
             // instead.
             if (kinds == 0)
             {
-                page.Toast("请选择要清除的数据。");
+                page.ShowNotice("请选择要清除的数据。");
                 return;
             }
             // Only one modal may be shown at a time; if an operations, promotion, trial or
@@ -277,21 +277,21 @@ public sealed partial class MainWindow : Window, IComponentConnector
                     kinds, since, now, page.root);
                 if (page.IsOpen())
                 {
-                    page.Toast("所选浏览数据已清除。");
+                    page.ShowNotice("所选浏览数据已清除。");
                 }
             }
             catch (OperationCanceledException)
             {
                 if (page.IsOpen())
                 {
-                    page.Toast("已取消清除。");
+                    page.ShowNotice("已取消清除。");
                 }
             }
             catch (Exception)
             {
                 if (page.IsOpen())
                 {
-                    page.Toast("清除未完成，请重试。");
+                    page.ShowNotice("清除未完成，请重试。");
                 }
             }
             finally
@@ -330,7 +330,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
             {
                 if (section.page.IsOpen())
                 {
-                    section.page.Toast("保存失败，请重试。");
+                    section.page.ShowNotice("保存失败，请重试。");
                 }
             }
             finally
@@ -382,7 +382,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
             catch (Exception)
             {
                 combo.SelectedIndex = Array.IndexOf(codes, read());
-                page.Toast("保存失败，请重试。");
+                page.ShowNotice("保存失败，请重试。");
             }
             finally
             {
@@ -433,7 +433,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
             {
                 if (page.IsOpen())
                 {
-                    page.Toast("保存失败，请重试。");
+                    page.ShowNotice("保存失败，请重试。");
                 }
             }
             finally

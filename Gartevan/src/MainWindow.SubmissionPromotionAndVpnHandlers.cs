@@ -249,7 +249,7 @@ owner.accountNotice = null;
 owner.UpdateVpnPresentation();
 try
 {
-await owner.ShowNodeDialog();
+await owner.OpenNodesPage();
 }
 catch (Exception exception)
 {
@@ -262,7 +262,7 @@ owner.UpdateVpnPresentation();
 }
 }
 
-internal void OnOpenSession(object sender, RoutedEventArgs e)
+internal void OnOpenAccount(object sender, RoutedEventArgs e)
 {
 owner.Navigate(ShellRoute.Account);
 }

@@ -35,7 +35,7 @@ public sealed partial class MainWindow
         // more loads the next FAQ page only and skips tickets; ticketMore loads the next ticket
         // page only. With neither, both lists reload from the first page. Only one load or submit
         // runs at a time, guarded by busy.
-        async Task LoadFaqAsync(bool more = false, bool ticketMore = false, bool preserveSuccess = false)
+        async Task LoadSupportAsync(bool more = false, bool ticketMore = false, bool preserveSuccess = false)
         {
             if (busy || !OperationsCurrent(scope)) return; busy = true; send!.IsEnabled = false; ticketList!.IsEnabled = false; questions!.IsEnabled = false;
             SetLocalText(notice!, "正在加载客服内容…"); if (!preserveSuccess) SetUserText(successNotice!, "");
@@ -101,7 +101,7 @@ public sealed partial class MainWindow
             }
             if (!faqs.Any(x => FaqMatches(x, query))) questions.Children.Add(LocalText(faqs.Count == 0 ? "暂无常见问题。" : "当前已加载的问题中暂无匹配项。", 14, "PriralorSecondary"));
             // An empty cursor means there is no further page, so the load-more button is hidden.
-            if (faqCursor.Length > 0) questions.Children.Add(LocalBusinessButton("加载更多问题", () => _ = LoadFaqAsync(more: true), false));
+            if (faqCursor.Length > 0) questions.Children.Add(LocalBusinessButton("加载更多问题", () => _ = LoadSupportAsync(more: true), false));
         }
         // The detail dialog (with the FAQ image) is CustomerServiceAsync.
         Task ShowFaq(OperationsContent faq) => CustomerServiceAsync(faq, busy, scope);
@@ -115,7 +115,7 @@ public sealed partial class MainWindow
                 ticketList.Children.Add(button);
             }
             if (tickets.Count == 0) ticketList.Children.Add(LocalText("暂无工单。", 14, "PriralorSecondary"));
-            if (ticketCursor.Length > 0) ticketList.Children.Add(LocalBusinessButton("加载更多工单", () => _ = LoadFaqAsync(ticketMore: true), false));
+            if (ticketCursor.Length > 0) ticketList.Children.Add(LocalBusinessButton("加载更多工单", () => _ = LoadSupportAsync(ticketMore: true), false));
         }
         void RenderTicket()
         {
@@ -158,10 +158,10 @@ public sealed partial class MainWindow
             }
             catch (Exception ex) { if (OperationsCurrent(scope)) SetLocalTemplateParts(notice!, "{error} 可保留原内容重试。", new Dictionary<string, string> { ["error"] = AccountError(ex) }, new Dictionary<string, string>()); }
             finally { CheckOperationsPageEnd(scope); busy = false; send.IsEnabled = true; title.IsEnabled = true; message.IsEnabled = true; ticketList!.IsEnabled = true; }
-            // The reload runs after the finally block has cleared busy; otherwise LoadFaqAsync
+            // The reload runs after the finally block has cleared busy; otherwise LoadSupportAsync
             // would see busy and return without fetching. preserveSuccess keeps the "sent" notice
             // visible through the reload.
-            if (ok && OperationsCurrent(scope)) await LoadFaqAsync(preserveSuccess: true);
+            if (ok && OperationsCurrent(scope)) await LoadSupportAsync(preserveSuccess: true);
         }
         // Below 900 px wide the ticket panel drops under the FAQ card in a second row; otherwise
         // it takes a fixed 380 px column.
@@ -188,7 +188,7 @@ public sealed partial class MainWindow
         var rightStack = new StackPanel { Spacing = 12 };
         rightStack.Children.Add(LocalText("我的工单", 18, "PriralorInk"));
         rightStack.Children.Add(ticketList);
-        rightStack.Children.Add(LocalBusinessButton("刷新工单与回复", () => _ = LoadFaqAsync(), false));
+        rightStack.Children.Add(LocalBusinessButton("刷新工单与回复", () => _ = LoadSupportAsync(), false));
         rightStack.Children.Add(heading); rightStack.Children.Add(stateLabel);
         rightStack.Children.Add(title); rightStack.Children.Add(message);
         rightStack.Children.Add(send); rightStack.Children.Add(notice); rightStack.Children.Add(successNotice); rightStack.Children.Add(threadScroll);
@@ -196,8 +196,8 @@ public sealed partial class MainWindow
         split.Children.Add(leftCard); split.Children.Add(right); Grid.SetRow(split, 0); root.Children.Add(split);
         // The layout and load run again on Loaded, since ActualWidth is 0 before the grid is
         // shown. A second load started while one is running is dropped by the busy guard.
-        root.SizeChanged += (_, _) => Layout(); root.Loaded += async (_, _) => { Layout(); RenderTicket(); await LoadFaqAsync(); };
-        Layout(); RenderTicket(); _ = LoadFaqAsync();
+        root.SizeChanged += (_, _) => Layout(); root.Loaded += async (_, _) => { Layout(); RenderTicket(); await LoadSupportAsync(); };
+        Layout(); RenderTicket(); _ = LoadSupportAsync();
         }
         catch (Exception) { if (OperationsCurrent(scope) && notice is not null) SetLocalText(notice, "操作与支持未能完整加载。"); }
         finally { CheckOperationsPageEnd(scope); }

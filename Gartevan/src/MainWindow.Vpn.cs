@@ -79,7 +79,7 @@ public sealed partial class MainWindow
         panel.refreshNetwork.Click += panel.OnRefresh;
         actions.Children.Add(panel.refreshNetwork);
         var session = LocalDesignAction("个人中心");
-        session.Click += panel.OnOpenSession;
+        session.Click += panel.OnOpenAccount;
         actions.Children.Add(session);
         var speedtest = LocalDesignAction("网络测速");
         speedtest.Click += (_, _) => Navigate(ShellRoute.Speedtest);

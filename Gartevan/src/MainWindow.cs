@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
     private DownloadHistoryStore? backgroundDownloadHistory;
     private HttpClient? backgroundDownloadClient;
     private bool backgroundDownloadClosePending;
-    private BrowserAdBlockService? browserAdBlockSettings;
+    private BrowserAdBlockService? browserAdBlock;
     private CancellationTokenSource? browserRecordingCancellation;
     private WindowFullscreenLayout browserFullscreenLayout;
     private PictureWindowLayout pictureWindowLayout;
@@ -261,9 +261,9 @@ public sealed partial class MainWindow : Window
             PrimaryButtonText = "继续",
             CloseButtonText = "取消",
         };
-        (Button Choice, Button Extra) firstCanceled = FinishDesignDialog(firstDialog, first, false, false);
-        SetLocalContent(firstCanceled.Choice, "继续");
-        SetLocalContent(firstCanceled.Extra, "取消");
+        (Button Primary, Button Close) firstButtons = FinishDesignDialog(firstDialog, first, false, false);
+        SetLocalContent(firstButtons.Primary, "继续");
+        SetLocalContent(firstButtons.Close, "取消");
         operationsDialog = firstDialog;
         try
         {
@@ -301,8 +301,8 @@ public sealed partial class MainWindow : Window
             PrimaryButtonText = "删除账号",
             CloseButtonText = "取消",
         };
-        (Button Choice, Button Extra) actions = FinishDesignDialog(dialog, second, false, true);
-        SetLocalContent(actions.Extra, "取消");
+        (Button Primary, Button Close) actions = FinishDesignDialog(dialog, second, false, true);
+        SetLocalContent(actions.Close, "取消");
         // The delete button stays disabled for three seconds after the final dialog is built;
         // readyAt is measured in Stopwatch ticks, so 3 * Frequency is three seconds regardless of
         // the timer resolution.
@@ -323,9 +323,9 @@ public sealed partial class MainWindow : Window
         agree.Checked += state.Agree_Checked;
         agree.Unchecked += state.Agree_Unchecked;
         state.Refresh();
-        actions.Extra.Click += state.CancelDelete_Click;
+        actions.Close.Click += state.CancelDelete_Click;
         dialog.Closing += state.DeleteDialog_Closing;
-        actions.Choice.Click += state.DeleteAccount;
+        actions.Primary.Click += state.DeleteAccount;
         // Leaving the page closes the dialog through the watchdog tick, unless a request is in flight.
         operationsInvalidation = (dialog, () => state.open = false);
         operationsDialog = dialog;
@@ -390,9 +390,9 @@ public sealed partial class MainWindow : Window
             PrimaryButtonText = "继续登录",
             CloseButtonText = "返回，先绑定当前账号",
         };
-        (Button Choice, Button Extra) result = FinishDesignDialog(dialog, panel, false, false);
-        SetLocalContent(result.Choice, "继续登录");
-        SetLocalContent(result.Extra, "返回，先绑定当前账号");
+        (Button Primary, Button Close) buttons = FinishDesignDialog(dialog, panel, false, false);
+        SetLocalContent(buttons.Primary, "继续登录");
+        SetLocalContent(buttons.Close, "返回，先绑定当前账号");
         operationsDialog = dialog;
         try
         {

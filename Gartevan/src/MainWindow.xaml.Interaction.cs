@@ -385,7 +385,7 @@ namespace Gartevan
                     sectionButtons[section] = x;
                 }));
             sidebar.Children.Add(LocalButton("渠道信息", view.OpenChannel, true));
-            sidebar.Children.Add(LocalButton("账号与设备", view.OpenAccountFiles, true));
+            sidebar.Children.Add(LocalButton("账号与设备", view.OpenDevices, true));
             sidebar.Children.Add(LocalButton("关于 BYD VPN", view.ShowAbout, true));
             sidebar.Children.Add(LocalButton("检查浏览器更新", view.OpenUpdate, true));
             sidebar.Children.Add(LocalButton("返回个人中心", () => Navigate(ShellRoute.Account), true));
@@ -396,7 +396,7 @@ namespace Gartevan
             {
                 if (!view.adBlockReady || settingsGeneration != operationsViewGeneration) return;
                 var restore = view.adBlockRestored;
-                try { await browser.SetAdBlockAsync(restore); }
+                try { await browser.ReapplyAdBlockAsync(restore); }
                 catch (Exception) { }
             };
             ShowDesktopSettings(view);

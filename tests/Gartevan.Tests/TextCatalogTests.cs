@@ -254,7 +254,7 @@ public sealed partial class TextCatalogTests
     [GeneratedRegex(@"""""""[\s\S]*?""""""|@""(?:[^""]|"""")*""|""(?:[^""\\\n]|\\.)*""|'(?:[^'\\\n]|\\.)*'|//[^\n]*|/\*[\s\S]*?\*/")]
     private static partial Regex Comments();
 
-    [GeneratedRegex(@"(?:[Nn]otice\s*=|(?<![\w.])(?:notice|Report|ShowNotice|ShowCurrentPageNotice|Toast)\s*\()\s*((?:[^;""]*?\?\s*)?""[^""]*""(?:\s*:\s*""[^""]*"")?)")]
+    [GeneratedRegex(@"(?:[Nn]otice\s*=|(?<![\w.])(?:notice|Report|ShowNotice|ShowCurrentPageNotice)\s*\()\s*((?:[^;""]*?\?\s*)?""[^""]*""(?:\s*:\s*""[^""]*"")?)")]
     private static partial Regex NoticeAssignment();
 
     [GeneratedRegex(@"(==|!=|\bis|\bcase|\bor|\band|\[|\+)\s*$")]
