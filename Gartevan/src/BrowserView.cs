@@ -139,9 +139,9 @@ internal sealed partial class BrowserView : Grid
             try
             {
                 var entries = ReadBookmarks();
-                // Bookmarks are keyed by the first item of the current page, so saving the same
+                // Bookmarks are keyed by the current page's URL, so saving the same
                 // key again replaces its value.
-                entries[page.Value.Item1] = page.Value.Item2;
+                entries[page.Value.Url] = page.Value.Title;
                 WriteBookmarks(entries);
             }
             catch (Exception)

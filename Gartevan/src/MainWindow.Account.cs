@@ -182,13 +182,13 @@ public sealed partial class MainWindow
         };
         SetLocalDialogTitle(reset.dialog, "重置密码");
         reset.actions = FinishDesignDialog(reset.dialog, body, false, true);
-        SetLocalContent(reset.actions.Item1, "重置密码");
-        SetLocalContent(reset.actions.Item2, "取消");
+        SetLocalContent(reset.actions.Primary, "重置密码");
+        SetLocalContent(reset.actions.Close, "取消");
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         timer.Tick += reset.OnTick;
         reset.send.Click += reset.OnSendCode;
-        reset.actions.Item1.Click += reset.OnConfirm;
-        reset.actions.Item2.Click += reset.OnCancel;
+        reset.actions.Primary.Click += reset.OnConfirm;
+        reset.actions.Close.Click += reset.OnCancel;
         reset.dialog.Closing += reset.OnClosing;
         reset.UpdateSendButton();
         timer.Start();

@@ -175,15 +175,15 @@ public sealed partial class MainWindow : Window
         SetLocalHeader(oldPassword, "当前密码"); SetLocalHeader(password, "新密码"); SetLocalHeader(confirm, "确认新密码");
         foreach (UIElement element in new UIElement[] { notice, oldPassword, password, confirm }) panel.Children.Add(element);
         ContentDialog dialog = new() { XamlRoot = Root.XamlRoot, Title = "修改密码", Content = panel, PrimaryButtonText = "确认修改", CloseButtonText = "取消" };
-        (Button primary, Button close) actions = FinishDesignDialog(dialog, panel, false, true);
-        SetLocalContent(actions.primary, "确认修改", null, null);
-        SetLocalContent(actions.close, "取消", null, null);
+        (Button Primary, Button Close) actions = FinishDesignDialog(dialog, panel, false, true);
+        SetLocalContent(actions.Primary, "确认修改", null, null);
+        SetLocalContent(actions.Close, "取消", null, null);
         // The dialog state carries the handlers: a local mismatch check, the generation-guarded
         // change, the success notice, and refusing to close while the request runs.
         PasswordChangeDialog change = new() { window = this, dialog = dialog, panel = panel, old = oldPassword, password = password, confirm = confirm, notice = notice, actions = actions, generation = generation };
-        actions.close.Click += change.OnCancel;
+        actions.Close.Click += change.OnCancel;
         dialog.Closing += change.OnClosing;
-        actions.primary.Click += change.OnSave;
+        actions.Primary.Click += change.OnSave;
         operationsDialog = dialog;
         try { await ShowAccountDialogAsync(dialog); }
         finally

@@ -71,7 +71,7 @@ public sealed partial class MainWindow : Window
         bool IsCurrent() => Root.IsLoaded&&!closed&&!lifetime.IsCancellationRequested&&account==repository&&repository.Current?.Uid==uid&&repository.SessionGeneration==generation&&operationsViewGeneration==view;
         // Close is idempotent, and it clears the shared operations slots only if they still point
         // at this dialog, so a newer dialog that has taken them over is left untouched.
-        void Close(){if(closed)return;closed=true;lifetime.Cancel();ownerTimer.Stop();panel.Children.Clear();if(operationsInvalidation is { } invalidation&&invalidation.Item1==dialog)operationsInvalidation=null;if(operationsDialog==dialog)operationsDialog=null;}
+        void Close(){if(closed)return;closed=true;lifetime.Cancel();ownerTimer.Stop();panel.Children.Clear();if(operationsInvalidation is { } invalidation&&invalidation.Dialog==dialog)operationsInvalidation=null;if(operationsDialog==dialog)operationsDialog=null;}
         void Dismiss(){Close();dialog.Hide();}
         void item(string label,string code)
         {

@@ -116,7 +116,7 @@ sealed partial class MainWindow
         request?.Cancel();
         suggest?.Cancel();
         busy = false;
-        buttons.Item1.IsEnabled = true;
+        buttons.Primary.IsEnabled = true;
         previous.IsEnabled = false;
         next.IsEnabled = false;
     }
@@ -155,7 +155,7 @@ sealed partial class MainWindow
         using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
         request = cancellation;
         busy = true;
-        buttons.Item1.IsEnabled = false;
+        buttons.Primary.IsEnabled = false;
         previous.IsEnabled = false;
         next.IsEnabled = false;
         rows.Children.Clear();
@@ -215,7 +215,7 @@ sealed partial class MainWindow
             if (ReferenceEquals(request, cancellation)) request = null;
             // Only the current, still-active request restores controls. The next button is capped
             // at page 10 even when the server reports more results.
-            if (Active() && version == requestVersion) { busy = false; buttons.Item1.IsEnabled = true; previous.IsEnabled = page > 1; next.IsEnabled = more && page < 10; }
+            if (Active() && version == requestVersion) { busy = false; buttons.Primary.IsEnabled = true; previous.IsEnabled = page > 1; next.IsEnabled = more && page < 10; }
             // A dialog whose lifetime ended mid-search must still close: its Closing guard reads busy.
             else if (!Active()) busy = false;
         }
@@ -236,7 +236,7 @@ sealed partial class MainWindow
         public ContentDialog dialog = null!;
         public CheckBox agree = null!;
         public TextBlock notice = null!;
-        public (Button, Button) actions;
+        public (Button Primary, Button Close) actions;
         public int generation;
         public long readyAt;
         public bool busy;
@@ -308,18 +308,18 @@ sealed partial class MainWindow
                     SetLocalText(notice, result == AccountDeletionResult.Retained
                         ? "确认后账号仍然存在，未删除。"
                         : "删除结果尚未确认，请检查通知或稍后再试。");
-                    SetLocalContent(actions.Item2, "关闭");
+                    SetLocalContent(actions.Close, "关闭");
                 }
             }
             catch (AccountSwitchUnavailableException exception)
             {
                 SetLocalText(notice, exception.Message);
-                SetLocalContent(actions.Item2, "关闭");
+                SetLocalContent(actions.Close, "关闭");
             }
             catch (Exception exception)
             {
                 SetLocalText(notice, AccountError(exception));
-                SetLocalContent(actions.Item2, "关闭");
+                SetLocalContent(actions.Close, "关闭");
                 // A deletion left pending closes the dialog; the account page then shows the
                 // pending-deletion page.
                 completed = account.HasPendingDeletion;
@@ -344,11 +344,11 @@ sealed partial class MainWindow
             // shows as 3, and the button enables only at 0.
             var seconds = (int)Math.Ceiling(Math.Max(0, readyAt - Stopwatch.GetTimestamp())
                 / (double)Stopwatch.Frequency);
-            if (busy) SetLocalContent(actions.Item1, "正在删除…");
-            else if (!ready) SetLocalContent(actions.Item1, "稍后可删除（{seconds}s）", new Dictionary<string, string> { ["seconds"] = seconds.ToString(CultureInfo.InvariantCulture) });
-            else SetLocalContent(actions.Item1, "删除账号");
-            actions.Item1.IsEnabled = !busy && ready && agree.IsChecked == true;
-            agree.IsEnabled = actions.Item2.IsEnabled = !busy;
+            if (busy) SetLocalContent(actions.Primary, "正在删除…");
+            else if (!ready) SetLocalContent(actions.Primary, "稍后可删除（{seconds}s）", new Dictionary<string, string> { ["seconds"] = seconds.ToString(CultureInfo.InvariantCulture) });
+            else SetLocalContent(actions.Primary, "删除账号");
+            actions.Primary.IsEnabled = !busy && ready && agree.IsChecked == true;
+            agree.IsEnabled = actions.Close.IsEnabled = !busy;
         }
 
         internal void RefreshTimer_Tick(object? sender, object e)

@@ -27,7 +27,7 @@ public sealed partial class MainWindow
         public TextBox input = null!;
         public ComboBox language = null!;
         public CheckBox consent = null!;
-        public (Button, Button) buttons;
+        public (Button Primary, Button Close) buttons;
         public ProgressRing progress = null!;
         public BrowserTab tab = null!;
 
@@ -94,7 +94,7 @@ public sealed partial class MainWindow
                 return;
             }
             busy = true;
-            buttons.Item1.IsEnabled = false;
+            buttons.Primary.IsEnabled = false;
             input.IsEnabled = false;
             consent.IsEnabled = false;
             if (choose != null) choose.IsEnabled = false;
@@ -138,7 +138,7 @@ public sealed partial class MainWindow
                 // belong to a closed or stale dialog.
                 if (IsCurrent())
                 {
-                    buttons.Item1.IsEnabled = true;
+                    buttons.Primary.IsEnabled = true;
                     input.IsEnabled = true;
                     consent.IsEnabled = true;
                     if (choose != null) choose.IsEnabled = true;
@@ -199,7 +199,7 @@ public sealed partial class MainWindow
         public CancellationTokenSource? request, suggest;
         public int requestVersion, page = 1;
         public bool busy, more;
-        public (Button, Button) buttons;
+        public (Button Primary, Button Close) buttons;
         public Button previous = null!, next = null!;
         public StackPanel rows = null!, suggestions = null!;
         public TextBlock pageLabel = null!, notice = null!;

@@ -87,7 +87,7 @@ public sealed partial class MainWindow : Window
             };
             resource.progress = progress;
             resource.progressText = progressText;
-            FinishDesignDialog(progress, progressContent, false, true).Item2.Click += resource.CancelDownload_Click;
+            FinishDesignDialog(progress, progressContent, false, true).Close.Click += resource.CancelDownload_Click;
             // Closing the progress dialog by any route cancels the resource, which pauses a
             // resumable save or cancels a private one.
             progress.Closing += resource.Progress_Closing;

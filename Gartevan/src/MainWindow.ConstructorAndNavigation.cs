@@ -443,6 +443,6 @@ public sealed partial class MainWindow : Window
         operationsViewGeneration++;
         if (operationsInvalidation is not { } pending) return;
         operationsInvalidation = null;
-        pending.Item2();
+        pending.Invalidate();
     }
 }

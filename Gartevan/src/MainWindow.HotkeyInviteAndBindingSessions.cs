@@ -348,7 +348,7 @@ public sealed partial class MainWindow : Window
             panel.Children.Clear();
             // The shared operations slots are cleared only if they still point at this dialog, so
             // a newer dialog keeps its state.
-            if (owner.operationsInvalidation is { } invalidation && ReferenceEquals(invalidation.Item1, dialog))
+            if (owner.operationsInvalidation is { } invalidation && ReferenceEquals(invalidation.Dialog, dialog))
                 owner.operationsInvalidation = null;
             if (ReferenceEquals(owner.operationsDialog, dialog)) owner.operationsDialog = null;
             if (shouldRefresh) owner.Navigate(ShellRoute.Account);

@@ -23,7 +23,7 @@ public sealed partial class MainWindow
         public PasswordBox password = null!;
         public PasswordBox confirm = null!;
         public TextBlock notice = null!;
-        public (Button, Button) actions;
+        public (Button Primary, Button Close) actions;
         public PasswordBox old = null!;
         public MainWindow window = null!;
         public int generation;
@@ -61,7 +61,7 @@ public sealed partial class MainWindow
             }
             bool done = false;
             busy = true;
-            actions.Item1.IsEnabled = actions.Item2.IsEnabled = false;
+            actions.Primary.IsEnabled = actions.Close.IsEnabled = false;
             old.IsEnabled = password.IsEnabled = confirm.IsEnabled = false;
             try
             {
@@ -105,7 +105,7 @@ public sealed partial class MainWindow
                 // Controls are re-enabled before Hide so the dialog is never left disabled; Hide
                 // runs only after busy is false, otherwise OnClosing would cancel it.
                 busy = false;
-                actions.Item1.IsEnabled = actions.Item2.IsEnabled = true;
+                actions.Primary.IsEnabled = actions.Close.IsEnabled = true;
                 old.IsEnabled = password.IsEnabled = confirm.IsEnabled = true;
             }
             if (done) dialog.Hide();
@@ -129,7 +129,7 @@ public sealed partial class MainWindow
         public int interval;
         public bool open;
         public ContentDialog dialog = null!;
-        public (Button, Button) actions;
+        public (Button Primary, Button Close) actions;
         public TextBox email = null!;
         public TextBlock notice = null!;
         public PasswordBox password = null!;
@@ -191,7 +191,7 @@ public sealed partial class MainWindow
             if (busy || policyLoading || Stopwatch.GetTimestamp() < until) return;
             busy = true;
             UpdateSendButton();
-            actions.Item1.IsEnabled = actions.Item2.IsEnabled = false;
+            actions.Primary.IsEnabled = actions.Close.IsEnabled = false;
             email.IsEnabled = false;
             try
             {
@@ -221,7 +221,7 @@ public sealed partial class MainWindow
                 if (open)
                 {
                     email.IsEnabled = true;
-                    actions.Item1.IsEnabled = actions.Item2.IsEnabled = true;
+                    actions.Primary.IsEnabled = actions.Close.IsEnabled = true;
                     UpdateSendButton();
                 }
             }
@@ -245,7 +245,7 @@ public sealed partial class MainWindow
             bool done = false;
             busy = true;
             UpdateSendButton();
-            actions.Item1.IsEnabled = actions.Item2.IsEnabled = false;
+            actions.Primary.IsEnabled = actions.Close.IsEnabled = false;
             email.IsEnabled = code.IsEnabled = password.IsEnabled = confirm.IsEnabled = false;
             try
             {
@@ -276,7 +276,7 @@ public sealed partial class MainWindow
                 if (open)
                 {
                     email.IsEnabled = code.IsEnabled = password.IsEnabled = confirm.IsEnabled = true;
-                    actions.Item1.IsEnabled = actions.Item2.IsEnabled = true;
+                    actions.Primary.IsEnabled = actions.Close.IsEnabled = true;
                     UpdateSendButton();
                 }
             }

@@ -291,11 +291,11 @@ public sealed partial class MainWindow : Window
             CloseButtonText = "关闭"
         };
         var buttons = FinishDesignDialog(dialog, body, false, true);
-        buttons.Item1.Name = "UpdateAction";
-        buttons.Item1.IsEnabled = updater.Enabled;
+        buttons.Primary.Name = "UpdateAction";
+        buttons.Primary.IsEnabled = updater.Enabled;
         // closed is set before cancelling, so pending handlers see it and stop touching the
         // dialog.
-        buttons.Item2.Click += (_, _) => { closed = true; lifetime.Cancel(); CloseDialog(dialog); };
+        buttons.Close.Click += (_, _) => { closed = true; lifetime.Cancel(); CloseDialog(dialog); };
         // Any other close is intercepted and routed through the same cancel-and-close path.
         dialog.Closing += (_, args) =>
         {
@@ -307,7 +307,7 @@ public sealed partial class MainWindow : Window
         };
         // The work is queued on the dispatcher. Every step checks closed, because the dialog can
         // close during any await.
-        buttons.Item1.Click += (_, _) => _ = this.DispatcherQueue.TryEnqueue(async () =>
+        buttons.Primary.Click += (_, _) => _ = this.DispatcherQueue.TryEnqueue(async () =>
         {
             if (closed) return;
             SetDialogBusy(buttons, true);
@@ -329,7 +329,7 @@ public sealed partial class MainWindow : Window
                         updater.SkipVersion(staged.Package.Version, staged.Package.Build);
                         notice.Text = $"下载版本 {staged.Package.Version}（{staged.Package.Build}）已不高于当前 Windows 构建。已保存该版本的忽略记录，不再启动安装器。诊断详情：Windows 构建 {staged.Package.Build} 未高于 {WindowsBuild.Raw}。";
                         release = null;
-                        buttons.Item1.Content = "检查更新";
+                        buttons.Primary.Content = "检查更新";
                         return;
                     }
                     // Installing exits this process, so nothing runs after this call.
@@ -350,7 +350,7 @@ public sealed partial class MainWindow : Window
                         UpdateOutcome.ValidationFailure => "更新每项签名或哈希必须通过全部验证。当前版本未被修改；请稍后重试。",
                         _ => "检查未完成。当前版本未被修改；检查时间未写入，可稍后重试。"
                     };
-                    buttons.Item1.Content = "检查更新";
+                    buttons.Primary.Content = "检查更新";
                 }
                 else
                 {
@@ -360,7 +360,7 @@ public sealed partial class MainWindow : Window
                         $"已通过：{string.Join("、", release.VerifiedClaims)}\n" +
                         $"这些声明仅证明发布者批准 URL、哈希、处置和生命周期：{string.Join("；", release.UnverifiedAssurances)}\n" +
                         $"强制：{(release.Disposition == UpdateDisposition.Mandatory ? "是" : "否")}；下载安装包需要合并 {Formatting.Bytes(release.Package.Length)}，安装后完成版本、哈希及进程身份专门校验";
-                    buttons.Item1.Content = "下载并安装";
+                    buttons.Primary.Content = "下载并安装";
                     // The manual link is shown only when the continuation is trusted and a URI is
                     // present.
                     manual.Visibility = release.ContinuationTrusted && release.ManualUri is not null ? Visibility.Visible : Visibility.Collapsed;
@@ -370,13 +370,13 @@ public sealed partial class MainWindow : Window
             {
                 if (closed) return;
                 notice.Text = "等待取消时发生系统错误；当前版本未被更改，请保持应用运行。诊断详情：更新等待已取消。";
-                buttons.Item2.IsEnabled = true;
+                buttons.Close.IsEnabled = true;
             }
             catch (Exception error)
             {
                 if (closed) return;
                 notice.Text = $"更新发生错误，当前版本未更改。诊断详情：{error.Message}";
-                buttons.Item2.IsEnabled = true;
+                buttons.Close.IsEnabled = true;
             }
             finally { this.updateBusy = false; if (!closed) SetDialogBusy(buttons, false); }
         });

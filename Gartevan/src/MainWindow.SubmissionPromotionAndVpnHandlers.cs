@@ -114,7 +114,7 @@ public DateTimeOffset openedAt;
 
 public ContentDialog dialog;
 
-public (Button, Button) buttons;
+public (Button Primary, Button Close) buttons;
 
 public int duration;
 
@@ -142,7 +142,7 @@ return;
 TimeSpan timeSpan = DateTimeOffset.UtcNow - openedAt;
 if (scope.slot == "splash")
 {
-((ContentControl)buttons.Item2).Content = $"跳过 {Math.Max(0, (int)Math.Ceiling(duration - timeSpan.TotalSeconds))}s";
+buttons.Close.Content = $"跳过 {Math.Max(0, (int)Math.Ceiling(duration - timeSpan.TotalSeconds))}s";
 }
 // A view counts once per dialog and only after it has been open at least one second; later ticks
 // after the first count return here.

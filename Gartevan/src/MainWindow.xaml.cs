@@ -561,7 +561,7 @@ public sealed partial class MainWindow : Window
                 lifetime.Cancel();
                 // The invalidation hook is cleared only if it still belongs to this dialog, so a
                 // newer dialog's hook survives.
-                if (operationsInvalidation is { } pending && ReferenceEquals(pending.Item1, dialog))
+                if (operationsInvalidation is { } pending && ReferenceEquals(pending.Dialog, dialog))
                     operationsInvalidation = null;
             }
             // Registers a way for other code to close this dialog at once when the operations view
