@@ -50,7 +50,7 @@ sealed partial class BrowserView
     internal void SetSearchTemplate(string template)
     {
         // Invalid templates fall back to the default, so tabs always get a usable template.
-        this.searchTemplate = BrowserSearch.ValidTemplate(template) ? template : "https://www.google.com/search?q={query}";
+        this.searchTemplate = BrowserSearch.ValidTemplate(template) ? template : BrowserSearch.DefaultTemplate;
         foreach (var item in tabs.TabItems.OfType<TabViewItem>())
         {
             ((BrowserTab)item.Content).SearchTemplate = this.searchTemplate;

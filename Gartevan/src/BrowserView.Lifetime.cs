@@ -33,8 +33,7 @@ sealed partial class BrowserView
         {
             // Bumping the owned-modal generation before the dialog appears lets observers see that
             // a modal cycle started, even before ShowBrowserDialogAsync bumps it again.
-            var pendingGeneration = this.OwnedModalGeneration;
-            this.OwnedModalGeneration = pendingGeneration + 1;
+            this.OwnedModalGeneration++;
             this.closeDialogOpen = true;
             try
             {
@@ -208,8 +207,7 @@ sealed partial class BrowserView
         {
             return;
         }
-        var pendingGeneration = this.OwnedModalGeneration;
-        this.OwnedModalGeneration = pendingGeneration + 1;
+        this.OwnedModalGeneration++;
         this.shortcutDialogOpen = true;
         try
         {
@@ -298,8 +296,7 @@ sealed partial class BrowserView
         {
             return;
         }
-        var pendingGeneration = this.OwnedModalGeneration;
-        this.OwnedModalGeneration = pendingGeneration + 1;
+        this.OwnedModalGeneration++;
         this.shortcutDialogOpen = true;
         try
         {

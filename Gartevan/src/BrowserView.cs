@@ -29,7 +29,7 @@ internal sealed partial class BrowserView : Grid
     /// <summary>
     /// Default search template, also used when SetSearchTemplate receives an invalid template.
     /// </summary>
-    string searchTemplate = "https://www.google.com/search?q={query}";
+    string searchTemplate = Gartevan.Presentation.Search.BrowserSearch.DefaultTemplate;
     /// <summary>
     /// Each new profile name gives private tabs a separate browsing context. It is replaced when
     /// the last private tab closes.

@@ -96,8 +96,8 @@ public sealed partial class MainWindow
         dialog.Content=content;
         SetLocalDialogTitle(dialog,dialog.Title?.ToString()!);
         var (firstButton,secondButton)=FinishDesignDialog(dialog,body,false,false);
-        SetLocalContent((Button)firstButton,((Button)firstButton).Content as string??"");
-        SetLocalContent((Button)secondButton,((Button)secondButton).Content as string??"");
+        SetLocalContent(firstButton,firstButton.Content as string??"");
+        SetLocalContent(secondButton,secondButton.Content as string??"");
         // The dialog title is drawn inside the gradient header, so the built-in title is replaced
         // by a collapsed template to avoid showing it twice.
         dialog.TitleTemplate=(DataTemplate)XamlReader.Load("<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'><TextBlock Visibility='Collapsed'/></DataTemplate>");

@@ -114,7 +114,7 @@ public sealed partial class MainWindow : Window
                     item.Children.Add(Text(order.PlanName,16,"PriralorInk"));
                     // The amount is stored in cents and formatted with the invariant culture, for
                     // example 1990 gives "19.90" whatever the user's locale.
-                    item.Children.Add(LocalTemplateParts("{status} · {amount} {currency}",new Dictionary<string,string>{{"amount",((decimal)order.AmountCents/100m).ToString("0.00",CultureInfo.InvariantCulture)},{"currency",order.Currency}},new Dictionary<string,string>{{"status",order.StatusName}},14,"PriralorInk"));
+                    item.Children.Add(LocalTemplateParts("{status} · {amount} {currency}",new Dictionary<string,string>{{"amount",(order.AmountCents/100m).ToString("0.00",CultureInfo.InvariantCulture)},{"currency",order.Currency}},new Dictionary<string,string>{{"status",order.StatusName}},14,"PriralorInk"));
                     item.Children.Add(LocalPlanDuration(order.DurationDays,order.BonusDays,14,"PriralorSecondary"));
                     item.Children.Add(LocalTemplate("订单号 {number}\n{time}",new Dictionary<string,string>{{"number",order.Number},{"time",order.CreatedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm")}},14,"PriralorSecondary"));
                     // Only unpaid states can be resumed. The chosen order id is returned once the

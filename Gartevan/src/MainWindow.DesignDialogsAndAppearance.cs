@@ -35,7 +35,7 @@ public sealed partial class MainWindow
             body.Children.Add(LocalText("订单付款", 22));
             body.Children.Add(Text(initial.Snapshot.PlanName, 16));
             body.Children.Add(LocalPlanDuration(initial.Snapshot.DurationDays, initial.Snapshot.BonusDays, 14, "PriralorSecondary"));
-            body.Children.Add(Text($"{(decimal)initial.Snapshot.AmountCents / 100m:0.00} {initial.Snapshot.Currency}", 26));
+            body.Children.Add(Text($"{initial.Snapshot.AmountCents / 100m:0.00} {initial.Snapshot.Currency}", 26));
             body.Children.Add(LocalTemplate("订单号 {number}", "number", initial.Snapshot.Number, 12, "PriralorSecondary"));
             // The payment part (countdown, polling, web payment and USDT, cancel with its key,
             // refresh) is the member payment dialog (ShowMemberPayment), on this same session.
@@ -187,8 +187,7 @@ public sealed partial class MainWindow
         ContentDialog dialog,
         ContentDialogResult result)
         => result == ContentDialogResult.Primary
-           || dialog.Tag is ContentDialogResult requested
-               && requested == ContentDialogResult.Primary;
+           || dialog.Tag is ContentDialogResult.Primary;
 
     private async Task<bool> ConfirmClearDownloadsAsync()
     {
@@ -231,7 +230,7 @@ public sealed partial class MainWindow
             Padding = new Thickness(28, 28, 28, 24)
         };
         var title = Text("开始免费试用？", 19, "PriralorInk");
-        title.FontWeight = new FontWeight { Weight = 600 };
+        title.FontWeight = Microsoft.UI.Text.FontWeights.SemiBold;
         title.TextAlignment = TextAlignment.Center;
         var warning = Text("每台设备仅可免费试用一次。开始后按自然时间计时，断开连接也不会暂停。免费试用仅可使用试用线路。",
             14, "PriralorSecondary");

@@ -240,8 +240,7 @@ public sealed partial class MainWindow
                 // Reloads after revoking so the list and the quota show the server state.
                 try
                 {
-                    AccountDevices updated = await this.owner.account.DevicesAsync(this.scope.Session);
-                    this.data = updated;
+                    this.data = await this.owner.account.DevicesAsync(this.scope.Session);
                     if (this.owner.OperationsCurrent(this.scope))
                     {
                         this.RenderAccountDevices();

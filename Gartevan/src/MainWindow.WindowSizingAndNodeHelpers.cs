@@ -83,7 +83,7 @@ public sealed partial class MainWindow : Window
         return new Border
         {
             Width = 30, Height = 30, CornerRadius = new CornerRadius(15),
-            Background = (Brush)Brush("BydTint"),
+            Background = Brush("BydTint"),
             Child = label
         };
     }

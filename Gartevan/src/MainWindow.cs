@@ -267,9 +267,8 @@ public sealed partial class MainWindow : Window
         operationsDialog = firstDialog;
         try
         {
-            var firstDialogShown = firstDialog;
             // Any non-primary choice cancels the deletion.
-            if (!IsDesignPrimary(firstDialogShown, await ShowAccountDialogAsync(firstDialog)))
+            if (!IsDesignPrimary(firstDialog, await ShowAccountDialogAsync(firstDialog)))
             {
                 return;
             }
@@ -396,10 +395,9 @@ public sealed partial class MainWindow : Window
         operationsDialog = dialog;
         try
         {
-            var shown = dialog;
             // Only an explicit primary choice returns true; closing or dismissing the dialog
             // counts as a refusal.
-            return await ShowAccountDialogAsync(dialog) is { } choice && IsDesignPrimary(shown, choice);
+            return await ShowAccountDialogAsync(dialog) is { } choice && IsDesignPrimary(dialog, choice);
         }
         finally
         {

@@ -172,8 +172,7 @@ namespace Gartevan
             trialDialogOpen = true;
             try
             {
-                var specimen = dialog;
-                if (IsDesignPrimary(specimen, await ShowAccountDialogAsync(dialog)))
+                if (IsDesignPrimary(dialog, await ShowAccountDialogAsync(dialog)))
                 {
                     // The primary button only records the platinum tier and opens the profile
                     // page. No purchase happens here.
@@ -395,8 +394,7 @@ namespace Gartevan
             content.Unloaded += async (_, _) =>
             {
                 if (!view.adBlockReady || settingsGeneration != operationsViewGeneration) return;
-                var restore = view.adBlockRestored;
-                try { await browser.ReapplyAdBlockAsync(restore); }
+                try { await browser.ReapplyAdBlockAsync(view.adBlockRestored); }
                 catch (Exception) { }
             };
             ShowDesktopSettings(view);

@@ -113,8 +113,8 @@ public sealed partial class MainWindow : Window
             {
                 // Any edit cancels a running search, so results always match the text in the box.
                 search.ResetSearch();
-                if (!query.Text.ToString().Contains('\0') &&
-                    query.Text.ToString().Trim().Length <= 512)
+                if (!query.Text.Contains('\0') &&
+                    query.Text.Trim().Length <= 512)
                 {
                     search.suggest?.Cancel(); search.suggest?.Dispose();
                     var currentSuggest = new CancellationTokenSource();
@@ -134,8 +134,8 @@ public sealed partial class MainWindow : Window
                             if (lifetime.IsCancellationRequested ||
                                 currentSuggest != search.suggest ||
                                 operationsDialog != dialog ||
-                                query.Text.ToString().Contains('\0') ||
-                                query.Text.ToString().Trim().Length is < 1 or > 512)
+                                query.Text.Contains('\0') ||
+                                query.Text.Trim().Length is < 1 or > 512)
                                 return;
                             // The suggestion area shows only a local notice; no keyword leaves the
                             // machine before consent.
