@@ -520,7 +520,7 @@ sealed partial class BrowserView
             var complete = operation.State == CoreWebView2DownloadState.Completed;
             // The UserPaused interrupt reason is treated as paused, whatever the operation's
             // state.
-            var interrupted = operation.InterruptReason == CoreWebView2DownloadInterruptReason.UserPaused;
+            var paused = operation.InterruptReason == CoreWebView2DownloadInterruptReason.UserPaused;
             var total = operation.TotalBytesToReceive;
             progress.IsIndeterminate = active && total <= 0;
             // Percent is capped at 100. For example, 150 of 300 bytes gives 50. With an unknown
@@ -528,13 +528,13 @@ sealed partial class BrowserView
             progress.Value = total > 0 ? Math.Min(100, operation.BytesReceived * 100.0 / total) : (complete ? 100 : 0);
             var state = complete
                 ? (File.Exists(operation.ResultFilePath) ? "下载完成" : "文件已不存在")
-                : interrupted ? "已暂停"
+                : paused ? "已暂停"
                 : active ? "正在下载 · {size} KB"
                 : operation.InterruptReason == CoreWebView2DownloadInterruptReason.UserCanceled
                     ? "已取消"
                     : "下载中断，请继续或重新下载";
             BrowserLocalText.SetText(details, state, state == "正在下载 · {size} KB" ? new Dictionary<string, string?> { ["size"] = (operation.BytesReceived / 1024).ToString(CultureInfo.InvariantCulture) } : null);
-            BrowserLocalText.Content(pause, interrupted || !active ? "继续" : "暂停");
+            BrowserLocalText.Content(pause, paused || !active ? "继续" : "暂停");
             pause.IsEnabled = !complete && (active || operation.CanResume);
             cancel.IsEnabled = active || operation.CanResume;
             open.IsEnabled = complete && File.Exists(operation.ResultFilePath) && LocalPath(operation.ResultFilePath) is not null;

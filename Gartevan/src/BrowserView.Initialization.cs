@@ -14,7 +14,7 @@ using Microsoft.UI.Xaml.Media;
 
 sealed partial class BrowserView
 {
-    List<(string Title, Uri Url)> shortcuts = [];
+    List<(string Title, Uri Url)> defaultShortcuts = [];
     Gartevan.Domain.Entities.BrowserShortcutPreferences shortcutPreferences = Gartevan.Domain.Entities.BrowserShortcutPreferences.Empty;
     readonly Gartevan.Data.Local.BrowserShortcutStore shortcutStore;
     bool shortcutPreferencesLoaded;
@@ -25,10 +25,10 @@ sealed partial class BrowserView
     {
         // Server defaults are merged with the user's edits and hidden entries, then pushed to
         // every open tab.
-        var defaults = this.shortcutPreferences.Merge(this.shortcuts.Select(x => new Gartevan.Domain.Entities.WebsiteShortcut(x.Title, x.Url.AbsoluteUri))).Select(x => new ValueTuple<string, Uri>(x.Title, new Uri(x.Url))).ToList();
+        var mergedShortcuts = this.shortcutPreferences.Merge(this.defaultShortcuts.Select(x => new Gartevan.Domain.Entities.WebsiteShortcut(x.Title, x.Url.AbsoluteUri))).Select(x => new ValueTuple<string, Uri>(x.Title, new Uri(x.Url))).ToList();
         foreach (var item in tabs.TabItems.OfType<TabViewItem>())
         {
-            ((BrowserTab)item.Content).SetShortcuts(defaults, EditShortcutAsync, HideShortcutAsync, () => EditShortcutAsync(null), RestoreShortcutsAsync);
+            ((BrowserTab)item.Content).SetShortcuts(mergedShortcuts, EditShortcutAsync, HideShortcutAsync, () => EditShortcutAsync(null), RestoreShortcutsAsync);
         }
     }
     internal BrowserAdBlockService AdBlock { get; }
@@ -60,7 +60,7 @@ sealed partial class BrowserView
     {
         // Keeps up to 10 HTTPS shortcuts without user info that the address policy allows, ordered
         // by sort. Missing properties throw.
-        this.shortcuts = data.GetProperty("shortcuts").EnumerateArray().OrderBy(item => item.GetProperty("sort").GetInt32()).Where(item => Uri.TryCreate(item.GetProperty("url").GetString(), UriKind.Absolute, out var uri) && uri.Scheme == "https" && string.IsNullOrEmpty(uri.UserInfo) && BrowserAddress.IsAllowed(uri)).Take(10).Select(item => (item.GetProperty("title").GetString() ?? "网站", new Uri(item.GetProperty("url").GetString()!))).ToList();
+        this.defaultShortcuts = data.GetProperty("shortcuts").EnumerateArray().OrderBy(item => item.GetProperty("sort").GetInt32()).Where(item => Uri.TryCreate(item.GetProperty("url").GetString(), UriKind.Absolute, out var uri) && uri.Scheme == "https" && string.IsNullOrEmpty(uri.UserInfo) && BrowserAddress.IsAllowed(uri)).Take(10).Select(item => (item.GetProperty("title").GetString() ?? "网站", new Uri(item.GetProperty("url").GetString()!))).ToList();
         UpdateShortcuts();
     }
 }

@@ -315,11 +315,11 @@ public sealed partial class MainWindow
             var address = email.Text.Trim();
             if (unbound)
             {
-                var consent = new AccountSwitchApproval { scope = this, approved = false };
-                await RunAsync(consent.ConfirmAsync);
+                var approval = new AccountSwitchApproval { panel = this, approved = false };
+                await RunAsync(approval.ConfirmAsync);
                 // The reset dialog opens only if the consent step approved it and the session is
                 // still the one this panel was opened for.
-                if (!consent.approved || !IsCurrentSession()) return;
+                if (!approval.approved || !IsCurrentSession()) return;
             }
             await owner.ShowPasswordResetDialog(address);
             // The reset dialog may have changed or cleared the session. If this panel is still the

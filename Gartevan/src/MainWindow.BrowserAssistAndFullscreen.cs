@@ -176,30 +176,30 @@ public sealed partial class MainWindow
         buffer.Seek(0);
         // The decoder reads from the in-memory copy, so the picked file is opened
         // only once and the stream can be rewound for pixel extraction.
-        var dimensions = await BitmapDecoder.CreateAsync(buffer);
+        var decoder = await BitmapDecoder.CreateAsync(buffer);
         buffer.Seek(0);
         // The shorter side is scaled to 1024 pixels and the aspect ratio is kept.
         // For example, 4000×3000 becomes 1366×1024, since ceil(1024×4000/3000) =
         // 1366.
-        var edge = Math.Min(dimensions.PixelWidth, dimensions.PixelHeight);
-        var settings = new BitmapTransform
+        var shortSide = Math.Min(decoder.PixelWidth, decoder.PixelHeight);
+        var transform = new BitmapTransform
         {
-            ScaledWidth = (uint)Math.Ceiling(1024d * dimensions.PixelWidth / edge),
-            ScaledHeight = (uint)Math.Ceiling(1024d * dimensions.PixelHeight / edge)
+            ScaledWidth = (uint)Math.Ceiling(1024d * decoder.PixelWidth / shortSide),
+            ScaledHeight = (uint)Math.Ceiling(1024d * decoder.PixelHeight / shortSide)
         };
-        var frame = await dimensions.GetPixelDataAsync(BitmapPixelFormat.Bgra8,
-            BitmapAlphaMode.Straight, settings, ExifOrientationMode.RespectExifOrientation,
+        var pixels = await decoder.GetPixelDataAsync(BitmapPixelFormat.Bgra8,
+            BitmapAlphaMode.Straight, transform, ExifOrientationMode.RespectExifOrientation,
             ColorManagementMode.ColorManageToSRgb);
         var encoded = new InMemoryRandomAccessStream();
         var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, encoded);
-        encoder.BitmapTransform.ScaledWidth = settings.ScaledWidth;
-        encoder.BitmapTransform.ScaledHeight = settings.ScaledHeight;
+        encoder.BitmapTransform.ScaledWidth = transform.ScaledWidth;
+        encoder.BitmapTransform.ScaledHeight = transform.ScaledHeight;
         // Alpha is ignored here because JPEG stores no transparency, and the
         // pixels are already scaled, so the encoder transform sizes simply match
-        // the frame.
+        // the pixels.
         encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore,
-            settings.ScaledWidth, settings.ScaledHeight, dimensions.DpiX, dimensions.DpiY,
-            frame.DetachPixelData());
+            transform.ScaledWidth, transform.ScaledHeight, decoder.DpiX, decoder.DpiY,
+            pixels.DetachPixelData());
         await encoder.FlushAsync();
         // The limit of 409,600 bytes is 400 × 1024, which matches the 400 KB shown
         // in the warning.
@@ -207,14 +207,14 @@ public sealed partial class MainWindow
         {
             return null;
         }
-        var selectedMedia = new byte[encoded.Size];
+        var jpeg = new byte[encoded.Size];
         encoded.Seek(0);
         using (var reader = new DataReader(encoded.GetInputStreamAt(0)))
         {
             await reader.LoadAsync((uint)encoded.Size);
-            reader.ReadBytes(selectedMedia);
+            reader.ReadBytes(jpeg);
         }
-        return selectedMedia;
+        return jpeg;
     }
 
     private BrowserView AttachBrowserFullscreen(BrowserView view)

@@ -60,9 +60,9 @@ public sealed partial class MainWindow : Window
         // px before centring. At 150% that is 1920×1200 physical pixels. On a 1920×1040 work area
         // it becomes 1888×1008.
         var display = DisplayArea.GetFromWindowId(AppWindow.Id, DisplayAreaFallback.Primary).WorkArea;
-        var dpi = GetDpiForWindow(WinRT.Interop.WindowNative.GetWindowHandle(this)) / 96d;
-        var width = Math.Min((int)(1280 * dpi), display.Width - 32);
-        var height = Math.Min((int)(800 * dpi), display.Height - 32);
+        var scale = GetDpiForWindow(WinRT.Interop.WindowNative.GetWindowHandle(this)) / 96d;
+        var width = Math.Min((int)(1280 * scale), display.Width - 32);
+        var height = Math.Min((int)(800 * scale), display.Height - 32);
         AppWindow.MoveAndResize(new(display.X + (display.Width - width) / 2, display.Y + (display.Height - height) / 2, width, height));
         if (AppWindow.Presenter is OverlappedPresenter presenter)
         {
@@ -80,7 +80,7 @@ public sealed partial class MainWindow : Window
         nav = [BrowserNav, FavoritesNav, VpnNav, AccountNav, MembershipNav];
         // The sidebar starts collapsed when the window ends up narrower than 1100 DIPs. OnCollapse
         // toggles, so this relies on the sidebar starting expanded.
-        if (width / dpi < 1100) OnCollapse(CollapseButton, new());
+        if (width / scale < 1100) OnCollapse(CollapseButton, new());
         Root.SizeChanged += (_, _) =>
         {
             UpdateTitleLayout();

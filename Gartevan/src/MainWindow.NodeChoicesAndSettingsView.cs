@@ -174,20 +174,20 @@ public sealed partial class MainWindow : Window, IComponentConnector
                 // Below 780 px wide the page collapses to one star column, with the section list
                 // in an auto-height first row and the body in a second star row. Wider, it uses a
                 // fixed 200 px sidebar column next to a star body column in a single row.
-                bool flag = root.ActualWidth < 780.0;
+                bool narrow = root.ActualWidth < 780.0;
                 // This runs on every size change, so the old definitions are cleared first.
                 // Without this, columns and rows would pile up on each resize.
                 root.ColumnDefinitions.Clear();
                 root.RowDefinitions.Clear();
                 root.ColumnDefinitions.Add(new ColumnDefinition
                 {
-                    Width = (flag ? new GridLength(1.0, GridUnitType.Star) : new GridLength(200.0))
+                    Width = (narrow ? new GridLength(1.0, GridUnitType.Star) : new GridLength(200.0))
                 });
                 root.RowDefinitions.Add(new RowDefinition
                 {
-                    Height = (flag ? GridLength.Auto : new GridLength(1.0, GridUnitType.Star))
+                    Height = (narrow ? GridLength.Auto : new GridLength(1.0, GridUnitType.Star))
                 });
-                if (flag)
+                if (narrow)
                 {
                     root.RowDefinitions.Add(new RowDefinition
                     {
@@ -203,8 +203,8 @@ public sealed partial class MainWindow : Window, IComponentConnector
                 }
                 // The body goes to column 1 in the wide layout and to row 1 in the narrow one. It
                 // must match the definitions just built.
-                Grid.SetColumn(body, (!flag) ? 1 : 0);
-                Grid.SetRow(body, flag ? 1 : 0);
+                Grid.SetColumn(body, (!narrow) ? 1 : 0);
+                Grid.SetRow(body, narrow ? 1 : 0);
             }
             public void OnSizeChanged(object a, SizeChangedEventArgs b)
             {

@@ -63,11 +63,11 @@ private sealed class AccountSwitchApproval
 {
 public bool approved;
 
-public AccountBindingSession scope;
+public AccountBindingSession panel;
 
 internal async Task ConfirmAsync()
 {
-approved = await scope.owner.ConfirmAccountSwitchAsync(scope.original);
+approved = await panel.owner.ConfirmAccountSwitchAsync(panel.original);
 }
 }
 
@@ -139,14 +139,14 @@ if (scope.owner.account.Current != scope.audience || scope.generation != scope.o
 dialog.Hide();
 return;
 }
-TimeSpan timeSpan = DateTimeOffset.UtcNow - openedAt;
+TimeSpan elapsed = DateTimeOffset.UtcNow - openedAt;
 if (scope.slot == "splash")
 {
-buttons.Close.Content = $"跳过 {Math.Max(0, (int)Math.Ceiling(duration - timeSpan.TotalSeconds))}s";
+buttons.Close.Content = $"跳过 {Math.Max(0, (int)Math.Ceiling(duration - elapsed.TotalSeconds))}s";
 }
 // A view counts once per dialog and only after it has been open at least one second; later ticks
 // after the first count return here.
-if (impression || timeSpan < TimeSpan.FromSeconds(1.0))
+if (impression || elapsed < TimeSpan.FromSeconds(1.0))
 {
 return;
 }

@@ -12,7 +12,7 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
     /// is no longer current, or while any other account or promotion dialog is open, so only one
     /// dialog is up at a time.
     /// </summary>
-    async Task CustomerServiceAsync(OperationsContent faq, bool busy, OperationsScope scope)
+    async Task ShowFaqArticleAsync(OperationsContent faq, bool busy, OperationsScope scope)
     {
         if (busy || !OperationsCurrent(scope) || operationsDialog != null || promotionDialogOpen || trialDialogOpen || checkoutDialogOpen) return;
         var panel = new StackPanel { Spacing = 16 };
@@ -25,7 +25,7 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
             HttpsImageLoader.TryAttach(image, faq.ImageUrl);
             panel.Children.Add(image);
         }
-        ContentDialog msgBox = new()
+        ContentDialog dialog = new()
         {
             XamlRoot = Root.XamlRoot, Title = faq.Title,
             Content = new ScrollViewer { Content = panel, MaxHeight = 400,
@@ -34,8 +34,8 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
         };
         // Recording the dialog before awaiting blocks re-entry; the finally clears it only if it
         // is still this dialog, so a newer one is never cleared.
-        SetLocalDialogClose(msgBox, "关闭"); operationsDialog = msgBox;
-        try { await ShowAccountDialogAsync(msgBox); } finally { if (operationsDialog == msgBox) operationsDialog = null; }
+        SetLocalDialogClose(dialog, "关闭"); operationsDialog = dialog;
+        try { await ShowAccountDialogAsync(dialog); } finally { if (operationsDialog == dialog) operationsDialog = null; }
     }
 
     /// <summary>

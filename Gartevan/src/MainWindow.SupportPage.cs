@@ -103,8 +103,8 @@ public sealed partial class MainWindow
             // An empty cursor means there is no further page, so the load-more button is hidden.
             if (faqCursor.Length > 0) questions.Children.Add(LocalBusinessButton("加载更多问题", () => _ = LoadSupportAsync(more: true), false));
         }
-        // The detail dialog (with the FAQ image) is CustomerServiceAsync.
-        Task ShowFaq(OperationsContent faq) => CustomerServiceAsync(faq, busy, scope);
+        // The detail dialog (with the FAQ image) is ShowFaqArticleAsync.
+        Task ShowFaq(OperationsContent faq) => ShowFaqArticleAsync(faq, busy, scope);
         void RefreshTickets()
         {
             ticketList!.Children.Clear(); ticketList.Children.Add(LocalText("我的工单", 16, "PriralorInk"));

@@ -68,10 +68,10 @@ internal sealed class VpnController
             var ct = operation.Token;
             // Re-checked after each await: a sign-out, account switch or maintenance start during
             // the connect aborts it.
-            Assert(repo, session, uid);
+            EnsureSessionCurrent(repo, session, uid);
             ct.ThrowIfCancellationRequested();
             var version = await pipe.SendAsync("version", cancellationToken: ct);
-            Assert(repo, session, uid);
+            EnsureSessionCurrent(repo, session, uid);
             ct.ThrowIfCancellationRequested();
             // Refuses a service with a different name or IPC version, or one flagged
             // dev_peer_compiled.
@@ -85,7 +85,7 @@ internal sealed class VpnController
             for (var attempt = 0; attempt < maximum; attempt++)
             {
                 var profile = await repo.TunnelProfileAsync(pinned, excluded, ct);
-                Assert(repo, session, uid);
+                EnsureSessionCurrent(repo, session, uid);
                 ct.ThrowIfCancellationRequested();
                 // Lifetime uses the injected clock; a profile already expired aborts the whole
                 // connect instead of trying another node.
@@ -96,7 +96,7 @@ internal sealed class VpnController
                 var nodeId = node.GetProperty("node_id").GetString() ?? throw new InvalidDataException("Missing node ID.");
                 try
                 {
-                    Assert(repo, session, uid);
+                    EnsureSessionCurrent(repo, session, uid);
                     connecting = true;
                     // The local expiry is the server's remaining lifetime added to this machine's
                     // UTC clock, so the service is not affected by clock skew between client and
@@ -109,14 +109,14 @@ internal sealed class VpnController
                         excluded.Add(nodeId);
                         continue;
                     }
-                    Assert(repo, session, uid);
+                    EnsureSessionCurrent(repo, session, uid);
                     Connected = true;
                     StatusConfirmed = true;
                     Since = DateTimeOffset.UtcNow;
                     Notice = null;
                     ConfigureHealth(profile);
                     NodeId = nodeId;
-                    RoutingMode = profile.TryGetProperty("routing", out var routing) && routing.TryGetProperty("mode", out var r) && r.GetString() == "global" ? "global" : "rule";
+                    RoutingMode = profile.TryGetProperty("routing", out var routing) && routing.TryGetProperty("mode", out var mode) && mode.GetString() == "global" ? "global" : "rule";
                     // Without a string country_name, a fixed local label is shown and flagged as a
                     // fallback.
                     NodeNameIsLocalFallback = !node.TryGetProperty("country_name", out var nodeCountry) || nodeCountry.ValueKind != JsonValueKind.String;
@@ -142,7 +142,7 @@ internal sealed class VpnController
         }
         finally { connectingCancellation = null; Busy = false; activeOperation?.TrySetResult(); Changed?.Invoke(); }
     }
-    private void Assert(AccountRepository repo, int session, string uid)
+    private void EnsureSessionCurrent(AccountRepository repo, int session, string uid)
     { if (updateMaintenance || repo.SessionGeneration != session || repo.Current?.Uid != uid) throw new InvalidOperationException("账号已退出或切换，请重新连接。"); }
     private async Task<bool> ProbeAsync(JsonElement profile, CancellationToken cancellationToken)
     {
@@ -327,7 +327,7 @@ internal sealed class VpnController
                 var response = await pipe.SendAsync("probe", new { url = healthUrl, timeout_ms = healthTimeout });
                 // health accumulates consecutive results; the thresholds set in ConfigureHealth
                 // decide when a verdict other than KeepConnected is returned.
-                var verdict = health.Observe(response.GetProperty("class").GetString(), response.TryGetProperty("node_state", out var shared) ? shared.GetString() : null);
+                var verdict = health.Observe(response.GetProperty("class").GetString(), response.TryGetProperty("node_state", out var nodeState) ? nodeState.GetString() : null);
                 if (verdict != TunnelHealthVerdict.KeepConnected)
                 {
                     await pipe.SendAsync("disconnect");
