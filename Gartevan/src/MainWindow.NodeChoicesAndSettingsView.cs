@@ -37,14 +37,14 @@ public sealed partial class MainWindow : Window, IComponentConnector
             /// The area flag decides whether the key sets the area filter or the node filter. The
             /// list is then re-rendered with it.
             /// </summary>
-            public void OnClick(object a, RoutedEventArgs b) { if (area) scope.owner.nodeAreaFilter = key; else scope.owner.nodeFilter = key; scope.owner.Navigate(ShellRoute.Nodes); }
+            public void OnClick(object sender, RoutedEventArgs e) { if (area) scope.owner.nodeAreaFilter = key; else scope.owner.nodeFilter = key; scope.owner.Navigate(ShellRoute.Nodes); }
         }
         private sealed class ProvinceChoice
         {
             public string code;
             public string name;
             public NodePageScope scope;
-            public void OnClick(object a, RoutedEventArgs b)
+            public void OnClick(object sender, RoutedEventArgs e)
             {
                 scope.owner.nodeHasSelection = true;
                 // Province choices are always pinned under country code CN.
@@ -119,7 +119,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
         {
             public Func<Task> click;
             public NodePageScope scope;
-            public async void OnClick(object a, RoutedEventArgs b)
+            public async void OnClick(object sender, RoutedEventArgs e)
             {
                 // Clicks are dropped while a node save is in progress. This handler is async void,
                 // so every exception must be caught here or it would escape to the dispatcher.
@@ -206,7 +206,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
                 Grid.SetColumn(body, (!narrow) ? 1 : 0);
                 Grid.SetRow(body, narrow ? 1 : 0);
             }
-            public void OnSizeChanged(object a, SizeChangedEventArgs b)
+            public void OnSizeChanged(object sender, SizeChangedEventArgs e)
             {
                 ApplyLayout();
             }

@@ -139,12 +139,12 @@ public sealed partial class MainWindow
         async Task SubmitAsync()
         {
             // A reply needs only a message; a new ticket also needs a title.
-            if (busy || !OperationsCurrent(scope)) return; var t = title!.Text.Trim(); var m = message!.Text.Trim(); if (m.Length == 0 || selected is null && t.Length == 0) { SetLocalText(notice!, "请填写标题和问题内容。"); return; }
+            if (busy || !OperationsCurrent(scope)) return; var titleText = title!.Text.Trim(); var messageText = message!.Text.Trim(); if (messageText.Length == 0 || selected is null && titleText.Length == 0) { SetLocalText(notice!, "请填写标题和问题内容。"); return; }
             var creating = selected is null;
             busy = true; send!.IsEnabled = false; title.IsEnabled = false; message.IsEnabled = false; ticketList!.IsEnabled = false; SetLocalText(notice!, "正在发送…"); var ok = false; SetUserText(successNotice!, "");
             try
             {
-                var id = await account.WriteTicketAsync(selected, t, m, writeKey, scope.Session);
+                var id = await account.WriteTicketAsync(selected, titleText, messageText, writeKey, scope.Session);
                 // On a stale scope the method returns without touching this page's state; finally
                 // still resets the controls.
                 if (!OperationsCurrent(scope)) return; if (creating)
@@ -152,7 +152,7 @@ public sealed partial class MainWindow
                     var now = DateTimeOffset.UtcNow;
                     // A minimal local copy so a new ticket shows immediately with its first
                     // message, even before the server's list includes it.
-                    localSubmissionFallbacks[id] = new(id, t, "open", now, [new("user", m, now)]);
+                    localSubmissionFallbacks[id] = new(id, titleText, "open", now, [new("user", messageText, now)]);
                 }
                 selected = id; message.Text = ""; writeKey = Guid.NewGuid().ToString("D"); ok = true; SetUserText(notice!, ""); SetLocalText(successNotice!, "已发送。");
             }
