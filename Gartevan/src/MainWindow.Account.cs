@@ -278,7 +278,7 @@ public sealed partial class MainWindow
         return Task.CompletedTask;
     }
 
-    private Task LegalHome() => ShowAccountInfo("关于 PRIRALOR", "PRIRALOR 浏览器\n官网：browser-home.example\n账号权益在 Android、Mac、Windows、iOS 通用。");
+    private Task ShowAccountAbout() => ShowAccountInfo("关于 PRIRALOR", "PRIRALOR 浏览器\n官网：browser-home.example\n账号权益在 Android、Mac、Windows、iOS 通用。");
 
     private static Task CopyToClipboardAsync(string text)
     {

@@ -52,7 +52,7 @@ public sealed partial class MainWindow : Window
 	    Tile("AccountOrders", "消息中心", "查看通知与未读消息", () => Messages());
 	    Tile("AccountSecurity", "在线客服", "常见问题与客服工单", () => Support());
 	    Tile("AccountSecurity","设置", "连接、隐私与窗口设置", () => SettingsFromAccount());
-	    Tile("AccountAbout", "关于我们", "PRIRALOR · service-portal.example", () => LegalHome());
+	    Tile("AccountAbout", "关于我们", "PRIRALOR · service-portal.example", () => ShowAccountAbout());
 	    Tile("AccountOrders", "兑换卡密", "已有卡密，立即兑换", () => ShowRedeemDialog());
 	    Tile("AccountSecurity", "账号概览", "查看账号信息", () => ShowAccountOverviewDialog(false));
 	    Tile("AccountAbout", "用户协议", "服务条款", () => { Navigate(ShellRoute.Terms); return Task.CompletedTask; });

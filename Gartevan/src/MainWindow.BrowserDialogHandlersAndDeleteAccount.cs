@@ -95,8 +95,8 @@ sealed partial class MainWindow
     {
         // Throttle label updates to at most one every 200 ms, so fast progress callbacks do not
         // flood the UI; the last one (received equals total) always passes.
-        if ((DateTimeOffset.UtcNow - last).TotalMilliseconds < 200 && received != total) return;
-        last = DateTimeOffset.UtcNow;
+        if ((DateTimeOffset.UtcNow - lastProgressUpdate).TotalMilliseconds < 200 && received != total) return;
+        lastProgressUpdate = DateTimeOffset.UtcNow;
         var values = new Dictionary<string, string> { ["received"] = (received / 1024).ToString("N0", CultureInfo.CurrentCulture) };
         // An unknown or zero total shows only the received count.
         if (total is > 0) values["total"] = (total.Value / 1024).ToString("N0", CultureInfo.CurrentCulture);
@@ -127,7 +127,7 @@ sealed partial class MainWindow
         rows.Children.Clear();
         suggestions.Children.Clear();
         page = 1;
-        more = false;
+        hasMore = false;
         BrowserLocalText.SetText(pageLabel, "第 {page} 页", new Dictionary<string, string> { ["page"] = "1" });
     }
 
@@ -173,7 +173,7 @@ sealed partial class MainWindow
             // never overwrite newer ones.
             if (!IsCurrentRequest(version)) return;
             page = targetPage;
-            more = response.HasMore;
+            hasMore = response.HasMore;
             BrowserLocalText.SetText(pageLabel, "第 {page} 页", new Dictionary<string, string> { ["page"] = page.ToString(CultureInfo.InvariantCulture) });
             BrowserLocalText.SetText(notice, response.Items.Count == 0 ? "没有找到结果，可修改关键词重试。" : response.AIStatus switch
             {
@@ -215,7 +215,7 @@ sealed partial class MainWindow
             if (ReferenceEquals(request, cancellation)) request = null;
             // Only the current, still-active request restores controls. The next button is capped
             // at page 10 even when the server reports more results.
-            if (Active() && version == requestVersion) { busy = false; buttons.Primary.IsEnabled = true; previous.IsEnabled = page > 1; next.IsEnabled = more && page < 10; }
+            if (Active() && version == requestVersion) { busy = false; buttons.Primary.IsEnabled = true; previous.IsEnabled = page > 1; next.IsEnabled = hasMore && page < 10; }
             // A dialog whose lifetime ended mid-search must still close: its Closing guard reads busy.
             else if (!Active()) busy = false;
         }

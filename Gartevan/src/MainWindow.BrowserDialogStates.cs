@@ -181,7 +181,7 @@ public sealed partial class MainWindow
         public ContentDialog dialog = null!;
         public ContentDialog progress = null!;
         public TaskCompletionSource opened = new();
-        public DateTimeOffset last = DateTimeOffset.MinValue;
+        public DateTimeOffset lastProgressUpdate = DateTimeOffset.MinValue;
         public TextBlock progressText = null!;
     }
 
@@ -198,7 +198,7 @@ public sealed partial class MainWindow
         public CancellationTokenSource lifetime = null!;
         public CancellationTokenSource? request, suggest;
         public int requestVersion, page = 1;
-        public bool busy, more;
+        public bool busy, hasMore;
         public (Button Primary, Button Close) buttons;
         public Button previous = null!, next = null!;
         public StackPanel rows = null!, suggestions = null!;
