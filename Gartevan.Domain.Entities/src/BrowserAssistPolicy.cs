@@ -48,15 +48,15 @@ public static class BrowserAssistPolicy
             // reading past the end.
             if (length > media.Length - offset - 8) throw new ArgumentException("录音文件不完整。");
             string id = Encoding.ASCII.GetString(media, offset, 4);
-            int data0 = offset + 8;
+            int dataStart = offset + 8;
             if (id == "fmt ") {
                 // Only 16 kHz mono 16-bit PCM: byte rate 16000×1×2 = 32000, block align 2.
-                if (length < 16 || BitConverter.ToUInt16(media, data0) != 1
-                    || BitConverter.ToUInt16(media, data0 + 2) != 1
-                    || BitConverter.ToUInt32(media, data0 + 4) != 16_000
-                    || BitConverter.ToUInt16(media, data0 + 14) != 16
-                    || BitConverter.ToUInt32(media, data0 + 8) != 32_000
-                    || BitConverter.ToUInt16(media, data0 + 12) != 2) {
+                if (length < 16 || BitConverter.ToUInt16(media, dataStart) != 1
+                    || BitConverter.ToUInt16(media, dataStart + 2) != 1
+                    || BitConverter.ToUInt32(media, dataStart + 4) != 16_000
+                    || BitConverter.ToUInt16(media, dataStart + 14) != 16
+                    || BitConverter.ToUInt32(media, dataStart + 8) != 32_000
+                    || BitConverter.ToUInt16(media, dataStart + 12) != 2) {
                     throw new ArgumentException("录音需为 16 kHz 单声道 PCM16 WAV。");
                 }
                 fmt = true;
@@ -69,7 +69,7 @@ public static class BrowserAssistPolicy
                 data = true;
             }
             // Chunks are padded to even size, so odd lengths skip one extra byte.
-            offset = checked(data0 + (int)length + (int)(length & 1));
+            offset = checked(dataStart + (int)length + (int)(length & 1));
         }
         if (!fmt || !data) throw new ArgumentException("录音文件不完整。");
     }

@@ -1,7 +1,7 @@
 namespace Gartevan.Domain.Entities;
 
 /// <summary>
-/// 全局熱鍵動作（P0.1 v1.2-rc8）。對齊 <c>HOTKEY_KEYS</c> 在 <c>ui/src-ui/desktop-extensions.js</c>
+/// 全局熱鍵動作。對齊 <c>HOTKEY_KEYS</c> 在 <c>ui/src-ui/desktop-extensions.js</c>
 /// 的鍵名：toggleConnection / toggleWindow / autoFastest / openSearch / newPrivateTab / speedtest。
 /// </summary>
 public enum DesktopHotkeyAction

@@ -18,14 +18,14 @@ public sealed record UsdtPayment(string Address, long AmountMicro, string Rate, 
     /// AmountMicro counts millionths, so 1500000 formats as "1.500000" regardless of the current
     /// culture.
     /// </summary>
-    public string AmountText => ((decimal)AmountMicro / 1_000_000m).ToString("0.000000",
+    public string AmountText => (AmountMicro / 1_000_000m).ToString("0.000000",
         System.Globalization.CultureInfo.InvariantCulture);
     /// <summary>
     /// Null once the received amount reaches or exceeds the amount due, or when nothing has been
     /// received yet.
     /// </summary>
     public string? RemainingText => ReceivedMicro is { } received && received < AmountMicro
-        ? ((decimal)(AmountMicro - received) / 1_000_000m).ToString("0.000000",
+        ? ((AmountMicro - received) / 1_000_000m).ToString("0.000000",
             System.Globalization.CultureInfo.InvariantCulture)
         : null;
     public override string ToString() => "UsdtPayment(redacted)";

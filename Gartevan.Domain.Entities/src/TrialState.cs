@@ -18,7 +18,7 @@ public sealed record TrialState(
 
         // An expiry time takes precedence over the stored seconds; e.g. expiry 90.4 seconds ahead
         // gives 91.
-        long byUptime = ExpiresAt is { } expires ? (long)Math.Ceiling((expires - now).TotalSeconds) : RemainingSeconds;
-        return Math.Max(0, byUptime);
+        long remaining = ExpiresAt is { } expires ? (long)Math.Ceiling((expires - now).TotalSeconds) : RemainingSeconds;
+        return Math.Max(0, remaining);
     }
 }

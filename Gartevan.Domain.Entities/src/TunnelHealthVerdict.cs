@@ -1,7 +1,7 @@
 namespace Gartevan.Domain.Entities;
 
 /// <summary>
-/// 隧道健康探测判定（v1.2-r2 stage2-p0-b）。对齐 SaaS v1.0.0-rc13.4 三态探测协议：
+/// 隧道健康探测判定。对齐 SaaS v1.0.0-rc13.4 三态探测协议：
 /// 客户端每 30s 对 <c>server:96/tunnel-probe/vN/issuer/&lt;handle&gt;</c> 发 GET，
 /// 配合 4.17 原有的 online 检查决定是否切换、绑定。
 ///
