@@ -1,7 +1,7 @@
 // Stand-in for the service's HTTP API (https://api.client.example/ in the app), which cannot be had.
 // An ASP.NET Core minimal API on 127.0.0.1 that keeps accounts, sessions, devices and codes in memory
 // (ApiState) and computes every answer from the request and that state. The wire rules (headers, the
-// error body, the codes) are the ones written at the top of 004_GartevanData/src/Network/ApiClient.cs.
+// error body, the codes) are the ones written at the top of Gartevan.Data/src/Network/ApiClient.cs.
 // Run: dotnet run --project stubs/ApiServer -- --urls http://127.0.0.1:5080
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting.Server;

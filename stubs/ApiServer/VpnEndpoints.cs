@@ -1,6 +1,6 @@
 // Stand-in for the service's HTTP API: node catalogue and areas, pinning, tunnel profiles and their probe endpoints,
 // speed-test batches and the speed-test endpoints themselves (HTTP download/upload/ping and a UDP echo for loss).
-// Paths and codes are the ones written at the top of 004_GartevanData/src/Repositories/AccountRepository.Vpn.cs.
+// Paths and codes are the ones written at the top of Gartevan.Data/src/Repositories/AccountRepository.Vpn.cs.
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;

@@ -1,5 +1,5 @@
 // Stand-in for GartevanService.exe, the Windows service that drives the real tunnel device (VLESS + REALITY), which
-// cannot be had. A console program serving the same named pipe as TunnelPipeClient (004_GartevanData/src/Platform/
+// cannot be had. A console program serving the same named pipe as TunnelPipeClient (Gartevan.Data/src/Platform/
 // TunnelPipeClient.cs has the framing): one JSON line in, one JSON line out, per connection. It keeps the tunnel's
 // connected/idle state and answers the five commands VpnController sends. With no tunnel device, "connect" checks that
 // the profile's outbound address takes a TCP connection, and "probe" fetches the URL directly from this machine.
