@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Text.Json;
 using Gartevan.Data.Local;
 using Gartevan.Data.Network;
+using Gartevan.Data.Services;
 using Gartevan.Domain.Entities;
 using Gartevan.Presentation.Browser;
 using Gartevan.Presentation.Search;

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Gartevan.Data.Services;
 using Gartevan.Presentation.Search;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;

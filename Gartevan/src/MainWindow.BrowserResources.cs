@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Gartevan.Data.Local;
 using Gartevan.Data.Network;
+using Gartevan.Data.Services;
 using Gartevan.Domain.Entities;
 using Gartevan.Presentation.Shell;
 using Microsoft.UI.Xaml;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Gartevan.Data.Local;
 using Gartevan.Data.Platform;
+using Gartevan.Data.Services;
 using Gartevan.Domain.Entities;
 using Gartevan.Presentation.Shell;
 using Microsoft.UI.Xaml;

@@ -7,6 +7,7 @@ using Gartevan.Data.Native;
 using Gartevan.Data.Network;
 using Gartevan.Data.Platform;
 using Gartevan.Data.Repositories;
+using Gartevan.Data.Services;
 using Gartevan.Domain.Entities;
 using Gartevan.Presentation;
 using Gartevan.Presentation.Shell;

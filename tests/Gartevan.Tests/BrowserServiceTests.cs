@@ -2,6 +2,7 @@ using Gartevan.Data.Local;
 using Gartevan.Data.Network;
 using Gartevan.Data.Platform;
 using Gartevan.Data.Repositories;
+using Gartevan.Data.Services;
 using Gartevan.Domain.Entities;
 using Gartevan.Stubs.ApiServer;
 

@@ -3,7 +3,7 @@ using System.Text.Json;
 using Gartevan.Data.Local;
 using Gartevan.Domain.Entities;
 
-namespace Gartevan;
+namespace Gartevan.Data.Services;
 
 /// <summary>
 /// The browser's ad blocking: the fixed rule list that ships with the app (Rules/adblock-hosts.txt beside the
