@@ -16,10 +16,10 @@ public sealed class ApiException(int code, string? reason, int? retryAfterSecond
     {
         if (reply.ValueKind == JsonValueKind.Object && reply.TryGetProperty("error", out var error) && error.ValueKind == JsonValueKind.Object)
         {
-            var code = error.TryGetProperty("code", out var c) && c.TryGetInt32(out var n) ? n : status;
-            var reason = error.TryGetProperty("reason", out var r) && r.ValueKind == JsonValueKind.String ? r.GetString() : null;
-            int? retry = error.TryGetProperty("retry_after", out var a) && a.TryGetInt32(out var s) ? s : null;
-            var message = error.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String ? m.GetString()! : "服务暂时不可用，请稍后重试";
+            var code = error.TryGetProperty("code", out var codeValue) && codeValue.TryGetInt32(out var number) ? number : status;
+            var reason = error.TryGetProperty("reason", out var reasonValue) && reasonValue.ValueKind == JsonValueKind.String ? reasonValue.GetString() : null;
+            int? retry = error.TryGetProperty("retry_after", out var retryValue) && retryValue.TryGetInt32(out var seconds) ? seconds : null;
+            var message = error.TryGetProperty("message", out var messageValue) && messageValue.ValueKind == JsonValueKind.String ? messageValue.GetString()! : "服务暂时不可用，请稍后重试";
             return new ApiException(code, reason, retry, message);
         }
         return new ApiException(status, null, null, "服务暂时不可用，请稍后重试");

@@ -214,19 +214,17 @@ public sealed class ResourceDownloadQueue
             finished = true;
         }
         catch (Exception) { }
-        bool completed;
         lock (sync)
         {
             running = null;
             job.Cancellation.Dispose();
             job.Cancellation = null;
-            completed = finished;
-            job.State = completed ? ResourceDownloadState.Active
+            job.State = finished ? ResourceDownloadState.Active
                 : job.Stop == StopReason.Quit ? ResourceDownloadState.Pending
                 : job.Stop == StopReason.Pause ? ResourceDownloadState.Paused : ResourceDownloadState.Failed;
-            if (completed) jobs.Remove(job);
+            if (finished) jobs.Remove(job);
         }
-        try { await RecordAsync(job, completed, CancellationToken.None, completed ? "completed" : null); }
+        try { await RecordAsync(job, finished, CancellationToken.None, finished ? "completed" : null); }
         catch (Exception) { }
         Pump();
     }

@@ -56,8 +56,7 @@ public sealed class SpeedtestTransport(HttpMessageHandler? handler, Func<DateTim
         if (budget > 0)
         {
             CheckExpiry(batch);
-            (var mbps, uploaded, uploadBound) = await TransferAsync(server, false, batch.UploadSeconds, budget, downloaded, onProgress, ct);
-            upload = mbps;
+            (upload, uploaded, uploadBound) = await TransferAsync(server, false, batch.UploadSeconds, budget, downloaded, onProgress, ct);
         }
         double? loss = null;
         if (server is { UdpHost: { } host, UdpPort: { } port, UdpKey: { } key } && batch.LossPackets > 0)
@@ -105,8 +104,8 @@ public sealed class SpeedtestTransport(HttpMessageHandler? handler, Func<DateTim
         var buffer = new byte[81920];
         long moved = 0;
         var reported = TimeSpan.Zero;
-        using var timer = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        timer.CancelAfter(limit);
+        using var phaseTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        phaseTimeout.CancelAfter(limit);
         void Count(int bytes)
         {
             moved += bytes;
@@ -122,11 +121,11 @@ public sealed class SpeedtestTransport(HttpMessageHandler? handler, Func<DateTim
                 if (down)
                 {
                     using var request = Request(HttpMethod.Get, new Uri(server.DownloadUrl + (server.DownloadUrl.Query.Length > 0 ? "&" : "?") + "bytes=" + size), server);
-                    using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timer.Token);
+                    using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, phaseTimeout.Token);
                     response.EnsureSuccessStatusCode();
-                    await using var body = await response.Content.ReadAsStreamAsync(timer.Token);
+                    await using var body = await response.Content.ReadAsStreamAsync(phaseTimeout.Token);
                     int read, total = 0;
-                    while (total < size && (read = await body.ReadAsync(buffer.AsMemory(0, Math.Min(buffer.Length, size - total)), timer.Token)) > 0)
+                    while (total < size && (read = await body.ReadAsync(buffer.AsMemory(0, Math.Min(buffer.Length, size - total)), phaseTimeout.Token)) > 0)
                     {
                         total += read;
                         Count(read);
@@ -137,7 +136,7 @@ public sealed class SpeedtestTransport(HttpMessageHandler? handler, Func<DateTim
                 {
                     using var request = Request(HttpMethod.Post, server.UploadUrl, server);
                     request.Content = new CountingContent(size, buffer, Count);
-                    using var response = await http.SendAsync(request, timer.Token);
+                    using var response = await http.SendAsync(request, phaseTimeout.Token);
                     response.EnsureSuccessStatusCode();
                 }
             }
@@ -159,14 +158,14 @@ public sealed class SpeedtestTransport(HttpMessageHandler? handler, Func<DateTim
         var address = (await System.Net.Dns.GetHostAddressesAsync(host, AddressFamily.InterNetwork, ct)).First();
         udp.Connect(address, port);
         var echoed = new HashSet<long>();
-        using var wait = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        using var stopReceiving = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var receiving = Task.Run(async () =>
         {
             try
             {
                 while (true)
                 {
-                    var reply = (await udp.ReceiveAsync(wait.Token)).Buffer;
+                    var reply = (await udp.ReceiveAsync(stopReceiving.Token)).Buffer;
                     if (reply.Length == 32 && reply.AsSpan(0, 8).SequenceEqual(keyId)) echoed.Add(BitConverter.ToInt64(reply, 8));
                 }
             }
@@ -182,18 +181,18 @@ public sealed class SpeedtestTransport(HttpMessageHandler? handler, Func<DateTim
             await udp.SendAsync(packet, ct);
             await Task.Delay(10, ct);
         }
-        wait.CancelAfter(LossWait);
+        stopReceiving.CancelAfter(LossWait);
         await receiving;
         ct.ThrowIfCancellationRequested();
         return (packets - echoed.Count(s => s < packets)) * 100d / packets;
     }
 
-    /// <summary>An upload body of <c>length</c> bytes that reports each write as it goes.</summary>
-    private sealed class CountingContent(int length, byte[] buffer, Action<int> sent) : HttpContent
+    /// <summary>An upload body of <c>bodyLength</c> bytes that reports each write as it goes.</summary>
+    private sealed class CountingContent(int bodyLength, byte[] buffer, Action<int> sent) : HttpContent
     {
         protected override async Task SerializeToStreamAsync(Stream stream, System.Net.TransportContext? context, CancellationToken cancellationToken)
         {
-            for (var left = length; left > 0;)
+            for (var left = bodyLength; left > 0;)
             {
                 var size = Math.Min(left, buffer.Length);
                 await stream.WriteAsync(buffer.AsMemory(0, size), cancellationToken);
@@ -205,7 +204,7 @@ public sealed class SpeedtestTransport(HttpMessageHandler? handler, Func<DateTim
         protected override Task SerializeToStreamAsync(Stream stream, System.Net.TransportContext? context) =>
             SerializeToStreamAsync(stream, context, CancellationToken.None);
 
-        protected override bool TryComputeLength(out long length2) { length2 = length; return true; }
+        protected override bool TryComputeLength(out long length) { length = bodyLength; return true; }
     }
 
     public void Dispose() => http.Dispose();

@@ -42,9 +42,9 @@ public sealed class TunnelPipeClient(string serviceExecutablePath, string pipeNa
         }
         if (answer.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True)
             return answer.TryGetProperty("reply", out var reply) ? reply : default;
-        var error = answer.TryGetProperty("error", out var e2) && e2.ValueKind == JsonValueKind.Object ? e2 : default;
-        var code = error.ValueKind == JsonValueKind.Object && error.TryGetProperty("code", out var c) && c.ValueKind == JsonValueKind.String ? c.GetString()! : "protocol";
-        var message = error.ValueKind == JsonValueKind.Object && error.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String ? m.GetString()! : "VPN 服务返回了无法识别的结果";
+        var error = answer.TryGetProperty("error", out var errorValue) && errorValue.ValueKind == JsonValueKind.Object ? errorValue : default;
+        var code = error.ValueKind == JsonValueKind.Object && error.TryGetProperty("code", out var codeValue) && codeValue.ValueKind == JsonValueKind.String ? codeValue.GetString()! : "protocol";
+        var message = error.ValueKind == JsonValueKind.Object && error.TryGetProperty("message", out var messageValue) && messageValue.ValueKind == JsonValueKind.String ? messageValue.GetString()! : "VPN 服务返回了无法识别的结果";
         throw new TunnelServiceException(code, message);
     }
 }

@@ -20,20 +20,20 @@ public sealed class WindowsUpdatePublisherVerifier
 #pragma warning disable SYSLIB0057
         using var signer = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
 #pragma warning restore SYSLIB0057
-        var key = Convert.ToHexStringLower(SHA256.HashData(signer.PublicKey.ExportSubjectPublicKeyInfo()));
-        if (key != publisherSpkiSha256) throw new InvalidDataException("The installer is not signed by the approved publisher.");
+        var signerSpkiSha256 = Convert.ToHexStringLower(SHA256.HashData(signer.PublicKey.ExportSubjectPublicKeyInfo()));
+        if (signerSpkiSha256 != publisherSpkiSha256) throw new InvalidDataException("The installer is not signed by the approved publisher.");
     }
 
     private static int WinVerifyTrustFile(string path)
     {
-        var file = new FileInfo { Size = Marshal.SizeOf<FileInfo>(), Path = Marshal.StringToCoTaskMemUni(path) };
-        var filePointer = Marshal.AllocCoTaskMem(Marshal.SizeOf<FileInfo>());
+        var file = new WintrustFileInfo { Size = Marshal.SizeOf<WintrustFileInfo>(), Path = Marshal.StringToCoTaskMemUni(path) };
+        var filePointer = Marshal.AllocCoTaskMem(Marshal.SizeOf<WintrustFileInfo>());
         try
         {
             Marshal.StructureToPtr(file, filePointer, false);
-            var data = new TrustData
+            var data = new WintrustData
             {
-                Size = Marshal.SizeOf<TrustData>(),
+                Size = Marshal.SizeOf<WintrustData>(),
                 UiChoice = 2, // WTD_UI_NONE
                 RevocationChecks = 1, // WTD_REVOKE_WHOLECHAIN
                 UnionChoice = 1, // WTD_CHOICE_FILE
@@ -54,7 +54,7 @@ public sealed class WindowsUpdatePublisherVerifier
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct FileInfo
+    private struct WintrustFileInfo
     {
         public int Size;
         public nint Path;
@@ -63,7 +63,7 @@ public sealed class WindowsUpdatePublisherVerifier
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct TrustData
+    private struct WintrustData
     {
         public int Size;
         public nint PolicyCallbackData;
@@ -81,5 +81,5 @@ public sealed class WindowsUpdatePublisherVerifier
     }
 
     [DllImport("wintrust.dll", ExactSpelling = true)]
-    private static extern int WinVerifyTrust(nint window, ref Guid action, ref TrustData data);
+    private static extern int WinVerifyTrust(nint window, ref Guid action, ref WintrustData data);
 }
