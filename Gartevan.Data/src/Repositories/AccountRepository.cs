@@ -249,14 +249,14 @@ public sealed partial class AccountRepository
             pending = new StoredSession(token, Current.Uid, true);
             HasPendingDeletion = true;
         }
-        await KeepAsync(pending, default);
+        await WriteStoredAsync(pending, default);
         JsonElement reply;
         try { reply = await Client.SendAsync(HttpMethod.Post, "/api/account/deletion", null, null, pending.Token, default); }
         catch (ApiException error) when (error.Code != 3002)
         {
             // The service answered and did not take the request: nothing is pending.
             lock (sync) HasPendingDeletion = false;
-            await KeepAsync(pending with { PendingDeletion = false }, default);
+            await WriteStoredAsync(pending with { PendingDeletion = false }, default);
             throw;
         }
         return await SettleDeletionAsync(reply, pending);
@@ -327,8 +327,8 @@ public sealed partial class AccountRepository
     /// <summary>Takes a session reply {"token", "profile"} as the new session, bumps the generation and keeps it.</summary>
     private async Task AdoptSessionAsync(JsonElement reply, CancellationToken ct)
     {
-        var made = reply.GetProperty("token").GetString() ?? throw new JsonException("token");
-        await BeginAsync(made, ApiJson.Read<UserProfile>(reply.GetProperty("profile")), ct);
+        var sessionToken = reply.GetProperty("token").GetString() ?? throw new JsonException("token");
+        await BeginSessionAsync(sessionToken, ApiJson.Read<UserProfile>(reply.GetProperty("profile")), ct);
     }
 
     /// <summary>Resumes a stored session once the service confirms it; a revoked one is forgotten and 1001 thrown.</summary>
@@ -338,23 +338,23 @@ public sealed partial class AccountRepository
         try { profile = await Client.SendAsync(HttpMethod.Get, "/api/account/profile", null, null, stored.Token, ct); }
         catch (ApiException error) when (error.Code == 1001)
         {
-            await KeepAsync(null, ct);
+            await WriteStoredAsync(null, ct);
             throw;
         }
-        await BeginAsync(stored.Token, ApiJson.Read<UserProfile>(profile), ct);
+        await BeginSessionAsync(stored.Token, ApiJson.Read<UserProfile>(profile), ct);
     }
 
-    private async Task BeginAsync(string made, UserProfile profile, CancellationToken ct)
+    private async Task BeginSessionAsync(string sessionToken, UserProfile profile, CancellationToken ct)
     {
         lock (sync)
         {
-            token = made;
+            token = sessionToken;
             Current = profile;
             HasPendingDeletion = false;
             DeviceRecoveryRequired = false;
-            Client.SetSession(made, ++SessionGeneration);
+            Client.SetSession(sessionToken, ++SessionGeneration);
         }
-        await KeepAsync(new StoredSession(made, profile.Uid, false), ct);
+        await WriteStoredAsync(new StoredSession(sessionToken, profile.Uid, false), ct);
     }
 
     /// <summary>Drops the session here (not on the service) and forgets it in the secure store.</summary>
@@ -367,11 +367,11 @@ public sealed partial class AccountRepository
             HasPendingDeletion = false;
             Client.SetSession(null, ++SessionGeneration);
         }
-        return KeepAsync(null, CancellationToken.None);
+        return WriteStoredAsync(null, CancellationToken.None);
     }
 
     /// <summary>Writes (or with null deletes) the stored session, one write after another.</summary>
-    private Task KeepAsync(StoredSession? session, CancellationToken ct)
+    private Task WriteStoredAsync(StoredSession? session, CancellationToken ct)
     {
         lock (sync)
         {
